@@ -1,0 +1,19 @@
+using DataModels;
+using System;
+using System.Collections.Generic;
+using BelteVik.Control.Config;
+
+namespace BelteVik
+{
+    public class ConfigProxy
+    {
+        /// <summary>
+        /// Set elsewhere; it is null until assigned.
+        /// </summary>
+        public static Func<List<CameraCfgModel>> ReadCameraCfgs;     
+
+        public ConfigProxy()
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace BelteVik.Helper.Script
+{
+    public enum ScriptTypeEnum
+    {
+        ENGINEER,
+        OTHER,
+    }
+}

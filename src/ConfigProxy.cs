@@ -1,7 +1,6 @@
 using DataModels;
 using System;
 using System.Collections.Generic;
-using BelteVik.Control.Config;
 
 namespace BelteVik
 {

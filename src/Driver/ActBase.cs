@@ -1,6 +1,4 @@
-using BelteVik.Helper.Communication.Serial;
 using BelteVik.Helper.Config;
-using MCAxis = BelteVik.Control.Helper.MC600Axis;
 namespace BelteVik.Driver
 {
     /// <summary>

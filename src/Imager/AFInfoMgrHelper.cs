@@ -62,6 +62,13 @@ namespace BelteVik.Imager
         DUAL_FILTER_DELTAS,
         ABS_SUM_LAPLACIAN,
         SELECTED_COLOR,
+        //af found best z method
+        /// <summary>
+        /// This is the rule used to pick the best Z from the autofocus sweep.
+        /// </summary>
+        AFFoundFunc_Max,
+        AFFoundFunc_StdDivMean,
+        AFFoundFunc_PeekMax
     }
 
     public class AFBaseInfo

@@ -16,17 +16,6 @@ namespace BelteVik.Imager
         RegType_TW
     }
 
-    //af found best z method
-    public enum AFFoundFunc
-    {
-        /// <summary>
-        /// This is the rule used to pick the best Z from the autofocus sweep.
-        /// </summary>
-        AFFoundFunc_Max,
-        AFFoundFunc_StdDivMean,
-        AFFoundFunc_PeekMax
-    }
-
     public enum ImageProcessFunc
     {
         ImageProcessFunc_Unuse,

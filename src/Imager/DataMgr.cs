@@ -6,8 +6,6 @@ using System.Threading;
 using BelteVik.Helper.Common;
 using BelteVik.Helper.Common.Utils;
 using System.Diagnostics;
-using BelteVik.Log;
-using BelteVik.Control.Helper.Config;
 using System.Collections.Concurrent;
 using OpenCvSharp;
 using DataModels;

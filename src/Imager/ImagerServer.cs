@@ -1,8 +1,6 @@
 namespace BelteVik.Imager
 {
-    using Brainboxes.IO;
     using DataModels;
-    using DVPCameraCS;
     using Newtonsoft.Json.Linq;
     using OpenCvSharp;
     using System;
@@ -13,10 +11,8 @@ namespace BelteVik.Imager
     using System.Threading;
     using BelteVik.Control.Device;
     using BelteVik.Control.Device.Physical;
-    using BelteVik.Control.Device.Physical.Grabber;
     using BelteVik.Control.Helper;
     using BelteVik.Control.Interface;
-    using BelteVik.Control.Signal;
     using BelteVik.Helper.Common.Utils;
     using BelteVik.Helper.Config;
     using BelteVik.Control.Helper.Common;

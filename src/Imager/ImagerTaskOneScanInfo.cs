@@ -1,6 +1,5 @@
 namespace BelteVik.Imager{
     using System.Collections.Generic;
-    using BelteVik.Instrument.Scan;
 
     /// <summary>一次扫描的信息 </summary>
     public class ImagerTaskOneScanInfo

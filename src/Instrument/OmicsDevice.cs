@@ -10,7 +10,6 @@ using BelteVik.Control.Device;
 using BelteVik.Control.Device.Physical;
 using BelteVik.Control.Helper.Common;
 using BelteVik.Control.Interface;
-using BelteVik.Control.Task.Physical;
 using BelteVik.Helper.Common;
 using BelteVik.Helper.Common.Utils;
 using BelteVik.Helper.Config;

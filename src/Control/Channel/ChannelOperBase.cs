@@ -2,6 +2,7 @@ using DataModels;
 using System;
 using BelteVik.Control.Interface;
 using BelteVik.Helper.Config;
+using BelteVik.Instrument.Channel;
 
 namespace BelteVik.Control.Channel
 {

@@ -136,5 +136,13 @@ namespace BelteVik.Control.Device
         /// 重置设备
         /// </summary>
         public virtual void Reset() { }
+
+        /// <summary>
+        /// A single device holds no other device proxies.
+        /// </summary>
+        public virtual DevProxy GetDevProxy(string Name)
+        {
+            return null;
+        }
     }
 }

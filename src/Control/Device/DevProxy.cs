@@ -113,7 +113,7 @@ namespace BelteVik.Control.Device
         /// <param name="vType">虚拟设备类型</param>
         /// <param name="sType">仿真设备类型</param>
         /// <param name="optParams">附加参数</param>
-        public DevProxy(string devName, Type vType, Type sType,  params object[] optParams)
+        public DevProxy(string devName, Type vType, Type sType = null, params object[] optParams)
         {
             DeviceName = devName;
             if (vType != null)

@@ -119,8 +119,8 @@ namespace BelteVik.Helper.Config
                     {
                         _Instance = new IniMgrHelper();
 
-                        _innerParser[(int)ParaConfigPraseType.STD] = new StdParaPraser();
-                        _innerParser[(int)ParaConfigPraseType.DIO] = new DIOParaPraser();
+                        _innerParser[(int)ParaConfigPraseType.ParaConfigPraseType_STD] = new StdParaPraser();
+                        _innerParser[(int)ParaConfigPraseType.ParaConfigPraseType_DIO] = new DIOParaPraser();
                     }
                     return _Instance;
                 }
@@ -145,7 +145,7 @@ namespace BelteVik.Helper.Config
         public IniParameterBase GetParameter(ParaConfigPraseType type, string key, IniCatgory catgory)
         {
             // Types beyond DIO return null. The STD parser always returns null.
-            if(type > ParaConfigPraseType.DIO)
+            if(type > ParaConfigPraseType.ParaConfigPraseType_DIO)
                  return null;
             return _innerParser[(int)type].GetParameter(key, catgory);
         }

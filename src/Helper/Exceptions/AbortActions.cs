@@ -8,6 +8,7 @@ namespace BelteVik.Helper.Exceptions
     [Flags]
     public enum AbortActions : int
     {
+        None = 0,
         Unrecoverable = 1,
         UserActionNeeded = 2,
         NoStackTrace = 4,

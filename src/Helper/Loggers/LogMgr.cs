@@ -114,9 +114,14 @@ namespace BelteVik.Helper.Loggers
             {
                 LogPath = logPathUnified.FullName;
             }
-            else
+            else if (Path.DirectorySeparatorChar == '\\')
             {
                 LogPath = LOG_DEFAULT_BASE_PATH;
+            }
+            else
+            {
+                // Drive letters exist only on Windows; elsewhere the logs sit beside the program.
+                LogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
             }
         }
 

@@ -21,6 +21,8 @@ namespace BelteVik.Helper.Script
         Finished,
 
 		None,
+
+        Ready,
 	}
 
 

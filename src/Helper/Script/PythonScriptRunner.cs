@@ -413,7 +413,7 @@ namespace BelteVik.Helper.Script
                         _Logger.Log(LogSeverityEnum.Debug, "Creating a new python engine because none available in Queue");
 
                         // Make a new one 
-                        engine = Python.CreateEngine(options);
+                        engine = IronPython.Hosting.Python.CreateEngine(options);
                     }
                 }
 

@@ -42,10 +42,10 @@ namespace BelteVik.Instrument.Channel
                     // The sign of the stored value picks the direction: Abs(p)/p is 1 only for
                     // positive p, e.g. 3.5 gives POSITIVE and -2 gives NEGATIVE. The distance
                     // passed on is always Abs(p).
-                    BelteVik.Control.Interface.MCMoveDirection sliderDir = (BelteVik.Control.Interface.MCMoveDirection)(1 == Math.Abs(_Slide1Pos) / _Slide1Pos ? (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDir_POSITIVE : (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDir_NEGATIVE);
-                    BelteVik.Control.Interface.MCMoveDirection slider2Dir = (BelteVik.Control.Interface.MCMoveDirection)(1 == Math.Abs(_Slide2Pos) / _Slide2Pos ? (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDir_POSITIVE : (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDir_NEGATIVE);
-                    BelteVik.Control.Interface.MCMoveDirection slider3Dir = (BelteVik.Control.Interface.MCMoveDirection)(1 == Math.Abs(_Slide3Pos) / _Slide3Pos ? (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDir_POSITIVE : (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDir_NEGATIVE);
-                    BelteVik.Control.Interface.MCMoveDirection slider4Dir = (BelteVik.Control.Interface.MCMoveDirection)(1 == Math.Abs(_Slide4Pos) / _Slide4Pos ? (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDir_POSITIVE : (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDir_NEGATIVE);
+                    BelteVik.Control.Interface.MCMoveDirection sliderDir = (BelteVik.Control.Interface.MCMoveDirection)(1 == Math.Abs(_Slide1Pos) / _Slide1Pos ? (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDirection_Postive : (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDirection_Negative);
+                    BelteVik.Control.Interface.MCMoveDirection slider2Dir = (BelteVik.Control.Interface.MCMoveDirection)(1 == Math.Abs(_Slide2Pos) / _Slide2Pos ? (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDirection_Postive : (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDirection_Negative);
+                    BelteVik.Control.Interface.MCMoveDirection slider3Dir = (BelteVik.Control.Interface.MCMoveDirection)(1 == Math.Abs(_Slide3Pos) / _Slide3Pos ? (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDirection_Postive : (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDirection_Negative);
+                    BelteVik.Control.Interface.MCMoveDirection slider4Dir = (BelteVik.Control.Interface.MCMoveDirection)(1 == Math.Abs(_Slide4Pos) / _Slide4Pos ? (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDirection_Postive : (int)BelteVik.Control.Interface.MCMoveDirection.MCMoveDirection_Negative);
 
                     // Axes move one after another in order 1 to 4, each as an absolute move with
                     // 60000 as its time argument.

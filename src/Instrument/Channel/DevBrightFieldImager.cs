@@ -1,5 +1,4 @@
 using BelteVik.Helper.Config;
-using BelteVik.Helper.Log;
 
 namespace BelteVik.Instrument.Channel
 {

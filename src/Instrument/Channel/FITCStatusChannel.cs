@@ -53,10 +53,10 @@ namespace BelteVik.Instrument.Channel
                 {
                     // Positive values turn clockwise and all others turn counter-clockwise; for
                     // example 3.5 moves clockwise to 3.5 and -3.5 counter-clockwise to 3.5.
-                    MCMoveDirection slide1_Dir = 1 == _Slide1Pos / Math.Abs(_Slide1Pos) ? MCMoveDirection.MCMoveDirection_Clk : MCMoveDirection.MCMoveDirection_UnClk;
-                    MCMoveDirection slide2_Dir = 1 == _Slide2Pos / Math.Abs(_Slide2Pos) ? MCMoveDirection.MCMoveDirection_Clk : MCMoveDirection.MCMoveDirection_UnClk;
-                    MCMoveDirection slide3_Dir = 1 == _Slide3Pos / Math.Abs(_Slide3Pos) ? MCMoveDirection.MCMoveDirection_Clk : MCMoveDirection.MCMoveDirection_UnClk;
-                    MCMoveDirection slide4_Dir = 1 == _Slide4Pos / Math.Abs(_Slide4Pos) ? MCMoveDirection.MCMoveDirection_Clk : MCMoveDirection.MCMoveDirection_UnClk;
+                    MCMoveDirection slide1_Dir = 1 == _Slide1Pos / Math.Abs(_Slide1Pos) ? MCMoveDirection.MCMoveDirection_Postive : MCMoveDirection.MCMoveDirection_Negative;
+                    MCMoveDirection slide2_Dir = 1 == _Slide2Pos / Math.Abs(_Slide2Pos) ? MCMoveDirection.MCMoveDirection_Postive : MCMoveDirection.MCMoveDirection_Negative;
+                    MCMoveDirection slide3_Dir = 1 == _Slide3Pos / Math.Abs(_Slide3Pos) ? MCMoveDirection.MCMoveDirection_Postive : MCMoveDirection.MCMoveDirection_Negative;
+                    MCMoveDirection slide4_Dir = 1 == _Slide4Pos / Math.Abs(_Slide4Pos) ? MCMoveDirection.MCMoveDirection_Postive : MCMoveDirection.MCMoveDirection_Negative;
 
                     // Axes move one after another in the order 1 to 4, each as an absolute move
                     // with a 60000 argument.

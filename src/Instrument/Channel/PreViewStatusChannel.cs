@@ -54,10 +54,10 @@ namespace BelteVik.Instrument.Channel
                 {
                     // Positive values turn clockwise and all others turn counter-clockwise; for
                     // example -1.2 moves counter-clockwise to 1.2.
-                    MCMoveDirection slide1_Dir = 1 == _Slide1Pos / Math.Abs(_Slide1Pos) ? MCMoveDirection.MCMoveDirection_Clk : MCMoveDirection.MCMoveDirection_UnClk;
-                    MCMoveDirection slide2_Dir = 1 == _Slide2Pos / Math.Abs(_Slide2Pos) ? MCMoveDirection.MCMoveDirection_Clk : MCMoveDirection.MCMoveDirection_UnClk;
-                    MCMoveDirection slide3_Dir = 1 == _Slide3Pos / Math.Abs(_Slide3Pos) ? MCMoveDirection.MCMoveDirection_Clk : MCMoveDirection.MCMoveDirection_UnClk;
-                    MCMoveDirection slide4_Dir = 1 == _Slide4Pos / Math.Abs(_Slide4Pos) ? MCMoveDirection.MCMoveDirection_Clk : MCMoveDirection.MCMoveDirection_UnClk;
+                    MCMoveDirection slide1_Dir = 1 == _Slide1Pos / Math.Abs(_Slide1Pos) ? MCMoveDirection.MCMoveDirection_Postive : MCMoveDirection.MCMoveDirection_Negative;
+                    MCMoveDirection slide2_Dir = 1 == _Slide2Pos / Math.Abs(_Slide2Pos) ? MCMoveDirection.MCMoveDirection_Postive : MCMoveDirection.MCMoveDirection_Negative;
+                    MCMoveDirection slide3_Dir = 1 == _Slide3Pos / Math.Abs(_Slide3Pos) ? MCMoveDirection.MCMoveDirection_Postive : MCMoveDirection.MCMoveDirection_Negative;
+                    MCMoveDirection slide4_Dir = 1 == _Slide4Pos / Math.Abs(_Slide4Pos) ? MCMoveDirection.MCMoveDirection_Postive : MCMoveDirection.MCMoveDirection_Negative;
                     // The motion interface is fetched once and reused for all four moves, which
                     // run in the order of axes 1 to 4.
                     IAxisMotionNew smcc600_motion = SMCC600.Get<IAxisMotionNew>();

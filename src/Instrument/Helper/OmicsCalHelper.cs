@@ -1,4 +1,3 @@
-using DataModels.Imaging;
 
 namespace BelteVik.Instrument.Helper
 {

@@ -1,4 +1,3 @@
-using ACS.SPiiPlusNET;
 
 namespace BelteVik.Instrument.Helper
 {

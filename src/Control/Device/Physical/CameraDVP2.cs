@@ -6,7 +6,6 @@ using BelteVik.Imager;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Diagnostics;
-using BelteVik.Helper.Common.Data;
 using BelteVik.Helper.Common.Utils;
 
 namespace BelteVik.Control.Device.Physical

@@ -4,14 +4,11 @@ using System.Runtime.InteropServices;
 using System.Drawing;
 using BelteVik.Control.Interface;
 using BelteVik.Control.Helper.Common;
-using BelteVik.Control.Driver.Common.Image;
-using BelteVik.Control.Driver.Managed.CameraManagement;
 
 using System.Diagnostics;
 using System.Collections.Concurrent;
 using BelteVik.Control.Helper.Data;
 using BelteVik.Helper.Common;
-using BelteVik.Helper.Data;
 using BelteVik.Helper.Common.Utils;
 using BelteVik.Helper.Config;
 

@@ -140,7 +140,7 @@ namespace BelteVik.Control.Device.Physical
                     Helper.Common.DigitalIOEventArgs ioEventArgs = new Helper.Common.DigitalIOEventArgs();
                     ioEventArgs.DevName = DeviceName;
                     ioEventArgs.PinNumber = i;
-                    ioEventArgs.PinChange = newVal > 0 ? Helper.Common.PinChangeEnum.TurnOn : Helper.Common.PinChangeEnum.TurnOff;
+                    ioEventArgs.PinChange = newVal > 0 ? Helper.Common.PinChangeEnum.RisingEdge : Helper.Common.PinChangeEnum.FallingEdge;
                     DigitalIOChanged?.Invoke(ioEventArgs);
                   }
                 }

@@ -8,7 +8,6 @@ using BelteVik.Control.Interface;
 using BelteVik.Helper.Common;
 using BelteVik.Helper.Common.Utils;
 using BelteVik.Helper.Config;
-using BelteVik.Helper.Log;
 using DataModels.Enums;
 
 

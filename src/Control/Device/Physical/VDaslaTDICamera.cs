@@ -3,7 +3,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Diagnostics;
-using Emgu.CV;
 using BelteVik.Control.Interface;
 using BelteVik.Helper.Common;
 using BelteVik.Helper.Common.Utils;

@@ -6,7 +6,6 @@ using FTD2XX_NET;
 using BelteVik.Helper.Common;
 using BelteVik.Helper.Exceptions;
 using BelteVik.Helper.Loggers;
-using BelteVik.Model.Common;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;

@@ -1382,7 +1382,7 @@ namespace BelteVik.Control.Device.Physical
                     if (tempose != null)
                     {
                         double odd = tempose[0];
-                        int curDir = mvDir == MCMoveDirection.MCMoveDirection_Positive ? 1 : -1;
+                        int curDir = mvDir == MCMoveDirection.MCMoveDirection_Postive ? 1 : -1;
                         // Same skip rule as MoveToEx. An axis within 1e-6 of the signed target
                         // (Dis multiplied by +1 or -1) is not commanded. The check ignores mvType,
                         // so a relative move by a distance equal to the current position is
@@ -1394,7 +1394,7 @@ namespace BelteVik.Control.Device.Physical
                     }
 
                     int addr = _AxisMap[axs];
-                    char dir = mvDir == MCMoveDirection.MCMoveDirection_Positive ? 'P' : 'N';
+                    char dir = mvDir == MCMoveDirection.MCMoveDirection_Postive ? 'P' : 'N';
                     char type = mvType == MCMoveType.MCMoveType_Abs ? 'A' : 'R';
                     // workSt is fixed to the O state above, so this always produces 'O'.
                     char state = workSt == MCWorkState.MCWOrkState_C ? 'C' : 'O';
@@ -1448,7 +1448,7 @@ namespace BelteVik.Control.Device.Physical
                     double[] tempose;
                     GetPosition(new LogicAxisNew[] { axs }, out tempose);
                     double odd = tempose[0];
-                    int curDir = mvDir == MCMoveDirection.MCMoveDirection_Positive ? 1 : -1;
+                    int curDir = mvDir == MCMoveDirection.MCMoveDirection_Postive ? 1 : -1;
                     // The target is compared as a signed value: Dis combined with direction. For
                     // example, Dis 5 with Negative gives -5, and an axis at -5 is skipped. This
                     // comparison holds only for absolute moves.
@@ -1458,7 +1458,7 @@ namespace BelteVik.Control.Device.Physical
                     }
 
                     int addr = _AxisMap[axs];
-                    char dir = mvDir == MCMoveDirection.MCMoveDirection_Positive ? 'P' : 'N';
+                    char dir = mvDir == MCMoveDirection.MCMoveDirection_Postive ? 'P' : 'N';
                     char type = mvType == MCMoveType.MCMoveType_Abs ? 'A' : 'R';
                     char state = workSt == MCWorkState.MCWorkState_O ? 'O' : 'C';
                     string cmd = string.Format("GoPosition {0},{1},{2},{3},{4}\r", _AxisStringMap[axs], state, type, dir, Math.Abs(Dis));

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BelteVik.Control.Interface;
-using BelteVik.Control.TaskProcess.OperationFunc.Cfg;
 
 namespace BelteVik.Control.Helper.Common
 {

@@ -1,4 +1,3 @@
-using BelteVik.Control.Definition;
 
 namespace BelteVik.Control.Helper.Common
 {

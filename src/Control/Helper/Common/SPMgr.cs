@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BelteVik.Control.Definition;
 using BelteVik.Control.Device;
 using BelteVik.Control.Device.Physical;
 using BelteVik.Control.Interface;
-using BelteVik.Control.TaskProcess.OperationFunc.Cfg;
 
 namespace BelteVik.Control.Helper.Common
 {
@@ -101,7 +99,7 @@ namespace BelteVik.Control.Helper.Common
                 switch (cfg.type)
                 {
                     /// V5 注册柱塞泵
-                    case SPType.VCavroXLP6K:
+                    case SPType.SPType_CarvoXLP6KPump:
                         dev = new DevProxy("SP", typeof(VCavroXLP6KPump));
                         break;
                     default:

@@ -95,7 +95,7 @@ namespace BelteVik.Control.Helper.Common
                 {
                     // Vici is the only accepted type. Every other value throws after the old entry
                     // has already been removed.
-                    case SVType.Vici:
+                    case SVType.SVType_IdexUartValve:
                         dev = new DevProxy("SV", typeof(BelteVik.Control.Device.Physical.VIdexUartValve));
                         break;
                     default:

@@ -56,6 +56,7 @@ namespace BelteVik.Imager
         private Thread _imgProcessThread = null;
 
         private object _qLock = new object();
+        private volatile bool _isSorting = false;
         private bool _IsRunningThread = true;
         private DataMgr()
         {
@@ -191,6 +192,7 @@ namespace BelteVik.Imager
                             continue;
                         }
                         curLine = _SortImageInfosQueue.Dequeue();
+                        _isSorting = true;
                     }
                     if ((curLine == null) || (curLine.Count < 1))
                         continue;
@@ -238,6 +240,10 @@ namespace BelteVik.Imager
                 {
 
                 }
+                finally
+                {
+                    _isSorting = false;
+                }
             }
         }
 
@@ -254,6 +260,8 @@ namespace BelteVik.Imager
         {
             ClearMemory();
             _rdInfo = inf;
+            _thumbRdInfo = thumbInfo;
+            ThMgr.StartTask(thumbInfo);
         }
 
         private void StartOneLine()
@@ -353,6 +361,9 @@ namespace BelteVik.Imager
         /// </summary>
         public void CompleteOneTask()
         {
+            // The last rows may still be scored on the processor thread: the thumbnail waits for them.
+            while (_isSorting || _SortImageInfosQueue.Count > 0)
+                Thread.Sleep(5);
             if (ScanTypeEnum.ContinueScan == _rdInfo.scanType)
             {
                 ThMgr.ComplteTask(_thumbInfo);

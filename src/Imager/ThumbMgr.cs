@@ -320,7 +320,7 @@ namespace BelteVik.Imager
             {
                 int downRate = readyInfo.downSampleRate;
                 int dW, dH=1;
-                DownSampleSize(_rdInfo.srcImgWidth, _rdInfo.srcImgHeight, out dH, out dW,downRate);//初始化下采样图像
+                DownSampleSize(_rdInfo.srcImgWidth, _rdInfo.srcImgHeight, out dW, out dH,downRate);//初始化下采样图像
                 _DownImage.downWidth = dW;
                 _DownImage.downHeight = dH;
                 _DownImage.downRate = downRate;

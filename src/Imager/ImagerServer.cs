@@ -32,8 +32,7 @@ namespace BelteVik.Imager
         private DateTime _EndOneScanExpireTime;
 
         /// <summary>
-        /// Polling thread that runs ThreadImagerCheck. It is not created or started here, so the
-        /// timeout and queue checks only happen if something else starts it.
+        /// Polling thread that runs ThreadImagerCheck, started with the singleton.
         /// </summary>
         private Thread _ImagerCheckThread;
 
@@ -118,10 +117,12 @@ namespace BelteVik.Imager
         #region constructor and get set属性
         /// <summary>构造函数</summary>
         private ImagerServer() {
+            _ImagerCheckThread = new Thread(ThreadImagerCheck) { IsBackground = true, Name = "ImagerCheck" };
+            _ImagerCheckThread.Start();
         }
 
         /// <summary>
-        /// Declared but never raised here.
+        /// Raised when the check thread sees a scan done, and when a task completes.
         /// </summary>
         public event ImagerCompleteOneScanEventHandler EventCompleteOneScanNotify;
         public event ImagerCompleteTaskEventHandler EventCompleteTaskNotify;
@@ -431,6 +432,7 @@ namespace BelteVik.Imager
                 {
                     //进入下一次 扫描
                     _ImagerStatus = ImagerTaskRunStatus.ReadyOrCompleteOneScan;
+                    EventCompleteOneScanNotify?.Invoke(new ImagerOneScanCompleteInfo());
                 }
                 // Checked after the completion test, so a scan that times out is still marked
                 // ready, and an exception is queued instead of thrown.
@@ -552,6 +554,7 @@ namespace BelteVik.Imager
             finally
             {
                 _ImagerStatus = ImagerTaskRunStatus.CompleteTask;
+                EventCompleteTaskNotify?.Invoke(new ImagerTaskCompleteInfo());
             }
         }
 

@@ -14,6 +14,7 @@ using BelteVik.Helper.Common;
 using BelteVik.Helper.Common.Utils;
 using BelteVik.Helper.Config;
 using BelteVik.Helper.Loggers;
+using BelteVik.Helper.Script;
 using BelteVik.Imager;
 using BelteVik.Instrument.Channel;
 using BelteVik.Instrument.Helper;
@@ -25,7 +26,7 @@ namespace BelteVik.Instrument
     /// and resets them, a background thread polls stage and sensor values, and StartScanAsync runs
     /// a slide scan row by row from the PEG queue built in ReadyTask.
     /// </summary>
-    public class OmicsDevice : IDevice, IACSControl, IMapAutoFocus
+    public class OmicsDevice : IDevice, IACSControl, IMapAutoFocus, IEngineerOperations
     {
         #region Field
 
@@ -901,6 +902,19 @@ namespace BelteVik.Instrument
                 return null;
         }
 
+        /// <summary>
+        /// The devices a script may use, by the names GetDevProxy knows.
+        /// </summary>
+        public IReadOnlyDictionary<string, object> EnumeratePluginHardware()
+        {
+            return _DevProxys.ToDictionary(p => p.Key, p => (object)p.Value);
+        }
+
+        public object GetDeviceObject(string objName)
+        {
+            return ((IDevice)this).GetDevProxy(objName);
+        }
+
         public double GetTargetPos()
         {
             return this.ACS.Get<IMapAutoFocus>().GetTargetPos();
@@ -1162,7 +1176,7 @@ namespace BelteVik.Instrument
                             }
                         }
 
-                        MoveTo(v.XPos, v.startYPos);
+                        MoveTo(v.XPos, v.startYPos, zPos);
                         if (breakScan)
                         {
                             isSuccess = false;

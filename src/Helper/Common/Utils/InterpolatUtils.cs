@@ -90,8 +90,7 @@ namespace BelteVik.Helper.Common.Utils
                         if (pointClouds is null) return -1;
                         // The copy is taken before the first pass, so the second pass writes its
                         // results into cloneArray.
-                        var cloneArray = new ACSPoint[pointClouds.Length];
-                        pointClouds.CopyTo(cloneArray, 0);
+                        var cloneArray = pointClouds.Select(p => new ACSPoint(p.X, p.Y, p.Z)).ToArray();
                         var xsLst = xs.ToList();
                         var ysLst = ys.ToList();
                         var zsLst = zs.ToList();
@@ -266,6 +265,7 @@ namespace BelteVik.Helper.Common.Utils
                 {
                     // Importing early moves the module load cost off the first Calculate call. A
                     // failure is only traced, and it surfaces again as -1 from Calculate.
+                    ((dynamic)Python.Runtime.Py.Import("sys")).path.append(AppDomain.CurrentDomain.BaseDirectory);
                     Python.Runtime.Py.Import("numpy");
                     Python.Runtime.Py.Import("Utility");
                 }

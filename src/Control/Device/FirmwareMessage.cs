@@ -16,7 +16,7 @@ namespace BelteVik.Control.Device
     public class FirmwareMessage
     {
         //Message Types
-        public enum FrameTypes : byte { LAUNCH_RESPONSE_RESULT = 1, RESPONSE, RESULT, LAUNCH_RESPONSE };
+        public enum FrameTypes : byte { LAUNCH_RESPONSE_RESULT = 1, RESPONSE, RESULT, LAUNCH_RESPONSE, SINGLE_ACK, MULTI_ACK, Command, ReadRequest };
         //PC to Controller (RESPONSE) and  Controller to PC (RESULT) Specific Frames
         public enum ResultMessageTypes : byte { Success = 1, Failed };
 
@@ -47,6 +47,10 @@ namespace BelteVik.Control.Device
         /// covers them.
         /// </summary>
         public const int HEADER_SIZE = 4; // 4 bytes
+        // FrameLength counts FrameType, FrameID, ObjectUnit and OperationCode, then the parameters;
+        // a laser result carries its two power (DAC) values as 8 optional parameter bytes.
+        public const int LEN_OPCODE = 5;
+        public const int LEN_OPTIONALPARS_DCNTER_DCODE = 8;
         public const Byte HEADER_1 = 0x55;
         public const Byte HEADER_2 = 0xAA;
         public DateTime TimeStamp { get; set; }

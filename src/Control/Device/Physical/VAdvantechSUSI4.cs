@@ -47,6 +47,7 @@ namespace BelteVik.Control.Device.Physical
         public event Interface.DigitalIOEventHandle DigitalIOChanged;
 
         private bool _RunGetData = true;
+        private Thread _GetDataThread;
         private object _CurrentDIOValueLock = new object();
         private uint _CurrentDIOValues = 0;
 
@@ -78,13 +79,18 @@ namespace BelteVik.Control.Device.Physical
       InitializeGPIO();
       InitializePins();
 
+      _RunGetData = true;
+      _GetDataThread = new Thread(GetAllPinValuesLoop) { IsBackground = true, Name = "SUSI4 GPIO" };
+      _GetDataThread.Start();
       Connected = true;
     } // Connect
 
     public override void DisConnect()
     {
       try {
-        // Only the bank list is emptied; a later Connect enumerates the banks again.
+        // Polling stops and the bank list is emptied; a later Connect enumerates the banks again.
+        _RunGetData = false;
+        _GetDataThread?.Join();
         _GPIOBankL.Clear();
         Connected = false;
       } 

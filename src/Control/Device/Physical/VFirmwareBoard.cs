@@ -140,7 +140,7 @@ namespace BelteVik.Control.Device.Physical
                 // the current device first.
                 if (sn == DeviceSN && boardID == BoardID)
                 {
-                    _Logger.Log(LogSeverityEnum.Info, "Device with SN {0} already opened.", DeviceSN);
+                    _Logger.Log()(LogSeverityEnum.Info, "Device with SN {0} already opened.", DeviceSN);
                     return true;
                 }
 
@@ -202,21 +202,13 @@ namespace BelteVik.Control.Device.Physical
                 return false;
             }
 
-            _Logger.Log(LogSeverityEnum.Info, "Device with SN {0} opened.", DeviceSN);
+            _Logger.Log()(LogSeverityEnum.Info, "Device with SN {0} opened.", DeviceSN);
 
             // The read loop must be running before GetBoardandFWInfo below, because that call
             // waits for the board's reply. Both loops end once IsOpen turns false.
-            Task.Run(() =>
-            {
-                Thread.CurrentThread.Name = "ReadMessages";
-                readMessageLoop();
-            });
-
-            Task.Run(() =>
-            {
-                Thread.CurrentThread.Name = "CheckMessagesTimeout";
-                checkMgTimeoutLoop();
-            });
+            // Own threads: naming a reused pool thread a second time throws.
+            new Thread(readMessageLoop) { Name = "ReadMessages", IsBackground = true }.Start();
+            new Thread(checkMgTimeoutLoop) { Name = "CheckMessagesTimeout", IsBackground = true }.Start();
 
             // The event is created before the first command, because sentMessageAcked sets it.
             sentMessageAckRecieved = new AutoResetEvent(false);
@@ -227,8 +219,8 @@ namespace BelteVik.Control.Device.Physical
             // and the loops keep running.
             if (!GetBoardID.HasValue || !BoardVersion.HasValue) return false;
 
-            _Logger.Log(LogSeverityEnum.Info, "Board ID: {0}; Board Version: {1}", GetBoardID, BoardVersion);
-            _Logger.Log(LogSeverityEnum.Info, "Firmware version: {0}", FirmwareVersion.ToString());
+            _Logger.Log()(LogSeverityEnum.Info, "Board ID: {0}; Board Version: {1}", GetBoardID, BoardVersion);
+            _Logger.Log()(LogSeverityEnum.Info, "Firmware version: {0}", FirmwareVersion.ToString());
 
             return true;
         }
@@ -243,7 +235,7 @@ namespace BelteVik.Control.Device.Physical
             {
                 ftdiStatus = theFtdiDevice.Close();
 
-                _Logger.Log(LogSeverityEnum.Info, "Device with SN {0} closed.", DeviceSN);
+                _Logger.Log()(LogSeverityEnum.Info, "Device with SN {0} closed.", DeviceSN);
 
                 lock (_responseMessages)
                 {
@@ -251,7 +243,7 @@ namespace BelteVik.Control.Device.Physical
                     {
                         var msgsString = string.Join(",", _responseMessages.Select(x => $"{x.Key}"));
 
-                        _Logger.Log(LogSeverityEnum.Warning,
+                        _Logger.Log()(LogSeverityEnum.Warning,
                             "The following messages IDs did not recieve a response from Firmware board before closing it: {0}",
                             msgsString);
                     }
@@ -263,7 +255,7 @@ namespace BelteVik.Control.Device.Physical
                     {
                         var msgsString = string.Join(",", _resultCallbacks.Select(x => $"{x.Key}"));
 
-                        _Logger.Log(LogSeverityEnum.Warning,
+                        _Logger.Log()(LogSeverityEnum.Warning,
                             "The following messages IDs did not recieve a reply from Firmware board before closing it: {0}",
                             msgsString);
                     }
@@ -282,7 +274,7 @@ namespace BelteVik.Control.Device.Physical
         }
 
 
-        public void SendMsg(FirmwareMessage sendMsg, Action<FirmwareMessage.ErrorTypes> responseCallback, Action<FirmwareMessage> resultCallback = null)
+        public void SendMsg(FirmwareMessage sendMsg, Action<FirmwareMessage.ErrorTypes> responseCallback = null, Action<FirmwareMessage> resultCallback = null)
         {
             try
             {
@@ -403,7 +395,7 @@ namespace BelteVik.Control.Device.Physical
             byte[] msgToSend = fwMsg.ToByteArry();
             uint bytesWritten = 0;
 
-            _Logger.Log(LogSeverityEnum.Trace, "Message To Send Bytes: {0}", BitConverter.ToString(msgToSend));
+            _Logger.Log()(LogSeverityEnum.Trace, "Message To Send Bytes: {0}", BitConverter.ToString(msgToSend));
 
             // The timestamp restarts the 15 s timeout window. RetryCount counts writes, including
             // the first one.
@@ -420,7 +412,7 @@ namespace BelteVik.Control.Device.Physical
                 return;
             }
 
-            _Logger.Log(LogSeverityEnum.Debug, "Message Sent succsefully: {0}", fwMsg.ToString());
+            _Logger.Log()(LogSeverityEnum.Debug, "Message Sent succsefully: {0}", fwMsg.ToString());
         }
 
         private FirmwareMessage readMessage()
@@ -442,7 +434,7 @@ namespace BelteVik.Control.Device.Physical
 
             if (readErrType != FTDI.FT_STATUS.FT_OK)
             {
-                _Logger.Log(LogSeverityEnum.Error, "Board command GetRxBytesAvailable recovered. FTDI status code: '{0}'", readErrType.ToString());
+                _Logger.Log()(LogSeverityEnum.Error, "Board command GetRxBytesAvailable recovered. FTDI status code: '{0}'", readErrType.ToString());
                 readErrType = ftdiStatus;
             }
 
@@ -462,11 +454,11 @@ namespace BelteVik.Control.Device.Physical
                 return null;
             }
 
-            _Logger.Log(LogSeverityEnum.Trace, "Message Received Bytes: {0}", BitConverter.ToString(rxBuffer, 0, 4 - (int)leftOverBytes));
+            _Logger.Log()(LogSeverityEnum.Trace, "Message Received Bytes: {0}", BitConverter.ToString(rxBuffer, 0, 4 - (int)leftOverBytes));
 
             if (bytesRead + leftOverBytes != 4)
             {
-                _Logger.Log(LogSeverityEnum.Error, "Read only {0} bytes for a Header Info. {1} bytes were declared available!!",
+                _Logger.Log()(LogSeverityEnum.Error, "Read only {0} bytes for a Header Info. {1} bytes were declared available!!",
                     bytesRead, 4 - leftOverBytes);
                 return null;
             }
@@ -495,7 +487,7 @@ namespace BelteVik.Control.Device.Physical
             {
                 if (rxBuffer[0] != 0x55)
                 {
-                    _Logger.Log(LogSeverityEnum.Error, "Message corrupted. Discarding byte: 0x{0:X2}", rxBuffer[0]);
+                    _Logger.Log()(LogSeverityEnum.Error, "Message corrupted. Discarding byte: 0x{0:X2}", rxBuffer[0]);
                     // The first byte is dropped and bytes 1..3 are kept, so the next call reads
                     // only 1 new byte to complete the header.
                     Array.Copy(rxBuffer, 1, leftOverBuffer, 0, 3);
@@ -503,7 +495,7 @@ namespace BelteVik.Control.Device.Physical
                 }
                 else
                 {
-                    _Logger.Log(LogSeverityEnum.Error, "Message corrupted. Discarding bytes: 0x{0:X2} 0x{1:X2}", rxBuffer[0], rxBuffer[1]);
+                    _Logger.Log()(LogSeverityEnum.Error, "Message corrupted. Discarding bytes: 0x{0:X2} 0x{1:X2}", rxBuffer[0], rxBuffer[1]);
                     // Here 0x55 was seen but 0xAA was not. Both bytes are dropped and the last two
                     // header bytes are kept for the next try.
                     Array.Copy(rxBuffer, 2, leftOverBuffer, 0, 2);
@@ -530,7 +522,7 @@ namespace BelteVik.Control.Device.Physical
 
             ftdiStatus = theFtdiDevice.Read(msgBuffer, remainingBytes, ref bytesRead);
 
-            _Logger.Log(LogSeverityEnum.Trace, "Message Received Bytes: {0}", BitConverter.ToString(msgBuffer));
+            _Logger.Log()(LogSeverityEnum.Trace, "Message Received Bytes: {0}", BitConverter.ToString(msgBuffer));
 
             if (ftdiStatus != FTDI.FT_STATUS.FT_OK)
             {
@@ -555,7 +547,7 @@ namespace BelteVik.Control.Device.Physical
             rxMsg.TimeStamp = DateTime.UtcNow;
             rxMsg.RetryCount = 0;
 
-            _Logger.Log(LogSeverityEnum.Debug, "Message Recieved successfully: {0}", rxMsg.ToString());
+            _Logger.Log()(LogSeverityEnum.Debug, "Message Recieved successfully: {0}", rxMsg.ToString());
 
             return rxMsg;
         }
@@ -572,7 +564,7 @@ namespace BelteVik.Control.Device.Physical
                     continue;
                 }
 
-                _Logger.Log(LogSeverityEnum.Trace, "Message Recieved {0}", rxMsg.ToString());
+                _Logger.Log()(LogSeverityEnum.Trace, "Message Recieved {0}", rxMsg.ToString());
 
                 switch (rxMsg.FrameType)
                 {
@@ -580,7 +572,7 @@ namespace BelteVik.Control.Device.Physical
                     case FirmwareMessage.FrameTypes.LAUNCH_RESPONSE:
 
                         CryoutRecieved?.Invoke(new CryoutEventArgs { fwMsg = rxMsg });
-                        _Logger.Log(LogSeverityEnum.Warning, "This is a message initiated from the Firmware Board side. Full Message: {0}", rxMsg.ToString());
+                        _Logger.Log()(LogSeverityEnum.Warning, "This is a message initiated from the Firmware Board side. Full Message: {0}", rxMsg.ToString());
                         break;
 
                     case FirmwareMessage.FrameTypes.RESPONSE:
@@ -593,11 +585,11 @@ namespace BelteVik.Control.Device.Physical
                             {
                                 if (rxMsg.ErrorCode == FirmwareMessage.ErrorTypes.OK)
                                 {
-                                    _Logger.Log(LogSeverityEnum.Debug, "Message with Id: {0} was responded!", rxMsg.FrameID);
+                                    _Logger.Log()(LogSeverityEnum.Debug, "Message with Id: {0} was responded!", rxMsg.FrameID);
                                     _responseMessages.Remove(rxMsg.FrameID);
                                 }
                                 else
-                                    _Logger.Log(LogSeverityEnum.Warning, "Message with Id: {0} was responded with error {1}! Full Message: {2}",
+                                    _Logger.Log()(LogSeverityEnum.Warning, "Message with Id: {0} was responded with error {1}! Full Message: {2}",
                                         rxMsg.FrameID, rxMsg.ErrorCode.Value.ToString("G"), rxMsg.ToString());
 
                                 lock (_responseCallbacks)
@@ -614,7 +606,7 @@ namespace BelteVik.Control.Device.Physical
                             }
                             else
                             {
-                                _Logger.Log(LogSeverityEnum.Warning,
+                                _Logger.Log()(LogSeverityEnum.Warning,
                                     "Message with Id: {0} is not in the list of messages sent! Full Message: {1}",
                                     rxMsg.FrameID, rxMsg.ToString());
                             }
@@ -656,7 +648,7 @@ namespace BelteVik.Control.Device.Physical
                         {
                             if (kvp.Value.RetryCount <= MAX_RETRIES)
                             {
-                                _Logger.Log(LogSeverityEnum.Warning, "Message with Id: {0} timed-out @ attempt {1}! Re-Send it! Full Message: {2}",
+                                _Logger.Log()(LogSeverityEnum.Warning, "Message with Id: {0} timed-out @ attempt {1}! Re-Send it! Full Message: {2}",
                                     kvp.Value.FrameID, kvp.Value.RetryCount, kvp.Value.ToString());
 
                                 //try to reopen and reinitialize FTDI//Rx Queue if timing out too often.
@@ -679,7 +671,7 @@ namespace BelteVik.Control.Device.Physical
                             }
                             else
                             {
-                                _Logger.Log(LogSeverityEnum.Warning, "Message with Id: {0} timed-out {1} times! (including all retries)",
+                                _Logger.Log()(LogSeverityEnum.Warning, "Message with Id: {0} timed-out {1} times! (including all retries)",
                                     kvp.Value.FrameID, kvp.Value.RetryCount);
 
                                 _responseMessages.Remove(kvp.Key);
@@ -730,7 +722,7 @@ namespace BelteVik.Control.Device.Physical
 
         private void reportError(string functionName, FTDI.FT_STATUS ftdiStatus)
         {
-            _Logger.Log(LogSeverityEnum.Error, errMsg, functionName, ftdiStatus.ToString());
+            _Logger.Log()(LogSeverityEnum.Error, errMsg, functionName, ftdiStatus.ToString());
         }
 
 
@@ -775,7 +767,7 @@ namespace BelteVik.Control.Device.Physical
 
                 if (!fileInfo.Exists)
                 {
-                    _Logger.Log(LogSeverityEnum.Warning, "File {0} does not exist", file);
+                    _Logger.Log()(LogSeverityEnum.Warning, "File {0} does not exist", file);
                     return false;
                 }
 
@@ -800,7 +792,7 @@ namespace BelteVik.Control.Device.Physical
 
                     if (!sentMessageAckRecieved.WaitOne(BootLoadLoopTimeoutMs + 10))
                     {
-                        _Logger.Log(LogSeverityEnum.Warning, "bootLoadInit timeout after {0} ms",
+                        _Logger.Log()(LogSeverityEnum.Warning, "bootLoadInit timeout after {0} ms",
                             BootLoadLoopTimeoutMs);
 
                         return false;
@@ -808,7 +800,7 @@ namespace BelteVik.Control.Device.Physical
 
                     if (lastErrorCode != FirmwareMessage.ErrorTypes.OK)
                     {
-                        _Logger.Log(LogSeverityEnum.Warning, "bootLoadInit returned error {0}", lastErrorCode);
+                        _Logger.Log()(LogSeverityEnum.Warning, "bootLoadInit returned error {0}", lastErrorCode);
                         return false;
                     }
 
@@ -820,7 +812,7 @@ namespace BelteVik.Control.Device.Physical
 
                     if (!sentMessageAckRecieved.WaitOne(BootLoadLoopTimeoutMs + 10))
                     {
-                        _Logger.Log(LogSeverityEnum.Warning, "bootLoadInit timeout after {0} ms",
+                        _Logger.Log()(LogSeverityEnum.Warning, "bootLoadInit timeout after {0} ms",
                             BootLoadLoopTimeoutMs);
 
                         return false;
@@ -828,7 +820,7 @@ namespace BelteVik.Control.Device.Physical
 
                     if (lastErrorCode != FirmwareMessage.ErrorTypes.OK)
                     {
-                        _Logger.Log(LogSeverityEnum.Warning, "bootLoadInit returned error {0}", lastErrorCode);
+                        _Logger.Log()(LogSeverityEnum.Warning, "bootLoadInit returned error {0}", lastErrorCode);
                         return false;
                     }
 
@@ -889,7 +881,7 @@ namespace BelteVik.Control.Device.Physical
 
                 if (!sentMessageAckRecieved.WaitOne(attemptTimeoutMs + 10))
                 {
-                    _Logger.Log(LogSeverityEnum.Warning, "bootLoadInit timeout after {0} ms",
+                    _Logger.Log()(LogSeverityEnum.Warning, "bootLoadInit timeout after {0} ms",
                         attemptTimeoutMs);
 
                     return false;
@@ -897,7 +889,7 @@ namespace BelteVik.Control.Device.Physical
 
                 if (lastErrorCode != FirmwareMessage.ErrorTypes.OK)
                 {
-                    _Logger.Log(LogSeverityEnum.Warning, "bootLoadInit returned error {0}", lastErrorCode);
+                    _Logger.Log()(LogSeverityEnum.Warning, "bootLoadInit returned error {0}", lastErrorCode);
                     return false;
                 }
             }
@@ -1003,7 +995,7 @@ namespace BelteVik.Control.Device.Physical
 
                     if (status != 0)
                     {
-                        _Logger.Log(LogSeverityEnum.Warning, "BootLoad Data Loop - Firmware responded with status: {0}!",
+                        _Logger.Log()(LogSeverityEnum.Warning, "BootLoad Data Loop - Firmware responded with status: {0}!",
                             status);
 
                         return false;

@@ -179,7 +179,7 @@ namespace BelteVik.Control.Device.Physical
             }
             catch (Exception ex)
             {
-                _Logger.Log(LogSeverityEnum.Error, "Connect LT board error:{0}", ex);
+                _Logger.Log()(LogSeverityEnum.Error, "Connect LT board error:{0}", ex);
                 // The original exception is logged, then rethrown wrapped, with its text folded
                 // into the new message.
                 throw new Exception(Str.SafeFmt("Connect LT board error:{0}", ex));
@@ -192,7 +192,7 @@ namespace BelteVik.Control.Device.Physical
         /// </summary>
         void VLightTempBoard_CryoutRecieved(CryoutEventArgs args)
         {
-            _Logger.Log(LogSeverityEnum.Info, "Cryout: {0}", args.fwMsg.ToString());
+            _Logger.Log()(LogSeverityEnum.Info, "Cryout: {0}", args.fwMsg.ToString());
 
 
             switch (args.fwMsg.OperationCode)
@@ -228,7 +228,7 @@ namespace BelteVik.Control.Device.Physical
             }
             catch (Exception ex)
             {
-                _Logger.Log(LogSeverityEnum.Error, "Disconnect LT board error:{0}", ex);
+                _Logger.Log()(LogSeverityEnum.Error, "Disconnect LT board error:{0}", ex);
                 throw new Exception(Str.SafeFmt("Disconnect LT board error:{0}", ex));
             }
         }
@@ -262,7 +262,7 @@ namespace BelteVik.Control.Device.Physical
                 if (!crtGetArmStateRecieved.WaitOne(timeoutms + 10))
                 {
 
-                    _Logger.Log(LogSeverityEnum.Warning, "Get Arm State(message ID: {0}) timeout after {1} ms", msg.FrameID, timeoutms);
+                    _Logger.Log()(LogSeverityEnum.Warning, "Get Arm State(message ID: {0}) timeout after {1} ms", msg.FrameID, timeoutms);
                     // A timeout reports the board as disarmed, not as unknown.
                     return false;
                 }
@@ -276,7 +276,7 @@ namespace BelteVik.Control.Device.Physical
                 // back.
                 byte opCode = (value == true) ? START_TRIGGER : STOP_TRIGGER;
                 FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.Command, LT_BOARD, opCode);
-                _Logger.Log(LogSeverityEnum.Trace, "Calling Arm : {0} ", value);
+                _Logger.Log()(LogSeverityEnum.Trace, "Calling Arm : {0} ", value);
                 base.SendMsg(msg);
             }
         }
@@ -309,7 +309,7 @@ namespace BelteVik.Control.Device.Physical
                 content = stream.ToArray();
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.Command, LT_BOARD, opCode, content);
-            _Logger.Log(LogSeverityEnum.Trace, "Calling SetCameraParameters : Camera: {0}; Ploarity: {1}", (CameraOption)camera, cameraPolarity);
+            _Logger.Log()(LogSeverityEnum.Trace, "Calling SetCameraParameters : Camera: {0}; Ploarity: {1}", (CameraOption)camera, cameraPolarity);
             base.SendMsg(msg);
         }
 
@@ -337,7 +337,7 @@ namespace BelteVik.Control.Device.Physical
             if (!crtGetCameraParametersRecieved.WaitOne(timeout + 10))
             {
 
-                _Logger.Log(LogSeverityEnum.Warning, "GetCameraParameters(message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
+                _Logger.Log()(LogSeverityEnum.Warning, "GetCameraParameters(message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
 
                 // On timeout the camera is cleared, so the caller receives camera 0 and active
                 // low.
@@ -403,7 +403,7 @@ namespace BelteVik.Control.Device.Physical
                 content = stream.ToArray();
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.Command, LT_BOARD, opCode, content);
-            _Logger.Log(LogSeverityEnum.Trace, "Calling SetIlluminationParameters : Color: {0}; Polarity: {1}; Exposure: {2}; Power :{3}", sourceColor, polarity.ToString(), this.list2Str(exposureTimes), this.list2Str(laserPowerVoltage));
+            _Logger.Log()(LogSeverityEnum.Trace, "Calling SetIlluminationParameters : Color: {0}; Polarity: {1}; Exposure: {2}; Power :{3}", sourceColor, polarity.ToString(), this.list2Str(exposureTimes), this.list2Str(laserPowerVoltage));
             base.SendMsg(msg);
         }
 
@@ -434,7 +434,7 @@ namespace BelteVik.Control.Device.Physical
             if (!crtGetIlluminationParametersRecieved.WaitOne(timeout + 10))
             {
 
-                _Logger.Log(LogSeverityEnum.Warning, "GetIlluminationParameters (message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
+                _Logger.Log()(LogSeverityEnum.Warning, "GetIlluminationParameters (message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
 
 
                 // A timeout resets the cached values to None, active low and null lists, so a
@@ -467,7 +467,7 @@ namespace BelteVik.Control.Device.Physical
             // sends nothing.
             if (BoardVersion <= 3)
             {
-                _Logger.Log(LogSeverityEnum.Warning, "Set Debounce is not implemented for the detected Board [Version {0}]", this.BoardVersion);
+                _Logger.Log()(LogSeverityEnum.Warning, "Set Debounce is not implemented for the detected Board [Version {0}]", this.BoardVersion);
                 return;
             }
 
@@ -483,7 +483,7 @@ namespace BelteVik.Control.Device.Physical
                 content = stream.ToArray();
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.Command, LT_BOARD, opCode, content);
-            _Logger.Log(LogSeverityEnum.Trace, "Calling SetDebounceTime : Debounce: {0}", debounceTime);
+            _Logger.Log()(LogSeverityEnum.Trace, "Calling SetDebounceTime : Debounce: {0}", debounceTime);
             base.SendMsg(msg);
         }
 
@@ -497,7 +497,7 @@ namespace BelteVik.Control.Device.Physical
         {
             if (BoardVersion <= 3)
             {
-                _Logger.Log(LogSeverityEnum.Warning, "Get Debounce is not implemented for the detected Board [Version {0}]", this.BoardVersion);
+                _Logger.Log()(LogSeverityEnum.Warning, "Get Debounce is not implemented for the detected Board [Version {0}]", this.BoardVersion);
                 // On unsupported boards both outputs are null, which lets callers tell
                 // "unsupported" apart from a value.
                 debounce = debounceAutoTuned = null;
@@ -520,7 +520,7 @@ namespace BelteVik.Control.Device.Physical
             if (!crtGetDebounce.WaitOne(timeoutms + 10))
             {
 
-                _Logger.Log(LogSeverityEnum.Warning, "GetDebounceTime (message ID: {0}) timeout after {1} ms", msg.FrameID, timeoutms);
+                _Logger.Log()(LogSeverityEnum.Warning, "GetDebounceTime (message ID: {0}) timeout after {1} ms", msg.FrameID, timeoutms);
 
                 // Only the set debounce value is cleared on timeout. The auto-tuned value keeps
                 // whatever the last successful reply stored.
@@ -567,7 +567,7 @@ namespace BelteVik.Control.Device.Physical
             }
 
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.Command, LT_BOARD, opCode, content);
-            _Logger.Log(LogSeverityEnum.Trace, "Calling SetCameraParameters : Polarity: {0}; Exposure: {1}", cameraPolarity.ToString(), this.list2Str(exposureTimes));
+            _Logger.Log()(LogSeverityEnum.Trace, "Calling SetCameraParameters : Polarity: {0}; Exposure: {1}", cameraPolarity.ToString(), this.list2Str(exposureTimes));
             base.SendMsg(msg);
         }
 
@@ -595,7 +595,7 @@ namespace BelteVik.Control.Device.Physical
             if (!crtGetCamera4ColorParametersRecieved.WaitOne(timeout + 10))
             {
 
-                _Logger.Log(LogSeverityEnum.Warning, "GetCameraParameters (message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
+                _Logger.Log()(LogSeverityEnum.Warning, "GetCameraParameters (message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
 
                 // On timeout polarity falls back to active low and the exposure list to null.
                 lastRetrievedCameraPolarity = SignalPolarity.ActiveLow;
@@ -640,7 +640,7 @@ namespace BelteVik.Control.Device.Physical
                 content = stream.ToArray();
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.Command, LT_BOARD, opCode, content);
-            _Logger.Log(LogSeverityEnum.Trace, "Calling SetIlluminationParameters : Polarity: {0}; Exposure: {1}; Power: {2}", polarity.ToString(), this.list2Str(exposureTimes), this.list2Str(laserPowerVoltage));
+            _Logger.Log()(LogSeverityEnum.Trace, "Calling SetIlluminationParameters : Polarity: {0}; Exposure: {1}; Power: {2}", polarity.ToString(), this.list2Str(exposureTimes), this.list2Str(laserPowerVoltage));
             base.SendMsg(msg);
         }
 
@@ -669,7 +669,7 @@ namespace BelteVik.Control.Device.Physical
             if (!crtGetIllumination4ColorParametersRecieved.WaitOne(timeout + 10))
             {
 
-                _Logger.Log(LogSeverityEnum.Warning, "GetIlluminationParameters (message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
+                _Logger.Log()(LogSeverityEnum.Warning, "GetIlluminationParameters (message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
 
                 lastRetrievedIlluminationPolarity = SignalPolarity.ActiveLow;
                 lastRetrievedLaserExposureTimes = null;
@@ -700,7 +700,7 @@ namespace BelteVik.Control.Device.Physical
             }
 
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.Command, LT_BOARD, opCode, content);
-            _Logger.Log(LogSeverityEnum.Trace, "Calling SetDelayTrigger : Delay: {0}", delayTrigger);
+            _Logger.Log()(LogSeverityEnum.Trace, "Calling SetDelayTrigger : Delay: {0}", delayTrigger);
             base.SendMsg(msg);
         }
 
@@ -726,7 +726,7 @@ namespace BelteVik.Control.Device.Physical
             if (!crtGetDelayTrigger.WaitOne(timeout + 10))
             {
 
-                _Logger.Log(LogSeverityEnum.Warning, "GetDelayTrigger (message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
+                _Logger.Log()(LogSeverityEnum.Warning, "GetDelayTrigger (message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
 
                 // A null result means no valid reply arrived within the timeout.
                 lastRetrievedDelayTrigger = null;
@@ -791,7 +791,7 @@ namespace BelteVik.Control.Device.Physical
                 content = stream.ToArray();
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.Command, LT_BOARD, opCode, content);
-            _Logger.Log(LogSeverityEnum.Trace, "Calling SetIlluminationOnOff : Color: {0}; State: {1}; Power :{2}", sourceColor, lightOnOff, this.list2Str(laserPowerVoltage));
+            _Logger.Log()(LogSeverityEnum.Trace, "Calling SetIlluminationOnOff : Color: {0}; State: {1}; Power :{2}", sourceColor, lightOnOff, this.list2Str(laserPowerVoltage));
             base.SendMsg(msg);
         }
 
@@ -822,7 +822,7 @@ namespace BelteVik.Control.Device.Physical
             if (!crtGetIlluminationOnOffRecieved.WaitOne(timeout + 10))
             {
 
-                _Logger.Log(LogSeverityEnum.Warning, "GetIlluminationOnOff (message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
+                _Logger.Log()(LogSeverityEnum.Warning, "GetIlluminationOnOff (message ID: {0}) timeout after {1} ms", msg.FrameID, timeout);
 
 
                 lastRetrievedSourceColor = IlluminationColor.None;
@@ -873,7 +873,7 @@ namespace BelteVik.Control.Device.Physical
                     }
                 }
                 // lastCamera always has a value here, because it was just read from the reply.
-                _Logger.Log(LogSeverityEnum.Trace, "Call getCameraParametersRecieved (Message ID: {0}) : Camera: {1}; Camera Polarity: {2}", msg.FrameID, (CameraOption)lastCamera.Value, lastRetrievedCameraPolarity);
+                _Logger.Log()(LogSeverityEnum.Trace, "Call getCameraParametersRecieved (Message ID: {0}) : Camera: {1}; Camera Polarity: {2}", msg.FrameID, (CameraOption)lastCamera.Value, lastRetrievedCameraPolarity);
             }
             crtGetCameraParametersRecieved.Set();
         }
@@ -947,7 +947,7 @@ namespace BelteVik.Control.Device.Physical
                         lastRetrievedLaserPower = null;
 
                 }
-                _Logger.Log(LogSeverityEnum.Trace, "Call getIlluminationParametersRecieved (Message ID: {0}) : Color: {0}; Polarity: {1}; Exposure: {2}; Power :{3}", msg.FrameID, lastRetrievedSourceColor, lastRetrievedIlluminationPolarity, this.list2Str(lastRetrievedLaserExposureTimes), this.list2Str(lastRetrievedLaserPower));
+                _Logger.Log()(LogSeverityEnum.Trace, "Call getIlluminationParametersRecieved (Message ID: {0}) : Color: {0}; Polarity: {1}; Exposure: {2}; Power :{3}", msg.FrameID, lastRetrievedSourceColor, lastRetrievedIlluminationPolarity, this.list2Str(lastRetrievedLaserExposureTimes), this.list2Str(lastRetrievedLaserPower));
             }
             crtGetIlluminationParametersRecieved.Set();
         }
@@ -971,7 +971,7 @@ namespace BelteVik.Control.Device.Physical
                 {
                     lastRetrievedArmState = reader.ReadBoolean();
                 }
-                _Logger.Log(LogSeverityEnum.Trace, "Call getArmStateRecieved (Message ID: {0}) : Arm: {0}", msg.FrameID, lastRetrievedArmState);
+                _Logger.Log()(LogSeverityEnum.Trace, "Call getArmStateRecieved (Message ID: {0}) : Arm: {0}", msg.FrameID, lastRetrievedArmState);
             }
             crtGetArmStateRecieved.Set();
         }
@@ -1011,7 +1011,7 @@ namespace BelteVik.Control.Device.Physical
                     lastRetrievedCameraExposureTimes.Add((double)reader.ReadSingle());
                     lastRetrievedCameraExposureTimes.Add((double)reader.ReadSingle());
                 }
-                _Logger.Log(LogSeverityEnum.Trace, "Call getCamera4ColorParametersRecieved (Message ID: {0}) : Polarity: {1}; Exposure: {2}", msg.FrameID, lastRetrievedCameraPolarity, this.list2Str(lastRetrievedCameraExposureTimes));
+                _Logger.Log()(LogSeverityEnum.Trace, "Call getCamera4ColorParametersRecieved (Message ID: {0}) : Polarity: {1}; Exposure: {2}", msg.FrameID, lastRetrievedCameraPolarity, this.list2Str(lastRetrievedCameraExposureTimes));
             }
             crtGetCamera4ColorParametersRecieved.Set();
         }
@@ -1066,7 +1066,7 @@ namespace BelteVik.Control.Device.Physical
                         lastRetrievedLaserPower = null;
 
                 }
-                _Logger.Log(LogSeverityEnum.Trace, "Call getIllumination4ColorParametersRecieved (Message ID: {0}) : Polarity: {1}; Exposure: {2}; Power: {3}", msg.FrameID, lastRetrievedIlluminationPolarity, this.list2Str(lastRetrievedLaserExposureTimes), this.list2Str(lastRetrievedLaserPower));
+                _Logger.Log()(LogSeverityEnum.Trace, "Call getIllumination4ColorParametersRecieved (Message ID: {0}) : Polarity: {1}; Exposure: {2}; Power: {3}", msg.FrameID, lastRetrievedIlluminationPolarity, this.list2Str(lastRetrievedLaserExposureTimes), this.list2Str(lastRetrievedLaserPower));
             }
             crtGetIllumination4ColorParametersRecieved.Set();
         }
@@ -1124,7 +1124,7 @@ namespace BelteVik.Control.Device.Physical
                     lastRetrievedLaserPower.Add(reader.ReadSingle() * 100.0 / maxLaserPower);
                     lastRetrievedLaserPower.Add(reader.ReadSingle() * 100.0 / maxLaserPower);
                 }
-                _Logger.Log(LogSeverityEnum.Trace, "Call getIlluminationOnOffRecieved (Message ID: {0}) : Color: {0}; On State: {1}; Power :{2}", msg.FrameID, lastRetrievedSourceColor, lastRetrievedLaserOnOff, this.list2Str(lastRetrievedLaserPower));
+                _Logger.Log()(LogSeverityEnum.Trace, "Call getIlluminationOnOffRecieved (Message ID: {0}) : Color: {0}; On State: {1}; Power :{2}", msg.FrameID, lastRetrievedSourceColor, lastRetrievedLaserOnOff, this.list2Str(lastRetrievedLaserPower));
             }
             crtGetIlluminationOnOffRecieved.Set();
         }
@@ -1148,7 +1148,7 @@ namespace BelteVik.Control.Device.Physical
                 {
                     lastRetrievedDelayTrigger = (double)reader.ReadSingle();
                 }
-                _Logger.Log(LogSeverityEnum.Trace, "Call getDelayTrigger (Message ID: {0}) : Delay: {1}", msg.FrameID, lastRetrievedDelayTrigger);
+                _Logger.Log()(LogSeverityEnum.Trace, "Call getDelayTrigger (Message ID: {0}) : Delay: {1}", msg.FrameID, lastRetrievedDelayTrigger);
             }
             crtGetDelayTrigger.Set();
         }
@@ -1173,7 +1173,7 @@ namespace BelteVik.Control.Device.Physical
                     lastRetrievedDebounce = reader.ReadByte();
                     lastRetrievedAutoDebounce = reader.ReadByte();
                 }
-                _Logger.Log(LogSeverityEnum.Trace, "Call getDebounce (Message ID: {0}) : DebounceTime: {1}", msg.FrameID, lastRetrievedDebounce);
+                _Logger.Log()(LogSeverityEnum.Trace, "Call getDebounce (Message ID: {0}) : DebounceTime: {1}", msg.FrameID, lastRetrievedDebounce);
             }
             crtGetDebounce.Set();
         }
@@ -1289,7 +1289,7 @@ namespace BelteVik.Control.Device.Physical
                     lastSbcMDCount = reader.ReadInt32();
 
                 }
-                _Logger.Log(LogSeverityEnum.Trace, "Get trigger count (Message ID: {0}) : sbcTriggerCount: {1} lastGrnLaserTrigCount:{2} lastRedLaserTrigCount:{3}lastCam1TrigCount:{4} lastCam2TrigCount::{5} lastCam1StrobeCount:{6} lastCam2StrobeCount:{7} lastAcsTrigCount:{8} lastAcsCompltCount:{9} lastSbcMDCount:{10}", msg.FrameID, lastSbcTrigCount, lastGrnLaserTrigCount, lastRedLaserTrigCount, lastCam1TrigCount, lastCam2TrigCount, lastCam1StrobeCount, lastCam2StrobeCount, lastAcsTrigCount, lastAcsCompltCount, lastSbcMDCount);
+                _Logger.Log()(LogSeverityEnum.Trace, "Get trigger count (Message ID: {0}) : sbcTriggerCount: {1} lastGrnLaserTrigCount:{2} lastRedLaserTrigCount:{3}lastCam1TrigCount:{4} lastCam2TrigCount::{5} lastCam1StrobeCount:{6} lastCam2StrobeCount:{7} lastAcsTrigCount:{8} lastAcsCompltCount:{9} lastSbcMDCount:{10}", msg.FrameID, lastSbcTrigCount, lastGrnLaserTrigCount, lastRedLaserTrigCount, lastCam1TrigCount, lastCam2TrigCount, lastCam1StrobeCount, lastCam2StrobeCount, lastAcsTrigCount, lastAcsCompltCount, lastSbcMDCount);
             }
 
             ctrGetTriggerCountEvent.Set();
@@ -1319,7 +1319,7 @@ namespace BelteVik.Control.Device.Physical
 
             if (!ctrGetTriggerCountEvent.WaitOne(timeoutms + 10))
             {
-                _Logger.Log(LogSeverityEnum.Warning, "GetTriggerCount (message ID: {0}) timeout after {1} ms", msg.FrameID, timeoutms);
+                _Logger.Log()(LogSeverityEnum.Warning, "GetTriggerCount (message ID: {0}) timeout after {1} ms", msg.FrameID, timeoutms);
                 sbcTrigCount = null;
                 grnLaserTrigCount = null;
                 redLaserTrigCount = null;
@@ -1396,7 +1396,7 @@ namespace BelteVik.Control.Device.Physical
                 content = stream.ToArray();
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.Command, LT_BOARD, opCode, content);
-            _Logger.Log(LogSeverityEnum.Trace, "Calling SetLaserPWMAndFrequency:greenPolarity={0}, greemPwmint={1}, greenFrequencyTimeMS={2},redPolarity={3}, redPwmint={4}, redFrequencyTimeMS={5}", greenPolarity, greemPwmint, greenFrequencyTimeMS, redPolarity, redPwmint, redFrequencyTimeMS);
+            _Logger.Log()(LogSeverityEnum.Trace, "Calling SetLaserPWMAndFrequency:greenPolarity={0}, greemPwmint={1}, greenFrequencyTimeMS={2},redPolarity={3}, redPwmint={4}, redFrequencyTimeMS={5}", greenPolarity, greemPwmint, greenFrequencyTimeMS, redPolarity, redPwmint, redFrequencyTimeMS);
             base.SendMsg(msg);
         }
 
@@ -1420,7 +1420,7 @@ namespace BelteVik.Control.Device.Physical
                 content = stream.ToArray();
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode, content);
-            _Logger.Log(LogSeverityEnum.Debug, "Call ChangeCameraDirection cam1Direction={0},cam2Direction={1},cam3Direction={2},cam4Direction={3}", cam1Direction, cam2Direction, cam3Direction, cam4Direction);
+            _Logger.Log()(LogSeverityEnum.Debug, "Call ChangeCameraDirection cam1Direction={0},cam2Direction={1},cam3Direction={2},cam4Direction={3}", cam1Direction, cam2Direction, cam3Direction, cam4Direction);
             base.SendMsg(msg, null, ReceiveTriggerCountHandle);
         }
 

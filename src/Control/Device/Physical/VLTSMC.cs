@@ -38,7 +38,7 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                short result = LTSMC.smc_board_init(_ConnectNo, 2, "192.168.5.11", 0);
+                short result = LTSMC.smc_board_init(_ConnectNo, 2, _IPAddress, 0);
                 if (result != 0)
                 {
                     throw new Exception("Connect LTSMC304 Error!");

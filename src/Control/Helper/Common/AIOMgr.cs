@@ -48,6 +48,7 @@ namespace BelteVik.Control.Helper.Common
                 if (devObj == null) return;
                 if (_AllDevs.Keys.Contains(devName)) return;
                 _AllDevs.Add(devName, devObj);
+                devObj.AnalogIOChanged += args => AnalogIOChanged?.Invoke(args);
             }
             catch (Exception ex)
             {
@@ -71,7 +72,7 @@ namespace BelteVik.Control.Helper.Common
                 dev.Device = _AllDevs[DevName];
                 dev.M = _m;
                 dev.b = _b;
-                _InputPins.Add(pinName, dev);
+                _InputPins[pinName] = dev;
             }
             catch (Exception ex)
             {

@@ -47,6 +47,7 @@ namespace BelteVik.Control.Helper.Common
                 if (devObj == null) return;
                 if (_AllDevs.Keys.Contains(devName)) return;
                 _AllDevs.Add(devName, devObj);
+                devObj.DigitalIOChanged += IDIO_DigitalIOChanged;
             }
             catch (Exception ex)
             {
@@ -73,11 +74,11 @@ namespace BelteVik.Control.Helper.Common
                 dev.CommutePin = commutePin;
                 if (IsOutput)
                 {
-                    _OutputPins.Add(pinName, dev);
+                    _OutputPins[pinName] = dev;
                 }
                 else
                 {
-                    _InputPins.Add(pinName, dev);
+                    _InputPins[pinName] = dev;
                 }
             }
             catch (Exception ex)

@@ -18,7 +18,7 @@ namespace WELDEZO.Control.Device.Physical
     /// digital inputs, digital outputs and analog inputs. Pins are only recorded by the Configure
     /// methods; polling of each kind is skipped while its list is empty.
     /// </summary>
-    public class VBrainBoxesIO : DevBase, IDIO
+    public class VBrainBoxesIO : DevBase, IDIO, IAIO
     {
         private const int NUM_AI_INPUTS = 8;
         private const int NUM_DI_INPUTS = 16;

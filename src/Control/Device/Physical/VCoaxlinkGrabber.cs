@@ -166,8 +166,8 @@ namespace BelteVik.Control.Device.Physical
             get
             {
                 // The local name hides the class constant, so these values are read from section
-                // "C" plus the camera index, e.g. "C1". cameraInfo must be non-null.
-                string CONFIG_CATEGORY_CAMERA = string.Format("C{0}", cameraInfo.cameraIndex);
+                // "C-" plus the camera index, e.g. "C-1". cameraInfo must be non-null.
+                string CONFIG_CATEGORY_CAMERA = string.Format("C-{0}", cameraInfo.cameraIndex);
                 int time = 1;
                 IniMgr.Get.GetIntFromConfig(CAMERA_CONFIG_NAME, CONFIG_CATEGORY_CAMERA, "ExposureTime", out time);
                 return time;
@@ -178,7 +178,7 @@ namespace BelteVik.Control.Device.Physical
         {
             get
             {
-                string CONFIG_CATEGORY_CAMERA = string.Format("C{0}", cameraInfo.cameraIndex);
+                string CONFIG_CATEGORY_CAMERA = string.Format("C-{0}", cameraInfo.cameraIndex);
                 int gain = 1;
                 IniMgr.Get.GetIntFromConfig(CAMERA_CONFIG_NAME, CONFIG_CATEGORY_CAMERA, "Gain", out gain);
                 return gain;
@@ -188,7 +188,7 @@ namespace BelteVik.Control.Device.Physical
         {
             get
             {
-                string CONFIG_CATEGORY_CAMERA = string.Format("C{0}", cameraInfo.cameraIndex);
+                string CONFIG_CATEGORY_CAMERA = string.Format("C-{0}", cameraInfo.cameraIndex);
                 int gama = 1;
                 IniMgr.Get.GetIntFromConfig(CAMERA_CONFIG_NAME, CONFIG_CATEGORY_CAMERA, "Gama", out gama);
                 return gama;
@@ -222,6 +222,10 @@ namespace BelteVik.Control.Device.Physical
                 IniMgr.Get.GetIntFromConfig(CAMERA_CONFIG_NAME, CONFIG_CATEGORY_CAMERA, "IsHardwareTrigger", out trigger);
                 // Any positive configured value means hardware trigger.
                 return trigger > 0;
+            }
+            set
+            {
+                IniMgr.Get.SetIntToConfig(CAMERA_CONFIG_NAME, CONFIG_CATEGORY_CAMERA, "IsHardwareTrigger", value ? 1 : 0);
             }
         }
 
@@ -297,6 +301,10 @@ namespace BelteVik.Control.Device.Physical
         }
         #endregion
         #region Interface Methods
+        public void Init()
+        {
+        }
+
         public override void Connect()
         {
             // Order matters: open, then configure, then start. Viewworks cameras are left stopped,
@@ -666,6 +674,37 @@ namespace BelteVik.Control.Device.Physical
             catch (Exception)
             {
             }
+        }
+
+        public float GetGamma()
+        {
+            try
+            {
+                return (float)grabber.getFloatRemoteModule("Gamma");
+            }
+            catch (Exception)
+            {
+                return 0;
+            }
+        }
+
+        public void SetGamma(float gamaValue)
+        {
+            try
+            {
+                grabber.setFloatRemoteModule("Gamma", gamaValue);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// A mono camera has no white balance.
+        /// </summary>
+        public bool SetWB(float r, float g, float b)
+        {
+            return false;
         }
         #endregion
         #region Image Acquisition

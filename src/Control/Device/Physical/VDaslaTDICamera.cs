@@ -252,7 +252,7 @@ namespace BelteVik.Control.Device.Physical
 
         public void CloseCamera()
         {
-            throw new NotImplementedException();
+            DisConnect();
         }
 
         /// <summary>
@@ -264,6 +264,7 @@ namespace BelteVik.Control.Device.Physical
             if (this.CreateAcqObject())
             {
                 imageData = new byte[frameBuffer.Width * frameBuffer.Height * frameBuffer.BytesPerPixel];
+                Connected = true;
             }
             else
                 throw new Exception("VDaslaTDICamera Connect Error");
@@ -275,6 +276,7 @@ namespace BelteVik.Control.Device.Physical
             StopRecord();
             DestroyObjects();
             DisposeObjects();
+            Connected = false;
         }
 
         public float GetExposureTime()

@@ -284,7 +284,7 @@ namespace BelteVik.Imager
                                         // The event is set before the new target goes to the
                                         // controller, so the next trigger can run while Z moves.
                                         _TriggerFocusEvet.Set();
-                                        _ACS.Get<VACSController>().AFTargetPos = value;
+                                        _ACS.Get<VACSControllerXYZ>().AFTargetPos = value;
                                     }
                                     else
                                     {
@@ -516,7 +516,7 @@ namespace BelteVik.Imager
                 _isLive = false;
                 _isEnableAF = true;
                 _Cam.CheckCycle.Reset();
-                _ACS.Get<VACSController>().AFGain = _Auto_Gain;
+                _ACS.Get<VACSControllerXYZ>().AFGain = _Auto_Gain;
                 _ACS.Get<IAutoFocus>().EnableAF(true, false);
                 _TriggerFocusEvet.Set();
             }

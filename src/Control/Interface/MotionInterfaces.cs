@@ -59,12 +59,12 @@ namespace BelteVik.Control.Interface
         void MoveAxisRelative(LogicAxis[] axis, double[] distance_mm);
         void WaitForMotionEnd(LogicAxis[] axis, int timeout_ms);
         void WaitForMotionEnd(LogicAxis[] axis);
-        double[] GetAxisFeedbackPosition(LogicAxis[] axis);
+        double[] GetAxisFeedbackPosition(params LogicAxis[] axis);
         void EnableAxis(LogicAxis[] axis);
         bool[] IsAxisEnabled(LogicAxis[] axis);
         bool[] IsAxisHomed(LogicAxis[] axis);
         void DisableAxis(LogicAxis[] axis);
-        void Halt(LogicAxis[] axis);
+        void Halt(params LogicAxis[] axis);
         void MoveToLoadPosition();
         bool IsAtLoadPosition();
     }

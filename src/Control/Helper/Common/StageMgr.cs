@@ -95,12 +95,13 @@ namespace BelteVik.Control.Helper.Common
                 switch (cfg.type)
                 {
                     case default(StageType):
+                        dev = new DevProxy("ACS", typeof(BelteVik.Control.Device.Physical.VACSControllerXYZ));
                         break;
                     default:
                         throw new Exception("Invalid StageType");
                 }
 
-                _StageDevs.Add(cfg.Id, dev);
+                _StageDevs.Add(cfg.Id, dev.Get());
             }
             catch (Exception e)
             {

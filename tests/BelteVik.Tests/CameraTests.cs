@@ -244,12 +244,17 @@ namespace BelteVik.Tests
                 ImageEventData area = frames.Wait(1)[0];
                 Assert.Equal((2320, 256, 2320 * 256, ImageTypeName.TDI_Use), (area.imageInfo.Width, area.imageInfo.Height, area.data.Length, area.imgType));
 
-                // TDI mode: the configured 4064 x 128 at 12 bits, clocked at the line rate
+                // TDI mode: the configured 4064 x 128 at 12 bits, one line a trigger pulse
                 grabber.StopRecord();
                 grabber.SetGrabberConfig(GrayMode(false));
                 Assert.Equal(66657, grabber.Grabber.getIntegerRemoteModule("AcquisitionLineRate"));
                 frames.Wait(0);
                 grabber.StartRecord();
+                for (int line = 0; line < 127; line++)
+                    StandIns.TriggerCable.Fire();
+                Thread.Sleep(100);
+                Assert.Empty(frames.Wait(0));
+                StandIns.TriggerCable.Fire();
                 ImageEventData tdi = frames.Wait(1)[0];
                 Assert.Equal((4064, 128, 4064 * 128 * 2, ImageTypeName.TDI_And12), (tdi.imageInfo.Width, tdi.imageInfo.Height, tdi.data.Length, tdi.imgType));
                 grabber.StopRecord();

@@ -553,6 +553,7 @@ namespace ACS.SPiiPlusNET.Simulation
                     break;
                 x.Pulses.Add(point);
                 x.PegNext++;
+                StandIns.TriggerCable.Fire();
             }
         }
 

@@ -10,8 +10,11 @@
 // dark offset (DSNU) and response (PRNU), the active corrections, Gain, BlackLevel, ReverseX and
 // OffsetX/OffsetY, and hands each to onNewBufferEvent on its own thread. A line-scan camera
 // (DeviceScanTypeReg 1) moves down the scene by its lines; an area camera gives one frame per
-// AcquisitionFrameRate period. Triggers are given at AcquisitionLineRate / AcquisitionFrameRate,
-// as the stage encoder or trigger line would; StartCycle gives one frame at once.
+// AcquisitionFrameRate period. With TriggerMode on, the lines come from the trigger cable
+// (StandIns.TriggerCable, pulsed by the stage's position events), one a pulse or
+// TriggerRescalerRate a pulse with TriggerRescalerMode 1, and a frame is given once its lines are
+// in; with it off, frames are timed by AcquisitionLineRate / AcquisitionFrameRate. StartCycle
+// gives one frame at once.
 // UserSetLoad, DSNUGenerate, DSNULoad and PRNUGenerate run in the background and report
 // "@done <command>" as "True" when finished: DSNUGenerate averages dark lines into the offset
 // table, PRNUGenerate averages flat lines into the gain table, DSNULoad reloads the saved offset
@@ -229,10 +232,10 @@ namespace Euresys
                 FrameGeometry geo = _cam.FrameGeometry();
                 if (frame.Length != geo.Bytes)
                     frame = new byte[geo.Bytes];
-                _wake.WaitOne(geo.PeriodMs);
+                _wake.WaitOne(geo.Triggered ? 5 : geo.PeriodMs);
                 if (!_running)
                     break;
-                if (!_cam.Acquiring)
+                if (!_cam.Acquiring || (geo.Triggered && !_cam.TakeTriggeredLines(geo.Height)))
                     continue;
                 int slot;
                 lock (_free)
@@ -281,7 +284,7 @@ namespace Euresys
     internal struct FrameGeometry
     {
         public int Width, Height, OffsetX, OffsetY, Bits;
-        public bool LineScan, ReverseX;
+        public bool LineScan, ReverseX, Triggered;
         public double Gain, BlackLevel;
         public int PeriodMs;
         public int Bytes { get { return Width * Height * (Bits > 8 ? 2 : 1); } }
@@ -312,10 +315,14 @@ namespace Euresys
         private long _line;
         private long _frames;
 
+        // lines given by trigger pulses and not yet taken into a frame
+        private double _triggeredLines;
+
         public bool Acquiring { get; private set; }
 
         public SimCamera(int index)
         {
+            StandIns.TriggerCable.Pulse += OnTriggerPulse;
             for (int x = 0; x < SensorWidth; x++)
             {
                 _dsnu[x] = 0.01 + 0.005 * ((x * 37) % 11) / 10.0;
@@ -378,7 +385,7 @@ namespace Euresys
             Action work;
             switch (command)
             {
-                case "AcquisitionStart": Acquiring = true; return;
+                case "AcquisitionStart": lock (_sync) _triggeredLines = 0; Acquiring = true; return;
                 case "AcquisitionStop": Acquiring = false; return;
                 case "UserSetLoad": work = () => LoadUserSet(Convert.ToString(Get(Remote, "UserSetSelector"))); break;
                 case "DSNUGenerate": work = GenerateDsnu; break;
@@ -397,6 +404,29 @@ namespace Euresys
                 lock (_sync)
                     _pending.Remove(command);
             }) { IsBackground = true }.Start();
+        }
+
+        private void OnTriggerPulse()
+        {
+            lock (_sync)
+            {
+                if (!Acquiring || Convert.ToInt64(Remote["TriggerMode"]) != 1)
+                    return;
+                bool rescaled = Remote.TryGetValue("TriggerRescalerMode", out object mode) && Convert.ToInt64(mode) == 1;
+                _triggeredLines += rescaled ? Convert.ToDouble(Remote["TriggerRescalerRate"]) : 1;
+            }
+        }
+
+        /// <summary>Takes the lines of one frame when the trigger pulses have given them.</summary>
+        public bool TakeTriggeredLines(int lines)
+        {
+            lock (_sync)
+            {
+                if (_triggeredLines < lines)
+                    return false;
+                _triggeredLines -= lines;
+                return true;
+            }
         }
 
         public void StopScan()
@@ -481,6 +511,7 @@ namespace Euresys
                     Bits = PixelBits(Int("PixelFormat")),
                     LineScan = Int("DeviceScanTypeReg") == 1,
                     ReverseX = Int("ReverseX") != 0,
+                    Triggered = Int("TriggerMode") == 1,
                     Gain = Float("Gain") * Float("AnalogGain"),
                     BlackLevel = Float("BlackLevel"),
                 };

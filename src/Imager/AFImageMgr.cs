@@ -488,8 +488,7 @@ namespace BelteVik.Imager
             }
         }
         /// <summary>
-        /// This clears only the flags of the focus and trigger threads. The AF process thread keeps
-        /// running.
+        /// This clears the flags of the focus, trigger and AF process threads.
         /// </summary>
         public void DisConnect()
         {
@@ -499,6 +498,7 @@ namespace BelteVik.Imager
             }
             _isRunninFocusAdjustThread = false;
             _isRunningFoucsTriggerThread = false;
+            _isRunningAFProcessThread = false;
         }
         #endregion
 

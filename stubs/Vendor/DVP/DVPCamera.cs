@@ -3,8 +3,10 @@
 // sensor with user id UD00300000018. The camera keeps the trigger, formats, exposure, RGB gain,
 // ROI, anti-flicker and AE settings it is given. Started, it delivers frames of the ROI size to
 // the registered stream callback on its own thread: one per dvpTriggerFire in trigger mode (BUSY
-// while a frame is still exposing), one per exposure otherwise. Pixels come from a scene of
-// vertical bars drifting with each frame, scaled by exposure and gain, one byte per pixel.
+// while a frame is still exposing), one per exposure otherwise. Pixels come from a scene of fine
+// vertical bars drifting with each frame, scaled by exposure and gain, one byte per pixel. The
+// scene lies tilted across the columns: only the bars near FocusColumn (set by a test) are in
+// focus, the others lose contrast with their distance from it.
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -44,6 +46,11 @@ namespace DVPCameraType
         public delegate int dvpStreamCallback(uint handle, dvpStreamEvent _event, IntPtr pContext, ref dvpFrame refFrame, IntPtr pBuffer);
 
         private const int SensorW = 2592, SensorH = 1944;
+        /// <summary>Columns from FocusColumn at which the bars keep 1/e of their contrast.</summary>
+        private const double DepthOfField = 64;
+
+        /// <summary>The sensor column in focus; the sensor centre unless a test sets another.</summary>
+        public static volatile int FocusColumn = SensorW / 2;
         private static readonly dvpCameraInfo Attached = new dvpCameraInfo { UserID = "UD00300000018", SerialNumber = "DVP2592S0001" };
         private static readonly object Sync = new object();
         private static uint _lastHandle;
@@ -204,7 +211,7 @@ namespace DVPCameraType
             }
         }
 
-        /// <summary>Vertical bars across the ROI, drifting one column per frame.</summary>
+        /// <summary>Vertical bars across the ROI, drifting one column per frame, sharp at FocusColumn.</summary>
         private static void Deliver(Cam c)
         {
             dvpRegion roi = c.Roi;
@@ -213,7 +220,8 @@ namespace DVPCameraType
             for (int y = 0; y < roi.H; y++)
                 for (int x = 0; x < roi.W; x++)
                 {
-                    double v = (0.5 + 0.4 * Math.Sin((roi.X + x + (long)c.Frames) * 0.2) * Math.Cos((roi.Y + y) * 0.01)) * level;
+                    double contrast = Math.Exp(-Math.Pow((roi.X + x - FocusColumn) / DepthOfField, 2));
+                    double v = (0.5 + 0.4 * contrast * Math.Sin((roi.X + x + (long)c.Frames) * 0.8) * Math.Cos((roi.Y + y) * 0.01)) * level;
                     pix[y * roi.W + x] = (byte)Math.Min(255, v * 255);
                 }
             var frame = new dvpFrame { iWidth = roi.W, iHeight = roi.H, uBytes = (uint)pix.Length, format = c.Target, uFrameID = c.Frames++ };

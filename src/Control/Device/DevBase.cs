@@ -28,8 +28,7 @@ namespace BelteVik.Control.Device
         /// <param name="devName">设备名称</param>
         public DevBase(string devName)
         {
-            // The name goes into a private field only. DeviceName stays null until it is assigned.
-            this.devName = devName;
+            this.devName = DeviceName = devName;
         }
 
         /// <summary>

@@ -232,9 +232,9 @@ namespace BelteVik.Control.Device.Physical
                                 retData.data2 = cmd[5];
                                 retData.data3 = cmd[6];
 
-                                retData.data1 = cmd[7];
-                                retData.data2 = cmd[8];
-                                retData.data3 = cmd[9];
+                                retData.data4 = cmd[7];
+                                retData.data5 = cmd[8];
+                                retData.data6 = cmd[9];
                                 retData.errType = CNIErrType.CNIErrType_OK;
                             }
                             else
@@ -273,7 +273,7 @@ namespace BelteVik.Control.Device.Physical
                 // directly.
                 byte[] sendCMD = this.ConcstructCmd((CNICmdChannel)(3 + (int)channel), CNICmdType.CNICmdType_Write, 0x00, 0x01);
 
-                byte[] retBuffer = this.serialConn.WriteAndReadBytes(sendCMD, 8, this._ReadTimeout_ms, 3);
+                byte[] retBuffer = this.serialConn.WriteAndReadBytes(sendCMD, 9, this._ReadTimeout_ms, 3);
 
                 CNIRetData ret = this.DeCmd(retBuffer);
 
@@ -293,7 +293,7 @@ namespace BelteVik.Control.Device.Physical
             {
                 byte[] sendCMD = this.ConcstructCmd((CNICmdChannel)(3 + (int)channel), CNICmdType.CNICmdType_Write, 0x00, 0x00);
 
-                byte[] retBuffer = this.serialConn.WriteAndReadBytes(sendCMD, 8, this._ReadTimeout_ms, 3);
+                byte[] retBuffer = this.serialConn.WriteAndReadBytes(sendCMD, 9, this._ReadTimeout_ms, 3);
                 CNIRetData ret = this.DeCmd(retBuffer);
                 return (ret.errType == CNIErrType.CNIErrType_OK);
             }
@@ -311,10 +311,10 @@ namespace BelteVik.Control.Device.Physical
             {
 
                 byte[] sendCMD = this.ConcstructCmd((CNICmdChannel)(3 + (int)channel), CNICmdType.CNICmdType_Read, 0x00, 0x00);
-                byte[] retBuffer = this.serialConn.WriteAndReadBytes(sendCMD, 8, this._ReadTimeout_ms, 3);
+                byte[] retBuffer = this.serialConn.WriteAndReadBytes(sendCMD, 12, this._ReadTimeout_ms, 3);
                 CNIRetData ret = this.DeCmd(retBuffer);
 
-                int val = (ret.data6 << ret.data5 << 8 + ret.data4 << 16 + ret.data3 << 24 + ret.data2 << 32 + ret.data1 << 8);
+                int val = (ret.data6 + (ret.data5 << 8) + (ret.data4 << 16) + (ret.data3 << 24));
 
                 // A channel counts as on for any positive decoded value. Negative and zero values
                 // both count as off.
@@ -334,7 +334,7 @@ namespace BelteVik.Control.Device.Physical
                 // Power goes out as two bytes, high byte first. For example, 1000 = 0x03E8 is sent
                 // as 0x03, 0xE8. Only the low 16 bits are kept, so 70000 goes out as 4464.
                 byte[] sendCMD = this.ConcstructCmd((CNICmdChannel)(channel), CNICmdType.CNICmdType_Write, (byte)((power >> 8) & 0xff), (byte)(power & 0xff));
-                byte[] retBuffer = this.serialConn.WriteAndReadBytes(sendCMD, 8, this._ReadTimeout_ms, 3);
+                byte[] retBuffer = this.serialConn.WriteAndReadBytes(sendCMD, 9, this._ReadTimeout_ms, 3);
                 CNIRetData ret = this.DeCmd(retBuffer);
                 return (ret.errType == CNIErrType.CNIErrType_OK);
             }
@@ -352,10 +352,10 @@ namespace BelteVik.Control.Device.Physical
             try
             {
                 byte[] sendCMD = this.ConcstructCmd((CNICmdChannel)(channel), CNICmdType.CNICmdType_Read, 0x00, 0x00);
-                byte[] retBuffer = this.serialConn.WriteAndReadBytes(sendCMD, 8, this._ReadTimeout_ms, 3);
+                byte[] retBuffer = this.serialConn.WriteAndReadBytes(sendCMD, 12, this._ReadTimeout_ms, 3);
                 CNIRetData ret = this.DeCmd(retBuffer);
 
-                power = (ret.data6 << ret.data5 << 8 + ret.data4 << 16 + ret.data3 << 24 + ret.data2 << 32 + ret.data1 << 8);
+                power = (ret.data6 + (ret.data5 << 8) + (ret.data4 << 16) + (ret.data3 << 24));
 
                 return (ret.errType == CNIErrType.CNIErrType_OK);
             }

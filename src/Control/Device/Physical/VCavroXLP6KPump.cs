@@ -394,6 +394,18 @@ namespace BelteVik.Control.Device.Physical
             MoveSyringeVolumeRate(-Math.Abs(volume), rate, true);
         }
 
+        public void Dispense(double volume, double rate, bool fromByPass = false)
+        {
+            SwitchValve(fromByPass ? 1 : 0);
+            Dispense(volume, rate);
+        }
+
+        public void Aspirate(double volume, double rate, bool fromBypass = false)
+        {
+            SwitchValve(fromBypass ? 1 : 0);
+            Aspirate(volume, rate);
+        }
+
         public int GetPlungerPos()
         {
             int plungerPos = -1;

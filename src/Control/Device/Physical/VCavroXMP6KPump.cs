@@ -9,6 +9,7 @@ using BelteVik.Control.Helper.Tool;
 using BelteVik.Control.Interface;
 using BelteVik.Helper.Common;
 using BelteVik.Helper.Config;
+using BelteVik.Helper.Loggers;
 
 namespace BelteVik.Control.Device.Physical
 {
@@ -72,10 +73,11 @@ namespace BelteVik.Control.Device.Physical
 
         public VCavroXMP6KPump(string devName) : base(devName)
         {
-
+            _Logger = LogMgr.GetLogger("VCavroXMP6KPump");
         }
         public VCavroXMP6KPump(string devName, int deviceIndex) : base(devName)
         {
+            _Logger = LogMgr.GetLogger("VCavroXMP6KPump");
             this.deviceIndex = deviceIndex;
         }
 
@@ -375,9 +377,7 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                // SwitchValve(3) is not 0 or 1, so this call always throws before any volume check
-                // is reached.
-                SwitchValve(3);//通路的时候还是都走A端比较好
+                SwitchValve(0);//通路的时候还是都走A端比较好
                 if (volume > this.PumpVolume)
                 {
                     string msg = string.Format("Invalid volume {0} greater than {1}", volume, this.PumpVolume);
@@ -431,7 +431,7 @@ namespace BelteVik.Control.Device.Physical
                 if (FromBypass)
                     this.SwitchValve(1);
                 else
-                    this.SwitchValve(3);//通路的时候还是都走A端比较好
+                    this.SwitchValve(0);//通路的时候还是都走A端比较好
 
                 if (volume > this.PumpVolume)
                 {
@@ -817,6 +817,7 @@ namespace BelteVik.Control.Device.Physical
 
         private string ErrorStringFromCode(int statusCode)
         {
+            statusCode &= ~0x20; //ready status bit, as in IsErrorCode
             _LastError = statusCode;
             string retValue = "";
             if (errorCode.Keys.Contains(statusCode))

@@ -283,7 +283,7 @@ namespace BelteVik.Control.Device.Physical
                 int errorcode = GetLastError();
                 if (errorcode != 0)
                     logtext = $"-E:[{errorcode}]-{logtext}";
-                throw ex;
+                throw new Exception(logtext, ex);
             }
         }
 

@@ -349,7 +349,7 @@ namespace BelteVik.Control.Device.Physical
                 {
                     throw new Exception(cmd + " Err");
                 }
-                string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                 MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                 if (rep.repStatus != McStatus.McStatus_OK)
                 {
@@ -380,7 +380,7 @@ namespace BelteVik.Control.Device.Physical
                     float dis = diss[i];
 
                     string cmd = string.Format("SetStageDistance {0},{1}\r", _AxisStringMap[axs], dis);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -410,7 +410,7 @@ namespace BelteVik.Control.Device.Physical
                 }
 
                 string cmd = string.Format("SetStageStyle {0},{1}\r", _AxisStringMap[axis], t);
-                string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                 MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                 if (rep.repStatus != McStatus.McStatus_OK)
                 {
@@ -441,7 +441,7 @@ namespace BelteVik.Control.Device.Physical
                     float p = pitch[i];
 
                     string cmd = string.Format("SetStagePitch {0},{1}\r", _AxisStringMap[axs], p);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -473,7 +473,7 @@ namespace BelteVik.Control.Device.Physical
                     float p = steps[i];
 
                     string cmd = string.Format("SetStageStepsRev {0},{1}\r", _AxisStringMap[axs], p);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -504,7 +504,7 @@ namespace BelteVik.Control.Device.Physical
                     float rt = rats[i];
 
                     string cmd = string.Format("SetStageDriveRat {0},{1}\r", _AxisStringMap[axs], rt);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -535,7 +535,7 @@ namespace BelteVik.Control.Device.Physical
                     float rd = radius[i];
 
                     string cmd = string.Format("SetStageRadius {0},{1}\r", _AxisStringMap[axs], rd);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -574,7 +574,7 @@ namespace BelteVik.Control.Device.Physical
                         st = 'C';
                     }
                     string cmd = string.Format("SetStageWorkState {0},{1}\r", _AxisStringMap[axs], st);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -620,7 +620,7 @@ namespace BelteVik.Control.Device.Physical
                     throw new Exception("Invalid MCAXISUNIT");
                 }
                 string cmd = string.Format("SetUnit {0},{1}\r", _AxisStringMap[axis], u);
-                string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                 MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                 if (rep.repStatus != McStatus.McStatus_OK)
                 {
@@ -659,7 +659,7 @@ namespace BelteVik.Control.Device.Physical
                         md = 'P';
                     }
                     string cmd = string.Format("Setorigin {0},{1}\r", _AxisStringMap[axs], md);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -701,7 +701,7 @@ namespace BelteVik.Control.Device.Physical
                     }
 
                     string cmd = string.Format("Setsechhomemode {0},{1}\r", _AxisStringMap[axs], md);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -732,7 +732,7 @@ namespace BelteVik.Control.Device.Physical
 
                     // The user origin is always set to 0 for each listed axis.
                     string cmd = string.Format("SetUserOrigin {0},{1}\r", _AxisStringMap[axs], 0);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -764,7 +764,7 @@ namespace BelteVik.Control.Device.Physical
                     bool lmt = limits[i];
                     // The bool is formatted as "True" or "False".
                     string cmd = string.Format("SetUserLimitAble {0},{1}\r", _AxisStringMap[axs], lmt);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -804,7 +804,7 @@ namespace BelteVik.Control.Device.Physical
                     }
 
                     string cmd = string.Format("SetEncoserStyle {0},{1}\r", _AxisStringMap[axs], tp);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -834,7 +834,7 @@ namespace BelteVik.Control.Device.Physical
                     int addr = _AxisMap[axs];
 
                     string cmd = string.Format("SetEncoderResolution {0},{1}\r", _AxisStringMap[axs], resolutions[i]);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -867,7 +867,7 @@ namespace BelteVik.Control.Device.Physical
 
                     float sp = speed[i];
                     string cmd = string.Format("SetInitSpeed {0},{1}\r", _AxisStringMap[axs], sp);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if ((null == rep) || (rep.repStatus != McStatus.McStatus_OK))
                     {
@@ -900,7 +900,7 @@ namespace BelteVik.Control.Device.Physical
                     float sp = speed[i];
                     string cmd = string.Format("SetHomeSpeed {0},{1}\r", _AxisStringMap[axs], sp);
                     // This reply is not checked, so a rejected home speed is not reported.
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
 
                     i++;
                 }
@@ -929,7 +929,7 @@ namespace BelteVik.Control.Device.Physical
                     float lt = limit[i];
 
                     string cmd = string.Format("SetUserPositiveLimit {0},{1}\r", _AxisStringMap[axs], lt);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -949,10 +949,8 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                // This command has no '\r', unlike the others. Its termination depends on
-                // WriteAndReadLine.
-                string cmd = "loaddefault";
-                string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                string cmd = "loaddefault\r";
+                string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                 MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                 if (rep.repStatus != McStatus.McStatus_OK)
                 {
@@ -983,7 +981,7 @@ namespace BelteVik.Control.Device.Physical
                     float lt = limit[i];
 
                     string cmd = string.Format("SetUserNegativeLimit {0},{1}\r", _AxisStringMap[axs], lt);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -1016,7 +1014,7 @@ namespace BelteVik.Control.Device.Physical
                     float sp = speed[i];
 
                     string cmd = string.Format("SetSpeed {0},{1}\r", _AxisStringMap[axs], sp);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -1050,7 +1048,7 @@ namespace BelteVik.Control.Device.Physical
 
 
                     string cmd = string.Format("Position? {0}\r", _AxisStringMap[axs]);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_Get);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -1094,7 +1092,7 @@ namespace BelteVik.Control.Device.Physical
                     float ac = acc[i];
 
                     string cmd = string.Format("SetAccSpeed {0},{1}\r", _AxisStringMap[axs], ac);
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     MCResponseMsg rep = CheckRepMsg(ret, RespFrameType.RespFrameType_OK);
                     if (rep.repStatus != McStatus.McStatus_OK)
                     {
@@ -1169,7 +1167,7 @@ namespace BelteVik.Control.Device.Physical
             {
                 try
                 {
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     string resp = serialConn.ReadLineOnly(timeout);
 
                     strRes[0] = ret;
@@ -1204,7 +1202,7 @@ namespace BelteVik.Control.Device.Physical
             {
                 try
                 {
-                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms);
+                    string ret = serialConn.WriteAndReadLine(cmd, _ReadTimeout_ms, 0);
                     strRes[0] = ret;
                     Thread.Sleep(20);
                     for (int j = 0; j < RespCnt - 1; j++)

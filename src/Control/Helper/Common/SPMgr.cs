@@ -106,7 +106,7 @@ namespace BelteVik.Control.Helper.Common
                         throw new Exception("Invalid SPType");
                 }
 
-                _spDevs.Add(cfg.Id, dev);
+                _spDevs.Add(cfg.Id, dev.Get());
             }
             catch (Exception ex)
             {

@@ -93,8 +93,8 @@ namespace BelteVik.Control.Helper.Common
                 DevProxy dev = null;
                 switch (cfg.type)
                 {
-                    // Vici is the only accepted type. Every other value throws after the old entry
-                    // has already been removed.
+                    // The Idex valve is the only accepted type. Every other value throws after the
+                    // old entry has already been removed.
                     case SVType.SVType_IdexUartValve:
                         dev = new DevProxy("SV", typeof(BelteVik.Control.Device.Physical.VIdexUartValve));
                         break;
@@ -102,7 +102,7 @@ namespace BelteVik.Control.Helper.Common
                         throw new Exception($"Invalid SVType");
                 }
 
-                _svDevs.Add(cfg.Id, dev);
+                _svDevs.Add(cfg.Id, dev.Get());
             }
             catch (Exception e)
             {

@@ -55,7 +55,7 @@ namespace BelteVik.Control.Helper.Tool
         /// Indicates whether the serial port is open.
         /// </summary>
         ///
-        public virtual Boolean IsOpen { get; protected set; }
+        public virtual Boolean IsOpen { get { return _SerialPort != null && _SerialPort.IsOpen; } }
 
         /// <summary>
         /// The expected number of characters for the reply for the current outstanding call.
@@ -805,7 +805,8 @@ namespace BelteVik.Control.Helper.Tool
         private static bool checkPortName(string portName)
         {
             var list = System.IO.Ports.SerialPort.GetPortNames();
-            return list.Contains(portName.ToUpper());
+            // Under Mono the list holds /dev/tty* names; a port such as COM3 is a path there.
+            return list.Contains(portName.ToUpper()) || System.IO.File.Exists(portName);
         }
         #endregion
 

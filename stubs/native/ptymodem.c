@@ -9,6 +9,7 @@
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
+#include <stdlib.h>
 #include <sys/ioctl.h>
 #include <sys/stat.h>
 #include <sys/sysmacros.h>
@@ -16,6 +17,13 @@
 #define MAX_FDS 4096
 
 static int lines[MAX_FDS];
+
+/* The preload serves this process only: programs it starts do not inherit it (the relative path
+   the test run uses would not resolve from their working directory). */
+__attribute__((constructor)) static void keep_to_this_process(void)
+{
+    unsetenv("LD_PRELOAD");
+}
 
 static int is_pty_slave(int fd)
 {

@@ -3,8 +3,8 @@
 // command is "/1" + command + CR, an action ends in "R". The answer is "/0", a status byte, data,
 // ETX CR LF; the status is 0x40, plus 0x20 when the pump is idle, plus the error code of the
 // command: 2 invalid command, 3 invalid operand, 7 not initialized, 15 command overflow (an action
-// other than H while the plunger moves). Actions: Y, W, Z... initialize (plunger to 0), w... the
-// valve initialise (valve to i), I and O turn the valve, A<n> moves the plunger to step n at the
+// other than H while the plunger moves). Actions: Y, W, Z... initialise (plunger to 0), w...
+// initialises the valve (to i), I and O turn the valve, A<n> moves the plunger to step n at the
 // speed set by V<n> (steps per second), N<n> sets the step mode, H stops the plunger where it is.
 // Queries: ? the plunger step, ?6 the valve (i/o), Q the status, & the firmware version.
 using System;

@@ -15,6 +15,8 @@ namespace BelteVik.Stubs.Devices
     {
         /// <summary>Time the controller takes to report an axis in position after it stops.</summary>
         private const int SettleMs = 100;
+        /// <summary>Distance between the axes' home switches, the first one this far past zero.</summary>
+        private const double HomeSwitchMm = 0.5;
 
         public class Axis
         {
@@ -76,8 +78,10 @@ namespace BelteVik.Stubs.Devices
             {
                 var selected = Axes.Values.Where((a, i) => i < args.Length && args[i].Trim() == "Y").ToList();
                 Send("OK\r");
+                // The reference run drives each axis onto its home switch and back to zero; the
+                // switches sit HomeSwitchMm apart past zero, so the axes come to rest one by one.
                 foreach (var axis in selected)
-                    Move(axis, 0, axis.Setting("SetHomeSpeed"));
+                    Move(axis, 0, axis.Setting("SetHomeSpeed"), 2 * HomeSwitchMm * (Axes.Keys.ToList().IndexOf(axis.Name) + 1));
                 return;
             }
             bool known = cmd == "Position?" || cmd == "GoPosition" || cmd == "GoHome" || cmd == "GoOrigion"
@@ -130,11 +134,11 @@ namespace BelteVik.Stubs.Devices
         /// Starts the axis towards target (a running move stops where it is) and sends the
         /// completion frame once it is at rest.
         /// </summary>
-        private void Move(Axis ax, double target, double speed)
+        private void Move(Axis ax, double target, double speed, double search = 0)
         {
             ax.Done?.Dispose();
             double from = ax.Position;
-            double distance = Math.Abs(target - from), acc = ax.Setting("SetAccSpeed");
+            double distance = Math.Abs(target - from) + search, acc = ax.Setting("SetAccSpeed");
             double seconds = distance >= speed * speed / acc ? distance / speed + speed / acc : 2 * Math.Sqrt(distance / acc);
             ax.From = from;
             ax.To = target;

@@ -108,13 +108,22 @@ namespace BelteVik.Stubs.Devices
             Send(Encoding.ASCII.GetBytes(text));
         }
 
+        /// <summary>Whether the link still points at this device's pty (a later device may have taken the name).</summary>
+        public bool OwnsLink
+        {
+            get
+            {
+                var target = new byte[256];
+                int n = (int)readlink(Link, target, (UIntPtr)target.Length);
+                return n > 0 && Encoding.ASCII.GetString(target, 0, n) == _slaveName;
+            }
+        }
+
         public void Dispose()
         {
             _stop = true;
             _reader.Join();
-            var target = new byte[256];
-            int n = (int)readlink(Link, target, (UIntPtr)target.Length);
-            if (n > 0 && Encoding.ASCII.GetString(target, 0, n) == _slaveName)
+            if (OwnsLink)
                 unlink(Link);
             lock (_reader)
             {

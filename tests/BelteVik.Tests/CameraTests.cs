@@ -27,20 +27,7 @@ namespace BelteVik.Tests
         public CameraTests()
         {
             Setup.Configs();
-            ConfigProxy.ReadCameraCfgs = ReadCameraCfgs;
-        }
-
-        /// <summary>The host's hook: the image format of each camera of CAMERA.CFG.</summary>
-        private static List<CameraCfgModel> ReadCameraCfgs()
-        {
-            return CAMHelper.Get.EnumDevice().Values.Select(c =>
-            {
-                IniMgr.Get.GetIntFromConfig(Cam, c.cfgTag, "XResolution", out int x);
-                IniMgr.Get.GetIntFromConfig(Cam, c.cfgTag, "YResolution", out int y);
-                IniMgr.Get.GetIntFromConfig(Cam, c.cfgTag, "XOffset", out int xo);
-                IniMgr.Get.GetIntFromConfig(Cam, c.cfgTag, "ExposureTime", out int ex);
-                return new CameraCfgModel { Name = c.CamType, XResolution = x, YResolution = y, XOffset = xo, ExposureTime = ex };
-            }).ToList();
+            ConfigProxy.ReadCameraCfgs = Instrument.ReadCameraCfgs;
         }
 
         /// <summary>The setting of the first camera of a type, filled as ImagerServer.GetConfigSettings fills it.</summary>

@@ -23,7 +23,7 @@ namespace BelteVik.Tests
             Assert.Equal("Omics1", name);
             Assert.Equal("MULTIOMICS.CFG", DevHelper.Get.DevCfgName);
             Assert.True(IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevChannelCfgName, "Light_LaserPos", "Value", out double pos));
-            Assert.Equal(40, pos);
+            Assert.Equal(6, pos);
             var units = OmicsDevHelper.Get.EnumDevice();
             Assert.Equal("Omics1", units[1].Name);
         }

@@ -75,13 +75,14 @@ namespace BelteVik.Control.Device.Physical
             {
                 // The port is configured before it is handed to GetSerialConn. NewLine "\r\n" ends
                 // line reads at CR LF, and ReadTimeout bounds each blocking read. Connected
-                // mirrors port.IsOpen once GetSerialConn returns.
+                // mirrors the connection GetSerialConn returns, which is an open one when the
+                // port was opened before.
                 SerialPort port = new SerialPort(_PortName, _BaudRate);
                 port.NewLine = "\r\n";
                 port.ReadTimeout = _ReadTimeout_ms;
                 port.Encoding = Encoding.ASCII;
                 serialConn = SerialConn.GetSerialConn(port);
-                Connected = port.IsOpen;
+                Connected = serialConn.IsOpen;
             }
             catch (Exception ex)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using BelteVik.Control.Interface;
 using BelteVik.Instrument;
@@ -77,17 +78,22 @@ namespace BelteVik.Tests
         public void UnitThatCannotConnectIsDroppedWithTheCodesError()
         {
             OmicsDevice unit = Instrument.Unit;
-            unit.SCLED.DisConnect();
-            Instrument.Led.Dispose();  // the LED's port is gone
+            string port = Instrument.Led.Link;
             OmicsMgr.Get.ResetAll();
-
-            var ex = Assert.Throws<Exception>(() => OmicsMgr.Get.ConnectAll());
-            Assert.Equal("连接出错", ex.Message);
-            Assert.Null(OmicsMgr.Get.GetDevice(Instrument.UnitId));
-            Assert.False(OmicsMgr.Get.IsConnected(Instrument.UnitId));
-            Assert.Throws<Exception>(() => OmicsMgr.Get.DeviceStatus(Instrument.UnitId));
-
-            // with the device back, Init brings the unit back from the config and it connects
+            File.Move(port, port + ".unplugged");  // the LED's port is gone
+            try
+            {
+                var ex = Assert.Throws<Exception>(() => OmicsMgr.Get.ConnectAll());
+                Assert.Equal("连接出错", ex.Message);
+                Assert.Null(OmicsMgr.Get.GetDevice(Instrument.UnitId));
+                Assert.False(OmicsMgr.Get.IsConnected(Instrument.UnitId));
+                Assert.Throws<Exception>(() => OmicsMgr.Get.DeviceStatus(Instrument.UnitId));
+            }
+            finally
+            {
+                File.Move(port + ".unplugged", port);
+            }
+            // with the port back, Init brings the unit back from the config and it connects
             Assert.True(Instrument.Unit.Connected);
         }
     }

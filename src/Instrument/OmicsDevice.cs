@@ -26,7 +26,7 @@ namespace BelteVik.Instrument
     /// and resets them, a background thread polls stage and sensor values, and StartScanAsync runs
     /// a slide scan row by row from the PEG queue built in ReadyTask.
     /// </summary>
-    public class OmicsDevice : IDevice, IACSControl, IMapAutoFocus, IEngineerOperations
+    public partial class OmicsDevice : IDevice, IACSControl, IMapAutoFocus, IEngineerOperations
     {
         #region Field
 

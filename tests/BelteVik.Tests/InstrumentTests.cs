@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using BelteVik.Control.Helper.Common;
 using BelteVik.Control.Interface;
 using BelteVik.Instrument;
 using Leadshine;
@@ -55,11 +56,21 @@ namespace BelteVik.Tests
         }
 
         [Fact]
-        public void ReadoutsFollowTheIoCardInputs()
+        public void LiquidPinsAreSetAndReadByNameAndReadoutsFollowThem()
         {
             OmicsDevice unit = Instrument.Unit;
+            DigitalOutEventArgs outArgs = null;
+            DigitalOutEventHandle onOut = a => outArgs = a;
+            DIOMgr.Get.DigitalOutChanged += onOut;
             try
             {
+                // TrayDrainPump is pin 6 of the SMC card; Connect leaves it on
+                Assert.Equal(1, LTSMC.OutputLevel(0, 6));
+                DIOMgr.Get.SetPinOutput("TrayDrainPump", false);
+                Assert.Equal(0, LTSMC.OutputLevel(0, 6));
+                Assert.Equal((6, false), (outArgs.PinNumber, outArgs.PinStatus));
+                Assert.Throws<Exception>(() => DIOMgr.Get.GetPinInput("TrayDrainPump"));  // an output, not an input
+
                 LTSMC.SetInputLevel(0, 0, 0);  // WasteSwitch, active low
                 LTSMC.SetAnalogInput(0, 1, 2.5);  // S13VacuumAnalogInput
                 Assert.True(WaitFor(() => unit.WastgeSwitchState == true && unit.S13VacuumValue == 2.5f));
@@ -69,6 +80,8 @@ namespace BelteVik.Tests
             }
             finally
             {
+                DIOMgr.Get.DigitalOutChanged -= onOut;
+                DIOMgr.Get.SetPinOutput("TrayDrainPump", true);
                 LTSMC.SetInputLevel(0, 0, 1);
                 LTSMC.SetAnalogInput(0, 1, 0);
             }

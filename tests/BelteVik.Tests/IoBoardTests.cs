@@ -26,39 +26,6 @@ namespace BelteVik.Tests
         [DllImport("Susi4")] private static extern void SusiStubSetInput(uint pin, uint level);
         [DllImport("Susi4")] private static extern uint SusiStubSetValue(uint id, uint value);
 
-        private static int LiquidPin(string key)
-        {
-            Assert.True(IniMgr.Get.GetIntFromConfig(DevHelper.Get.DevCfgName, "LIQUID", key, out int pin));
-            return pin;
-        }
-
-        private static AnalogConfig LiquidAnalog(string key)
-        {
-            IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "LIQUID", key, out string text);
-            var cfg = new AnalogConfig { PinName = key };
-            cfg.PraseStr(text);
-            return cfg;
-        }
-
-        /// <summary>The pin registration of OmicsDevice.Connect.</summary>
-        private static void RegisterLiquidPins(DevProxy smc)
-        {
-            DIOMgr.Get.AddDevice("SMC", smc.Get<IDIO>());
-            foreach (string name in new[] { "SyringSourceValve", "TrayDrainPump", "WasteSuctionPump", "S6VacummPump", "S6VacummValve", "S13VacummPump", "S13VacummValve" })
-                DIOMgr.Get.AddDevPin("SMC", name, LiquidPin(name));
-            DIOMgr.Get.AddDevPin("SMC", "Camera", 7, false, true);
-            foreach (string name in new[] { "WasteSwitch", "PureWaterSwitch", "ReagentSwitch" })
-                DIOMgr.Get.AddDevPin("SMC", name, LiquidPin(name), false, false);
-            for (int pin = 0; pin <= 10; pin++)
-                DIOMgr.Get.AddDevPin("SMC", $"PIN{pin}", pin);
-            AIOMgr.Get.AddDevice("SMC", smc.Get<IAIO>());
-            foreach (string name in new[] { "S6VacuumAnalogInput", "S13VacuumAnalogInput" })
-            {
-                var para = LiquidAnalog(name);
-                AIOMgr.Get.AddDevPin("SMC", name, para.Pin, para.M, para.b);
-            }
-        }
-
         private static void WaitUntil(Func<bool> condition)
         {
             var sw = Stopwatch.StartNew();
@@ -92,48 +59,6 @@ namespace BelteVik.Tests
             }
             finally
             {
-                smc.DisConnect();
-            }
-        }
-
-        [Fact]
-        public void LiquidPinsRegisteredAsConnectDoesAreSetAndReadByName()
-        {
-            var smc = new DevProxy("SMC304", typeof(VLTSMC));
-            smc.Init();
-            Assert.True(smc.Connect());
-            DigitalOutEventArgs outArgs = null;
-            DigitalOutEventHandle onOut = a => outArgs = a;
-            DIOMgr.Get.DigitalOutChanged += onOut;
-            try
-            {
-                RegisterLiquidPins(smc);
-                RegisterLiquidPins(smc); // a second Connect (ReConnect, ResetAll) registers them again
-
-                int drain = LiquidPin("TrayDrainPump");
-                DIOMgr.Get.SetPinOutput("TrayDrainPump", true);
-                Assert.Equal(1, LTSMC.OutputLevel(0, (ushort)drain));
-                Assert.Equal(drain, outArgs.PinNumber);
-                Assert.True(outArgs.PinStatus);
-                DIOMgr.Get.SetPinOutput("TrayDrainPump", false);
-                Assert.Equal(0, LTSMC.OutputLevel(0, (ushort)drain));
-
-                ushort waste = (ushort)LiquidPin("WasteSwitch");
-                LTSMC.SetInputLevel(0, waste, 0);
-                Assert.True(DIOMgr.Get.GetPinInput("WasteSwitch"));
-                LTSMC.SetInputLevel(0, waste, 1);
-                Assert.False(DIOMgr.Get.GetPinInput("WasteSwitch"));
-                Assert.Throws<Exception>(() => DIOMgr.Get.GetPinInput("TrayDrainPump")); // an output, not an input
-
-                var s6 = LiquidAnalog("S6VacuumAnalogInput");
-                LTSMC.SetAnalogInput(0, (ushort)s6.Pin, 1.5);
-                Assert.True(AIOMgr.Get.GetAnalogValue("S6VacuumAnalogInput", out double? value));
-                Assert.Equal(s6.M * 1.5 + s6.b, value.Value, 5);
-                Assert.False(AIOMgr.Get.GetAnalogValue("NoSuchInput", out value));
-            }
-            finally
-            {
-                DIOMgr.Get.DigitalOutChanged -= onOut;
                 smc.DisConnect();
             }
         }

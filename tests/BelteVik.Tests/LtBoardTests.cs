@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BelteVik.Tests
 {
-    /// <summary>The LT light/trigger board as OmicsDevice.LT builds it, on the FTDI board stand-in.</summary>
+    /// <summary>The LT light/trigger board reached through OmicsDevice.LT, on the FTDI board stand-in.</summary>
     public class LtBoardTests
     {
         private readonly string _sn;
@@ -22,11 +22,10 @@ namespace BelteVik.Tests
             IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "LT", "SN", out _sn);
         }
 
+        /// <summary>The board as a unit reaches it: OmicsDevice.LT, built from the [LT] SN.</summary>
         private DevProxy NewLt()
         {
-            var lt = new DevProxy("LT", typeof(VLTBoard), null, _sn);
-            lt.Init();
-            return lt;
+            return new BelteVik.Instrument.OmicsDevice("Omics1", 1, false).LT;
         }
 
         private void WithLt(Action<DevProxy, LightTriggerBoard> job, byte boardVersion = 4)

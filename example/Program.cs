@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BelteVik.Control.Helper;
 using BelteVik.Control.Helper.Common;
 using BelteVik.Helper.Common;
@@ -36,6 +37,7 @@ namespace BelteVik.Example
             mgr.Init();
             Console.WriteLine("Connecting...");
             mgr.ConnectAll();
+            Thread.Sleep(500);  // the units' poll threads take their first readings
             foreach (int id in units.Keys)
             {
                 OmicsDevice dev = mgr.GetOmicsDevice(id);
@@ -72,7 +74,7 @@ namespace BelteVik.Example
             });
             var task = new ScanTaskInfo
             {
-                TaskId = "Example",
+                TaskId = "Example" + DateTime.Now.ToString("HHmmss"),
                 CycleNum = 1,
                 sliceNumber = 1,
                 rowCnt = 2,
@@ -83,9 +85,13 @@ namespace BelteVik.Example
             Console.WriteLine("Scanning 2 rows of 3 blocks...");
             bool ok = omics.StartScanAsync(task).Result;
             Console.WriteLine("Scan {0}, progress {1}%", ok ? "done" : "stopped", OmicsProgressHelper.Get.CurProgress);
-            string root = Path.GetFullPath(CatalogsMgr.SAVE_DATA_ROOT);
-            foreach (string file in Directory.GetFiles(root, "*.tif", SearchOption.AllDirectories).OrderBy(f => f))
-                Console.WriteLine("  {0}", file.Substring(root.Length + 1));
+            DateTime today = DateTime.Now;
+            string images = Path.GetFullPath(Path.Combine(
+                CatalogsMgr.GetScanSavePath(today.Year, today.Month, today.Day, task.TaskId, task.CycleNum).Replace('\\', Path.DirectorySeparatorChar),
+                task.ChipNum, CatalogsMgr.FOVImagesFoder));
+            Console.WriteLine("Images in {0}:", images);
+            foreach (string file in Directory.GetFiles(images, "*.tif", SearchOption.AllDirectories).OrderBy(f => f))
+                Console.WriteLine("  {0}", file.Substring(images.Length + 1));
 
             mgr.DisConnectAll();
             return ok ? 0 : 1;

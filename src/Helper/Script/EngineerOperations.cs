@@ -55,9 +55,9 @@ namespace BelteVik.Helper.Script
             {
                 throw new EngineerScriptException(Resources.Str_ScriptFileNotProvided);
             }
-            // A run starts only from Ready or Paused; in any other state the call returns without
-            // doing anything.
-            if (State == ScriptState.Ready || State == ScriptState.Paused)
+            // A run starts only from Idle (script assigned) or Paused; in any other state the call
+            // returns without doing anything.
+            if (State == ScriptState.Idle || State == ScriptState.Paused)
             {
                 base.Run();
 

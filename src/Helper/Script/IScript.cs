@@ -21,8 +21,6 @@ namespace BelteVik.Helper.Script
         Finished,
 
 		None,
-
-        Ready,
 	}
 
 

@@ -238,9 +238,9 @@ namespace BelteVik.Helper.Script
 
         public virtual void Run()
         {
-            // Only None and Paused are accepted. Any other state, including Idle after a file name
-            // is set, throws with error 11011000.
-            if (State == ScriptState.None || State == ScriptState.Paused)
+            // Only None, Idle (script assigned) and Paused are accepted. Any other state throws
+            // with error 11011000.
+            if (State == ScriptState.None || State == ScriptState.Idle || State == ScriptState.Paused)
             {
                 _stopEvent.Reset();
                 _resumeEvent.Set();

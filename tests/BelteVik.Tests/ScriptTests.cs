@@ -1,0 +1,104 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using BelteVik.Control.Interface;
+using BelteVik.Helper.Exceptions;
+using BelteVik.Helper.Script;
+using Xunit;
+
+namespace BelteVik.Tests
+{
+    [Collection("Instrument")]
+    public class ScriptTests
+    {
+        private static string ScriptFile(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Scripts", name);
+
+        private static bool WaitFor(Func<bool> condition, int ms = 5000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition() && sw.ElapsedMilliseconds < ms)
+                Thread.Sleep(20);
+            return condition();
+        }
+
+        [Fact]
+        public void ScriptReadsAndMovesASharedDevice()
+        {
+            var unit = Instrument.Unit;
+            double before = Instrument.Mc600.Axes["X"].Position;
+            var script = new EngineerOperations(unit);
+            int runId = script.InitScriptFile(ScriptFile("MoveSlider.py"));
+            try
+            {
+                script.Run();
+                Assert.Equal(before + 1, Instrument.Mc600.Axes["X"].Position, 3);
+                Assert.Equal($"X {before:F3} -> {before + 1:F3} at 20", ScriptRunMgr.Get().GetStatusStr(runId));
+                Assert.True(ScriptRunMgr.Get().FindScriptRun(runId).IsSuccess);
+            }
+            finally
+            {
+                unit.MC600.Get<IAxisMotionNew>().MoveTo(new[] { LogicAxisNew.LogicAxis1 }, Math.Abs(before),
+                    before < 0 ? MCMoveDirection.MCMoveDirection_Negative : MCMoveDirection.MCMoveDirection_Postive);
+            }
+        }
+
+        [Fact]
+        public void SubScriptBesideTheParentAndAsyncFunctionAreWaitedFor()
+        {
+            var script = new EngineerOperations(Instrument.Unit);
+            int runId = script.InitScriptFile(ScriptFile("Parent.py"));
+            script.Run();
+            Assert.Equal("function", ScriptRunMgr.Get().GetStatusStr(runId));
+            var child = ScriptRunMgr.Get().ListRuns.Single(r => r.ParentScriptRunId == runId);
+            Assert.Equal("Child.py", child.ScriptFileInfo.Name);
+            Assert.Equal("child done", child.StatusStr);
+            Assert.True(child.IsSuccess);
+        }
+
+        [Fact]
+        public async Task PauseResumeAndStopReachARunningScript()
+        {
+            var script = new EngineerOperations(Instrument.Unit);
+            int runId = script.InitScriptFile(ScriptFile("Loop.py"));
+            Task run = Task.Run(() => script.Run());
+            try
+            {
+                Assert.True(WaitFor(() => ScriptRunMgr.Get().GetStatusStr(runId) == "running"));
+                script.RequestPause();
+                Assert.True(WaitFor(() => script.State == ScriptState.Paused));
+                script.Resume();
+                Assert.Equal(ScriptState.Running, script.State);
+                // a stop reaches a paused script too
+                script.RequestPause();
+                Assert.True(WaitFor(() => script.State == ScriptState.Paused));
+                script.RequestStop();
+                Assert.Same(run, await Task.WhenAny(run, Task.Delay(5000)));
+                await run;
+                Assert.Equal("Stopped", ScriptRunMgr.Get().GetStatusStr(runId));
+            }
+            finally
+            {
+                script.RequestStop();
+                await Task.WhenAny(run, Task.Delay(5000));
+            }
+        }
+
+        [Fact]
+        public void ExitCodeAndPythonErrorComeBackAsScriptErrors()
+        {
+            var script = new EngineerOperations(Instrument.Unit);
+            int runId = script.InitScriptString("import sys\nsys.exit(2)");
+            var ex = Assert.Throws<ScriptReturnException>(() => script.Run());
+            Assert.Contains("error code 2 from sys.exit()", ex.Message);
+            Assert.Equal("ErrorCode", ScriptRunMgr.Get().GetStatusStr(runId));
+
+            runId = script.InitScriptString("MC600.Get().NoSuchCall()");
+            ex = Assert.Throws<ScriptReturnException>(() => script.Run());
+            Assert.Contains("AttributeError", ex.Message);
+            Assert.Equal("Exception", ScriptRunMgr.Get().GetStatusStr(runId));
+        }
+    }
+}

@@ -1,0 +1,2 @@
+EngineerOperationsClass.Wait(200)
+EngineerOperationsClass.SetScriptStatusStr("child done")

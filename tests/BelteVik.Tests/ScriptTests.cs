@@ -87,9 +87,12 @@ namespace BelteVik.Tests
         }
 
         [Fact]
-        public void ExitCodeAndPythonErrorComeBackAsScriptErrors()
+        public void ScriptErrorsComeBackAsTheCodeReportsThem()
         {
             var script = new EngineerOperations(Instrument.Unit);
+            var none = Assert.Throws<EngineerScriptException>(() => script.Run());
+            Assert.EndsWith("Script file was not provided.", none.Message);
+
             int runId = script.InitScriptString("import sys\nsys.exit(2)");
             var ex = Assert.Throws<ScriptReturnException>(() => script.Run());
             Assert.Contains("error code 2 from sys.exit()", ex.Message);
@@ -98,6 +101,12 @@ namespace BelteVik.Tests
             runId = script.InitScriptString("MC600.Get().NoSuchCall()");
             ex = Assert.Throws<ScriptReturnException>(() => script.Run());
             Assert.Contains("AttributeError", ex.Message);
+            Assert.Equal("Exception", ScriptRunMgr.Get().GetStatusStr(runId));
+
+            // a sub-script's path is taken relative to its parent's file only
+            runId = script.InitScriptString("EngineerOperationsClass.RunSubScript('Child.py')");
+            ex = Assert.Throws<ScriptReturnException>(() => script.Run());
+            Assert.Contains("Cannot get relative path from a non rooted path", ex.Message);
             Assert.Equal("Exception", ScriptRunMgr.Get().GetStatusStr(runId));
         }
     }

@@ -49,7 +49,8 @@ namespace BelteVik.Imager
         public List<LiquidPos> _CurPrimePos = null;
         public BindingList<LiquidPos> _BindingPrimePosS13 = null;
         public BindingList<LiquidPos> _BindingPrimePosS6 = null;
-        private string _DefaultPrimePath = @"C:\Data\PrimeTempalte";
+        // Drive letters exist only on Windows; elsewhere the template folder sits beside the program.
+        private string _DefaultPrimePath = Path.DirectorySeparatorChar == '\\' ? @"C:\Data\PrimeTempalte" : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrimeTempalte");
         private const string _S6ChipTemplateName = "S6";
         private const string _S13ChipTemplateName = "S13";
         /// <summary>
@@ -59,7 +60,7 @@ namespace BelteVik.Imager
         {
             // Nothing is loaded unless both the folder and the file exist. In that case the
             // defaults set in the constructor apply.
-            string strTemplate = $"{_DefaultPrimePath}\\{PrimeTemplateFileName}";
+            string strTemplate = Path.Combine(_DefaultPrimePath, PrimeTemplateFileName);
             if (Directory.Exists(_DefaultPrimePath) && File.Exists(strTemplate))
             {
                 _PrimePoss = JsonConfigReader.ReadConfigFromFile<Dictionary<string, List<LiquidPos>>>(strTemplate);
@@ -137,7 +138,7 @@ namespace BelteVik.Imager
         /// </summary>
         public void SavePrimeTemplate()
         {
-            string strTempFilePath = $"{_DefaultPrimePath}\\{PrimeTemplateFileName}";
+            string strTempFilePath = Path.Combine(_DefaultPrimePath, PrimeTemplateFileName);
             if (!Directory.Exists(_DefaultPrimePath))
             {
                 Directory.CreateDirectory(_DefaultPrimePath);
@@ -474,7 +475,7 @@ namespace BelteVik.Imager
             get
             {
                 double curPos = 0d;
-                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "DEFAULTPRIMEZPOS ", out curPos);
+                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "DEFAULTPRIMEZPOS", out curPos);
                 _DefaultPrimeZPos = curPos;
                 return _DefaultPrimeZPos;
             }
@@ -787,12 +788,14 @@ namespace BelteVik.Imager
                             new double[] {StageSpeedX,StageSpeedY});
                         _Axis.MoveAxisTo(new LogicAxis[] { LogicAxis.X, LogicAxis.Y, LogicAxis.Z }, new double[] { curPos.x, curPos.y, curPos.z }, 0);
                         _Axis.WaitForMotionEnd(new LogicAxis[] { LogicAxis.X, LogicAxis.Y, LogicAxis.Z });
+                        HandlePauseOrStop();
                         // Valve 0 draws the volume, and valve 1 then dispenses all of it at the
                         // dispense rate.
                         _SyringPump.SwitchValve(0);
                         // DIO打开与Source未知
                         DIOMgr.Get.SetPinOutput("SyringSourceValve", true);
                         _SyringPump.Aspirate(curPrime.Volume, curPrime.AspRate);
+                        HandlePauseOrStop();
                         _SyringPump.SwitchValve(1);
                         _SyringPump.Dispense(curPrime.DispenseRate);
                         _SyringPump.Aspirate(50, curPrime.AspRate);
@@ -831,10 +834,12 @@ namespace BelteVik.Imager
                             new double[] {StageSpeedX,StageSpeedY});
                         _Axis.MoveAxisTo(new LogicAxis[] { LogicAxis.X, LogicAxis.Y, LogicAxis.Z }, new double[] { curPos.x, curPos.y, curPos.z }, 0);
                         _Axis.WaitForMotionEnd(new LogicAxis[] { LogicAxis.X, LogicAxis.Y, LogicAxis.Z });
+                        HandlePauseOrStop();
                         _SyringPump.SwitchValve(0);
                         // DIO打开与Source未知
                         DIOMgr.Get.SetPinOutput("SyringSourceValve", false);
                         _SyringPump.Aspirate(curPrime.Volume, curPrime.AspRate);
+                        HandlePauseOrStop();
                         _SyringPump.SwitchValve(1);
                         _SyringPump.Dispense(curPrime.DispenseRate);
                         _SyringPump.Aspirate(50, curPrime.AspRate);
@@ -994,7 +999,7 @@ namespace BelteVik.Imager
                         bool stagenToMove = false;
                         foreach (var strpos in _CurPrimePos)
                         {
-                            
+                            HandlePauseOrStop();
                             // Only the first point moves Z as well. Every later point moves in X
                             // and Y only, so the needle keeps the height it reached at the first
                             // point for the whole sweep.
@@ -1137,6 +1142,7 @@ namespace BelteVik.Imager
             {
                 //预灌功能总是手动启动，暂时没必要恢复
                 var lstName = EnumPrimeTemplate();
+                _CurPrimePos = _PrimePoss[_CurTemplateName];
             }
             // 绑定
             _BindingPrimePosS13 = new BindingList<LiquidPos>(_PrimePoss[_S13ChipTemplateName]);

@@ -72,11 +72,14 @@ namespace BelteVik.Imager
             GetProc(cameraType).CompleteTask();
         }
 
+        /// <summary>
+        /// Ends the work in hand: every frame taken is saved and the running task dropped. The
+        /// processors stay, since ImagerServer does not Init again after its ShutDown.
+        /// </summary>
         public void Dispose()
         {
             foreach (ImageProc proc in ImageProc)
                 proc.Dispose();
-            ImageProc.Clear();
         }
 
         private ImageProc GetProc(CameraTypeEnum cameraType)
@@ -98,7 +101,6 @@ namespace BelteVik.Imager
         private readonly CameraSetting _setting;
         private readonly object _lock = new object();
         private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
-        private readonly Thread _worker;
         private ScanTaskInfo _task = null;
         private ImagerTaskOneScanInfo _scan = null;
         private int _frameIndex = 0;
@@ -110,7 +112,7 @@ namespace BelteVik.Imager
             _setting = setting;
             CameraType = setting.cameraInfo.TypeName;
             IsTDI = setting.useTDI;
-            _worker = new Thread(() =>
+            var worker = new Thread(() =>
             {
                 foreach (Action work in _work.GetConsumingEnumerable())
                 {
@@ -119,9 +121,9 @@ namespace BelteVik.Imager
                     finally { Interlocked.Decrement(ref _pending); }
                 }
             });
-            _worker.Name = "ImageProc " + CameraType;
-            _worker.IsBackground = true;
-            _worker.Start();
+            worker.Name = "ImageProc " + CameraType;
+            worker.IsBackground = true;
+            worker.Start();
         }
 
         public CameraTypeEnum CameraType { get; }
@@ -157,8 +159,7 @@ namespace BelteVik.Imager
         /// <summary>Waits until every image of the task is saved, then closes the task in DataMgr.</summary>
         public void CompleteTask()
         {
-            while (Volatile.Read(ref _pending) > 0)
-                Thread.Sleep(5);
+            WaitSaved();
             lock (_lock)
             {
                 if (_task == null)
@@ -225,8 +226,18 @@ namespace BelteVik.Imager
 
         public void Dispose()
         {
-            _work.CompleteAdding();
-            _worker.Join(5000);
+            WaitSaved();
+            lock (_lock)
+            {
+                _task = null;
+                _scan = null;
+            }
+        }
+
+        private void WaitSaved()
+        {
+            while (Volatile.Read(ref _pending) > 0)
+                Thread.Sleep(5);
         }
 
         private ImageInfo NewInfo(string chipNum)

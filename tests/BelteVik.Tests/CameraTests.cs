@@ -140,6 +140,18 @@ namespace BelteVik.Tests
         }
 
         [Fact]
+        public void ColourCameraClosesAsShutDownClosesIt()
+        {
+            CameraSetting colour = Setting(CameraTypeEnum.CAM_WHITE);
+            var proxy = new DevProxy("DalsaCamera", typeof(VDaslaTDICamera), null, colour);
+            proxy.Init();
+            Assert.True(proxy.Connect());
+            Assert.True(proxy.Connected);
+            proxy.Get<ICamera>().CloseCamera();
+            Assert.False(proxy.Connected);
+        }
+
+        [Fact]
         public void GrayCameraRejectsSettingsItCannotTake()
         {
             CameraSetting flipped = Setting(CameraTypeEnum.CAM_BLACK);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using BelteVik.Control.Helper.Common;
 using BelteVik.Control.Interface;
@@ -84,6 +85,46 @@ namespace BelteVik.Tests
                 DIOMgr.Get.SetPinOutput("TrayDrainPump", true);
                 LTSMC.SetInputLevel(0, 0, 1);
                 LTSMC.SetAnalogInput(0, 1, 0);
+            }
+        }
+
+        [Fact]
+        public void UnitMovesHaltsAndFocusesItsStage()
+        {
+            OmicsDevice unit = Instrument.Unit;
+            try
+            {
+                unit.MoveTo(1, 2);
+                Assert.Equal(new[] { 1.0, 2.0, -3.4 }, unit.GetACSPositon().Select(p => Math.Round(p, 3)));
+
+                // a halt stops the axis short of where it was sent
+                unit.MoveXTo(30);
+                Thread.Sleep(100);
+                unit.Halt(LogicAxis.X);
+                Thread.Sleep(500);
+                double x = unit.GetACSPositon()[0];
+                Thread.Sleep(200);
+                Assert.InRange(unit.GetACSPositon()[0], x - 1e-6, x + 1e-6);
+                Assert.InRange(x, 1.01, 29.99);
+
+                // reflection autofocus holds Z on the slide, and the poll thread reports its signals
+                unit.EnableAF(true);
+                Assert.True(WaitFor(() => { unit.GetAFPara(out _, out double sum, out _); return sum > 0; }));
+                unit.EnableAF(false);
+
+                // map autofocus: Z follows the map loaded for a Y sweep
+                unit.SetMap(2f, 4f, -3.3f, -3.1f, new[] { -3.3f, -3.2f, -3.1f }, 3);
+                unit.EnableMapAF();
+                Assert.True(unit.MapAF);
+                Assert.True(WaitFor(() => Math.Abs(unit.GetTargetPos() + 3.3) < 1e-3));
+                unit.MoveTo(y: 4);
+                Assert.True(WaitFor(() => Math.Abs(unit.GetTargetPos() + 3.1) < 1e-3));
+            }
+            finally
+            {
+                unit.EnableAF(false);
+                unit.EnableMapAF(false);
+                unit.MoveTo(0, 0, -3.4);
             }
         }
 

@@ -22,14 +22,6 @@ namespace BelteVik.Tests
             EventAggregator.Instance.Subscribe<SystemNotifyMsg>(m => { lock (_notes) _notes.Add(m.Msg); });
         }
 
-        private static bool WaitFor(Func<bool> condition, int ms = 3000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition() && sw.ElapsedMilliseconds < ms)
-                Thread.Sleep(20);
-            return condition();
-        }
-
         [Fact]
         public void UnitConnectsHomesAndReconnects()
         {
@@ -53,7 +45,7 @@ namespace BelteVik.Tests
             Assert.Equal(-3.4, xyz[2], 3);
             Assert.True(unit.ACS.Get<IAxisMotion>().IsAxisHomed(new[] { LogicAxis.X, LogicAxis.Y })[1]);
             Assert.Equal(-5, Instrument.Mc600.Axes["X"].Position, 3);  // the light path's rest position
-            Assert.True(WaitFor(() => { unit.GetACSPosition(out _, out _, out double z); return Math.Abs(z + 3.4) < 1e-3; }));
+            Assert.True(Setup.WaitFor(() => { unit.GetACSPosition(out _, out _, out double z); return Math.Abs(z + 3.4) < 1e-3; }));
         }
 
         [Fact]
@@ -74,10 +66,10 @@ namespace BelteVik.Tests
 
                 LTSMC.SetInputLevel(0, 0, 0);  // WasteSwitch, active low
                 LTSMC.SetAnalogInput(0, 1, 2.5);  // S13VacuumAnalogInput
-                Assert.True(WaitFor(() => unit.WastgeSwitchState == true && unit.S13VacuumValue == 2.5f));
+                Assert.True(Setup.WaitFor(() => unit.WastgeSwitchState == true && unit.S13VacuumValue == 2.5f));
                 Assert.False(unit.ReagentSwitchState);
                 LTSMC.SetInputLevel(0, 0, 1);
-                Assert.True(WaitFor(() => unit.WastgeSwitchState == false));
+                Assert.True(Setup.WaitFor(() => unit.WastgeSwitchState == false));
             }
             finally
             {
@@ -109,16 +101,16 @@ namespace BelteVik.Tests
 
                 // reflection autofocus holds Z on the slide, and the poll thread reports its signals
                 unit.EnableAF(true);
-                Assert.True(WaitFor(() => { unit.GetAFPara(out _, out double sum, out _); return sum > 0; }));
+                Assert.True(Setup.WaitFor(() => { unit.GetAFPara(out _, out double sum, out _); return sum > 0; }));
                 unit.EnableAF(false);
 
                 // map autofocus: Z follows the map loaded for a Y sweep
                 unit.SetMap(2f, 4f, -3.3f, -3.1f, new[] { -3.3f, -3.2f, -3.1f }, 3);
                 unit.EnableMapAF();
                 Assert.True(unit.MapAF);
-                Assert.True(WaitFor(() => Math.Abs(unit.GetTargetPos() + 3.3) < 1e-3));
+                Assert.True(Setup.WaitFor(() => Math.Abs(unit.GetTargetPos() + 3.3) < 1e-3));
                 unit.MoveTo(y: 4);
-                Assert.True(WaitFor(() => Math.Abs(unit.GetTargetPos() + 3.1) < 1e-3));
+                Assert.True(Setup.WaitFor(() => Math.Abs(unit.GetTargetPos() + 3.1) < 1e-3));
             }
             finally
             {

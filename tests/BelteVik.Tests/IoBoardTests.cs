@@ -26,14 +26,6 @@ namespace BelteVik.Tests
         [DllImport("Susi4")] private static extern void SusiStubSetInput(uint pin, uint level);
         [DllImport("Susi4")] private static extern uint SusiStubSetValue(uint id, uint value);
 
-        private static void WaitUntil(Func<bool> condition)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition() && sw.ElapsedMilliseconds < 5000)
-                Thread.Sleep(10);
-            Assert.True(condition());
-        }
-
         [Fact]
         public void Smc304PinsAndAnalogInputsThroughTheConfiguredAddress()
         {
@@ -150,7 +142,7 @@ namespace BelteVik.Tests
                     module.SetAnalog(4, 12f); // beyond the -10..10 V of an unconfigured channel
                     Assert.True(rising.Wait(5000));
                     Assert.True(dio.GetPinInput(2));
-                    WaitUntil(() => aio.GetAnaPinInput(3) == 1.25f);
+                    Assert.True(Setup.WaitFor(() => aio.GetAnaPinInput(3) == 1.25f));
                     Assert.Null(aio.GetAnaPinInput(4));
                 }
                 finally

@@ -57,15 +57,7 @@ namespace BelteVik.Tests
 
         private void WaitIdle()
         {
-            Assert.True(WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Stop && !Instrument.Pump.Busy, 15000));
-        }
-
-        private static bool WaitFor(Func<bool> condition, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition() && sw.ElapsedMilliseconds < ms)
-                Thread.Sleep(5);
-            return condition();
+            Assert.True(Setup.WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Stop && !Instrument.Pump.Busy, 15000));
         }
 
         private struct Sample
@@ -164,8 +156,8 @@ namespace BelteVik.Tests
         private void RunToEnd(Action job)
         {
             job();
-            Assert.True(WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
-            Assert.True(WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Stop, 20000));
+            Assert.True(Setup.WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
+            Assert.True(Setup.WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Stop, 20000));
         }
 
         [Fact]
@@ -208,12 +200,12 @@ namespace BelteVik.Tests
             LiquidPos first = _prime._CurPrimePos.First(), last = _prime._CurPrimePos.Last();
             double approachZ = Liquid("DEFAULTPRIMEZPOS");
             _prime.Start();
-            Assert.True(WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
+            Assert.True(Setup.WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
             _prime.Pause();
             Assert.Equal(PrimeStatus.PrimeStatus_Pause, _prime.GetPrimeStatus);
 
             // the sweep holds before its first point while the dispense already runs
-            Assert.True(WaitFor(() => Instrument.Pump.Valve == 'o' && Instrument.Pump.Busy, 10000));
+            Assert.True(Setup.WaitFor(() => Instrument.Pump.Valve == 'o' && Instrument.Pump.Busy, 10000));
             Thread.Sleep(300);
             double[] held = _unit.GetACSPositon();
             Assert.Equal(new[] { first.x, first.y, approachZ }, held.Select(v => Math.Round(v, 3)));
@@ -221,7 +213,7 @@ namespace BelteVik.Tests
 
             _prime.Continue();
             Assert.Equal(PrimeStatus.PrimeStatus_Running, _prime.GetPrimeStatus);
-            Assert.True(WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Stop, 20000));
+            Assert.True(Setup.WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Stop, 20000));
             double[] end = _unit.GetACSPositon();
             Assert.Equal(new[] { last.x, last.y, last.z }, end.Select(v => Math.Round(v, 3)));
             Assert.Equal(50 * StepsPerUl, Instrument.Pump.Plunger);
@@ -236,12 +228,12 @@ namespace BelteVik.Tests
             using (var trace = new Trace(_unit, _prime))
             {
                 _prime.Start();
-                Assert.True(WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
+                Assert.True(Setup.WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
                 _prime.Stop();
                 Assert.Equal(PrimeStatus.PrimeStatus_Stop, _prime.GetPrimeStatus);
 
                 // the dispense already started runs out; the sweep and the draw-back do not come
-                Assert.True(WaitFor(() => Instrument.Pump.Valve == 'o' && Instrument.Pump.Plunger == 0 && !Instrument.Pump.Busy, 10000));
+                Assert.True(Setup.WaitFor(() => Instrument.Pump.Valve == 'o' && Instrument.Pump.Plunger == 0 && !Instrument.Pump.Busy, 10000));
                 Thread.Sleep(700);
                 List<Sample> s = trace.Samples;
                 int dispensing = s.FindIndex(x => x.Valve == 'o' && x.PumpBusy);
@@ -310,14 +302,14 @@ namespace BelteVik.Tests
                 double[] at = _unit.GetACSPositon();
                 var sw = Stopwatch.StartNew();
                 _prime.Waste();
-                Assert.True(WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
+                Assert.True(Setup.WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
                 Assert.Equal(1, LTSMC.OutputLevel(0, 6));
 
                 // a job started while another runs is refused, to the caller
                 Exception refused = Reported(_prime.Wash);
                 Assert.Equal("PrimeStatus Error!", refused?.Message);
 
-                Assert.True(WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Stop, 8000));
+                Assert.True(Setup.WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Stop, 8000));
                 Assert.InRange(sw.ElapsedMilliseconds, 4900, 7000);
                 Assert.Equal(0, LTSMC.OutputLevel(0, 6));
                 Assert.Equal(at, _unit.GetACSPositon());  // the stage stays
@@ -364,7 +356,7 @@ namespace BelteVik.Tests
                 LTSMC.SetAnalogInput(0, 1, 0.5);
                 Task<bool> check = Task.Run(() => _prime.IsBlockageDetection());
                 // S13VacummValve (1) and S6VacummValve (3) open for the reading
-                Assert.True(WaitFor(() => LTSMC.OutputLevel(0, 1) == 1 && LTSMC.OutputLevel(0, 3) == 1, 1000));
+                Assert.True(Setup.WaitFor(() => LTSMC.OutputLevel(0, 1) == 1 && LTSMC.OutputLevel(0, 3) == 1, 1000));
                 Assert.False(check.Result);  // blocked
                 Assert.Equal(0, LTSMC.OutputLevel(0, 1));
                 Assert.Equal(0, LTSMC.OutputLevel(0, 3));
@@ -444,8 +436,8 @@ namespace BelteVik.Tests
             fresh.Ready();
             LiquidPos last = fresh._PrimePoss["S6"].Last();
             fresh.Start();
-            Assert.True(WaitFor(() => fresh.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
-            Assert.True(WaitFor(() => fresh.GetPrimeStatus == PrimeStatus.PrimeStatus_Stop, 20000));
+            Assert.True(Setup.WaitFor(() => fresh.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
+            Assert.True(Setup.WaitFor(() => fresh.GetPrimeStatus == PrimeStatus.PrimeStatus_Stop, 20000));
             Assert.Equal(new[] { last.x, last.y, last.z }, _unit.GetACSPositon().Select(v => Math.Round(v, 3)));
             Assert.Equal(50 * StepsPerUl, Instrument.Pump.Plunger);
         }

@@ -16,14 +16,6 @@ namespace BelteVik.Tests
     {
         private static string ScriptFile(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Scripts", name);
 
-        private static bool WaitFor(Func<bool> condition, int ms = 5000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition() && sw.ElapsedMilliseconds < ms)
-                Thread.Sleep(20);
-            return condition();
-        }
-
         [Fact]
         public void ScriptReadsAndMovesASharedDevice()
         {
@@ -66,14 +58,14 @@ namespace BelteVik.Tests
             Task run = Task.Run(() => script.Run());
             try
             {
-                Assert.True(WaitFor(() => ScriptRunMgr.Get().GetStatusStr(runId) == "running"));
+                Assert.True(Setup.WaitFor(() => ScriptRunMgr.Get().GetStatusStr(runId) == "running"));
                 script.RequestPause();
-                Assert.True(WaitFor(() => script.State == ScriptState.Paused));
+                Assert.True(Setup.WaitFor(() => script.State == ScriptState.Paused));
                 script.Resume();
                 Assert.Equal(ScriptState.Running, script.State);
                 // a stop reaches a paused script too
                 script.RequestPause();
-                Assert.True(WaitFor(() => script.State == ScriptState.Paused));
+                Assert.True(Setup.WaitFor(() => script.State == ScriptState.Paused));
                 script.RequestStop();
                 Assert.Same(run, await Task.WhenAny(run, Task.Delay(5000)));
                 await run;

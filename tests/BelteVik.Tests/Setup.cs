@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
 using BelteVik.Instrument.Helper;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +23,15 @@ namespace BelteVik.Tests
                 OmicsDevHelper.Get.PreCreateConfig();
                 _done = true;
             }
+        }
+
+        /// <summary>Polls the condition until it holds or the time is up; returns its last value.</summary>
+        public static bool WaitFor(Func<bool> condition, int ms = 5000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition() && sw.ElapsedMilliseconds < ms)
+                Thread.Sleep(5);
+            return condition();
         }
     }
 }

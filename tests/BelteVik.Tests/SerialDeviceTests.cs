@@ -35,19 +35,22 @@ namespace BelteVik.Tests
         }
     }
 
-    public class MC600Tests : IDisposable
+    /// <summary>
+    /// A driver built as the instrument builds it (a DevProxy of its name), connected to its device
+    /// stand-in on the port its section of the device config names; both are closed after the test.
+    /// </summary>
+    public abstract class ProxyDeviceTest<TDevice> : IDisposable where TDevice : PtyDevice
     {
-        private static readonly LogicAxisNew[] X = { LogicAxisNew.LogicAxis1 };
-        private readonly Mc600 _device = new Mc600(StandIn.Port("MC600"));
-        private readonly DevProxy _proxy;
-        private readonly IAxisMotionNew _axes;
+        protected readonly TDevice _device;
+        protected readonly DevProxy _proxy;
 
-        public MC600Tests()
+        protected ProxyDeviceTest(string section, Func<string, TDevice> device, string name, Type driver, Action<TDevice> prepare = null)
         {
-            _proxy = new DevProxy("MC600", typeof(VMC600Controller));
+            _device = device(StandIn.Port(section));
+            prepare?.Invoke(_device);
+            _proxy = new DevProxy(name, driver);
             _proxy.Init();
             StandIn.Connect(this, _proxy.Connect);
-            _axes = _proxy.Get<IAxisMotionNew>();
         }
 
         public void Dispose()
@@ -60,6 +63,17 @@ namespace BelteVik.Tests
             {
                 _device.Dispose();
             }
+        }
+    }
+
+    public class MC600Tests : ProxyDeviceTest<Mc600>
+    {
+        private static readonly LogicAxisNew[] X = { LogicAxisNew.LogicAxis1 };
+        private readonly IAxisMotionNew _axes;
+
+        public MC600Tests() : base("MC600", p => new Mc600(p), "MC600", typeof(VMC600Controller))
+        {
+            _axes = _proxy.Get<IAxisMotionNew>();
         }
 
         private double PositionX()
@@ -126,30 +140,13 @@ namespace BelteVik.Tests
         }
     }
 
-    public class CNILaserTests : IDisposable
+    public class CNILaserTests : ProxyDeviceTest<CniLaser>
     {
-        private readonly CniLaser _device = new CniLaser(StandIn.Port("CNILASER"));
-        private readonly DevProxy _proxy;
         private readonly ILaser _laser;
 
-        public CNILaserTests()
+        public CNILaserTests() : base("CNILASER", p => new CniLaser(p), "CNILaser", typeof(VCNIForWELDEZOLaser))
         {
-            _proxy = new DevProxy("CNILaser", typeof(VCNIForWELDEZOLaser));
-            _proxy.Init();
-            StandIn.Connect(this, _proxy.Connect);
             _laser = _proxy.Get<ILaser>();
-        }
-
-        public void Dispose()
-        {
-            try
-            {
-                _proxy.DisConnect();
-            }
-            finally
-            {
-                _device.Dispose();
-            }
         }
 
         [Fact]
@@ -194,30 +191,13 @@ namespace BelteVik.Tests
         }
     }
 
-    public class CNIInfraredTests : IDisposable
+    public class CNIInfraredTests : ProxyDeviceTest<CniInfrared>
     {
-        private readonly CniInfrared _device = new CniInfrared(StandIn.Port("CNIINFRARED"));
-        private readonly DevProxy _proxy;
         private readonly ILight _light;
 
-        public CNIInfraredTests()
+        public CNIInfraredTests() : base("CNIINFRARED", p => new CniInfrared(p), "CNIInfrared", typeof(VCNIForWELDEZOInfrared))
         {
-            _proxy = new DevProxy("CNIInfrared", typeof(VCNIForWELDEZOInfrared));
-            _proxy.Init();
-            StandIn.Connect(this, _proxy.Connect);
             _light = _proxy.Get<ILight>();
-        }
-
-        public void Dispose()
-        {
-            try
-            {
-                _proxy.DisConnect();
-            }
-            finally
-            {
-                _device.Dispose();
-            }
         }
 
         [Fact]
@@ -240,30 +220,13 @@ namespace BelteVik.Tests
         }
     }
 
-    public class CubeLEDTests : IDisposable
+    public class CubeLEDTests : ProxyDeviceTest<CubeLed>
     {
-        private readonly CubeLed _device = new CubeLed(StandIn.Port("CUBE"));
-        private readonly DevProxy _proxy;
         private readonly ILED _led;
 
-        public CubeLEDTests()
+        public CubeLEDTests() : base("CUBE", p => new CubeLed(p), "SCLED", typeof(VSugaarCUBELEDFiberoptic))
         {
-            _proxy = new DevProxy("SCLED", typeof(VSugaarCUBELEDFiberoptic));
-            _proxy.Init();
-            StandIn.Connect(this, _proxy.Connect);
             _led = _proxy.Get<ILED>();
-        }
-
-        public void Dispose()
-        {
-            try
-            {
-                _proxy.DisConnect();
-            }
-            finally
-            {
-                _device.Dispose();
-            }
         }
 
         [Fact]
@@ -293,31 +256,13 @@ namespace BelteVik.Tests
         }
     }
 
-    public class XMP6KPumpTests : IDisposable
+    public class XMP6KPumpTests : ProxyDeviceTest<CavroPump>
     {
-        private readonly CavroPump _device = new CavroPump(StandIn.Port("SP"));
-        private readonly DevProxy _proxy;
         private readonly ISyringePump _pump;
 
-        public XMP6KPumpTests()
+        public XMP6KPumpTests() : base("SP", p => new CavroPump(p), "SP", typeof(VCavroXMP6KPump), d => d.Plunger = 1200)
         {
-            _device.Plunger = 1200;
-            _proxy = new DevProxy("SP", typeof(VCavroXMP6KPump));
-            _proxy.Init();
-            StandIn.Connect(this, _proxy.Connect);
             _pump = _proxy.Get<ISyringePump>();
-        }
-
-        public void Dispose()
-        {
-            try
-            {
-                _proxy.DisConnect();
-            }
-            finally
-            {
-                _device.Dispose();
-            }
         }
 
         [Fact]

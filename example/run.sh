@@ -18,4 +18,4 @@ until grep -q '^ready$' serial-devices.log; do
   sleep 0.1
 done
 
-MONO_IOMAP=all LD_PRELOAD="$PWD/libptymodem.so" PYTHONNET_PYDLL=/usr/lib/x86_64-linux-gnu/libpython3.11.so.1.0 mono Example.exe
+MONO_IOMAP=all LD_PRELOAD="$PWD/libptymodem.so" PYTHONNET_PYDLL=libpython3.11.so.1.0 mono Example.exe

@@ -632,6 +632,10 @@ namespace BelteVik.Imager
         /// <summary>断开指定相机设备连接</summary>
         public void DisConnect()
         {
+            grayCameraList.ForEach(p => p.CloseCamera());
+            grayCameraList.Clear();
+            colorcameraList.ForEach(p => p.CloseCamera());
+            colorcameraList.Clear();
         }
 
         /// <summary>采集暗图像
@@ -727,6 +731,8 @@ namespace BelteVik.Imager
         /// <summary>彻底重连</summary>
         public void ReConnect()
         {
+            DisConnect();
+            ConnectAndSetCfg();
         }
         /// <summary>重置</summary>
         public void Reset()
@@ -811,11 +817,14 @@ namespace BelteVik.Imager
         /// <param name="_inf">相机点位信息</param>
         public bool SoftTrigger(CameraTypeEnum camType, ImageInfo _inf=null)
         {
-            // Returns false unless IsCameraSimulated was last read as true. In any other case it
-            // returns true without triggering anything.
+            // Returns false unless IsCameraSimulated was last read as true.
             if (!isSimulateTrigger) return false;
             try
             {
+                if (camType == CameraTypeEnum.CAM_BLACK)
+                    grayCameraList.ForEach(p => p.SoftTrigger(_inf));
+                else if (camType == CameraTypeEnum.CAM_WHITE)
+                    colorcameraList.ForEach(p => p.SoftTrigger(_inf));
             }
             catch (Exception e)
             {

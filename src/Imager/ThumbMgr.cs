@@ -300,11 +300,13 @@ namespace BelteVik.Imager
         {
    
             isDownSample = isDownSmapleImage;//先确定是下采样还是
-            // Tiles still queued from an earlier task are discarded here, before _rdInfo is
-            // replaced.
+            // Tiles still queued or kept from an earlier task are discarded here, before _rdInfo
+            // is replaced.
             ImageQues.Clear();
             SortImageInfo tmpInfo = new SortImageInfo();
             while (_SortImagesQueue.TryDequeue(out tmpInfo)) ;
+            _imagelist = null;
+            _downimagelist = null;
             _rdInfo = readyInfo;
 
             if (!isDownSmapleImage)

@@ -681,11 +681,11 @@ namespace BelteVik.Instrument
             return true;
         }
         /// <summary>
-        /// A thread is started only if none has been created yet.
+        /// A thread is started only if none is running, so a connect after DisConnect polls again.
         /// </summary>
         private void StartDetectThread()
         {
-            if (_DetectThread == null)
+            if (_DetectThread == null || !_DetectThread.IsAlive)
             {
                 _isRunningDetectThread = true;
                 _DetectThread = new Thread(DetectThread);
@@ -775,6 +775,7 @@ namespace BelteVik.Instrument
                 // All seven connections must succeed. On any failure nothing below runs: no proxy
                 // refresh, no priming, no reset and no polling.
                 Connected = isLedConnect && isLaserConnected && isACSConnected && isCamConnected && isMc600Connect && isSpConnect && isComSmcConnect;
+                _DevStatus = Connected ? DeviceStatusEnum.Normal : DeviceStatusEnum.Failed;
                 if (!Connected)
                     return;
 
@@ -794,6 +795,7 @@ namespace BelteVik.Instrument
             {
                 EventAggregator.Instance.Raise<SystemNotifyMsg>(new SystemNotifyMsg("设备连接异常", MsgTag.M_SYSTEM));
                 this.Connected = false;
+                _DevStatus = DeviceStatusEnum.Failed;
                 throw ex;
             }
         }
@@ -802,6 +804,8 @@ namespace BelteVik.Instrument
         {
             try
             {
+                foreach (CNILaserColorChannel color in Enum.GetValues(typeof(CNILaserColorChannel)))
+                    this.CNILaser.Get<ILaser>().CloseLaser(color);
             }
             catch (Exception ex)
             {
@@ -838,6 +842,8 @@ namespace BelteVik.Instrument
         {
             try
             {
+                foreach (CNILaserColorChannel color in Enum.GetValues(typeof(CNILaserColorChannel)))
+                    this.CNILaser.Get<ILaser>().OpenLaser(color);
             }
             catch (Exception ex)
             {

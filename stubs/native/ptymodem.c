@@ -4,6 +4,9 @@
  * TIOCMBIS and TIOCMBIC on it, and Mono's SerialPort.Open fails when it sets RTS/DTR. On a pty
  * slave these four requests are answered here from a per-descriptor set of line bits; every other
  * request and every other descriptor goes to the real ioctl.
+ * The output discard (SerialPort.DiscardOutBuffer, tcflush TCOFLUSH) on a pty slave keeps the
+ * bytes already written, as on Windows, where a completed write has left the port; on a pty they
+ * wait unread for the device and would be dropped.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -13,6 +16,7 @@
 #include <sys/ioctl.h>
 #include <sys/stat.h>
 #include <sys/sysmacros.h>
+#include <termios.h>
 
 #define MAX_FDS 4096
 
@@ -65,4 +69,15 @@ int ioctl(int fd, unsigned long request, ...)
         return 0;
     }
     return real_ioctl(fd, request, arg);
+}
+
+int tcflush(int fd, int queue)
+{
+    static int (*real_tcflush)(int, int);
+
+    if (!real_tcflush)
+        real_tcflush = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
+    if ((queue == TCOFLUSH || queue == TCIOFLUSH) && is_pty_slave(fd))
+        return queue == TCOFLUSH ? 0 : real_tcflush(fd, TCIFLUSH);
+    return real_tcflush(fd, queue);
 }

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BelteVik.Control.Helper.Common;
+using BelteVik.Helper.Common;
+using BelteVik.Helper.Common.Utils;
 using BelteVik.Helper.Config;
 using BelteVik.Helper.Loggers;
 using BelteVik.Instrument.Helper;
@@ -55,6 +58,36 @@ namespace BelteVik.Tests
             Assert.False(IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "NO_SUCH_SECTION", "Key", out string value));
             Assert.Equal("", value);
             Assert.Throws<Exception>(() => IniMgr.Get.GetIntFromConfig("UNKNOWN.CFG", "A", "B", out int _));
+        }
+
+        [Fact]
+        public void SavePathsDiskConfigAndCyclicBufferGiveTheRightResults()
+        {
+            var info = new ImageInfo { ChipNum = "C1", rrowIndex = 2, rcolIndex = 4, Year = 2026, Month = 5, Day = 7, Id = "T1", CycleNum = 3, Type = ImageType.ContinueScan, ExFine = @"Fine\" };
+            Assert.StartsWith(Path.Combine("root", @"Scan\2026\5\7\T1\3", "C1", "Images", "C1_0002_0004_"), CatalogsMgr.GetSavePath("root", info));
+            string jpg = CatalogsMgr.GetJPGSavePath(info);
+            Assert.StartsWith(CatalogsMgr.GetScanSavePath(2026, 5, 7, "T1", 3) + @"\Fine\C1_0002_0004.", jpg);
+            Assert.EndsWith(".jpg", jpg);
+
+            // a config read from disk on every get
+            File.WriteAllText("DISK_TEST.CFG", "[A]\r\nKey=x\r\n");
+            IniMgr.Get.CreateConfig(new IniMgr.Config("DISK_TEST.CFG", @".\", false));
+            Assert.True(IniMgr.Get.GetStringFromConfig("DISK_TEST.CFG", "A", "Key", out string value));
+            Assert.Equal("x", value);
+            Assert.False(IniMgr.Get.GetStringFromConfig("DISK_TEST.CFG", "A", "Missing", out value));
+
+            // a full ring overwrites its oldest item and keeps its count
+            var ring = new CyclicBuffer<ImageEventData>(4, 1);
+            int lowLoads = 0;
+            ring.OnBufferLowLoad += () => lowLoads++;
+            for (byte n = 1; n <= 6; n++)
+                ring.Add(new ImageEventData { imageInfo = new ImageInfo(), data = new[] { n } });
+            Assert.Equal(4, ring.UsedCount);
+            var got = new List<byte>();
+            while (ring.TryGet(out ImageEventData d))
+                got.Add(d.data[0]);
+            Assert.Equal(new byte[] { 3, 4, 5, 6 }, got);
+            Assert.Equal(1, lowLoads);
         }
 
         [Fact]

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using BelteVik.Control.Helper.Common;
 using BelteVik.Control.Interface;
+using BelteVik.Helper.Config;
 using BelteVik.Helper.Common.Utils;
 using BelteVik.Imager;
 using BelteVik.Instrument;
@@ -32,6 +34,8 @@ namespace BelteVik.Tests
                     Monitor.PulseAll(_got);
                 }
             }
+
+            public int Count { get { lock (_got) return _got.Count; } }
 
             /// <summary>Drops what came so far and waits for count new frames.</summary>
             public List<ImageEventData> Next(int count)
@@ -82,12 +86,70 @@ namespace BelteVik.Tests
                 Thread.Sleep(100);
                 frames.Next(0);
                 Thread.Sleep(300);
-                Assert.Empty(frames.Next(0));
+                Assert.Equal(0, frames.Count);
             }
             finally
             {
                 colour.RGBGain = new float[] { 1, 1, 1 };
                 ImagerServer.Get.SetColorCameraConfig(new[] { colour });
+                ImagerServer.Get.DelObserver(frames);
+            }
+        }
+
+        [Fact]
+        public void DisConnectClosesTheCamerasAndReConnectOpensThemAgain()
+        {
+            Frames frames = Observe();
+            ChannelMgr.Get.SwitchChannel(ChannelType.ChannelType_BrightField);
+            try
+            {
+                ImagerServer.Get.StartAcquire(CameraTypeEnum.CAM_WHITE);
+                frames.Next(1);
+                ImagerServer.Get.DisConnect();
+                Thread.Sleep(100);
+                frames.Next(0);
+                Thread.Sleep(300);
+                Assert.Equal(0, frames.Count);
+
+                ImagerServer.Get.ReConnect();
+                frames = Observe();
+                ImagerServer.Get.StartAcquire(CameraTypeEnum.CAM_WHITE);
+                Assert.Equal(8192, frames.Next(2).Last().imageInfo.Width);
+                ImagerServer.Get.StopAcquire(CameraTypeEnum.CAM_WHITE);
+            }
+            finally
+            {
+                ImagerServer.Get.DelObserver(frames);
+            }
+        }
+
+        [Fact]
+        public void SoftTriggerGivesTheGrayCameraAFrameACall()
+        {
+            Frames frames = Observe();
+            ChannelMgr.Get.SwitchChannel(ChannelType.ChannelType_FITC);
+            string cfg = DevHelper.Get.CameraCfgName;
+            IniMgr.Get.SetIntToConfig(cfg, "Camera", "IsHardwareTrigger", 0);
+            try
+            {
+                Assert.True(ImagerServer.Get.IsCameraSimulated);
+                // area mode: the camera gives 10 frames a second of its own
+                Assert.True(ImagerServer.Get.SwitchGrayCamMode(true));
+                ImagerServer.Get.StartAcquire(CameraTypeEnum.CAM_BLACK);
+                frames.Next(1);
+                for (int i = 0; i < 20; i++)
+                {
+                    Assert.True(ImagerServer.Get.SoftTrigger(CameraTypeEnum.CAM_BLACK));
+                    Thread.Sleep(25);
+                }
+                Assert.InRange(frames.Count, 16, 30);
+                ImagerServer.Get.StopAcquire(CameraTypeEnum.CAM_BLACK);
+            }
+            finally
+            {
+                IniMgr.Get.SetIntToConfig(cfg, "Camera", "IsHardwareTrigger", 1);
+                Assert.False(ImagerServer.Get.IsCameraSimulated);
+                ImagerServer.Get.SwitchGrayCamMode();
                 ImagerServer.Get.DelObserver(frames);
             }
         }

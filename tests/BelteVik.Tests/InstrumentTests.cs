@@ -49,6 +49,33 @@ namespace BelteVik.Tests
         }
 
         [Fact]
+        public void ReadoutsFollowStageAndInputsAfterDisConnectAllAndConnectAll()
+        {
+            OmicsDevice unit = Instrument.Unit;
+            OmicsMgr.Get.DisConnectAll();
+            OmicsMgr.Get.ConnectAll();
+            Assert.Equal(DeviceStatusEnum.Normal, OmicsMgr.Get.DeviceStatus(Instrument.UnitId));
+            try
+            {
+                unit.MoveTo(3.5, 7.25, -3.1);
+                Assert.True(Setup.WaitFor(() =>
+                {
+                    unit.GetACSPosition(out double x, out double y, out double z);
+                    return Math.Abs(x - 3.5) + Math.Abs(y - 7.25) + Math.Abs(z + 3.1) < 1e-3;
+                }));
+                LTSMC.SetInputLevel(0, 0, 0);  // WasteSwitch, active low
+                LTSMC.SetAnalogInput(0, 1, 2.5);  // S13VacuumAnalogInput
+                Assert.True(Setup.WaitFor(() => unit.WastgeSwitchState == true && unit.S13VacuumValue == 2.5f));
+            }
+            finally
+            {
+                LTSMC.SetInputLevel(0, 0, 1);
+                LTSMC.SetAnalogInput(0, 1, 0);
+                unit.MoveTo(0, 0, -3.4);
+            }
+        }
+
+        [Fact]
         public void LiquidPinsAreSetAndReadByNameAndReadoutsFollowThem()
         {
             OmicsDevice unit = Instrument.Unit;
@@ -126,11 +153,13 @@ namespace BelteVik.Tests
             OmicsDevice unit = Instrument.Unit;
             string port = Instrument.Led.Link;
             OmicsMgr.Get.ResetAll();
+            OmicsDevice fresh = OmicsMgr.Get.GetOmicsDevice(Instrument.UnitId);
             File.Move(port, port + ".unplugged");  // the LED's port is gone
             try
             {
                 var ex = Assert.Throws<Exception>(() => OmicsMgr.Get.ConnectAll());
                 Assert.Equal("连接出错", ex.Message);
+                Assert.Equal(DeviceStatusEnum.Failed, fresh.DeviceStatus);
                 Assert.Null(OmicsMgr.Get.GetDevice(Instrument.UnitId));
                 Assert.False(OmicsMgr.Get.IsConnected(Instrument.UnitId));
                 Assert.Throws<Exception>(() => OmicsMgr.Get.DeviceStatus(Instrument.UnitId));

@@ -135,6 +135,19 @@ namespace BelteVik.Tests
         }
 
         [Fact]
+        public void GetterAfterCameraDirectionChangeReadsItsOwnReply()
+        {
+            WithLt((lt, board) =>
+            {
+                lt.Get<VLTBoard>().ChangeCameraDirection(1, 0, 1, 0);
+                var ill = lt.Get<IIllumination>();
+                ill.SetDelayTrigger(3.5);
+                ill.GetDelayTrigger(out double? delay);
+                Assert.Equal(3.5, delay);
+            });
+        }
+
+        [Fact]
         public void DebounceIsSetAndReadBackFromVersion4Boards()
         {
             WithLt((lt, board) =>

@@ -163,5 +163,21 @@ namespace BelteVik.Tests
                 dev.SetGreenLaserPower(power[1]);
             }
         }
+
+        [Fact]
+        public void EnableAndDisableLaserSwitchEveryColour()
+        {
+            OmicsDevice unit = Instrument.Unit;
+            try
+            {
+                unit.EnableLaser();
+                Assert.Equal(new[] { true, true, true }, Instrument.Laser.On);
+            }
+            finally
+            {
+                unit.DisableLaser();
+            }
+            Assert.Equal(new[] { false, false, false }, Instrument.Laser.On);
+        }
     }
 }

@@ -135,7 +135,7 @@ namespace BelteVik.Tests
         }
 
         [Fact]
-        public void StopScanEndsARunningScan()
+        public void StopScanEndsARunningScanAndTheNextScanThumbsItsOwnBlocks()
         {
             OmicsDevice unit = FitcUnit();
             unit.ReadyTask(Ready(6, 1));
@@ -146,6 +146,14 @@ namespace BelteVik.Tests
             Assert.False(scan.Result);
             Assert.Equal(100f, OmicsProgressHelper.Get.CurProgress);
             Assert.InRange(Images(task).Length, 1, 5);
+
+            // a larger scan after the stopped one: all its blocks and its own thumbnail
+            unit.ReadyTask(Ready(3, 3));
+            task = Task(3, 1, ScanTypeEnum.ContinueScan);
+            Assert.True(unit.StartScanAsync(task).Result);
+            Assert.Equal(9, Images(task).Count(f => !f.Contains(".thumb")));
+            Load(task, Images(task).Single(f => f.Contains(".thumb")), out int tw, out int th);
+            Assert.Equal((4064 * 3, 128 * 3), (tw, th));
         }
 
         [Fact]

@@ -108,6 +108,19 @@ namespace BelteVik.Tests
         }
 
         [Fact]
+        public void TwoAxisMoveToExReachesBothTargetsEveryTime()
+        {
+            var xy = new[] { LogicAxisNew.LogicAxis1, LogicAxisNew.LogicAxis2 };
+            _axes.SetSpeed(xy, new[] { 10f, 5f });  // the axes come to rest one after the other
+            for (int i = 0; i < 10; i++)
+            {
+                double target = 1 + i % 2;
+                _axes.MoveToEx(xy, target, MCMoveDirection.MCMoveDirection_Postive);
+                Assert.Equal((target, target), (Math.Round(_device.Axes["X"].Position, 3), Math.Round(_device.Axes["Y"].Position, 3)));
+            }
+        }
+
+        [Fact]
         public void HomeBringsTheAxisBackToZero()
         {
             _axes.MoveTo(new[] { LogicAxisNew.LogicAxis4 }, 2, MCMoveDirection.MCMoveDirection_Postive);

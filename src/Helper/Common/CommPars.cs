@@ -254,7 +254,8 @@ namespace BelteVik.Helper.Common
         #region extend
         /// <summary>
         /// SingleSnap gives rootDir\Scan\year\month\day\fileName, with month and day not
-        /// zero-padded. Types not handled here return "".
+        /// zero-padded; ContinueScan gives the scan folder (GetScanSavePath), ExFine, fileName.
+        /// Types not handled here return "".
         /// </summary>
         static private string GetPath(string rootDir, string fileName, BelteVik.Helper.Common.Utils.ImageInfo info)
         {
@@ -263,7 +264,7 @@ namespace BelteVik.Helper.Common
                 case BelteVik.Helper.Common.Utils.ImageType.ContinueScan:
                     {
                         string dirPath = GetScanSavePath(info.Year, info.Month, info.Day, info.Id, info.CycleNum);
-                        string finalPath = Str.SafeFmt(@"dir\{7}{8}", info.ExFine, fileName);
+                        string finalPath = Str.SafeFmt(@"{0}\{1}{2}", dirPath, info.ExFine, fileName);
                         return finalPath;
                     }
                 case BelteVik.Helper.Common.Utils.ImageType.SingelSnap:
@@ -367,7 +368,7 @@ namespace BelteVik.Helper.Common
 
         private static string GetSavePath(int year, int month, int day, string taskID, string cycleNum)
         {
-            return Str.SafeFmt("{0}\\{1}\\{2}\\{3}\\{4}\\{5}", year, month, day, taskID, cycleNum);
+            return Str.SafeFmt("{0}\\{1}\\{2}\\{3}\\{4}\\{5}", "Scan", year, month, day, taskID, cycleNum);
         }
 
         public static string GetScanSavePath(int year, int month, int day, string taskID, int cycleNum)

@@ -350,7 +350,8 @@ namespace BelteVik.Helper.Config
 			}
 
 			/// <summary>
-			/// value is "" when the section or key is missing, because that is the default passed.
+			/// value is "" when the section or key is missing, because that is the default passed,
+			/// and then, as for an empty value, it returns false.
 			/// </summary>
 			public bool GetStringFromConfig(string catlog, string key, out string value)
 			{
@@ -359,7 +360,7 @@ namespace BelteVik.Helper.Config
 				long ret = IniMgr.GetPrivateProfileString(catlog, key, "", RetVal, 1024, _cfg.cfgFileFullPath);
 
 				value = RetVal.ToString();
-				return false;
+				return ret > 0;
 			}
 			/// <summary>
 			/// WritePrivateProfileString creates a missing section or key, so unlike the memory

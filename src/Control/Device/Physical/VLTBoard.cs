@@ -1422,6 +1422,8 @@ namespace BelteVik.Control.Device.Physical
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode, content);
             _Logger.Log()(LogSeverityEnum.Debug, "Call ChangeCameraDirection cam1Direction={0},cam2Direction={1},cam3Direction={2},cam4Direction={3}", cam1Direction, cam2Direction, cam3Direction, cam4Direction);
             base.SendMsg(msg, null, ReceiveTriggerCountHandle);
+            // Its reply sets the shared event, so it is waited for here and not taken by a later getter.
+            ctrGetTriggerCountEvent.WaitOne(defaultGetCommandTimeout_ms + 10);
         }
 
 

@@ -76,13 +76,16 @@ namespace BelteVik.Helper.Common.Utils
             lock (_bufferLock)
             {
                 // When the write position reaches an unread slot, the oldest unread item is
-                // overwritten. The event fires before the copy.
+                // overwritten and no longer counted, and reading goes on from the next one. The
+                // event fires before the copy.
                 if (_usedFlags[_writePos])
                 {
                     if (OnBufferOverwrite != null)
                     {
                         OnBufferOverwrite();
                     }
+                    _usedCount--;
+                    NextPos(ref _readPos);
                 }
                 data.CopyTo(_buffer[_writePos]);
                 _usedFlags[_writePos] = true;

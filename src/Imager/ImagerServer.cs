@@ -794,22 +794,7 @@ namespace BelteVik.Imager
             {
                 imageMgrInstance.Dispose();
             }
-            if (grayCameraList.Count > 0)
-            {
-                foreach (ICamera cam in grayCameraList)
-                {
-                    cam.CloseCamera();
-                }
-            }
-            grayCameraList.Clear();
-            if (colorcameraList.Count > 0)
-            {
-                foreach (ICamera cam in colorcameraList)
-                {
-                    cam.CloseCamera();
-                }
-            }
-            colorcameraList.Clear();
+            DisConnect();
         }
 
         /// <summary>软触发相机</summary>

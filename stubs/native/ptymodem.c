@@ -77,7 +77,11 @@ int tcflush(int fd, int queue)
 
     if (!real_tcflush)
         real_tcflush = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
-    if ((queue == TCOFLUSH || queue == TCIOFLUSH) && is_pty_slave(fd))
-        return queue == TCOFLUSH ? 0 : real_tcflush(fd, TCIFLUSH);
+    if (is_pty_slave(fd)) {
+        if (queue == TCOFLUSH)
+            return 0;
+        if (queue == TCIOFLUSH)
+            queue = TCIFLUSH;
+    }
     return real_tcflush(fd, queue);
 }

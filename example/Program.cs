@@ -19,7 +19,7 @@ namespace BelteVik.Example
     /// The host's part: registers the shipped configs, hands in the camera formats and the chip
     /// size, brings the units up, switches to the FITC channel and runs a small scan.
     /// </summary>
-    internal static class Program
+    public static class Program
     {
         private static int Main()
         {
@@ -97,8 +97,8 @@ namespace BelteVik.Example
             return ok ? 0 : 1;
         }
 
-        /// <summary>The host's image format of each camera of CAMERA.CFG.</summary>
-        private static List<CameraCfgModel> ReadCameraCfgs()
+        /// <summary>The host's image format of each camera of CAMERA.CFG (the tests hand in the same).</summary>
+        public static List<CameraCfgModel> ReadCameraCfgs()
         {
             string cam = DevHelper.Get.CameraCfgName;
             return CAMHelper.Get.EnumDevice().Values.Select(c =>

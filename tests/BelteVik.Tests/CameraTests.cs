@@ -27,7 +27,7 @@ namespace BelteVik.Tests
         public CameraTests()
         {
             Setup.Configs();
-            ConfigProxy.ReadCameraCfgs = Instrument.ReadCameraCfgs;
+            ConfigProxy.ReadCameraCfgs = Example.Program.ReadCameraCfgs;
         }
 
         /// <summary>The setting of the first camera of a type, filled as ImagerServer.GetConfigSettings fills it.</summary>

@@ -57,7 +57,7 @@ namespace BelteVik.Tests
             lock (_lock)
             {
                 Setup.Configs();
-                ConfigProxy.ReadCameraCfgs = ReadCameraCfgs;
+                ConfigProxy.ReadCameraCfgs = Example.Program.ReadCameraCfgs;
                 GlobalStatusMgr.Get.GlobalChipSizeType = ChipSizeType.ChipSizeType_S13;
                 Start("MC600", port => new Mc600(port));
                 Start("CNILASER", port => new CniLaser(port));
@@ -97,20 +97,6 @@ namespace BelteVik.Tests
         {
             IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, section, "PortName", out string port);
             return port;
-        }
-
-        /// <summary>The host's image format of each camera of CAMERA.CFG, as the example hands it in.</summary>
-        public static List<CameraCfgModel> ReadCameraCfgs()
-        {
-            string cam = DevHelper.Get.CameraCfgName;
-            return CAMHelper.Get.EnumDevice().Values.Select(c =>
-            {
-                IniMgr.Get.GetIntFromConfig(cam, c.cfgTag, "XResolution", out int x);
-                IniMgr.Get.GetIntFromConfig(cam, c.cfgTag, "YResolution", out int y);
-                IniMgr.Get.GetIntFromConfig(cam, c.cfgTag, "XOffset", out int xOffset);
-                IniMgr.Get.GetIntFromConfig(cam, c.cfgTag, "ExposureTime", out int exposure);
-                return new CameraCfgModel { Name = c.CamType, XResolution = x, YResolution = y, XOffset = xOffset, ExposureTime = exposure };
-            }).ToList();
         }
     }
 

@@ -131,18 +131,11 @@ namespace BelteVik.Tests
                 ill.SetDelayTrigger(0.75);
                 ill.GetDelayTrigger(out double? delay);
                 Assert.Equal(0.75, delay);
-            });
-        }
 
-        [Fact]
-        public void GetterAfterCameraDirectionChangeReadsItsOwnReply()
-        {
-            WithLt((lt, board) =>
-            {
+                // the direction change's own reply is not taken by the next getter
                 lt.Get<VLTBoard>().ChangeCameraDirection(1, 0, 1, 0);
-                var ill = lt.Get<IIllumination>();
                 ill.SetDelayTrigger(3.5);
-                ill.GetDelayTrigger(out double? delay);
+                ill.GetDelayTrigger(out delay);
                 Assert.Equal(3.5, delay);
             });
         }

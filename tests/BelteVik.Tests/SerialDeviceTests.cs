@@ -110,12 +110,14 @@ namespace BelteVik.Tests
         [Fact]
         public void TwoAxisMoveToExReachesBothTargetsEveryTime()
         {
+            // Same start, same speed: the axes come to rest in the same instant; the longer moves
+            // take over half a second.
             var xy = new[] { LogicAxisNew.LogicAxis1, LogicAxisNew.LogicAxis2 };
-            _axes.SetSpeed(xy, new[] { 10f, 5f });  // the axes come to rest one after the other
             for (int i = 0; i < 10; i++)
             {
-                double target = 1 + i % 2;
-                _axes.MoveToEx(xy, target, MCMoveDirection.MCMoveDirection_Postive);
+                double target = Math.Round((i % 2 == 0 ? 1 : -1) * (1 + i * 0.35), 2);
+                var dir = target > 0 ? MCMoveDirection.MCMoveDirection_Postive : MCMoveDirection.MCMoveDirection_Negative;
+                _axes.MoveToEx(xy, Math.Abs(target), dir, 3000);
                 Assert.Equal((target, target), (Math.Round(_device.Axes["X"].Position, 3), Math.Round(_device.Axes["Y"].Position, 3)));
             }
         }

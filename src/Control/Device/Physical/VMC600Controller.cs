@@ -1475,9 +1475,9 @@ namespace BelteVik.Control.Device.Physical
                 bool isExcept = false;
                 DateTime stTime = DateTime.UtcNow;
                 // The reader task starts before any command is written so that an early "X OK,n"
-                // completion line is not lost. It polls in 499 ms slices and ends on the first
-                // failing frame, when every sent axis has reported, or once the timeout has
-                // elapsed.
+                // completion line is not lost. It polls in 499 ms slices, keeping the input that
+                // arrives between its polls, and ends on the first failing frame, when every sent
+                // axis has reported, or once the timeout has elapsed.
                 var sendTask = Task.Run(() =>
                 {
                     while (true)
@@ -1485,7 +1485,7 @@ namespace BelteVik.Control.Device.Physical
                         string resp = "";
                         try
                         {
-                            resp = serialConn.ReadLineOnly(499);
+                            resp = serialConn.ReadLineOnly(499, true);
                         }
                         catch { }
                         // Read timeouts are swallowed and leave resp empty, so empty and short

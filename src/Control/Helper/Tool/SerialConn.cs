@@ -686,17 +686,21 @@ namespace BelteVik.Control.Helper.Tool
         }
         /// <summary>
         /// Discards any pending input before reading, so only a line that arrives after the call is
-        /// returned. Errors are logged and rethrown.
+        /// returned; with keepPending the pending input is kept and read first. Errors are logged
+        /// and rethrown.
         /// </summary>
-        public string ReadLineOnly(int timeOut)
+        public string ReadLineOnly(int timeOut, bool keepPending = false)
         {
             string result = "";
             try
             {
                 lock (_InstanceLockObj)
                 {
-                    _SerialPort.DiscardInBuffer();
-                    _SerialPort.DiscardOutBuffer();
+                    if (!keepPending)
+                    {
+                        _SerialPort.DiscardInBuffer();
+                        _SerialPort.DiscardOutBuffer();
+                    }
                     _SerialPort.ReadTimeout = timeOut;
                     result = _SerialPort.ReadLine();
                 }

@@ -8,6 +8,7 @@ using BelteVik.Helper.Common.Utils;
 using BelteVik.Helper.Config;
 using BelteVik.Helper.Loggers;
 using BelteVik.Instrument.Helper;
+using DataModels;
 using Xunit;
 
 namespace BelteVik.Tests
@@ -76,18 +77,69 @@ namespace BelteVik.Tests
             Assert.Equal("x", value);
             Assert.False(IniMgr.Get.GetStringFromConfig("DISK_TEST.CFG", "A", "Missing", out value));
 
-            // a full ring overwrites its oldest item and keeps its count
+            // a full ring overwrites its oldest item and keeps its count; frames keep their camera type
             var ring = new CyclicBuffer<ImageEventData>(4, 1);
             int lowLoads = 0;
             ring.OnBufferLowLoad += () => lowLoads++;
             for (byte n = 1; n <= 6; n++)
-                ring.Add(new ImageEventData { imageInfo = new ImageInfo(), data = new[] { n } });
+                ring.Add(new ImageEventData { imageInfo = new ImageInfo { cameraType = CameraTypeEnum.CAM_WHITE }, data = new[] { n } });
             Assert.Equal(4, ring.UsedCount);
             var got = new List<byte>();
             while (ring.TryGet(out ImageEventData d))
+            {
                 got.Add(d.data[0]);
+                Assert.Equal(CameraTypeEnum.CAM_WHITE, d.imageInfo.cameraType);
+            }
             Assert.Equal(new byte[] { 3, 4, 5, 6 }, got);
             Assert.Equal(1, lowLoads);
+        }
+
+        [Fact]
+        public void TifFilesReadBackTheirPixelsAndTags()
+        {
+            // an 8-bit image saved twice through the byte overload, its bit depths set before each save
+            var tif = new TifFile();
+            byte[] bytes = { 1, 2, 3, 4, 5, 6 };
+            for (int n = 0; n < 2; n++)
+            {
+                tif.SetImageBitDepth(8);
+                tif.SetBitDepth(8);
+                Assert.True(tif.SaveFile(ref bytes, 2, 3, "Tif8.tif"));
+            }
+            ushort[] pixels = new ushort[0];
+            Assert.True(new TifFile().LoadFile(ref pixels, "Tif8.tif", out int width, out int height));
+            Assert.Equal(new ushort[] { 1, 2, 3, 4, 5, 6 }, pixels);
+
+            // hand-made little- and big-endian files: 2 x 2 16-bit pixels at 8 in two strips given as
+            // SHORT pairs, the directory at 16, one-valued SSHORT, SLONG and (little-endian) BYTE tags
+            foreach (bool bigEndian in new[] { false, true })
+            {
+                var tags = new List<int[]> { new[] { 256, 3, 2 }, new[] { 257, 3, 2 }, new[] { 258, 3, 16 }, new[] { 273, 3, 8, 12 }, new[] { 279, 3, 4, 4 }, new[] { 64005, 8, -7 }, new[] { 64004, 9, 9 } };
+                if (!bigEndian)
+                    tags.Add(new[] { 64003, 1, 5 });
+                var file = new MemoryStream();
+                Action<long, int> put = (v, n) => { for (int i = 0; i < n; i++) file.WriteByte((byte)(v >> 8 * (bigEndian ? n - 1 - i : i))); };
+                put(bigEndian ? 0x4D4D : 0x4949, 2); put(42, 2); put(16, 4);
+                foreach (int p in new[] { 1, 2, 3, 4 })
+                    put(p, 2);
+                put(tags.Count, 2);
+                foreach (int[] t in tags)
+                {
+                    int size = t[1] == 1 ? 1 : t[1] == 9 ? 4 : 2;
+                    put(t[0], 2); put(t[1], 2); put(t.Length - 2, 4);
+                    for (int i = 2; i < t.Length; i++)
+                        put(t[i], size);
+                    put(0, 4 - size * (t.Length - 2));
+                }
+                put(0, 4);
+                File.WriteAllBytes("Hand.tif", file.ToArray());
+                Assert.True(new TifFile().LoadFile(ref pixels, "Hand.tif", out width, out height, out var values), bigEndian ? "big-endian" : "little-endian");
+                Assert.Equal(new ushort[] { 1, 2, 3, 4 }, pixels);
+                Assert.Equal(-7, values[Tif.TagNum.Row]);
+                Assert.Equal(9, values[Tif.TagNum.Column]);
+                if (!bigEndian)
+                    Assert.Equal(5, values[Tif.TagNum.Lane]);
+            }
         }
 
         [Fact]

@@ -420,9 +420,9 @@ namespace BelteVik.Helper.Common
       for (int strip = 0; strip < stripOffsets.Length; ++strip)
       {
         TiffBinReader.BaseStream.Seek(stripOffsets[strip], SeekOrigin.Begin);
-        // Each pixel is read as a UInt16, so the byte count is halved. An odd trailing byte is
-        // ignored.
-        for (int i = 0; i < stripByteCounts[strip] / 2; ++i)
+        // Each pixel is read as a UInt16, so the byte count is halved, or as one byte when the
+        // file holds 8 bits per sample. An odd trailing byte of a 16-bit strip is ignored.
+        for (int i = 0; i < stripByteCounts[strip] / (BitDepth > 8 ? 2 : 1); ++i)
         {
           // This guards _imgData against strips that together hold more pixels than Width *
           // Height.
@@ -522,7 +522,7 @@ namespace BelteVik.Helper.Common
 
     protected virtual void readPixel(int i)
     {
-      _imgData[i] = TiffBinReader.ReadUInt16();
+      _imgData[i] = (BitDepth > 8) ? TiffBinReader.ReadUInt16() : TiffBinReader.ReadByte();
     }
 
     //==================================================================================
@@ -795,6 +795,13 @@ namespace BelteVik.Helper.Common
 
       public int ValueAsInt()
       {
+        // BYTE, SSHORT and SLONG are taken from the value field at their own size and sign.
+        switch (Type)
+        {
+          case TagType.BYTE_u8   : return (byte)_valueAsUInt32;
+          case TagType.SSHORT_s16: return (short)_valueAsUInt32;
+          case TagType.SLONG_s32 : return (int)_valueAsUInt32;
+        }
         uint v = ValueAsUInt32();
         return (int)v;
       }
@@ -827,9 +834,10 @@ namespace BelteVik.Helper.Common
         uint[] values = new uint[numValues];
 
         // Values of 4 bytes or fewer live in the entry's own value field instead of at an offset.
-        if (ValueSizeBytes <= 4) // 1 x SHORT_u16 or 1 x LONG_u32
+        if (ValueSizeBytes <= 4) // 1 x SHORT_u16, 2 x SHORT_u16 (low half first) or 1 x LONG_u32
         {
           values[0] = _valueAsUInt32;
+          if (Type == TagType.SHORT_u16 && _count == 2) { values[0] &= 0xffff; values[1] = _valueAsUInt32 >> 16; }
         }
 
         else
@@ -1024,6 +1032,14 @@ namespace BelteVik.Helper.Common
 
         _tag = (TagNum)_tagNum;
         _type = (TagType)_tagType;
+        // In a big-endian file inline 16-bit values fill the value field from its first byte, so
+        // the 32-bit read puts the first one in the high half; swapping the halves gives the
+        // little-endian layout that the value getters read.
+        if (tifReader.isBigEndian && (_type == TagType.SHORT_u16 || _type == TagType.SSHORT_s16) && _count <= 2)
+        {
+          uint v = (uint)_valueOrOffset;
+          _valueOrOffset = (v >> 16) | (v << 16);
+        }
       }
 
       public void Write(BinaryWriter tifWriter)

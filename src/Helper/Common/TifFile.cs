@@ -5,7 +5,7 @@ namespace BelteVik.Helper.Common
 {
     /// <summary>
     /// Wraps a single Tif instance. Tag setters act on that instance, and every save replaces it
-    /// with null once it finishes.
+    /// with null once it finishes; the next tag setter or getter then starts a new one.
     /// </summary>
     public class TifFile
     {
@@ -14,7 +14,7 @@ namespace BelteVik.Helper.Common
 
         protected virtual Tif Tif
         {
-            get { return _tif; }
+            get { if (_tif == null) _tif = new Tif(); return _tif; }
         }
 
         public TifFile()
@@ -186,7 +186,7 @@ namespace BelteVik.Helper.Common
             {
                 System.IO.Stream stream = new System.IO.FileStream(pathname, System.IO.FileMode.Create);
                 // Reuses the Tif holding tags set through the SetTagValueAs methods. After an
-                // earlier save it is null, so a new Tif without those tags is created.
+                // earlier save with no tag set since it is null, so a new Tif without tags is created.
                 if (_tif == null)
                     _tif = new Tif();
 

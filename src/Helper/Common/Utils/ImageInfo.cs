@@ -61,6 +61,7 @@ namespace BelteVik.Helper.Common.Utils
                 Height = this.Height,
                 ChipNum = this.ChipNum,
                 Type = this.Type,
+                cameraType = this.cameraType,
                 CameraName = this.CameraName,
                 CameraBitsPerPixel = this.CameraBitsPerPixel,
                 ExposureTime = this.ExposureTime,

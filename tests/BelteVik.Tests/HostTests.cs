@@ -91,6 +91,19 @@ namespace BelteVik.Tests
         }
 
         [Fact]
+        public void ConfigFileHeldOpenByAReaderIsHashed()
+        {
+            Directory.CreateDirectory("HashTest");
+            File.WriteAllText(Path.Combine("HashTest", "A.CFG"), "[A]\r\nKey=x\r\n");
+            string md5 = EncryptionUtils.GenerateStringMD5("[A]\r\nKey=x\r\n");
+            using (new FileStream(Path.Combine("HashTest", "A.CFG"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal(md5, EncryptionUtils.GenerateFileMD5(Path.Combine("HashTest", "A.CFG")));
+                Assert.Equal(md5, EncryptionUtils.GenerateFileMD5("HashTest", "*.CFG")["A.CFG"]);
+            }
+        }
+
+        [Fact]
         public void LoggerWritesItsLineIntoTheLogFile()
         {
             string marker = "host-test-" + Guid.NewGuid();

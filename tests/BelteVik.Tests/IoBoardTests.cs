@@ -78,6 +78,11 @@ namespace BelteVik.Tests
                 Assert.True(dio.GetPinInput(6)); // driven to its safe state
                 dio.SetPinOutput(6, false);
                 Assert.False(dio.GetPinInput(6));
+                var pins = new DIOMgr();  // an inverted (commuted) pin is off at its high level
+                pins.AddDevice("GPIO", dio);
+                pins.AddDevPin("GPIO", "Light", 6, true);
+                pins.SetAllOutputPinSafe();
+                Assert.True(dio.GetPinInput(6));
                 Assert.Throws<Exception>(() => dio.SetPinOutput(3, true)); // pin 3 is an input
 
                 SusiStubSetInput(2, 1);

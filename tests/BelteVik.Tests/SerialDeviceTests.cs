@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using BelteVik.Control.Device;
 using BelteVik.Control.Device.Physical;
 using BelteVik.Control.Helper.Common;
+using BelteVik.Control.Helper.Tool;
 using BelteVik.Control.Interface;
 using BelteVik.Helper.Config;
 using BelteVik.Stubs.Devices;
@@ -495,6 +497,32 @@ namespace BelteVik.Tests
             ex = Assert.Throws<Exception>(() => _valve.GotoPosition(0)); // the valve has no port 0
             Assert.Equal("-E:[66]-Get Position Failed ErrorCode=66-valve positioning error.", ex.Message);
             Assert.Equal(1, _device.Position);
+        }
+    }
+
+    /// <summary>SerialConn itself, on the valve stand-in's line (commands and replies end in CR).</summary>
+    public class SerialConnTests : IDisposable
+    {
+        private readonly IdexValve _device = new IdexValve(StandIn.Port("SV"));
+
+        public void Dispose()
+        {
+            SerialConn.GetSerialConn(_device.Link).Close();
+            _device.Dispose();
+        }
+
+        [Fact]
+        public void ReadRetriesAndReopeningAfterDispose()
+        {
+            var conn = SerialConn.GetSerialConn(_device.Link);
+            // the first try times out while the valve is off, a retry gets the answer
+            _device.PoweredOn = false;
+            Task.Delay(150).ContinueWith(t => _device.PoweredOn = true);
+            Assert.Equal(IdexValve.Firmware, conn.WriteAndReadLineResp("R\r", 300, 2, false)?[0]);
+
+            // a disposed instance leaves the shared dictionary, so the name opens again
+            conn.Dispose();
+            Assert.Equal(IdexValve.Firmware, SerialConn.GetSerialConn(_device.Link).WriteAndReadLine("R\r", 1000, 0));
         }
     }
 }

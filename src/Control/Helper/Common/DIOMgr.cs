@@ -150,7 +150,7 @@ namespace BelteVik.Control.Helper.Common
             }
         }
         /// <summary>
-        /// 将输出全部设为低
+        /// 将输出全部设为关（CommutePin 的引脚设为高）
         /// </summary>
         public void SetAllOutputPinSafe()
         {
@@ -158,7 +158,7 @@ namespace BelteVik.Control.Helper.Common
             {
                 foreach (var one in _OutputPins)
                 {
-                    one.Value.InterfaceDIO?.SetPinOutput(one.Value.Pin, false);
+                    one.Value.InterfaceDIO?.SetPinOutput(one.Value.Pin, one.Value.CommutePin);
                     if (one.Value.InterfaceDIO != null)
                     {
                         DigitalOutEventArgs args = new DigitalOutEventArgs();

@@ -117,7 +117,7 @@ namespace BelteVik.Control.Helper.Common
                                 string strMd5 = string.Empty;
                                 try
                                 {
-                                    using (FileStream fs = new FileStream(one.FullName,FileMode.Open))
+                                    using (FileStream fs = new FileStream(one.FullName,FileMode.Open,FileAccess.Read))
                                     {
                                         MD5byte = md5CSP.ComputeHash(fs);
                                     }
@@ -164,7 +164,7 @@ namespace BelteVik.Control.Helper.Common
                 {
                     try
                     {
-                        using (FileStream fs = new FileStream(fullFileName, FileMode.Open))
+                        using (FileStream fs = new FileStream(fullFileName, FileMode.Open, FileAccess.Read))
                         {
                             MD5byte = md5CSP.ComputeHash(fs);
                         }

@@ -22,9 +22,8 @@ namespace BelteVik.Control.Helper.Tool
         /// </summary>
         public static void WriteCSV(string filePathName, bool append, List<string[]> ls)
         {
-            // Writes in the system default code page, but ReadCSV reads with the reader's default
-            // detection, so non-ASCII text may not round-trip.
-            System.IO.StreamWriter sw = new System.IO.StreamWriter(filePathName, append, Encoding.Default);
+            // Writes UTF-8, which ReadCSV reads back.
+            System.IO.StreamWriter sw = new System.IO.StreamWriter(filePathName, append, Encoding.UTF8);
             foreach (string[] arr in ls)
             {
                 sw.WriteLine(string.Join(",", arr));

@@ -20,10 +20,12 @@ namespace BelteVik.Control.Helper.Tool
             {
                 if (disposing)
                 {
-                    // The port is only closed and released when it is open; a closed port keeps
-                    // its reference.
+                    // The instance leaves the shared dictionary, so the next GetSerialConn for this
+                    // name creates a new one. The port is only closed and released when it is open;
+                    // a closed port keeps its reference.
                     if (_SerialPort != null)
                     {
+                        _PortDict.Remove(_SerialPort.PortName);
                         if (_SerialPort.IsOpen)
                         {
                             _SerialPort.Close();
@@ -218,21 +220,23 @@ namespace BelteVik.Control.Helper.Tool
         }
 
         /// <summary>
-        /// Clears both buffers and the callback so the port accepts the next command.
+        /// Clears both buffers, the gathered reply and the callback so the port accepts the next
+        /// command.
         /// </summary>
         public void Reset()
         {
             _SerialPort.DiscardInBuffer();
             _SerialPort.DiscardOutBuffer();
+            _CurrentReply.Clear();
             this.CallbackDataReplyDelegate = null;
             this.IsBusy = false;
 
         }
 
         /// <summary>
-        /// Tries every port at each of the listed baud rates. Each try goes through GetSerialConn,
-        /// which opens the port the first time, and after that, later rates for the same port reuse
-        /// the instance opened at the first rate.
+        /// Tries every port at each of the listed baud rates. Each try closes the port's shared
+        /// instance (the one left by the previous rate's probe), so dev.Detect opens the port anew
+        /// at this rate with its own settings.
         /// </summary>
         public static bool AutoDetect(BelteVik.Control.Interface.IDetectable dev, out string portname, out int baudrate)
         {
@@ -246,6 +250,7 @@ namespace BelteVik.Control.Helper.Tool
                 {
                     SerialPort serial = new SerialPort(port, baud, Parity.None, 8, StopBits.One);
                     SerialConn sc = SerialConn.GetSerialConn(serial);
+                    sc.Close();
                     if (dev.Detect(port, baud))
                     {
                         portname = port;
@@ -645,7 +650,7 @@ namespace BelteVik.Control.Helper.Tool
                         _SerialPort.ReadTimeout = timeOut;
                         _SerialPort.WriteTimeout = timeOut;
                         _SerialPort.Write(contentIn);
-                        result[0] = _SerialPort.ReadLine();
+                        result = new string[2] { _SerialPort.ReadLine(), null };
                         if (isWaitResp)
                         {
                             System.Threading.Thread.Sleep(minRetDelayms);
@@ -785,8 +790,7 @@ namespace BelteVik.Control.Helper.Tool
             {
                 // read the data. dump to to current and check if we are done.
                 var strMsg = _SerialPort.ReadExisting();
-                // _CurrentReply is never cleared in this code, so its length keeps growing across
-                // replies.
+                // _CurrentReply gathers the chunks of one reply; Reset clears it.
                 _CurrentReply.Append(strMsg);
                 var theCurrentDT = DateTime.UtcNow;
                 // An unrecognized input might not end with the expected newline,
@@ -797,8 +801,7 @@ namespace BelteVik.Control.Helper.Tool
                     // we're done...
                     if (this.CallbackDataReplyDelegate != null)
                     {
-                        // The callback gets only the last chunk read, not the accumulated reply.
-                        this.CallbackDataReplyDelegate(strMsg);
+                        this.CallbackDataReplyDelegate(_CurrentReply.ToString());
                     }
 
                     this.Reset();
@@ -836,7 +839,7 @@ namespace BelteVik.Control.Helper.Tool
         private static readonly object _StaticLockObj = new object();
         #region Class variables
         /// <summary>
-        /// Public and keyed by the exact port name. Close removes entries without taking
+        /// Public and keyed by the exact port name. Close and Dispose remove entries without taking
         /// _StaticLockObj.
         /// </summary>
         public static Dictionary<string, SerialConn> _PortDict = new Dictionary<string, SerialConn>();

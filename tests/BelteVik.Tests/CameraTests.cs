@@ -179,6 +179,43 @@ namespace BelteVik.Tests
         }
 
         [Fact]
+        public void GrayCameraLoadsItsUserSetAndGrabsInAreaMode()
+        {
+            CameraSetting area = GrayMode(true);
+            area.userSet = UserSet.UserSet2;
+            DevProxy proxy = OpenGray(area);
+            try
+            {
+                Assert.True(proxy.Connect());
+                var grabber = proxy.Get<VCoaxlinkGrabber>();
+                Assert.Equal("UserSet2", grabber.Grabber.getStringRemoteModule("UserSetSelector"));
+                // the configured milliseconds reach the camera in microseconds
+                Assert.Equal(area.exposureTime * 1000f, grabber.GetExposureTime());
+
+                // a listener may keep the frames it is handed
+                var frames = new Frames();
+                var kept = new List<byte[]>();
+                grabber.ImageReceived += frames.Take;
+                grabber.ImageReceived += d => { lock (kept) kept.Add(d.data); };
+                grabber.StartRecord();
+                List<ImageEventData> got = frames.Wait(2);
+                lock (kept)
+                    Assert.Equal(got[0].data, kept[0]);
+
+                // another grabber on the shared GenTL closing leaves this one grabbing
+                var other = new VCoaxlinkGrabber("VCoaxlinkCamera2", GrayMode(true), area.cameraInfo);
+                other.Connect(1);
+                other.DisConnect();
+                frames.Wait(2);
+                grabber.StopRecord();
+            }
+            finally
+            {
+                proxy.DisConnect();
+            }
+        }
+
+        [Fact]
         public void AutofocusCoaxlinkCameraOpensGrabsAndCloses()
         {
             IniMgr.Get.GetIntFromConfig(Cam, "AFCamera", "xResolution", out int w);
@@ -193,6 +230,7 @@ namespace BelteVik.Tests
                 bitsPerPixel = bits,
                 exposureTime = ms,
                 gain = 1,
+                userSet = UserSet.UserSet1,
             };
             var proxy = new DevProxy("AFCamera", typeof(VAFCoaxlinkGrabber), null, setting, setting.cameraInfo);
             proxy.Init();
@@ -201,10 +239,23 @@ namespace BelteVik.Tests
                 Assert.True(proxy.Connect());
                 ICamera cam = proxy.Get<ICamera>();
                 Assert.Equal((w, h, ms * 1000f), (cam.XResolution, cam.YResolution, cam.GetExposureTime()));
+                using (var look = new Euresys.EGrabberCallbackMultiThread(VAFCoaxlinkGrabber.ShareGenTL, 0))
+                    Assert.Equal("UserSet1", look.getStringRemoteModule("UserSetSelector"));
                 var frames = new Frames();
+                var kept = new List<byte[]>();
                 cam.ImageReceived += frames.Take;
+                cam.ImageReceived += d => { lock (kept) kept.Add(d.data); };
                 cam.StartRecord();
-                Assert.All(frames.Wait(2), f => Assert.Equal(w * h, f.data.Length));
+                List<ImageEventData> got = frames.Wait(2);
+                Assert.All(got, f => Assert.Equal(w * h, f.data.Length));
+                lock (kept)
+                    Assert.Equal(got[0].data, kept[0]);
+
+                // a second autofocus grabber closing leaves this one grabbing
+                var other = new VAFCoaxlinkGrabber("AFCamera2", setting, setting.cameraInfo);
+                other.Connect(1);
+                other.DisConnect();
+                frames.Wait(2);
                 cam.StopRecord();
             }
             finally

@@ -14,7 +14,7 @@
 // (StandIns.TriggerCable, pulsed by the stage's position events), one a pulse or
 // TriggerRescalerRate a pulse with TriggerRescalerMode 1, and a frame is given once its lines are
 // in; with it off, frames are timed by AcquisitionLineRate / AcquisitionFrameRate. StartCycle
-// gives one frame at once.
+// gives one frame at once. A grabber gives no more frames once its GenTL is disposed.
 // UserSetLoad, DSNUGenerate, DSNULoad and PRNUGenerate run in the background and report
 // "@done <command>" as "True" when finished: DSNUGenerate averages dark lines into the offset
 // table, PRNUGenerate averages flat lines into the gain table, DSNULoad reloads the saved offset
@@ -59,6 +59,8 @@ namespace Euresys
             lock (_cameras)
                 _disposed = true;
         }
+
+        internal bool Disposed { get { lock (_cameras) return _disposed; } }
     }
 
     public struct NewBufferData
@@ -94,6 +96,7 @@ namespace Euresys
 
     public class EGrabberCallbackMultiThread : IDisposable
     {
+        private readonly GenTL _genTL;
         private readonly SimCamera _cam;
         private readonly List<IntPtr> _buffers = new List<IntPtr>();
         private readonly Queue<int> _free = new Queue<int>();
@@ -105,6 +108,7 @@ namespace Euresys
 
         public EGrabberCallbackMultiThread(GenTL genTL, int interfaceIndex)
         {
+            _genTL = genTL;
             _cam = genTL.Camera(interfaceIndex);
         }
 
@@ -235,7 +239,7 @@ namespace Euresys
                 _wake.WaitOne(geo.Triggered ? 5 : geo.PeriodMs);
                 if (!_running)
                     break;
-                if (!_cam.Acquiring || (geo.Triggered && !_cam.TakeTriggeredLines(geo.Height)))
+                if (!_cam.Acquiring || _genTL.Disposed || (geo.Triggered && !_cam.TakeTriggeredLines(geo.Height)))
                     continue;
                 int slot;
                 lock (_free)

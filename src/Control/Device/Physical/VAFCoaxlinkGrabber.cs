@@ -20,6 +20,7 @@ namespace BelteVik.Control.Device.Physical
         private const int BUFFER_COUNT = 2;
         private String CAMERA_CONFIG_NAME = DevHelper.Get.CameraCfgName;
         private static Euresys.GenTL genTL = null;
+        private static int openGrabbers = 0;
         public static Euresys.GenTL ShareGenTL
         {
             // Creates the shared GenTL lazily. This is not synchronised, so concurrent first calls
@@ -172,6 +173,7 @@ namespace BelteVik.Control.Device.Physical
                 // The grabber index picks the grabber on the shared GenTL. Connect(int) sets it
                 // before this runs.
                 grabber = new EGrabberCallbackMultiThread(ShareGenTL, grabberIndex);
+                openGrabbers++;
                 swImageCopy = new StopwatchStats();
                 // A camera reset loads the "Default" user set, so any earlier camera state is
                 // discarded on every open.
@@ -278,9 +280,10 @@ namespace BelteVik.Control.Device.Physical
                 // Acquisition is stopped before remote parameters are changed.
                 StopRecord();
 
-                // Loads the user set only when it differs from the current one. A reload would
-                // overwrite the values written below, so it has to run first.
-                if (setting.userSet != cameraSetting.userSet)
+                // Loads the user set only when it differs from the one the camera has selected
+                // (OpenCamera's reset selects Default). A reload would overwrite the values
+                // written below, so it has to run first.
+                if (setting.userSet.ToString() != grabber.getStringRemoteModule("UserSetSelector"))
                     LoadUserSet(setting.userSet);
 
                 // Basic settings
@@ -389,10 +392,11 @@ namespace BelteVik.Control.Device.Physical
                     // script in StartRecord.
                     grabber.runScript("var p = grabbers[0].StreamPort; for (var s of p.$ee('EventSelector')) {p.set('EventNotification['+s+']', false);}");
                     grabber.Dispose();
+                    openGrabbers--;
                 }
-                // The GenTL instance is static and shared by every grabber. Disposing it here
-                // nulls it for all instances, and ShareGenTL creates a new one on next use.
-                if (genTL != null)
+                // The GenTL instance is static and shared by every grabber. It is disposed with
+                // the last open grabber, and ShareGenTL creates a new one on next use.
+                if (genTL != null && openGrabbers == 0)
                 {
                     genTL.Dispose();
                     genTL = null;
@@ -511,6 +515,7 @@ namespace BelteVik.Control.Device.Physical
                     imageCounter++;
                     IntPtr pointer;
                     ImageEventData eventData;
+                    byte[] frameData;
 
                     try
                     {
@@ -523,7 +528,8 @@ namespace BelteVik.Control.Device.Physical
                         // set in SetGrabberConfig must match the camera's actual frame size.
                         // Changing Width, Height or PixelFormat without reallocating imageData
                         // copies a wrong-sized frame.
-                        Marshal.Copy(pointer, imageData, 0, imageData.Length);
+                        frameData = new byte[imageData.Length];
+                        Marshal.Copy(pointer, frameData, 0, imageData.Length);
                         swImageCopy.Stop();
                     }
                     catch (Exception)
@@ -532,10 +538,9 @@ namespace BelteVik.Control.Device.Physical
                     }
 
                     eventData = new ImageEventData();
-                    // Every frame reuses the same imageData array. A listener that keeps the
-                    // reference sees it overwritten by the next frame, so it must copy the data
-                    // before returning if it needs it longer.
-                    eventData.data = imageData;
+                    // Every frame gets its own array, so callbacks running at once do not share
+                    // one and a listener may keep the reference.
+                    eventData.data = frameData;
 
                     ImageReceived?.Invoke(eventData);
                 }

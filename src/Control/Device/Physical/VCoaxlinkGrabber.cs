@@ -141,6 +141,7 @@ namespace BelteVik.Control.Device.Physical
         #region Non Static Members
         private string CAMERA_CONFIG_NAME = DevHelper.Get.CameraCfgName;
         private static GenTL genTL;
+        private static int openGrabbers = 0;
         private bool buffersAllocated = false;
         private EGrabberCallbackMultiThread grabber = null;
         private byte[] imageData;
@@ -339,6 +340,7 @@ namespace BelteVik.Control.Device.Physical
                 // grabberIndex selects which device on the shared GenTL is opened. Set it before
                 // calling.
                 grabber = new EGrabberCallbackMultiThread(ShareGenTL, grabberIndex);
+                openGrabbers++;
                 // Only the copy statistics are renewed on open. Use ResetStats to clear both.
                 swImageCopy = new StopwatchStats();
                 // The Default user set is loaded on every open, so the device starts from known
@@ -394,14 +396,14 @@ namespace BelteVik.Control.Device.Physical
             try
             {
                 Console.WriteLine("Setting FG [{0}]", cameraInfo.cameraIndex);
-                Console.WriteLine("Gain {0}; Exposure {1}µs", setting.gain, setting.exposureTime);
+                Console.WriteLine("Gain {0}; Exposure {1}ms", setting.gain, setting.exposureTime);
                 // Acquisition is stopped so that geometry and pixel format are not changed while
                 // buffers are in use.
                 StopRecord();
-                // A user set is loaded only when it differs from the current one, and before any
-                // register write, because loading a set overwrites them. cameraSetting must be
-                // non-null here, which only the three-argument constructor guarantees.
-                if (setting.userSet != cameraSetting.userSet)
+                // A user set is loaded only when it differs from the one the camera has selected
+                // (OpenCamera's reset selects Default), and before any register write, because
+                // loading a set overwrites them.
+                if (setting.userSet.ToString() != grabber.getStringRemoteModule("UserSetSelector"))
                     LoadUserSet(setting.userSet);
 
                 if (grabber == null) return;
@@ -517,7 +519,7 @@ namespace BelteVik.Control.Device.Physical
                         // Line rates above 250000 Hz are rejected before anything is written for
                         // TDI.
                         if (lineRate_Hz > 250000)
-                            throw new Exception(Str.SafeFmt("Invalid Line Rate Camera [{0}] computed ({1}) for Exposure = {2}µs and CameraBitsPerPixel = {3}!",
+                            throw new Exception(Str.SafeFmt("Invalid Line Rate Camera [{0}] computed ({1}) for Exposure = {2}ms and CameraBitsPerPixel = {3}!",
                                 cameraInfo.cameraIndex, lineRate_Hz, setting.exposureTime, setting.bitsPerPixel));
                         grabber.setIntegerRemoteModule("AcquisitionLineRate", lineRate_Hz);
 
@@ -544,9 +546,8 @@ namespace BelteVik.Control.Device.Physical
                         grabber.setIntegerRemoteModule("DeviceScanTypeReg", 0);
                         grabber.setIntegerRemoteModule("TriggerMode", (int)Trigger_ViewWorks.Off);
                         grabber.setIntegerRemoteModule("TriggerRescalerMode", 0);
-                        // Here exposureTime is written without the ×1000 scaling used on the
-                        // Coaxlink path.
-                        grabber.setIntegerRemoteModule("ExposureTime", setting.exposureTime);
+                        // ms to µs, as on the Coaxlink path.
+                        grabber.setIntegerRemoteModule("ExposureTime", setting.exposureTime * 1000);
                     }
                 }
                 else
@@ -590,11 +591,12 @@ namespace BelteVik.Control.Device.Physical
                     // Event notifications are switched off before the grabber is disposed.
                     grabber.runScript("var p = grabbers[0].StreamPort; for (var s of p.$ee('EventSelector')) {p.set('EventNotification['+s+']', false);}");
                     grabber.Dispose();
+                    openGrabbers--;
                 }
 
-                if (ShareGenTL != null)
+                if (ShareGenTL != null && openGrabbers == 0)
                 {
-                    // Disposing the shared GenTL affects every instance using it. Nulling the
+                    // The shared GenTL is disposed with the last open grabber. Nulling the
                     // field makes the next access create a new one.
                     ShareGenTL.Dispose();
                     genTL = null;
@@ -763,6 +765,7 @@ namespace BelteVik.Control.Device.Physical
                     imageCounter++;
                     IntPtr bufferPointer;
                     ImageEventData imgEventData;
+                    byte[] frameData;
                     try
                     {
                         // read the buffer memory
@@ -771,7 +774,9 @@ namespace BelteVik.Control.Device.Physical
                         swEuresysGetImageInfo.Stop();
                         swImageCopy.Start();
                         // copy the data into managed memory to process the image outside of the onNewBufferEvent callback
-                        Marshal.Copy(bufferPointer, imageData, 0, imageData.Length);
+                        // each frame gets its own array, so the next callback does not overwrite it
+                        frameData = new byte[imageData.Length];
+                        Marshal.Copy(bufferPointer, frameData, 0, imageData.Length);
                         swImageCopy.Stop();
                     }
                     catch (Exception ex)
@@ -782,7 +787,7 @@ namespace BelteVik.Control.Device.Physical
                         throw;
                     }
                     imgEventData = new ImageEventData();
-                    imgEventData.data = imageData;
+                    imgEventData.data = frameData;
                     // An 8-bit frame from a non-TDI setup is tagged TDI_Use. A TDI frame of 9 to
                     // 16 bits is tagged TDI_And12. Any other combination keeps the default
                     // imgType.

@@ -403,7 +403,7 @@ namespace BelteVik.Control.Device.Physical
                 // A user set is loaded only when it differs from the one the camera has selected
                 // (OpenCamera's reset selects Default), and before any register write, because
                 // loading a set overwrites them.
-                if (setting.userSet.ToString() != grabber.getStringRemoteModule("UserSetSelector"))
+                if (grabber != null && setting.userSet.ToString() != grabber.getStringRemoteModule("UserSetSelector"))
                     LoadUserSet(setting.userSet);
 
                 if (grabber == null) return;

@@ -73,7 +73,7 @@ namespace BelteVik.Imager
         private bool _isRunImagerThread = true;
 
         /// <summary>当前的运行 状态</summary>
-        private ImagerLastErrorStatus _LastErrorStatus = ImagerLastErrorStatus.ImagerLastErrorStatus_StartTaskFail;
+        private ImagerLastErrorStatus _LastErrorStatus = ImagerLastErrorStatus.ImagerLastErrorStatus_OK;
         /// <summary>一次扫描的 超时时间 </summary>
         private TimeSpan _OneScanTimeout_ms = new TimeSpan(0, 0, 15);
 
@@ -327,11 +327,12 @@ namespace BelteVik.Imager
         
         /// <summary>
         /// Connects each setting's camera, wires the grabbed frames to the matching ImageProc, and
-        /// records the setting. Any failure clears both camera lists and returns false, even if
-        /// some cameras were already connected.
+        /// records the setting. Any failure closes the cameras this call opened, drops them from
+        /// the camera lists and returns false; cameras connected before stay.
         /// </summary>
         private bool OpenCameras(CameraSetting[] cameraSettings)
         {
+            List<ICamera> opened = new List<ICamera>();
             try
             {
                 if (imageMgrInstance == null)
@@ -382,6 +383,7 @@ namespace BelteVik.Imager
                         Trace.WriteLine($"{setting.cameraInfo.cameraType}连接成功");
                         //订阅GrabberCameraType对应的ImageProc对象，这样可以绕过index 然后带来还可以处理彩色，黑白灰度相机的图像
                         ICamera cam = camProxy.Get<ICamera>();
+                        opened.Add(cam);
                         // Frames are routed by camera type instead of by index. If no ImageProc
                         // exists for addCameraType, proc is null and the next line throws, which
                         // counts as a failed open.
@@ -408,8 +410,7 @@ namespace BelteVik.Imager
             catch (Exception ex)
             {
                 Trace.WriteLine(ex.Message);
-                grayCameraList.Clear();
-                colorcameraList.Clear();
+                opened.ForEach(p => { p.CloseCamera(); grayCameraList.Remove(p); colorcameraList.Remove(p); });
                 return false;
             }
             return true; 

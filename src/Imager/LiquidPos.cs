@@ -16,7 +16,7 @@ namespace BelteVik.Imager
         public double z { get; set; }
         public new string ToString()
         {
-            return string.Format("x:{0},y:{1},z:{2}", x, y, z);
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "x:{0},y:{1},z:{2}", x, y, z);
         }
         /// <summary>
         /// Uses the same "x:..,y:..,z:.." format that ToString writes. No is neither written nor
@@ -44,7 +44,7 @@ namespace BelteVik.Imager
                             if (paraList.Contains(keyValue[0]))
                             {
                                 paraList.Remove(keyValue[0]);
-                                Double val = Convert.ToDouble(keyValue[1]);
+                                Double val = Convert.ToDouble(keyValue[1], System.Globalization.CultureInfo.InvariantCulture);
                                 if (keyValue[0] == "x")
                                 {
                                     x = val;

@@ -233,7 +233,7 @@ namespace BelteVik.Imager
         /// </summary>
         public new string ToString()
         {
-            return string.Format("vol:{0},aspRate:{1},DispRate:{2}", Volume, AspRate, DispenseRate);
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "vol:{0},aspRate:{1},DispRate:{2}", Volume, AspRate, DispenseRate);
         }
         /// <summary>
         /// Expects exactly three "key:value" pairs, each key used once. A repeated or unknown key
@@ -258,9 +258,9 @@ namespace BelteVik.Imager
                             if (paraList.Contains(keyValue[0]))
                             {
                                 paraList.Remove(keyValue[0]);
-                                // Parses with the current culture. A comma decimal separator would
-                                // break the split on ','.
-                                Double val = Convert.ToDouble(keyValue[1]);
+                                // Parses with the invariant culture, as ToString writes, so a comma
+                                // decimal separator cannot break the split on ','.
+                                Double val = Convert.ToDouble(keyValue[1], System.Globalization.CultureInfo.InvariantCulture);
                                 if (keyValue[0] == "vol")
                                 {
                                     Volume = val;

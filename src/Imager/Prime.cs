@@ -752,7 +752,11 @@ namespace BelteVik.Imager
                     }
                     catch (Exception ex)
                     {
+                        // A Stop ends the job quietly; any other failure reaches the caller.
+                        bool stopped = PrimeStatus.PrimeStatus_Stop == _PrimeStatus;
                         _PrimeStatus = PrimeStatus.PrimeStatus_Stop;
+                        if (!stopped)
+                            throw;
                     }
                     finally
                     {
@@ -803,7 +807,11 @@ namespace BelteVik.Imager
                     }
                     catch (Exception ex)
                     {
+                        // A Stop ends the job quietly; any other failure reaches the caller.
+                        bool stopped = PrimeStatus.PrimeStatus_Stop == _PrimeStatus;
                         _PrimeStatus = PrimeStatus.PrimeStatus_Stop;
+                        if (!stopped)
+                            throw;
                     }
                     finally
                     {
@@ -847,7 +855,11 @@ namespace BelteVik.Imager
                     }
                     catch (Exception ex)
                     {
+                        // A Stop ends the job quietly; any other failure reaches the caller.
+                        bool stopped = PrimeStatus.PrimeStatus_Stop == _PrimeStatus;
                         _PrimeStatus = PrimeStatus.PrimeStatus_Stop;
+                        if (!stopped)
+                            throw;
                     }
                     finally
                     {
@@ -940,9 +952,9 @@ namespace BelteVik.Imager
             DIOMgr.Get.SetPinOutput("S13VacummValve", false);
             Thread.Sleep(50);
             DIOMgr.Get.SetPinOutput("S6VacummValve", false);
-            // This returns true when either channel reaches its blockage threshold. Only both
-            // channels below threshold report a blockage.
-            return isNormal || isNormal2;
+            // This returns true only when both channels reach their blockage thresholds. Either
+            // channel below threshold reports a blockage.
+            return isNormal && isNormal2;
         }
         #endregion
 
@@ -954,6 +966,8 @@ namespace BelteVik.Imager
             try
             {
                 CheckReadyState();
+                if (PrimeStatus.PrimeStatus_Stop != _PrimeStatus)
+                    throw new Exception("PrimeStatus Error!");
                 // The status goes to Ready here and becomes Running only inside the worker. Pause
                 // in between finds Ready and does nothing.
                 _PrimeStatus = PrimeStatus.PrimeStatus_Ready;
@@ -1026,9 +1040,12 @@ namespace BelteVik.Imager
                     }
                     catch (Exception ex)
                     {
-                        // Any failure in the run is swallowed here and only resets the status to
-                        // Stop. The caller never sees the exception.
+                        // A Stop ends the run quietly; any other failure resets the status to Stop
+                        // and reaches the caller.
+                        bool stopped = PrimeStatus.PrimeStatus_Stop == _PrimeStatus;
                         _PrimeStatus = PrimeStatus.PrimeStatus_Stop;
+                        if (!stopped)
+                            throw;
                     }
                 });
 

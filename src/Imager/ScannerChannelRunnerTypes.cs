@@ -22,7 +22,7 @@ namespace BelteVik.Imager
 
     public enum ImagerLastErrorStatus
     {
-        ImagerLastErrorStatus_StartTaskFail,
+        ImagerLastErrorStatus_StartTaskFail = 1,
         ImagerLastErrorStatus_StartOneScanFail,
 
         ImagerLastErrorStatus_OK = 0,

@@ -93,9 +93,9 @@ namespace BelteVik.Imager
             {
                 for (int j = 0; j < w; j++)
                 {
-                    // Source pixel (row i, col j) goes to output row h-j-1, col i. This is a 90
-                    // degree turn to the left.
-                    outImg[w * (h - j - 1) + i] = srcImg[w * i + j];
+                    // Source pixel (row i, col j) goes to output row w-j-1, col i, in rows h
+                    // long. This is a 90 degree turn to the left.
+                    outImg[h * (w - j - 1) + i] = srcImg[w * i + j];
                 }
             }
             return true;
@@ -326,10 +326,10 @@ namespace BelteVik.Imager
                 _DownImage.downWidth = dW;
                 _DownImage.downHeight = dH;
                 _DownImage.downRate = downRate;
-                // The stitched downsampled size is the per-tile size times the tile counts,
-                // matching the layout math in GenerateDownSmapleThumbImage.
-                _DownImage.downThumbWidth = dW * _rdInfo.thumbcolCnt;
-                _DownImage.downThumbHeight = dH * _rdInfo.thumbrowCnt;
+                // The stitched downsampled size is the per-tile size times the tile counts, laid in
+                // rotated as thumbWidth and thumbHeight are, matching GenerateDownSmapleThumbImage.
+                _DownImage.downThumbWidth = dH * _rdInfo.thumbcolCnt;
+                _DownImage.downThumbHeight = dW * _rdInfo.thumbrowCnt;
             }
 
             StartProcessImage();

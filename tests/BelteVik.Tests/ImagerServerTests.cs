@@ -116,10 +116,23 @@ namespace BelteVik.Tests
                 ImagerServer.Get.StartAcquire(CameraTypeEnum.CAM_WHITE);
                 Assert.Equal(8192, frames.Next(2).Last().imageInfo.Width);
                 ImagerServer.Get.StopAcquire(CameraTypeEnum.CAM_WHITE);
+
+                // a colour camera that fails to open leaves the gray camera connected
+                CameraSetting gray = ImagerServer.Get.CameraSettings.Single(s => s.cameraInfo.TypeName == CameraTypeEnum.CAM_BLACK);
+                ImagerServer.Get.DisConnect();
+                Assert.True(ImagerServer.Get.SetGrayCameraConfig(new[] { gray }));
+                Assert.False(ImagerServer.Get.SetColorCameraConfig(new[] { new CameraSetting { cameraInfo = new CameraInfo { cameraType = (CameraType)99 } } }));
+                frames = Observe();
+                ImagerServer.Get.StartAcquire(CameraTypeEnum.CAM_BLACK);
+                for (int line = 0; line < 128; line++)
+                    StandIns.TriggerCable.Fire();
+                frames.Next(1);
+                ImagerServer.Get.StopAcquire(CameraTypeEnum.CAM_BLACK);
             }
             finally
             {
                 ImagerServer.Get.DelObserver(frames);
+                ImagerServer.Get.ReConnect();
             }
         }
 

@@ -123,17 +123,33 @@ namespace BelteVik.Tests
 
             public override SynchronizationContext CreateCopy() => this;
 
+            public bool Any
+            {
+                get { lock (_posted) return _posted.Count > 0; }
+            }
+
+            /// <summary>Runs what was posted, and what that posts, until nothing is left.</summary>
             public void Run()
             {
-                List<Action> posted;
-                lock (_posted)
-                    posted = new List<Action>(_posted);
-                foreach (Action a in posted)
+                while (true)
+                {
+                    Action a;
+                    lock (_posted)
+                    {
+                        if (_posted.Count == 0)
+                            return;
+                        a = _posted[0];
+                        _posted.RemoveAt(0);
+                    }
                     a();
+                }
             }
         }
 
-        /// <summary>Calls an async void job from a caller with a message loop; returns what the loop got thrown.</summary>
+        /// <summary>
+        /// Calls an async void job from a caller with a message loop; returns what the loop got
+        /// thrown, once the job posted its refusal or the end of its worker.
+        /// </summary>
         private static Exception Reported(Action job)
         {
             var ctx = new CallerContext();
@@ -147,6 +163,7 @@ namespace BelteVik.Tests
             {
                 SynchronizationContext.SetSynchronizationContext(old);
             }
+            Assert.True(Setup.WaitFor(() => ctx.Any, 20000));
             return Record.Exception(() => ctx.Run());
         }
 
@@ -203,6 +220,7 @@ namespace BelteVik.Tests
             Assert.True(Setup.WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
             _prime.Pause();
             Assert.Equal(PrimeStatus.PrimeStatus_Pause, _prime.GetPrimeStatus);
+            Assert.Equal("PrimeStatus Error!", Reported(_prime.Start)?.Message);  // no second run
 
             // the sweep holds before its first point while the dispense already runs
             Assert.True(Setup.WaitFor(() => Instrument.Pump.Valve == 'o' && Instrument.Pump.Busy, 10000));
@@ -348,7 +366,7 @@ namespace BelteVik.Tests
         }
 
         [Fact]
-        public void BlockageCheckOpensBothVacuumValvesAndFindsABlockageOnlyWhenBothSensorsStayLow()
+        public void BlockageCheckOpensBothVacuumValvesAndFindsABlockageWhenEitherSensorStaysLow()
         {
             try
             {
@@ -362,12 +380,62 @@ namespace BelteVik.Tests
                 Assert.Equal(0, LTSMC.OutputLevel(0, 3));
 
                 LTSMC.SetAnalogInput(0, 1, 1.5);  // threshold 1
+                Assert.False(_prime.IsBlockageDetection());  // the S6 needle is still blocked
+                LTSMC.SetAnalogInput(0, 0, -1.5);
                 Assert.True(_prime.IsBlockageDetection());
             }
             finally
             {
                 LTSMC.SetAnalogInput(0, 0, 0);
                 LTSMC.SetAnalogInput(0, 1, 0);
+            }
+        }
+
+        [Fact]
+        public void AJobWhoseSyringeMoveFailsStopsAndReportsItToTheCaller()
+        {
+            LiquidReadyBlock wash = _prime.WashReadyBlock, preInj = _prime.PreInjReadyBlock, prime = _prime.PrimeReadyBlock;
+            Assert.True(_prime.SwitchPrimeTemplate("S6"));
+            try
+            {
+                // 2000 ul is more than the 1000 ul syringe takes
+                _prime.WashReadyBlock = new LiquidReadyBlock { Volume = 2000, AspRate = 200, DispenseRate = 200 };
+                _prime.PreInjReadyBlock = _prime.WashReadyBlock;
+                _prime.PrimeReadyBlock = _prime.WashReadyBlock;
+                foreach (Action job in new Action[] { _prime.Wash, _prime.PreInj, _prime.Start })
+                {
+                    Assert.Contains("Invalid volume 2000 greater than 1000", Reported(job)?.Message);
+                    Assert.Equal(PrimeStatus.PrimeStatus_Stop, _prime.GetPrimeStatus);
+                }
+            }
+            finally
+            {
+                _prime.WashReadyBlock = wash;
+                _prime.PreInjReadyBlock = preInj;
+                _prime.PrimeReadyBlock = prime;
+            }
+        }
+
+        [Fact]
+        public void PositionsAndVolumesKeepTheirFractionsUnderACommaDecimalCulture()
+        {
+            LiquidPos pos = _prime.WashLiquidPos;
+            LiquidReadyBlock block = _prime.WashReadyBlock;
+            System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                _prime.WashLiquidPos = new LiquidPos { x = 20.5, y = 2.25, z = -1.5 };
+                _prime.WashReadyBlock = new LiquidReadyBlock { Volume = 100.5, AspRate = 200, DispenseRate = 150.5 };
+                Assert.Equal(new[] { 0, 20.5, 2.25, -1.5 }, Pos(_prime.WashLiquidPos));
+                LiquidReadyBlock read = _prime.WashReadyBlock;
+                Assert.Equal(new[] { 100.5, 200, 150.5 }, new[] { read.Volume, read.AspRate, read.DispenseRate });
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                _prime.WashLiquidPos = pos;
+                _prime.WashReadyBlock = block;
             }
         }
 

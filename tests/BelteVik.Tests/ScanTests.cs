@@ -164,6 +164,41 @@ namespace BelteVik.Tests
             var ex = Assert.Throws<AggregateException>(() => unit.StartScanAsync(Task(1, 1, ScanTypeEnum.ContinueScan)).Wait());
             Assert.IsType<NullReferenceException>(ex.InnerException);
         }
+
+        [Fact]
+        public void ATaskStartedWhileOneIsOpenIsRefusedAndReadsAsFailed()
+        {
+            Setup.Configs();
+            ScanTaskInfo task = Task(1, 1, ScanTypeEnum.ContinueScan);
+            ImagerServer.Get.StartTask(task);
+            Assert.Equal("ImagerStatus Error!", Assert.Throws<Exception>(() => ImagerServer.Get.StartTask(task)).Message);
+            Assert.NotEqual(ImagerLastErrorStatus.ImagerLastErrorStatus_OK, ImagerServer.Get.LastErrorStatus);
+        }
+
+        [Fact]
+        public void ThumbsOfTilesThatAreNotSquareAreTurnedAndDownsampledWhole()
+        {
+            Setup.Configs();
+            // a 3 x 2 image turned left: its last column becomes the first row
+            ushort[] src = { 1, 2, 3, 4, 5, 6 };
+            Assert.True(new ThumbMgr().LeftRoateImage(ref src, 3, 2, out ushort[] turned));
+            Assert.Equal(new ushort[] { 3, 6, 2, 5, 1, 4 }, turned);
+
+            // two 60 x 20 tiles in a row, downsampled by 2 and laid in turned as the thumbnail is
+            const int w = 60, h = 20;
+            ScanTaskInfo task = Task(1, 1, ScanTypeEnum.ContinueScan);
+            var now = DateTime.Now;
+            Func<int, ImageInfo> info = block => new ImageInfo { ChipNum = task.ChipNum, Id = task.TaskId, CycleNum = task.CycleNum, Year = now.Year, Month = now.Month, Day = now.Day, Width = w, Height = h, rcolIndex = block, Type = ImageType.ContinueScan };
+            var thumbs = new ThumbMgr();
+            thumbs.StartTask(new ThumbReadyInfo { taskId = task.TaskId, srcImgWidth = w, srcImgHeight = h, thumbrowCnt = 1, thumbcolCnt = 2, thumbWidth = h * 2, thumbHeight = w, bitperpixel = 12, downSampleRate = 2 }, true);
+            for (int block = 0; block < 2; block++)
+                thumbs.AddImage(new SortImageInfo { info = info(block), pData = Enumerable.Range(0, w * h).Select(i => (ushort)(block * 1000 + i)).ToArray() });
+            thumbs.ComplteTask(info(0));
+            ushort[] down = Load(task, Images(task).Single(f => f.Contains(".downSample")), out int dw, out int dh);
+            Assert.Equal((30, 20), (dw, dh));
+            // output row r is row r % 10 of tile r / 10, every second pixel
+            Assert.Equal(Enumerable.Range(0, 30 * 20).Select(k => (ushort)((k / 300 * 1000 + k / 30 % 10 * 2 * w + k % 30 * 2) << 4)), down);
+        }
         [Fact]
         public void SharpestSliceOfEachBlockIsKept()
         {

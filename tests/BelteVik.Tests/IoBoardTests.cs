@@ -152,5 +152,19 @@ namespace BelteVik.Tests
                 }
             }
         }
+
+        [Fact]
+        public void BrainboxesConnectsOnceTheModuleAnswers()
+        {
+            var bb = new DevProxy("BrainBoxes", typeof(VBrainBoxesIO));
+            bb.Init();
+            bb.Get<VBrainBoxesIO>().ConfigureAIPin(new AIODevicePin { Pin = 3, CfgCode = "09" });
+            Assert.False(bb.Connect()); // no module answers yet
+            using (new SimulatedEDModule())
+            {
+                Assert.True(bb.Connect());
+                bb.DisConnect();
+            }
+        }
     }
 }

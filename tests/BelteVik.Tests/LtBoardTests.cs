@@ -141,6 +141,45 @@ namespace BelteVik.Tests
         }
 
         [Fact]
+        public void EachGetterTakesOnlyItsOwnReply()
+        {
+            WithLt((lt, board) =>
+            {
+                var ill = lt.Get<IIllumination>();
+                ill.SetDelayTrigger(0.75);
+                board.ResultDelay_ms = 3500; // after the getter's 3 s
+                ill.GetDelayTrigger(out double? delay);
+                Assert.Null(delay);
+                board.ResultDelay_ms = 2;
+                // the late delay reply comes while the debounce getter waits
+                ill.SetDebounce(12);
+                ill.GetDebounce(out byte? debounce, out byte? _);
+                Assert.Equal((byte?)12, debounce);
+                // and it does not stand for the next delay read
+                ill.SetDelayTrigger(3.5);
+                ill.GetDelayTrigger(out delay);
+                Assert.Equal(3.5, delay);
+            });
+        }
+
+        [Fact]
+        public void OpenOnAnotherBoardLeavesOneReader()
+        {
+            using (LightTriggerBoard.Attach("LT-SPARE"))
+                WithLt((lt, board) =>
+                {
+                    Assert.True(lt.Get<VLTBoard>().Open("LT-SPARE", 0x08));
+                    var ill = lt.Get<IIllumination>();
+                    for (int i = 1; i <= 100; i++)
+                    {
+                        ill.SetDelayTrigger(i);
+                        ill.GetDelayTrigger(out double? delay);
+                        Assert.Equal(i, delay);
+                    }
+                });
+        }
+
+        [Fact]
         public void DebounceIsSetAndReadBackFromVersion4Boards()
         {
             WithLt((lt, board) =>
@@ -203,6 +242,11 @@ namespace BelteVik.Tests
                 Assert.Equal(2, cam1);
                 Assert.Equal(2, grn);
                 Assert.Equal(0, red);
+
+                board.ResultDelay_ms = 3500; // no reply within the getter's 3 s
+                lt.Get<VLTBoard>().GetTriggerCount(out sbc, out grn, out red, out cam1, out cam2,
+                    out strobe1, out strobe2, out acs, out acsDone, out md);
+                Assert.Null(acs);
             });
         }
     }

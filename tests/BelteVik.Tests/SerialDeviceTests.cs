@@ -102,6 +102,8 @@ namespace BelteVik.Tests
             Assert.Equal(2, PositionX(), 3);
             _axes.MoveTo(X, 0.5, MCMoveDirection.MCMoveDirection_Postive, mvType: MCMoveType.MCMoveType_Rel);
             Assert.Equal(2.5, PositionX(), 3);
+            _axes.MoveTo(X, 2.5, MCMoveDirection.MCMoveDirection_Postive, mvType: MCMoveType.MCMoveType_Rel); // by as much as it stands at
+            Assert.Equal(5, PositionX(), 3);
             _axes.MoveTo(X, 1.5, MCMoveDirection.MCMoveDirection_Negative);
             Assert.Equal(-1.5, PositionX(), 3);
             Assert.Equal(-1.5, _device.Axes["X"].Position, 3);
@@ -120,6 +122,8 @@ namespace BelteVik.Tests
                 _axes.MoveToEx(xy, Math.Abs(target), dir, 3000);
                 Assert.Equal((target, target), (Math.Round(_device.Axes["X"].Position, 3), Math.Round(_device.Axes["Y"].Position, 3)));
             }
+            _axes.MoveToEx(xy, 4.15, MCMoveDirection.MCMoveDirection_Negative, 3000, mvType: MCMoveType.MCMoveType_Rel); // both stand at -4.15
+            Assert.Equal((-8.3, -8.3), (Math.Round(_device.Axes["X"].Position, 3), Math.Round(_device.Axes["Y"].Position, 3)));
         }
 
         [Fact]
@@ -233,6 +237,21 @@ namespace BelteVik.Tests
             Assert.False(_light.OpenLight());
             Assert.False(_device.On);
         }
+
+        [Fact]
+        public void WithoutAReadTimeoutInTheConfigTheDefaultHolds()
+        {
+            var section = IniMgr.Get.GetCatlog(DevHelper.Get.DevCfgName, "CNIINFRARED").Parameters;
+            section.Remove("ReadTimeout_ms");
+            try
+            {
+                Assert.True(_light.OpenLight());
+            }
+            finally
+            {
+                section["ReadTimeout_ms"] = "500";
+            }
+        }
     }
 
     public class CubeLEDTests : ProxyDeviceTest<CubeLed>
@@ -278,6 +297,15 @@ namespace BelteVik.Tests
         public XMP6KPumpTests() : base("SP", p => new CavroPump(p), "SP", typeof(VCavroXMP6KPump), d => d.Plunger = 1200)
         {
             _pump = _proxy.Get<ISyringePump>();
+        }
+
+        [Fact]
+        public void DetectFindsThePumpOnlyWhereItAnswers()
+        {
+            var pump = _proxy.Get<IDetectable>();
+            Assert.True(pump.Detect(StandIn.Port("SP"), 9600));
+            _device.PoweredOn = false;
+            Assert.False(pump.Detect(StandIn.Port("SP"), 9600));
         }
 
         [Fact]

@@ -70,6 +70,8 @@ namespace FTD2XX_NET
         /// <summary>Debounce the board measured itself (an input of the test).</summary>
         public byte AutoDebounce { get; set; }
         public bool Armed { get; private set; }
+        /// <summary>Milliseconds from a request to its RESULT; a test makes a result come late with it.</summary>
+        public int ResultDelay_ms { get; set; } = 2;
 
         /// <summary>Parameters of the last accepted setting command (null if none came).</summary>
         public byte[] Register(byte opCode)
@@ -209,7 +211,7 @@ namespace FTD2XX_NET
                     result = new[] { result[0], AutoDebounce };
             }
             if (result != null)
-                Send(RESULT, id, unit, op, result, 2); // the result follows once the command has run
+                Send(RESULT, id, unit, op, result, ResultDelay_ms); // the result follows once the command has run
         }
 
         private void Send(byte type, ushort id, byte unit, byte op, byte[] payload, int afterMs)

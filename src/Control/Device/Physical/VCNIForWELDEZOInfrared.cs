@@ -39,8 +39,9 @@ namespace BelteVik.Control.Device.Physical
         private int _ReadTimeout_ms
         {
             get {
-                int readTimeout_ms = 3000;
-                IniMgr.Get.GetIntFromConfig(DevHelper.Get.DevCfgName, _DeviceName, "ReadTimeout_ms", out readTimeout_ms);
+                int readTimeout_ms;
+                if (!IniMgr.Get.GetIntFromConfig(DevHelper.Get.DevCfgName, _DeviceName, "ReadTimeout_ms", out readTimeout_ms))
+                    readTimeout_ms = 3000;
                 return readTimeout_ms;
             }
         }

@@ -34,10 +34,11 @@ namespace BelteVik.Control.Device.Physical
         {
             get
             {
-                int retData = 3000;
+                int retData;
                 // The timeout is re-read from config on each access and also bounds every laser
                 // read.
-                BelteVik.Helper.Config.IniMgr.Get.GetIntFromConfig(BelteVik.Control.Helper.Common.DevHelper.Get.DevCfgName, this._DeviceName, "ReadTimeout_ms", out retData);
+                if (!BelteVik.Helper.Config.IniMgr.Get.GetIntFromConfig(BelteVik.Control.Helper.Common.DevHelper.Get.DevCfgName, this._DeviceName, "ReadTimeout_ms", out retData))
+                    retData = 3000;
                 return retData;
             }
         }

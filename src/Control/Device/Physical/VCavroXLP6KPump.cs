@@ -154,8 +154,9 @@ namespace BelteVik.Control.Device.Physical
         {
             get
             {
-                int val = 10000;
-                IniMgr.Get.GetIntFromConfig(DEV_CONIFG_NAME, "SP", "ReadTimeout_ms", out val);
+                int val;
+                if (!IniMgr.Get.GetIntFromConfig(DEV_CONIFG_NAME, "SP", "ReadTimeout_ms", out val))
+                    val = 10000;
                 return val;
             }
         }

@@ -190,8 +190,9 @@ namespace BelteVik.Control.Device.Physical
         {
             get
             {
-                int retValue = 10000;
-                IniMgr.Get.GetIntFromConfig(DEV_CONIFG_NAME, "SP", "ReadTimeout_ms", out retValue);
+                int retValue;
+                if (!IniMgr.Get.GetIntFromConfig(DEV_CONIFG_NAME, "SP", "ReadTimeout_ms", out retValue))
+                    retValue = 10000;
                 return retValue;
             }
         }
@@ -591,8 +592,7 @@ namespace BelteVik.Control.Device.Physical
             serialConn = SerialConn.GetSerialConn(port);
             try
             {
-                this.GetFirmwareVersion();
-                return true;
+                return this.GetFirmwareVersion() != null;
             }
             catch (Exception)
             {

@@ -29,6 +29,7 @@ namespace BelteVik.Control.Device.Physical
         private object _SendLock = new object();
         private const byte MAX_RETRIES = 2;
         private ushort msgID;
+        private volatile int openGeneration;
 
         private const byte BOOT_LOAD_INIT = 1;
         private const byte BOOT_LOAD_DATALOOP = 2;
@@ -205,13 +206,16 @@ namespace BelteVik.Control.Device.Physical
             _Logger.Log()(LogSeverityEnum.Info, "Device with SN {0} opened.", DeviceSN);
 
             // The read loop must be running before GetBoardandFWInfo below, because that call
-            // waits for the board's reply. Both loops end once IsOpen turns false.
+            // waits for the board's reply. Both loops end once IsOpen turns false or a later Open
+            // starts their successors.
             // Own threads: naming a reused pool thread a second time throws.
-            new Thread(readMessageLoop) { Name = "ReadMessages", IsBackground = true }.Start();
-            new Thread(checkMgTimeoutLoop) { Name = "CheckMessagesTimeout", IsBackground = true }.Start();
+            int generation = ++openGeneration;
+            new Thread(() => readMessageLoop(generation)) { Name = "ReadMessages", IsBackground = true }.Start();
+            new Thread(() => checkMgTimeoutLoop(generation)) { Name = "CheckMessagesTimeout", IsBackground = true }.Start();
 
-            // The event is created before the first command, because sentMessageAcked sets it.
-            sentMessageAckRecieved = new AutoResetEvent(false);
+            // The event is created once, before the first command, because sentMessageAcked sets
+            // it; a reopen keeps it, as a boot-load block may still be waiting on it.
+            sentMessageAckRecieved = sentMessageAckRecieved ?? new AutoResetEvent(false);
             lastErrorCode = FirmwareMessage.ErrorTypes.OK;
 
             GetBoardandFWInfo();
@@ -327,6 +331,11 @@ namespace BelteVik.Control.Device.Physical
                     // loop from handling its ack before the entry exists.
                     lock (_responseMessages)
                     {
+                        // An ack that came after its waiter gave up is dropped, so it cannot
+                        // release the wait for this message (sentMessageAcked is the only
+                        // response callback).
+                        if (responseCallback != null)
+                            sentMessageAckRecieved.Reset();
                         writeMessage(sendMsg);
 
                         _responseMessages[(uint)sendMsg.FrameID] = sendMsg;
@@ -552,9 +561,9 @@ namespace BelteVik.Control.Device.Physical
             return rxMsg;
         }
 
-        private void readMessageLoop()
+        private void readMessageLoop(int generation)
         {
-            while (IsOpen)
+            while (IsOpen && generation == openGeneration)
             {
                 FirmwareMessage rxMsg = readMessage();
 
@@ -635,9 +644,9 @@ namespace BelteVik.Control.Device.Physical
         /// MAX_RETRIES (2); after that it fails with TIMEOUT. A message starting at zero is
         /// therefore written three times in total.
         /// </summary>
-        private void checkMgTimeoutLoop()
+        private void checkMgTimeoutLoop(int generation)
         {
-            while (IsOpen)
+            while (IsOpen && generation == openGeneration)
             {
                 lock (_responseMessages)
                 {

@@ -145,10 +145,10 @@ namespace BelteVik.Control.Device.Physical
         {
             this.CONFIG_CATEGORY = devName;
             this._DevID = devId;
-            // Every wait handle field refers to this single AutoResetEvent instance. A reply to
-            // any read request therefore releases whichever getter is waiting, and one Set
-            // releases only one waiter.
-            crtGetArmStateRecieved = crtGetDebounce = crtGetDelayTrigger = crtGetIllumination4ColorParametersRecieved = crtGetCamera4ColorParametersRecieved = crtGetIlluminationOnOffRecieved = crtGetIlluminationParametersRecieved = crtGetCameraParametersRecieved = ctrGetTriggerCountEvent = new AutoResetEvent(false);
+            // Each getter waits on its own event, so a reply releases only the getter of its kind;
+            // each getter clears its event before it sends, so a reply that came after an earlier
+            // call gave up does not release it.
+            crtGetArmStateRecieved = new AutoResetEvent(false); crtGetDebounce = new AutoResetEvent(false); crtGetDelayTrigger = new AutoResetEvent(false); crtGetIllumination4ColorParametersRecieved = new AutoResetEvent(false); crtGetCamera4ColorParametersRecieved = new AutoResetEvent(false); crtGetIlluminationOnOffRecieved = new AutoResetEvent(false); crtGetIlluminationParametersRecieved = new AutoResetEvent(false); crtGetCameraParametersRecieved = new AutoResetEvent(false); ctrGetTriggerCountEvent = new AutoResetEvent(false);
         }
         /// <summary>
         /// Getters wait this long plus 10 ms for a reply before they fall back to default values.
@@ -257,6 +257,7 @@ namespace BelteVik.Control.Device.Physical
 
                 // The reply is handled by getArmStateRecieved, which sets lastRetrievedArmState
                 // and then signals.
+                crtGetArmStateRecieved.Reset();
                 base.SendMsg(msg, null, getArmStateRecieved);
 
                 if (!crtGetArmStateRecieved.WaitOne(timeoutms + 10))
@@ -332,6 +333,7 @@ namespace BelteVik.Control.Device.Physical
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode);
 
+            crtGetCameraParametersRecieved.Reset();
             base.SendMsg(msg, null, getCameraParametersRecieved);
 
             if (!crtGetCameraParametersRecieved.WaitOne(timeout + 10))
@@ -429,6 +431,7 @@ namespace BelteVik.Control.Device.Physical
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode);
 
+            crtGetIlluminationParametersRecieved.Reset();
             base.SendMsg(msg, null, getIlluminationParametersRecieved);
 
             if (!crtGetIlluminationParametersRecieved.WaitOne(timeout + 10))
@@ -515,6 +518,7 @@ namespace BelteVik.Control.Device.Physical
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode);
 
+            crtGetDebounce.Reset();
             base.SendMsg(msg, null, getDebounce);
 
             if (!crtGetDebounce.WaitOne(timeoutms + 10))
@@ -590,6 +594,7 @@ namespace BelteVik.Control.Device.Physical
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode);
 
+            crtGetCamera4ColorParametersRecieved.Reset();
             base.SendMsg(msg, null, getCamera4ColorParametersRecieved);
 
             if (!crtGetCamera4ColorParametersRecieved.WaitOne(timeout + 10))
@@ -664,6 +669,7 @@ namespace BelteVik.Control.Device.Physical
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode);
 
+            crtGetIllumination4ColorParametersRecieved.Reset();
             base.SendMsg(msg, null, getIllumination4ColorParametersRecieved);
 
             if (!crtGetIllumination4ColorParametersRecieved.WaitOne(timeout + 10))
@@ -721,6 +727,7 @@ namespace BelteVik.Control.Device.Physical
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode);
 
+            crtGetDelayTrigger.Reset();
             base.SendMsg(msg, null, getDelayTrigger);
 
             if (!crtGetDelayTrigger.WaitOne(timeout + 10))
@@ -817,6 +824,7 @@ namespace BelteVik.Control.Device.Physical
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode);
 
+            crtGetIlluminationOnOffRecieved.Reset();
             base.SendMsg(msg, null, getIlluminationOnOffRecieved);
 
             if (!crtGetIlluminationOnOffRecieved.WaitOne(timeout + 10))
@@ -1297,8 +1305,8 @@ namespace BelteVik.Control.Device.Physical
 
 
         /// <summary>
-        /// Returns the ten board counters. Each one is null until a reply of the full 40 bytes has
-        /// been received at least once.
+        /// Returns the ten board counters. Each one is null after a timeout, or until a reply of the
+        /// full 40 bytes has been received at least once.
         /// </summary>
         public void GetTriggerCount(out int? sbcTrigCount, out int? grnLaserTrigCount, out int? redLaserTrigCount, out int? cam1TrigCount, out int? cam2TrigCount, out int? cam1StrobeCount, out int? cam2StrobeCount, out int? acsTrigCount, out int? acsCompltCount, out int? sbcMDCount)
         {
@@ -1315,6 +1323,7 @@ namespace BelteVik.Control.Device.Physical
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode, content);
 
             // The counts are filled in by ReceiveTriggerCountHandle before it signals.
+            ctrGetTriggerCountEvent.Reset();
             base.SendMsg(msg, null, ReceiveTriggerCountHandle);
 
             if (!ctrGetTriggerCountEvent.WaitOne(timeoutms + 10))
@@ -1330,6 +1339,7 @@ namespace BelteVik.Control.Device.Physical
                 acsTrigCount = null;
                 acsCompltCount = null;
                 sbcMDCount = null;
+                return;
             }
 
             sbcTrigCount = lastSbcTrigCount;
@@ -1421,8 +1431,9 @@ namespace BelteVik.Control.Device.Physical
             }
             FirmwareMessage msg = new FirmwareMessage(FirmwareMessage.FrameTypes.ReadRequest, LT_BOARD, opCode, content);
             _Logger.Log()(LogSeverityEnum.Debug, "Call ChangeCameraDirection cam1Direction={0},cam2Direction={1},cam3Direction={2},cam4Direction={3}", cam1Direction, cam2Direction, cam3Direction, cam4Direction);
+            ctrGetTriggerCountEvent.Reset();
             base.SendMsg(msg, null, ReceiveTriggerCountHandle);
-            // Its reply sets the shared event, so it is waited for here and not taken by a later getter.
+            // Its reply sets the trigger-count event, so it is waited for here and not taken by a later read.
             ctrGetTriggerCountEvent.WaitOne(defaultGetCommandTimeout_ms + 10);
         }
 

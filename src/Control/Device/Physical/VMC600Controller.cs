@@ -49,10 +49,10 @@ namespace BelteVik.Control.Device.Physical
         {
             get
             {
-                // The 3000 assignment is overwritten by the out parameter, so the config value, or
-                // whatever the helper yields when the key is missing, is used on every read.
-                int value = 3000;
-                BelteVik.Helper.Config.IniMgr.Get.GetIntFromConfig(DevHelper.Get.DevCfgName, _DeviceName, "ReadTimeout_ms", out value);
+                // The config value is used on every read; 3000 when the key is missing.
+                int value;
+                if (!BelteVik.Helper.Config.IniMgr.Get.GetIntFromConfig(DevHelper.Get.DevCfgName, _DeviceName, "ReadTimeout_ms", out value))
+                    value = 3000;
                 return value;
             }
         }
@@ -1127,7 +1127,7 @@ namespace BelteVik.Control.Device.Physical
 
                     string cmd = string.Format("GoOrigion {0}\r", _AxisStringMap[axs]);
                     #region 包含两条返回信息的指令
-                    string[] strTemps = WriteReadResp(cmd);
+                    string[] strTemps = WriteReadResp(cmd, timeout);
                     MCResponseMsg rep = CheckRepMsg(strTemps[0], RespFrameType.RespFrameType_OK);
                     // CheckRepMsg sets type to OK for every non-null line. For a null line the
                     // type keeps its default, so whether a missing line fails here depends on that
@@ -1257,7 +1257,7 @@ namespace BelteVik.Control.Device.Physical
 
                     string cmd = string.Format("GoHome {0}\r", _AxisStringMap[axs]);
                     #region 包含两条返回信息的指令
-                    string[] strTemps = WriteReadResp(cmd);
+                    string[] strTemps = WriteReadResp(cmd, timeout);
                     MCResponseMsg rep = CheckRepMsg(strTemps[0], RespFrameType.RespFrameType_OK);
                     if ((rep.type == MCRespMsgType.MCRespMsgType_OK) && (rep.repStatus != McStatus.McStatus_OK))
                     {
@@ -1381,11 +1381,9 @@ namespace BelteVik.Control.Device.Physical
                     {
                         double odd = tempose[0];
                         int curDir = mvDir == MCMoveDirection.MCMoveDirection_Postive ? 1 : -1;
-                        // Same skip rule as MoveToEx. An axis within 1e-6 of the signed target
-                        // (Dis multiplied by +1 or -1) is not commanded. The check ignores mvType,
-                        // so a relative move by a distance equal to the current position is
-                        // skipped as well.
-                        if (Math.Abs(odd - Dis * curDir) < 0.000001)
+                        // Same skip rule as MoveToEx. On an absolute move, an axis within 1e-6 of
+                        // the signed target (Dis multiplied by +1 or -1) is not commanded.
+                        if (mvType == MCMoveType.MCMoveType_Abs && Math.Abs(odd - Dis * curDir) < 0.000001)
                         {
                             continue;
                         }
@@ -1403,7 +1401,7 @@ namespace BelteVik.Control.Device.Physical
                     System.Diagnostics.Trace.WriteLine("MC600 " + cmd);
 
                     #region 包含两条返回信息的指令
-                    string[] strTemps = WriteReadResp(cmd);
+                    string[] strTemps = WriteReadResp(cmd, timeout);
                     MCResponseMsg rep = CheckRepMsg(strTemps[0], RespFrameType.RespFrameType_OK);
                     if ((rep.type == MCRespMsgType.MCRespMsgType_OK) && (rep.repStatus != McStatus.McStatus_OK))
                     {
@@ -1449,8 +1447,8 @@ namespace BelteVik.Control.Device.Physical
                     int curDir = mvDir == MCMoveDirection.MCMoveDirection_Postive ? 1 : -1;
                     // The target is compared as a signed value: Dis combined with direction. For
                     // example, Dis 5 with Negative gives -5, and an axis at -5 is skipped. This
-                    // comparison holds only for absolute moves.
-                    if (Math.Abs(odd - Dis * curDir) < 0.000001)
+                    // comparison holds only for absolute moves, so only they are skipped.
+                    if (mvType == MCMoveType.MCMoveType_Abs && Math.Abs(odd - Dis * curDir) < 0.000001)
                     {
                         continue;
                     }

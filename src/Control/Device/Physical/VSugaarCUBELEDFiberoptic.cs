@@ -53,8 +53,9 @@ namespace BelteVik.Control.Device.Physical
         {
             get
             {
-                int timeout = 3000;
-                IniMgr.Get.GetIntFromConfig(DevHelper.Get.DevCfgName, _DeviceName, "ReadTimeout_ms", out timeout);
+                int timeout;
+                if (!IniMgr.Get.GetIntFromConfig(DevHelper.Get.DevCfgName, _DeviceName, "ReadTimeout_ms", out timeout))
+                    timeout = 3000;
                 return timeout;
             }
         }

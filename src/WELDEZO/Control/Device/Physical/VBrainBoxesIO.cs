@@ -321,8 +321,8 @@ namespace WELDEZO.Control.Device.Physical
                     _EDDevice = new Brainboxes.IO.EDDevice(cnxn);
                     _EDDevice.Label = DeviceName;
                     _EDDevice.Connect();
-                    // A failed connection throws here and leaves _EDDevice set, so the next
-                    // OpenBrainBoxIO skips creating a new one.
+                    // A failed connection throws here; the catch below drops the device, so the
+                    // next OpenBrainBoxIO creates a new one.
                     if (!_EDDevice.IsConnected)
                     {
                         throw new Exception(string.Format("BrainBox connect failed to {0}.  Unknown reason.  Does someone else have a connection already?", DeviceName));
@@ -333,6 +333,8 @@ namespace WELDEZO.Control.Device.Physical
             }
             catch (Exception)
             {
+                _EDDevice?.Dispose();
+                _EDDevice = null;
                 throw;
             }
         }
@@ -387,7 +389,7 @@ namespace WELDEZO.Control.Device.Physical
             int retries = 3;
 
             // Up to three attempts. A reply not starting with ">" uses one attempt. A timeout uses
-            // one only if the watchdog is cleared; otherwise it is rethrown.
+            // one only if the watchdog is cleared; otherwise it is rethrown, as is a missing device.
             do
             {
                 try
@@ -404,6 +406,10 @@ namespace WELDEZO.Control.Device.Physical
                             retries--;
                             continue;
                         }
+                    }
+                    else
+                    {
+                        throw new Exception("_EDDevice became null on its own!");
                     }
                 }
                 catch (TimeoutException)

@@ -75,6 +75,8 @@ namespace BelteVik.Tests
             Assert.True(IniMgr.Get.GetStringFromConfig("DISK_TEST.CFG", "A", "Key", out string value));
             Assert.Equal("x", value);
             Assert.False(IniMgr.Get.GetStringFromConfig("DISK_TEST.CFG", "A", "Missing", out value));
+            Assert.False(IniMgr.Get.GetDoubleFromConfig("DISK_TEST.CFG", "A", "Missing", out double number));
+            Assert.False(IniMgr.Get.GetIntFromConfig("DISK_TEST.CFG", "B", "Key", out int count));
 
             // a full ring overwrites its oldest item and keeps its count
             var ring = new CyclicBuffer<ImageEventData>(4, 1);
@@ -95,6 +97,8 @@ namespace BelteVik.Tests
         {
             string marker = "host-test-" + Guid.NewGuid();
             LogMgr.GetLogger("HostTest").Log(LogSeverityEnum.Info, marker);
+            // a name of spaces only is the Default logger
+            Assert.Same(LogMgr.GetLogger(), LogMgr.GetLogger("  "));
             NLog.LogManager.Flush();
 
             var files = Directory.GetFiles(LogMgr.LogPath, "*.log", SearchOption.AllDirectories);

@@ -48,6 +48,14 @@ namespace BelteVik.Tests
             Assert.Equal("Child.py", child.ScriptFileInfo.Name);
             Assert.Equal("child done", child.StatusStr);
             Assert.True(child.IsSuccess);
+
+            // a function started with RunFunctionAsync is the one WaitForAsyncScriptDone waits for
+            script = new EngineerOperations(Instrument.Unit);
+            runId = script.InitScriptString("done = []\ndef note(name):\n    EngineerOperationsClass.Wait(200)\n    done.append(name)\n"
+                + "EngineerOperationsClass.RunFunctionAsync(note, 'later')\nEngineerOperationsClass.WaitForAsyncScriptDone(5000)\n"
+                + "EngineerOperationsClass.SetScriptStatusStr(','.join(done))");
+            script.Run();
+            Assert.Equal("later", ScriptRunMgr.Get().GetStatusStr(runId));
         }
 
         [Fact]
@@ -95,11 +103,38 @@ namespace BelteVik.Tests
             Assert.Contains("AttributeError", ex.Message);
             Assert.Equal("Exception", ScriptRunMgr.Get().GetStatusStr(runId));
 
+            runId = script.InitScriptString("def (");
+            ex = Assert.Throws<ScriptReturnException>(() => script.Run());
+            Assert.Contains("Error code : 11011003.", ex.Message);
+            Assert.Equal("CompileFailed", ScriptRunMgr.Get().GetStatusStr(runId));
+
             // a sub-script's path is taken relative to its parent's file only
             runId = script.InitScriptString("EngineerOperationsClass.RunSubScript('Child.py')");
             ex = Assert.Throws<ScriptReturnException>(() => script.Run());
             Assert.Contains("Cannot get relative path from a non rooted path", ex.Message);
             Assert.Equal("Exception", ScriptRunMgr.Get().GetStatusStr(runId));
+        }
+
+        [Fact]
+        public void RunnersGetTheirOwnEngineAndRunsTheirOwnId()
+        {
+            Setup.Configs();
+            var runner = new PythonScriptRunner();
+            runner.RunScriptFromStr("1");
+            runner.RunScriptFromStr("1");
+            var others = Enumerable.Range(0, 4).Select(n => new PythonScriptRunner()).ToList();
+            var modules = new System.Collections.Generic.List<object>();
+            foreach (var other in others)
+            {
+                other.ShareVariableToScript("modules", modules);
+                other.RunScriptFromStr("import sys\nmodules.Add(sys)");
+            }
+            Assert.Equal(4, modules.Distinct().Count());
+
+            // ids of runs registered at the same time
+            var ids = new System.Collections.Concurrent.ConcurrentBag<int>();
+            Parallel.For(0, 100000, n => ids.Add(ScriptRunMgr.Get().AddScriptRunByStr("")));
+            Assert.Equal(100000, ids.Distinct().Count());
         }
     }
 }

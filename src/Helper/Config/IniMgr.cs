@@ -332,6 +332,10 @@ namespace BelteVik.Helper.Config
 
 
 				string str = RetVal.ToString();
+				if (ret == 0)
+				{
+					return false;
+				}
 				value = Convert.ToDouble(str);
 				
 				return true;
@@ -344,6 +348,10 @@ namespace BelteVik.Helper.Config
 
 
 				string str = RetVal.ToString();
+				if (ret == 0)
+				{
+					return false;
+				}
 				value = Convert.ToInt32(str);
 
 				return true;

@@ -21,15 +21,15 @@ namespace BelteVik.Helper.Exceptions
         /// </summary>
         SCRIPT_STOPPED_BYUSER = BWK_SCRIPT + 1 * 1000 + 1,
         SCRIPT_ENGINEER_FAIL = BWK_SCRIPT + 1 * 1000 + 2,
-        SCRIPT_COMPILE_FAIL = 110110003,
+        SCRIPT_COMPILE_FAIL = BWK_SCRIPT + 1 * 1000 + 3,
 
         /// <summary>
         /// 11,000,000 + 20,000 = 11,020,000.
         /// </summary>
         BWK_IMAGER = WELDEZO_WORKFLOW + 02 * 10_000,  //SUB-MODULE-02
-        IMG_CAMER = 1102100,
-        IMG_MOTION_MOVED = 1102200,
-        IMG_PROPROCESS = 1102300,
+        IMG_CAMER = BWK_IMAGER + 01 * 1000,
+        IMG_MOTION_MOVED = BWK_IMAGER + 02 * 1000,
+        IMG_PROPROCESS = BWK_IMAGER + 03 * 1000,
 
         /// <summary>
         /// 11,030,000; BIO_LIQUID adds 1,000 (11,031,000) and LIQUID_PUMP adds a further 100
@@ -55,8 +55,8 @@ namespace BelteVik.Helper.Exceptions
         WELDEZO_APP_STATE = WELDEZO + 11 * 100_000,  //SUB-MODULE-11
         WELDEZO_BASECALL = WELDEZO + 12 * 100_000,  //SUB-MODULE-12
         WELDEZO_GUI_COMMUNICATE = WELDEZO + 13 * 100_000,  //SUB-MODULE-13
-        WELDEZO_LIMS = 1140000,
-        WELDEZO_LED = 115000,
+        WELDEZO_LIMS = WELDEZO + 14 * 100_000,  //SUB-MODULE-14
+        WELDEZO_LED = WELDEZO + 15 * 100_000,  //SUB-MODULE-15
         WELDEZO_BARCODE_READER = WELDEZO + 16 * 100_000,  //SUB-MODULE-16
         WELDEZO_SENSOR = WELDEZO + 17 * 100_000,  //SUB-MODULE-17
         /// <summary>

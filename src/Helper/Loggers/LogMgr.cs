@@ -224,9 +224,13 @@ namespace BelteVik.Helper.Loggers
                 }
 
                 // Spaces are stripped only after the Default check, so "Def ault" still maps to
-                // the Default logger. logName must not be null: Equals is called on it before any
-                // check.
+                // the Default logger, and so does a name of spaces only, as InitializeLogger names
+                // it. logName must not be null: Equals is called on it before any check.
                 logName = logName.Replace(" ", "");
+                if (logName.Length == 0)
+                {
+                    logName = LOG_DEFAULT_NAME;
+                }
 
                 if (!_loggerDict.ContainsKey(logName))
                 {

@@ -273,7 +273,7 @@ namespace BelteVik.Helper.Script
             // The last exception and the last task are static, so they are shared by every
             // instance; a later call overwrites the values from an earlier one.
             lastException = null;
-            return Task.Run(() =>
+            return lastTask = Task.Run(() =>
             {
                 try
                 {

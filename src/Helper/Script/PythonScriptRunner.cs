@@ -93,7 +93,7 @@ namespace BelteVik.Helper.Script
                 // position in the message.
                 string es = engine.GetService<ExceptionOperations>().FormatException(e);
                 _Logger.Log($"Compile failed: {es}", e);
-                throw new ScriptRunException($"Fail to compile script {es}", 110110003);
+                throw new ScriptRunException($"Fail to compile script {es}", 11011003);
             }
         }
 
@@ -131,7 +131,7 @@ namespace BelteVik.Helper.Script
 
                 string es = engine.GetService<ExceptionOperations>().FormatException(e);
                 _Logger.Log($"Compile failed: {es}", e);
-                throw new ScriptRunException($"Fail to compile script {es}", 110110003);
+                throw new ScriptRunException($"Fail to compile script {es}", 11011003);
             }
         }
 
@@ -316,8 +316,10 @@ namespace BelteVik.Helper.Script
                 // share this static queue.
                 lock(_FreeEnginesQ)
                 {
-                    // python engine can be reused, put it in queue for faster code
-                    _FreeEnginesQ.Enqueue(this.engine);
+                    // python engine can be reused, put it in queue for faster code; a second run
+                    // of this runner must not queue it again.
+                    if (!_FreeEnginesQ.Contains(this.engine))
+                        _FreeEnginesQ.Enqueue(this.engine);
 
                     _Logger.Log()(LogSeverityEnum.Debug, "Adding a python engine to free queue. Size of queue = {0} after added.",
                         _FreeEnginesQ.Count);

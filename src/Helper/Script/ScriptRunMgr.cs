@@ -64,7 +64,6 @@ namespace BelteVik.Helper.Script
             // Ids run 1, 2, 3 and so on across both file and string runs.
             var run = new ScriptRun
             {
-                ScriptRunId = ++PrevScriptRunId,
                 ScriptFileInfo = fileInfo
             };
             // Without a parent the run is top level and has a null ParentScriptRunId.
@@ -74,6 +73,7 @@ namespace BelteVik.Helper.Script
             }
             lock (ListRuns)
             {
+                run.ScriptRunId = ++PrevScriptRunId;
                 ListRuns.Add(run);
             }
 
@@ -92,7 +92,6 @@ namespace BelteVik.Helper.Script
             // String runs have no ScriptFileInfo, so GetScriptFileInfo returns null for them.
             var run = new ScriptRun
             {
-                ScriptRunId = ++PrevScriptRunId,
             };
             if (parentRunId.HasValue)
             {
@@ -100,6 +99,7 @@ namespace BelteVik.Helper.Script
             }
             lock (ListRuns)
             {
+                run.ScriptRunId = ++PrevScriptRunId;
                 ListRuns.Add(run);
             }
 

@@ -572,12 +572,11 @@ namespace BelteVik.Instrument
                     {
                         this._S13VacuumValue = (aiValue == null ? (float?)null : ((float)aiValue));
                     }
-
-                    // Polls about five times a second. The 500 ms join in DisConnect covers more
-                    // than one sleep.
-                    Thread.Sleep(200);
                 }
                 catch { }
+                // Polls about five times a second, a failed pass too. The 500 ms join in
+                // DisConnect covers more than one sleep.
+                Thread.Sleep(200);
             }
         }
 
@@ -665,14 +664,15 @@ namespace BelteVik.Instrument
                 double factor = (i * 1.0 / intrpolatCnt);
                 var s = v.startYPos + yunit * absLenY * factor;
                 var val = InterpolatUtils.GetZ(v.XPos, s);
-                if (i == 1)
-                    firstMode = (float)s;
-                if (i == intrpolatCnt)
-                    lastMode = (float)s;
-                // Points without a Z are dropped, so the map can hold fewer than 100 values while
-                // firstMode and lastMode still span the full row.
+                // Points without a Z are dropped, and firstMode and lastMode are the first and last
+                // points with one, so the map spans only the Y its values belong to.
                 if (val != null)
+                {
+                    if (map.Count == 0)
+                        firstMode = (float)s;
+                    lastMode = (float)s;
                     map.Add((float)val.Value);
+                }
             }
             if (map.Count == 0)
                 return false;
@@ -826,6 +826,13 @@ namespace BelteVik.Instrument
                 Connected = false;
                 this.ACS.DisConnect();
                 this.GPIO.DisConnect();
+                // The devices Connect opened are closed as well, so a later Connect can open them
+                // again. The LED and the laser stay open: the channels' lights keep the proxies of
+                // the first unit 1 for good.
+                this.SMC304.DisConnect();
+                this.SP.DisConnect();
+                this.MC600.DisConnect();
+                this.ImgServer.DisConnect();
             }
             catch (Exception ex)
             {
@@ -980,9 +987,18 @@ namespace BelteVik.Instrument
                     mres.Add(mre);
                     System.Threading.ThreadPool.QueueUserWorkItem((object p) =>
                     {
-                        SP.Get<ISyringePump>().SwitchValve(0);
-                        SP.Get<ISyringePump>().Home();
-                        EventAggregator.Instance.Raise<SystemNotifyMsg>(new SystemNotifyMsg("注射泵复位完成", MsgTag.M_SYSTEM));
+                        // A failed reset is logged like one of this method, and the event is set
+                        // all the same.
+                        try
+                        {
+                            SP.Get<ISyringePump>().SwitchValve(0);
+                            SP.Get<ISyringePump>().Home();
+                            EventAggregator.Instance.Raise<SystemNotifyMsg>(new SystemNotifyMsg("注射泵复位完成", MsgTag.M_SYSTEM));
+                        }
+                        catch (Exception ex)
+                        {
+                            LogMgr.GetLogger(LogSeverityEnum.Error).Log("初始化错误", ex);
+                        }
                         ((ManualResetEvent)p).Set();
                     }, mre);
                 }
@@ -993,10 +1009,17 @@ namespace BelteVik.Instrument
                     System.Threading.ThreadPool.QueueUserWorkItem((object p) =>
                     {
                         // All three stage axes are homed together, and Z then moves to -3.4 before
-                        // the event is signalled.
-                        Home(true, true, true);
-                        MoveTo(z: -3.4);
-                        EventAggregator.Instance.Raise<SystemNotifyMsg>(new SystemNotifyMsg("位移台复位完成", MsgTag.M_SYSTEM));
+                        // the event is signalled. A failure is logged as in the pump's worker.
+                        try
+                        {
+                            Home(true, true, true);
+                            MoveTo(z: -3.4);
+                            EventAggregator.Instance.Raise<SystemNotifyMsg>(new SystemNotifyMsg("位移台复位完成", MsgTag.M_SYSTEM));
+                        }
+                        catch (Exception ex)
+                        {
+                            LogMgr.GetLogger(LogSeverityEnum.Error).Log("初始化错误", ex);
+                        }
                         ((ManualResetEvent)p).Set();
                     }, mre);
                 }
@@ -1251,6 +1274,13 @@ namespace BelteVik.Instrument
                 {
                     isSuccess = false;
                     Trace.WriteLine(e.Message);
+                    // A row that failed during its sweep is switched off as its end would do it.
+                    ACS.Get<IAxisMotionEngineer>().DisablePEG(LogicAxis.Y);
+                    SwitchState(runInfo.CameraType, false);
+                    if (acs.Get<VACSControllerXYZ>().MapAF)
+                        acs.Get<VACSControllerXYZ>().EnableMapAF(false);
+                    if (OmicsAFMode.AFMode_Reflection == _ReadyInfo.AFMode)
+                        this.ACS.Get<IAutoFocus>().EnableAF(false);
                     // The exception is rethrown, so an awaiting caller sees it rather than a false
                     // result.
                     throw e;

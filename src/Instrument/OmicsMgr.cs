@@ -401,13 +401,14 @@ namespace BelteVik.Instrument
 
         /// <summary>
         /// Rereads the INI list, so a unit whose Id is no longer listed stays removed. Before Init,
-        /// DisConnect does nothing and the unit is still rebuilt.
+        /// DisConnect does nothing and the unit is still rebuilt. A unit a failed Connect removed
+        /// is rebuilt without a DisConnect.
         /// </summary>
         public void Reset(int devId)
         {
             try
             {
-                DisConnect(devId);
+                if (_OmicsDev.Keys.Contains(devId)) DisConnect(devId);
 
                 var tmp = OmicsDevHelper.Get.EnumDevice();
                 if (_OmicsDev.Keys.Contains(devId)) _OmicsDev.Remove(devId);

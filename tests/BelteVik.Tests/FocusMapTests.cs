@@ -14,12 +14,12 @@ namespace BelteVik.Tests
     /// </summary>
     public class FocusMapTests
     {
-        private static readonly Lazy<bool> _preLoaded = new Lazy<bool>(() => { InterpolatUtils.PreLoad(); return true; });
+        internal static readonly Lazy<bool> PreLoaded = new Lazy<bool>(() => { InterpolatUtils.PreLoad(); return true; });
 
         public FocusMapTests()
         {
             Setup.Configs();
-            _ = _preLoaded.Value;
+            _ = PreLoaded.Value;
         }
 
         private static double Plane(double x, double y) => 1 + 0.01 * x + 0.02 * y;

@@ -16,10 +16,12 @@ namespace BelteVik.Tests
     public class InstrumentTests
     {
         private static readonly List<string> _notes = new List<string>();
+        /// <summary>Runs on each note, on the thread that raised it.</summary>
+        private static Action<string> _onNote;
 
         static InstrumentTests()
         {
-            EventAggregator.Instance.Subscribe<SystemNotifyMsg>(m => { lock (_notes) _notes.Add(m.Msg); });
+            EventAggregator.Instance.Subscribe<SystemNotifyMsg>(m => { lock (_notes) _notes.Add(m.Msg); _onNote?.Invoke(m.Msg); });
         }
 
         [Fact]
@@ -53,6 +55,8 @@ namespace BelteVik.Tests
         {
             OmicsDevice unit = Instrument.Unit;
             OmicsMgr.Get.DisConnectAll();
+            // the devices Connect opened are closed, but for the lights
+            Assert.DoesNotContain(new[] { unit.ACS, unit.SMC304, unit.SP, unit.MC600 }, p => p.Connected);
             OmicsMgr.Get.ConnectAll();
             Assert.Equal(DeviceStatusEnum.Normal, OmicsMgr.Get.DeviceStatus(Instrument.UnitId));
             try
@@ -168,8 +172,46 @@ namespace BelteVik.Tests
             {
                 File.Move(port + ".unplugged", port);
             }
-            // with the port back, Init brings the unit back from the config and it connects
-            Assert.True(Instrument.Unit.Connected);
+            // with the port back, ReConnect brings the unit back from the config and it connects
+            OmicsMgr.Get.ReConnect(Instrument.UnitId);
+            Assert.True(OmicsMgr.Get.IsConnected(Instrument.UnitId));
+        }
+
+        [Fact]
+        public void UnitStaysUsableWhenItsResetOrItsPollFails()
+        {
+            OmicsDevice unit = Instrument.Unit;
+            OmicsMgr.Get.DisConnectAll();
+            // the stage is still homing Z when the reset homes it: Connect returns, connected
+            _onNote = m => { if (m == "位移台连接成功") unit.HomeZ(); };
+            try
+            {
+                OmicsMgr.Get.ConnectAll();
+            }
+            finally
+            {
+                _onNote = null;
+            }
+            Assert.True(unit.Connected);
+            unit.WaitXYZDone();
+            unit.MoveTo(0, 0, -3.4);
+
+            // polls that fail (the stage's link closed under the unit) are spaced as good ones: the
+            // poll thread's CPU time, in 1/100 s
+            Func<long> pollTicks = () => Directory.GetDirectories("/proc/self/task")
+                .Where(t => File.ReadAllText(t + "/comm").Trim() == "taskthread")
+                .Sum(t => File.ReadAllText(t + "/stat").Split(')')[1].Split(' ').Skip(12).Take(2).Sum(long.Parse));
+            unit.ACS.DisConnect();
+            try
+            {
+                long ticks = pollTicks();
+                Thread.Sleep(1000);
+                Assert.InRange(pollTicks() - ticks, 0, 10);
+            }
+            finally
+            {
+                unit.ACS.Connect();
+            }
         }
     }
 }

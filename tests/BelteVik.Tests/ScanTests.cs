@@ -157,12 +157,47 @@ namespace BelteVik.Tests
         }
 
         [Fact]
-        public void ScanWithoutReadyTaskFailsAsTheCodeReports()
+        public void FailedScansReportTheCodesErrorAndSwitchTheLightOff()
         {
             Setup.Configs();
-            var unit = new OmicsDevice("Omics1", 1, false);
-            var ex = Assert.Throws<AggregateException>(() => unit.StartScanAsync(Task(1, 1, ScanTypeEnum.ContinueScan)).Wait());
+            var bare = new OmicsDevice("Omics1", 1, false);
+            var ex = Assert.Throws<AggregateException>(() => bare.StartScanAsync(Task(1, 1, ScanTypeEnum.ContinueScan)).Wait());
             Assert.IsType<NullReferenceException>(ex.InnerException);
+
+            // no slice count: the row fails once its light is on
+            OmicsDevice unit = FitcUnit();
+            unit.ReadyTask(Ready(1, 1));
+            ex = Assert.Throws<AggregateException>(() => unit.StartScanAsync(Task(1, 0, ScanTypeEnum.ContinueScan)).Wait());
+            Assert.IsType<DivideByZeroException>(ex.InnerException);
+            Assert.DoesNotContain(true, Instrument.Laser.On);
+        }
+
+        [Fact]
+        public void CurveFitRowFollowsTheFocusMapAtEachY()
+        {
+            OmicsDevice unit = FitcUnit();
+            _ = FocusMapTests.PreLoaded.Value;
+            // the row (X 10, Y 3.72 to 6.344) runs past the grid's last Y: those points have no Z
+            var grid = new[] { 0.0, 10 }.SelectMany(x => new[] { 3.0, 4, 5 }.Select(y => new ACSPoint(x, y, 0))).ToArray();
+            InterpolatUtils.Initial(grid, 2, 3);
+            Assert.Equal(0, InterpolatUtils.Calculate(grid.Select(p => new ACSPoint(p.X, p.Y, -3.4 + 0.02 * (p.Y - 4))).ToList()));
+            OmicsReadyInfo ready = Ready(1, 1);
+            ready.AFMode = OmicsAFMode.AFMode_Sample_CurveFit;
+            unit.ReadyTask(ready);
+            try
+            {
+                Assert.True(unit.StartScanAsync(Task(1, 1, ScanTypeEnum.ST_SLICE3D)).Result);
+                // the row's map, switched on again, gives at Y 4.55 the Z of its nearest point (10, 5)
+                unit.EnableMapAF();
+                unit.MoveTo(y: 4.55);
+                Assert.True(Setup.WaitFor(() => Math.Abs(unit.GetTargetPos() - InterpolatUtils.GetZ(10, 4.55).Value) < 1e-3));
+            }
+            finally
+            {
+                unit.EnableMapAF(false);
+                InterpolatUtils.Dispose();
+                unit.MoveTo(0, 0, -3.4);
+            }
         }
         [Fact]
         public void SharpestSliceOfEachBlockIsKept()

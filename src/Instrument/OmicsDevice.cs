@@ -828,7 +828,7 @@ namespace BelteVik.Instrument
                 this.GPIO.DisConnect();
                 // The devices Connect opened are closed as well, so a later Connect can open them
                 // again. The LED and the laser stay open: the channels' lights keep the proxies of
-                // the first unit 1 for good.
+                // the first unit for good.
                 this.SMC304.DisConnect();
                 this.SP.DisConnect();
                 this.MC600.DisConnect();

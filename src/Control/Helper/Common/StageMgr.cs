@@ -90,11 +90,11 @@ namespace BelteVik.Control.Helper.Common
                     _StageDevs.Remove(cfg.Id);
                 }
                 DevProxy dev = null;
-                // Any type other than default(StageType) throws, and the entry removed above is
+                // Any type other than StageType_ACS_IBEX throws, and the entry removed above is
                 // not restored.
                 switch (cfg.type)
                 {
-                    case default(StageType):
+                    case StageType.StageType_ACS_IBEX:
                         dev = new DevProxy("ACS", typeof(BelteVik.Control.Device.Physical.VACSControllerXYZ));
                         break;
                     default:

@@ -89,8 +89,7 @@ namespace BelteVik.Control.Helper.Common
                 if (_InputPins.Keys.Contains(PinName))
                 {
                     var val = _InputPins[PinName].InterfaceAIO.GetAnaPinInput(_InputPins[PinName].Pin);
-                    var rawVal = (_InputPins[PinName].M * val) + _InputPins[PinName].b;
-                    value = rawVal;
+                    value = (_InputPins[PinName].M * val) + _InputPins[PinName].b;
                     return true;
                 }
                 value = 0;

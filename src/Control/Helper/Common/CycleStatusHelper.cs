@@ -52,8 +52,7 @@ namespace BelteVik.Control.Helper.Common
             {
                 for (int i = 0; i < num; i++)
                 {
-                    var msg = _cycleStatusInfo.Dequeue();
-                    msgs[i] = msg;
+                    msgs[i] = _cycleStatusInfo.Dequeue();
                 }
             }
             

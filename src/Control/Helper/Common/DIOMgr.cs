@@ -139,8 +139,7 @@ namespace BelteVik.Control.Helper.Common
             {
                 if (_InputPins.ContainsKey(PinName))
                 {
-                    var ret = _InputPins[PinName].InterfaceDIO.GetPinInput(_InputPins[PinName].Pin);
-                    return ret;
+                    return _InputPins[PinName].InterfaceDIO.GetPinInput(_InputPins[PinName].Pin);
                 }
                 throw new Exception(string.Format("Invalid PinName:{0} ", PinName));
             }

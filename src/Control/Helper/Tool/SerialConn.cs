@@ -505,14 +505,12 @@ namespace BelteVik.Control.Helper.Tool
         /// </summary>
         public byte[] WriteAndReadBytes(byte[] contentIn, int expectLen, int timeOut, int retryCount)
         {
-            byte[] Rev = null;
             var numAttempts = 0;
             while (numAttempts < retryCount)
             {
                 try
                 {
-                    Rev = WriteAndReadBytes(contentIn, expectLen, timeOut);
-                    return Rev;
+                    return WriteAndReadBytes(contentIn, expectLen, timeOut);
                 }
                 catch (Exception e)
                 {

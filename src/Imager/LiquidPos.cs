@@ -28,7 +28,7 @@ namespace BelteVik.Imager
             {
                 string[] tagArray = { "x", "y", "z" };
                 List<string> paraList = new List<string>(tagArray);
-                bool flag = false;
+                bool malformed = false;
                 string[] strArray = strPos.Split(',');
                 if (strArray.Length == 3)
                 {
@@ -60,7 +60,7 @@ namespace BelteVik.Imager
                             }
                             else
                             {
-                                flag = true;
+                                malformed = true;
                                 break;
                             }
                         }
@@ -68,9 +68,9 @@ namespace BelteVik.Imager
                 }
                 else
                 {
-                    flag = true;
+                    malformed = true;
                 }
-                if (flag)
+                if (malformed)
                 {
                     throw new Exception("Paras error!");
                 }

@@ -139,10 +139,10 @@ namespace BelteVik.Imager
             // of 2, the first layer sits at defaultZ - 4 and the layers run -4, -2, 0, +2, +4
             // around it. With an even count such as 4 layers, no layer lands on defaultZ and the
             // offsets are -3, -1, +1, +3.
-            float tmpZPos = _Info.defaultZ - (_Info.ZSliceNumber - 1) * 1.0f / 2 * _Info.ZStepDis;
+            float lowestZPos = _Info.defaultZ - (_Info.ZSliceNumber - 1) * 1.0f / 2 * _Info.ZStepDis;
             for(int i = 0; i < _Info.ZSliceNumber; i++)
             {
-                zPosArray[i] = tmpZPos + i * _Info.ZStepDis;
+                zPosArray[i] = lowestZPos + i * _Info.ZStepDis;
             }
             //清除数据
             pegQueue.Clear();
@@ -171,30 +171,30 @@ namespace BelteVik.Imager
                 float endPeg = _Info.CornerY + curYUnit * (endColIndex + safeOffset) * unitStepDis;
 
                 //--------Peg生成------
-                PegInfo catchPegInfo = new PegInfo();
+                PegInfo rowPegInfo = new PegInfo();
                 if (isTwoWay)
                 {
 
                 }
                 else
                 {
-                    catchPegInfo.startPeg = startPeg;
-                    catchPegInfo.endPeg = endPeg;
+                    rowPegInfo.startPeg = startPeg;
+                    rowPegInfo.endPeg = endPeg;
                     // The travel limits sit one more tile outside both pegs, in the scan direction
                     // set by the sign of curYUnit.
-                    catchPegInfo.startYPos = catchPegInfo.startPeg - unitStepDis * curYUnit;
-                    catchPegInfo.endYPos = catchPegInfo.endPeg + unitStepDis * curYUnit;
+                    rowPegInfo.startYPos = rowPegInfo.startPeg - unitStepDis * curYUnit;
+                    rowPegInfo.endYPos = rowPegInfo.endPeg + unitStepDis * curYUnit;
 
 
                     // X goes down by one tile per row, counted from CornerX.
-                    catchPegInfo.XPos = _Info.CornerX - (startRowIndex + i) * unitStepDis;
+                    rowPegInfo.XPos = _Info.CornerX - (startRowIndex + i) * unitStepDis;
                 }
                 //--------Peg生成------
                 //------模块所需位置数据-------
-                catchPegInfo.imgPosList = new List<ImagerScanBlock>();
+                rowPegInfo.imgPosList = new List<ImagerScanBlock>();
                 for (int j = 0; j < endColIndex - startColIndex; j++)
                 {
-                    catchPegInfo.imgPosList.Add(new ImagerScanBlock
+                    rowPegInfo.imgPosList.Add(new ImagerScanBlock
                     {
                         RowIndex = startRowIndex + i,
                         ColIndex = startColIndex + j
@@ -204,7 +204,7 @@ namespace BelteVik.Imager
                 for (int k = 0; k < _Info.ZSliceNumber; k++)
                 {
                     //把每个Z切片数据的添加到Peg里面
-                    PegInfo zPegInfo = catchPegInfo.Clone();
+                    PegInfo zPegInfo = rowPegInfo.Clone();
                     zPegInfo.PegZPos = zPosArray[k];
                     zPegInfo.PegZSliceIndex = k;
                     pegQueue.Enqueue(zPegInfo);
@@ -246,7 +246,7 @@ namespace BelteVik.Imager
             {
                 string[] tagArray = { "vol", "aspRate", "DispRate" };
                 List<string> paraList = new List<string>(tagArray);
-                bool flag = false;
+                bool malformed = false;
                 string[] strArray = strPos.Split(',');
                 if (strArray.Length == 3)
                 {
@@ -276,7 +276,7 @@ namespace BelteVik.Imager
                             }
                             else
                             {
-                                flag = true;
+                                malformed = true;
                                 break;
                             }
                         }
@@ -284,9 +284,9 @@ namespace BelteVik.Imager
                 }
                 else
                 {
-                    flag = true;
+                    malformed = true;
                 }
-                if (flag)
+                if (malformed)
                 {
                     throw new Exception("Paras error!");
                 }

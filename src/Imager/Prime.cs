@@ -301,8 +301,7 @@ namespace BelteVik.Imager
                 // Setting writes through to the INI file at once, using LiquidPos.ToString, which
                 // must round-trip through PraseString.
                 _WashLiquidPos = value;
-                var curPos = _WashLiquidPos.ToString();
-                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "WASHPOS", curPos);
+                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "WASHPOS", _WashLiquidPos.ToString());
             }
         }
         #endregion
@@ -330,8 +329,7 @@ namespace BelteVik.Imager
             set
             {
                 _PreInjLiquidPos = value;
-                var curPos = _PreInjLiquidPos.ToString();
-                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "PREINJPOS", curPos);
+                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "PREINJPOS", _PreInjLiquidPos.ToString());
             }
         }
         #endregion
@@ -358,8 +356,7 @@ namespace BelteVik.Imager
             set
             {
                 _WasteLiquidPos = value;
-                var curPos = _WasteLiquidPos.ToString();
-                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "WASTEPOS", curPos);
+                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "WASTEPOS", _WasteLiquidPos.ToString());
             }
         }
         #endregion
@@ -376,18 +373,17 @@ namespace BelteVik.Imager
         {
             get
             {
-                string strPos = "";
-                IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "WASHREADYBLOCK", out strPos);
+                string strBlock = "";
+                IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "WASHREADYBLOCK", out strBlock);
                 LiquidReadyBlock curReadyBlock = new LiquidReadyBlock();
-                curReadyBlock.PraseString(strPos);
+                curReadyBlock.PraseString(strBlock);
                 _WashReadyBlock = curReadyBlock;
                 return curReadyBlock;
             }
             set
             {
                 _WashReadyBlock = value;
-                var curPos = _WashReadyBlock.ToString();
-                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "WASHREADYBLOCK", curPos);
+                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "WASHREADYBLOCK", _WashReadyBlock.ToString());
             }
         }
         #endregion
@@ -404,18 +400,17 @@ namespace BelteVik.Imager
         {
             get
             {
-                string strPos = "";
-                IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "PREINJREADYBLOCK", out strPos);
+                string strBlock = "";
+                IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "PREINJREADYBLOCK", out strBlock);
                 LiquidReadyBlock curReadyBlock = new LiquidReadyBlock();
-                curReadyBlock.PraseString(strPos);
+                curReadyBlock.PraseString(strBlock);
                 _PreInjReadyBlock = curReadyBlock;
                 return curReadyBlock;
             }
             set
             {
                 _PreInjReadyBlock = value;
-                var curPos = _PreInjReadyBlock.ToString();
-                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "PREINJREADYBLOCK", curPos);
+                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "PREINJREADYBLOCK", _PreInjReadyBlock.ToString());
             }
         }
 
@@ -430,11 +425,11 @@ namespace BelteVik.Imager
         {
             get
             {
-                double curPos = 0d;
+                double speed = 0d;
                 // The value is read again on every access. Start reads it per run for the stage
                 // speed during priming.
-                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "PRIMESTAGESPEED", out curPos);
-                _PrimeStageSpeed = curPos;
+                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "PRIMESTAGESPEED", out speed);
+                _PrimeStageSpeed = speed;
                 return _PrimeStageSpeed;
             }
             set
@@ -451,9 +446,9 @@ namespace BelteVik.Imager
         {
             get
             {
-                double curPos = 0d;
-                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "STAGE-1", "VelX_mmPerSec", out curPos);
-                _StageSpeedX = curPos;
+                double speed = 0d;
+                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "STAGE-1", "VelX_mmPerSec", out speed);
+                _StageSpeedX = speed;
                 return _StageSpeedX;
             }
         }
@@ -462,9 +457,9 @@ namespace BelteVik.Imager
         {
             get
             {
-                double curPos = 0d;
-                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "STAGE-1", "VelY_mmPerSec", out curPos);
-                _StageSpeedY = curPos;
+                double speed = 0d;
+                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "STAGE-1", "VelY_mmPerSec", out speed);
+                _StageSpeedY = speed;
                 return _StageSpeedY;
             }
         }
@@ -491,18 +486,17 @@ namespace BelteVik.Imager
         {
             get
             {
-                string strPos = "";
-                IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "PRIMES6READYBLOCK", out strPos);
+                string strBlock = "";
+                IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "PRIMES6READYBLOCK", out strBlock);
                 LiquidReadyBlock curReadyBlock = new LiquidReadyBlock();
-                curReadyBlock.PraseString(strPos);
+                curReadyBlock.PraseString(strBlock);
                 _ReadyS6 = curReadyBlock;
                 return curReadyBlock;
             }
             set
             {
                 _ReadyS6 = value;
-                var curPos = _ReadyS6.ToString();
-                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "PRIMES6READYBLOCK", curPos);
+                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "PRIMES6READYBLOCK", _ReadyS6.ToString());
             }
         }
         #endregion
@@ -516,21 +510,20 @@ namespace BelteVik.Imager
         {
             get
             {
-                string strPos = "";
-                IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "PRIMES13READYBLOCK", out strPos);
+                string strBlock = "";
+                IniMgr.Get.GetStringFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "PRIMES13READYBLOCK", out strBlock);
                 LiquidReadyBlock curReadyBlock = new LiquidReadyBlock();
                 // Unlike the other blocks, an empty entry is not parsed, so the block keeps its
                 // constructed defaults.
-                if (!string.IsNullOrEmpty(strPos))
-                    curReadyBlock.PraseString(strPos);
+                if (!string.IsNullOrEmpty(strBlock))
+                    curReadyBlock.PraseString(strBlock);
                 _ReadyS13 = curReadyBlock;
                 return curReadyBlock;
             }
             set
             {
                 _ReadyS13 = value;
-                var curPos = _ReadyS13.ToString();
-                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "PRIMES13READYBLOCK", curPos);
+                IniMgr.Get.SetStringToConfig(DevHelper.Get.DevCfgName, "LIQUID", "PRIMES13READYBLOCK", _ReadyS13.ToString());
             }
 
         }
@@ -571,9 +564,9 @@ namespace BelteVik.Imager
             get
             {
                 // These thresholds are compared against the absolute sensor value with >=.
-                double curPos = 0d;
-                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "S6BlockageDetectThreshOld", out curPos);
-                return curPos;
+                double threshold = 0d;
+                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "S6BlockageDetectThreshOld", out threshold);
+                return threshold;
             }
         }
         /// <summary>
@@ -583,9 +576,9 @@ namespace BelteVik.Imager
         {
             get
             {
-                double curPos = 0d;
-                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "S13BlockageDetectThreshOld", out curPos);
-                return curPos;
+                double threshold = 0d;
+                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "S13BlockageDetectThreshOld", out threshold);
+                return threshold;
             }
         }
 
@@ -596,9 +589,9 @@ namespace BelteVik.Imager
         {
             get
             {
-                double curPos = 0d;
-                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "S6AdsorptionThreshOld", out curPos);
-                return curPos;
+                double threshold = 0d;
+                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "S6AdsorptionThreshOld", out threshold);
+                return threshold;
             }
         }
         /// <summary>
@@ -608,9 +601,9 @@ namespace BelteVik.Imager
         {
             get
             {
-                double curPos = 0d;
-                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "S13AdsorptionThreshOld", out curPos);
-                return curPos;
+                double threshold = 0d;
+                IniMgr.Get.GetDoubleFromConfig(DevHelper.Get.DevCfgName, "LIQUID", "S13AdsorptionThreshOld", out threshold);
+                return threshold;
             }
         }
         #endregion
@@ -883,35 +876,35 @@ namespace BelteVik.Imager
             // own thresholds. Any other chip type returns false.
             if (Instrument.Helper.ChipSizeType.ChipSizeType_S6 == Instrument.GlobalStatusMgr.Get.GlobalChipSizeType)
             {
-                double? val = 0.0d;
-                if (AIOMgr.Get.GetAnalogValue("S6VacuumAnalogInput", out val))
+                double? s6Reading = 0.0d;
+                if (AIOMgr.Get.GetAnalogValue("S6VacuumAnalogInput", out s6Reading))
                 {
-                    var vall = val.GetValueOrDefault();
+                    var s6Vacuum = s6Reading.GetValueOrDefault();
                     // The absolute value is compared, so the sign of the vacuum reading does not
                     // matter.
-                    if (Math.Abs(vall) >= _S6VacummAdsorptionThreshOld)
+                    if (Math.Abs(s6Vacuum) >= _S6VacummAdsorptionThreshOld)
                         isAdsorption = true;
                 }
             }
             else if (Instrument.GlobalStatusMgr.Get.GlobalChipSizeType == Instrument.Helper.ChipSizeType.ChipSizeType_S13)
             {
-                double? val1 = 0.0d;
-                double? val2 = 0.0d;
+                double? s6Reading = 0.0d;
+                double? s13Reading = 0.0d;
                 // A failed read leaves 0 here, so the check fails unless that threshold is 0 or
                 // less.
-                double vall = 0;
-                double vall2 = 0;
-                if (AIOMgr.Get.GetAnalogValue("S6VacuumAnalogInput", out val1))
+                double s6Vacuum = 0;
+                double s13Vacuum = 0;
+                if (AIOMgr.Get.GetAnalogValue("S6VacuumAnalogInput", out s6Reading))
                 {
-                    vall = val1.GetValueOrDefault();
+                    s6Vacuum = s6Reading.GetValueOrDefault();
 
                 }
-                if (AIOMgr.Get.GetAnalogValue("S13VacuumAnalogInput", out val2))
+                if (AIOMgr.Get.GetAnalogValue("S13VacuumAnalogInput", out s13Reading))
                 {
-                    vall2 = val2.GetValueOrDefault();
+                    s13Vacuum = s13Reading.GetValueOrDefault();
 
                 }
-                if (Math.Abs(vall) >= _S6VacummAdsorptionThreshOld && Math.Abs(vall2) >= _S13AdsorptionThreshOld)
+                if (Math.Abs(s6Vacuum) >= _S6VacummAdsorptionThreshOld && Math.Abs(s13Vacuum) >= _S13AdsorptionThreshOld)
                 {
                     isAdsorption = true;
                 }
@@ -930,31 +923,31 @@ namespace BelteVik.Imager
             DIOMgr.Get.SetPinOutput("S6VacummValve", true);
             Thread.Sleep(1000);
             // A channel whose read fails keeps its default of true and counts as normal.
-            bool isNormal = true;
-            double? valt = 0.0d;
-            if (AIOMgr.Get.GetAnalogValue("S6VacuumAnalogInput", out valt))
+            bool s6Normal = true;
+            double? reading = 0.0d;
+            if (AIOMgr.Get.GetAnalogValue("S6VacuumAnalogInput", out reading))
             {
-                var vall = valt.GetValueOrDefault();
-                if (Math.Abs(vall) >= _S6VacummBlockageThreshold)
-                    isNormal = true;
+                var vacuum = reading.GetValueOrDefault();
+                if (Math.Abs(vacuum) >= _S6VacummBlockageThreshold)
+                    s6Normal = true;
                 else
-                    isNormal = false;
+                    s6Normal = false;
             }
-            bool isNormal2 = true;
-            if (AIOMgr.Get.GetAnalogValue("S13VacuumAnalogInput", out valt))
+            bool s13Normal = true;
+            if (AIOMgr.Get.GetAnalogValue("S13VacuumAnalogInput", out reading))
             {
-                var vall = valt.GetValueOrDefault();
-                if (Math.Abs(vall) >= _S13VacummBlockageThreshold)
-                    isNormal2 = true;
+                var vacuum = reading.GetValueOrDefault();
+                if (Math.Abs(vacuum) >= _S13VacummBlockageThreshold)
+                    s13Normal = true;
                 else
-                    isNormal2 = false;
+                    s13Normal = false;
             }
             DIOMgr.Get.SetPinOutput("S13VacummValve", false);
             Thread.Sleep(50);
             DIOMgr.Get.SetPinOutput("S6VacummValve", false);
             // This returns true only when both channels reach their blockage thresholds. Either
             // channel below threshold reports a blockage.
-            return isNormal && isNormal2;
+            return s6Normal && s13Normal;
         }
         #endregion
 
@@ -988,11 +981,11 @@ namespace BelteVik.Imager
                         // loop below then descends to that point's z.
                         if (_CurPrimePos?.Count > 0)
                         {
-                            var strpos = _CurPrimePos[0];
+                            var firstPos = _CurPrimePos[0];
                             // 设置速度
                             _AxisProfile.SetVelocity(new LogicAxis[] { LogicAxis.X, LogicAxis.Y },
                                 new double[] { PrimeStageSpeed, PrimeStageSpeed });
-                            _Axis.MoveAxisTo(new LogicAxis[] {LogicAxis.X,LogicAxis.Y,LogicAxis.Z},new double[]{strpos.x,strpos.y, DefaultPrimeZPos},0);
+                            _Axis.MoveAxisTo(new LogicAxis[] {LogicAxis.X,LogicAxis.Y,LogicAxis.Z},new double[]{firstPos.x,firstPos.y, DefaultPrimeZPos},0);
                             _Axis.WaitForMotionEnd(new LogicAxis[]{LogicAxis.X, LogicAxis.Y, LogicAxis.Z});
                         }
                         _SyringPump.SwitchValve(0);
@@ -1010,22 +1003,22 @@ namespace BelteVik.Imager
                         // This short pause gives the dispense a head start before the stage begins
                         // moving, so liquid is already flowing at the first point.
                         Thread.Sleep(9);
-                        bool stagenToMove = false;
-                        foreach (var strpos in _CurPrimePos)
+                        bool movedZ = false;
+                        foreach (var pos in _CurPrimePos)
                         {
                             HandlePauseOrStop();
                             // Only the first point moves Z as well. Every later point moves in X
                             // and Y only, so the needle keeps the height it reached at the first
                             // point for the whole sweep.
-                            if(!stagenToMove)
+                            if(!movedZ)
                             {
-                                _Axis.MoveAxisTo(new LogicAxis[] { LogicAxis.X, LogicAxis.Y,LogicAxis.Z}, new double[] { strpos.x, strpos.y,strpos.z}, 0);
+                                _Axis.MoveAxisTo(new LogicAxis[] { LogicAxis.X, LogicAxis.Y,LogicAxis.Z}, new double[] { pos.x, pos.y,pos.z}, 0);
                                 _Axis.WaitForMotionEnd(new LogicAxis[] { LogicAxis.X, LogicAxis.Y,LogicAxis.Z});
-                                stagenToMove = true;
+                                movedZ = true;
                             }
                             else
                             {
-                                _Axis.MoveAxisTo(new LogicAxis[] { LogicAxis.X, LogicAxis.Y}, new double[] { strpos.x, strpos.y}, 0);
+                                _Axis.MoveAxisTo(new LogicAxis[] { LogicAxis.X, LogicAxis.Y}, new double[] { pos.x, pos.y}, 0);
                                 _Axis.WaitForMotionEnd(new LogicAxis[] { LogicAxis.X, LogicAxis.Y});
                             }
                         }
@@ -1158,7 +1151,6 @@ namespace BelteVik.Imager
             else
             {
                 //预灌功能总是手动启动，暂时没必要恢复
-                var lstName = EnumPrimeTemplate();
                 _CurPrimePos = _PrimePoss[_CurTemplateName];
             }
             // 绑定

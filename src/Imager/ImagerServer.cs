@@ -178,7 +178,7 @@ namespace BelteVik.Imager
             // Returns null when no detected device matches camType. Exceptions propagate to the
             // caller.
             try {
-                Dictionary<int, CAMConfig> commDevices = CAMHelper.Get.EnumDevice();;
+                Dictionary<int, CAMConfig> commDevices = CAMHelper.Get.EnumDevice();
                 int camCount = 0;
                 // 分选两种类型相机
                 Dictionary<int, CAMConfig> devCfgs = new Dictionary<int, CAMConfig>();
@@ -217,15 +217,15 @@ namespace BelteVik.Imager
                     int blackLevel = 0;
                     int bitsPerPixel = 12;
                     int exTime = 30;
-                    float[] _RGBGain=new float[]{1,1,1};
+                    float[] rgbGain=new float[]{1,1,1};
                     
                     //加载图片存储格式
-                    CameraCfgModel t= cfgModels.First(p => p.Name == devCfg.Value.CamType);
-                    xRes = t.XResolution;
-                    yRes = t.YResolution;
-                    xOffset = t.XOffset;
-                    exTime = t.ExposureTime;
-                    _RGBGain = t.RGBGain;
+                    CameraCfgModel cfgModel= cfgModels.First(p => p.Name == devCfg.Value.CamType);
+                    xRes = cfgModel.XResolution;
+                    yRes = cfgModel.YResolution;
+                    xOffset = cfgModel.XOffset;
+                    exTime = cfgModel.ExposureTime;
+                    rgbGain = cfgModel.RGBGain;
 
                     // bitsPerPixel is written as an out parameter, so the value after this call
                     // comes from the INI reader, not the default of 12.
@@ -256,12 +256,12 @@ namespace BelteVik.Imager
                         if (userSet >= 0 && userSet <= 4){
                             ucUserSet = (UserSet)userSet;
                         }
-                        int sd = 0;
-                        IniMgr.Get.GetIntFromConfig(DevHelper.Get.CameraCfgName, devCfg.Value.cfgTag, "ScanDirection", out sd);
+                        int scanDirection = 0;
+                        IniMgr.Get.GetIntFromConfig(DevHelper.Get.CameraCfgName, devCfg.Value.cfgTag, "ScanDirection", out scanDirection);
                         ScanDir dir = ScanDir.LineIn;
                         // Only 0 to 2 map to a ScanDir. Anything else leaves LineIn.
-                        if (sd >= 0 && sd <= 2){
-                            dir = (ScanDir)sd;
+                        if (scanDirection >= 0 && scanDirection <= 2){
+                            dir = (ScanDir)scanDirection;
                         }
 
 
@@ -307,14 +307,14 @@ namespace BelteVik.Imager
                     else continue;
                    
                     settings[index].xOffset = xOffset;
-                    settings[index].cameraInfo.cameraIndex = (int)devCfg.Value.Id;
+                    settings[index].cameraInfo.cameraIndex = devCfg.Value.Id;
                    
                     settings[index].bitsPerPixel = bitsPerPixel;
                     settings[index].xResolution = xRes;
                     settings[index].yResolution = yRes;
 
                     settings[index].cameraInfo.TypeName = camType;
-                    settings[index].RGBGain = _RGBGain;
+                    settings[index].RGBGain = rgbGain;
                 }
                 return settings;
             }
@@ -350,8 +350,8 @@ namespace BelteVik.Imager
                         case CameraType.CoaxEuresysViewworks:
                             // The type is looked up by name at run time, so a rename of the class
                             // gives null here instead of a compile error.
-                            Type t = Type.GetType("BelteVik.Control.Device.Physical.VCoaxlinkGrabber");
-                            camProxy = new DevProxy("VCoaxlinkCamera", t, null, setting, setting.cameraInfo);
+                            Type grabberType = Type.GetType("BelteVik.Control.Device.Physical.VCoaxlinkGrabber");
+                            camProxy = new DevProxy("VCoaxlinkCamera", grabberType, null, setting, setting.cameraInfo);
                             if (setting.cameraInfo.cameraType == CameraType.CoaxEuresysViewworks)
                             {
                                 imageMgrInstance.SetTDIMode(CameraTypeEnum.CAM_BLACK, setting.useTDI);
@@ -363,8 +363,8 @@ namespace BelteVik.Imager
                         case CameraType.DalsaViewWorks:
                             // Resolved by name for the same reason, so a rename turns into a
                             // runtime failure.
-                            Type tT = Type.GetType("BelteVik.Control.Device.Physical.VDaslaTDICamera");
-                            camProxy = new DevProxy("DalsaCamera", tT, null, setting);
+                            Type dalsaType = Type.GetType("BelteVik.Control.Device.Physical.VDaslaTDICamera");
+                            camProxy = new DevProxy("DalsaCamera", dalsaType, null, setting);
 
                             if (setting.cameraInfo.cameraType == CameraType.DalsaViewWorks)
                             {
@@ -800,17 +800,17 @@ namespace BelteVik.Imager
 
         /// <summary>软触发相机</summary>
         /// <param name="camType"></param>
-        /// <param name="_inf">相机点位信息</param>
-        public bool SoftTrigger(CameraTypeEnum camType, ImageInfo _inf=null)
+        /// <param name="info">相机点位信息</param>
+        public bool SoftTrigger(CameraTypeEnum camType, ImageInfo info=null)
         {
             // Returns false unless IsCameraSimulated was last read as true.
             if (!isSimulateTrigger) return false;
             try
             {
                 if (camType == CameraTypeEnum.CAM_BLACK)
-                    grayCameraList.ForEach(p => p.SoftTrigger(_inf));
+                    grayCameraList.ForEach(p => p.SoftTrigger(info));
                 else if (camType == CameraTypeEnum.CAM_WHITE)
-                    colorcameraList.ForEach(p => p.SoftTrigger(_inf));
+                    colorcameraList.ForEach(p => p.SoftTrigger(info));
             }
             catch (Exception e)
             {
@@ -932,11 +932,11 @@ namespace BelteVik.Imager
             }
         }
 
-        public void StopAcquire(CameraTypeEnum typeIndex)
+        public void StopAcquire(CameraTypeEnum camType)
         {
             try
             {
-                if (typeIndex == CameraTypeEnum.CAM_BLACK)
+                if (camType == CameraTypeEnum.CAM_BLACK)
                 {
                     foreach (ICamera cam in grayCameraList)
                     {
@@ -947,7 +947,7 @@ namespace BelteVik.Imager
                         }
                     }
                 }
-                else if (CameraTypeEnum.CAM_WHITE == typeIndex)
+                else if (CameraTypeEnum.CAM_WHITE == camType)
                 {
                     // Unlike the black branch, an empty colour list here throws.
                     if (colorcameraList.Count == 0)

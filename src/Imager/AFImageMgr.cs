@@ -93,13 +93,13 @@ namespace BelteVik.Imager
                 }
                 for (int i = 0; i < _DIV_CNT; i++)
                 {
-                    // val is the pixel column at the strip centre; for strip 0 it is 1 + 0 + 129 =
-                    // 130.
-                    int val = offsetw + divW * i + divW / 2;
+                    // centreCol is the pixel column at the strip centre; for strip 0 it is 1 + 0 +
+                    // 129 = 130.
+                    int centreCol = offsetw + divW * i + divW / 2;
                     // Maps column to height linearly: with _Z0_MM = 1, _P0_PIXEL = 1296, _Polarity
                     // = 1 and a step of 0.001, strip 0 gives 1 + (130 - 1296) * 0.001 = -0.166 mm.
                     // _Polarity of -1 reverses the direction.
-                    float fz = _Z0_MM + (val - _P0_PIXEL) * _Polarity * _DeltaZ_MM_PIXEL;
+                    float fz = _Z0_MM + (centreCol - _P0_PIXEL) * _Polarity * _DeltaZ_MM_PIXEL;
                     _DivRectMap[i] = new Rect(offsetw + i * divW, 0, divW, h);
                     _fTblMap[i] = fz;
                 }
@@ -192,7 +192,7 @@ namespace BelteVik.Imager
             SliceImage.SaveAsTif(inf, pDat, 16);
         }
 
-        int testoff = 0;
+        int srcByteOffset = 0;
         /// <summary>
         /// Focus loop: takes one frame, widens it to 16 bits, publishes it, scores each strip and
         /// moves Z to the height of the sharpest strip.
@@ -231,7 +231,7 @@ namespace BelteVik.Imager
                                         pData[i] = (ushort)(val << 8);
                                     }
 
-                                    ImageEventData dt = new ImageEventData();
+                                    ImageEventData eventData = new ImageEventData();
                                     ImageInfo info = new ImageInfo();
 
                                     info.Width = w;
@@ -250,29 +250,29 @@ namespace BelteVik.Imager
                                     info.SliceIndex = 0;
                                     // The raw 8-bit bytes are stored for display, not the widened
                                     // copy.
-                                    dt.data = res.pDat;
-                                    dt.imageInfo = info;
-                                    this._AFDataInfo.Add(dt);
+                                    eventData.data = res.pDat;
+                                    eventData.imageInfo = info;
+                                    this._AFDataInfo.Add(eventData);
 
                                     //分块计算质量评价值
                                     int maxIndex = 0;
-                                    float[] vals = new float[_DIV_CNT];
+                                    float[] scores = new float[_DIV_CNT];
                                     for (int i = 0; i < _DIV_CNT; i++)
                                     {
                                         Rect r = _DivRectMap[i];
-                                        ushort[] tmp = new ushort[((int)r.Width) * ((int)r.Height)];
+                                        ushort[] strip = new ushort[((int)r.Width) * ((int)r.Height)];
                                         for (int j = 0; j < (int)r.Height; j++)
                                         {
                                             // Byte offset for Buffer.BlockCopy: pixel offset times
                                             // 2, because each ushort is 2 bytes.
-                                            testoff = ((int)(res.imageInfo.w) * j + _DivOffset + i * ((int)r.Width)) * 2;
-                                            Buffer.BlockCopy(pData, testoff, tmp, j * ((int)r.Width) * 2, ((int)r.Width) * 2);
+                                            srcByteOffset = (res.imageInfo.w * j + _DivOffset + i * ((int)r.Width)) * 2;
+                                            Buffer.BlockCopy(pData, srcByteOffset, strip, j * ((int)r.Width) * 2, ((int)r.Width) * 2);
                                         }
-                                        vals[i] = ExternAlogrithmHelper.Get.CalCulateImageQuility2((int)r.Width, (int)r.Height, tmp);
+                                        scores[i] = ExternAlogrithmHelper.Get.CalCulateImageQuility2((int)r.Width, (int)r.Height, strip);
 
                                         // A strict comparison means a tie keeps the lower strip
                                         // index, and strip 0 wins when all scores are equal.
-                                        if (vals[i] > vals[maxIndex])
+                                        if (scores[i] > scores[maxIndex])
                                         {
                                             maxIndex = i;
                                         }

@@ -104,15 +104,15 @@ namespace BelteVik.Imager
                 System.Drawing.Imaging.ImageLockMode.WriteOnly, bmp.PixelFormat);
 
             // GDI+ pads each row to a multiple of 4 bytes, so Stride can be larger than width.
-            int Index = bmpData.Stride;
-            int padding = Index - width;
-            IntPtr Scan0 = bmpData.Scan0;
-            int nOffset = Index * height;
+            int stride = bmpData.Stride;
+            int padding = stride - width;
+            IntPtr scan0 = bmpData.Scan0;
+            int byteCount = stride * height;
 
 
             int nIndex = 0;
             int rawIndex = 0;
-            byte[] values = new byte[nOffset];
+            byte[] values = new byte[byteCount];
             for (int row = 0; row < height; row++)
             {
                 //扫描全部行数
@@ -127,7 +127,7 @@ namespace BelteVik.Imager
             }
 
             // Copy data from byte array to bitmap
-            System.Runtime.InteropServices.Marshal.Copy(values, 0, Scan0, nOffset);
+            System.Runtime.InteropServices.Marshal.Copy(values, 0, scan0, byteCount);
             bmp.UnlockBits(bmpData);
 
             // Update palette
@@ -200,23 +200,23 @@ namespace BelteVik.Imager
                     var scoreList = new List<float[]>();
                     foreach (var item in curLine)
                     {
-                        float[] dscore = new float[item.Length];
+                        float[] scores = new float[item.Length];
                         for (int i = 0; i < item.Length; i++)
                         {
                             float s = CalScore(item[i].info.Width, item[i].info.Height, item[i].pData);
-                            dscore[i] = s;
+                            scores[i] = s;
                         }
-                        scoreList.Add(dscore);
+                        scoreList.Add(scores);
                     }
 
                     //喂入最大分数对应切片索引
-                    int[] debugIndex = new int[scoreList[0].Length];
-                    var tzLen = scoreList.Count;
-                    var danLen = scoreList[0].Length;
-                    for (int k = 0; k < danLen; k++)
+                    int[] bestSlice = new int[scoreList[0].Length];
+                    var sliceCount = scoreList.Count;
+                    var imageCount = scoreList[0].Length;
+                    for (int k = 0; k < imageCount; k++)
                     {
                         int index = 0;
-                        for (int i = 0; i < tzLen; i++)
+                        for (int i = 0; i < sliceCount; i++)
                         {
                             // A strict comparison means ties keep the lowest slice index.
                             if (scoreList[i][k] > scoreList[index][k])
@@ -224,15 +224,15 @@ namespace BelteVik.Imager
                                 index = i;
                             }
                         }
-                        debugIndex[k] = index;
+                        bestSlice[k] = index;
                     }
 
                     //拷贝数据进入处理假面
-                    for (int k = 0; k < danLen; k++)
+                    for (int k = 0; k < imageCount; k++)
                     {
-                        var maxIndex = debugIndex[k];
-                        var ssMax = curLine[maxIndex];
-                        SortImageInfo res = ssMax[k];
+                        var maxIndex = bestSlice[k];
+                        var bestSliceImages = curLine[maxIndex];
+                        SortImageInfo res = bestSliceImages[k];
                         ThMgr.AddImage(res);
                     }
                 }

@@ -36,18 +36,18 @@ namespace BelteVik.Imager
                 try
                 {
                     SortImageInfo sortImage = new SortImageInfo();
-                    bool itemVal = false;
+                    bool dequeued = false;
                     // The dequeue happens under the same lock that AddImage uses when it enqueues.
                     lock (_lockSortImage)
                     {
                         if (_SortImagesQueue.Count > 0)
                         {
-                            itemVal = _SortImagesQueue.TryDequeue(out sortImage);
+                            dequeued = _SortImagesQueue.TryDequeue(out sortImage);
                         }
                     }
                     // Tiles are written to disk only when the task is marked isFine. Otherwise
                     // they are dequeued and dropped.
-                    if (itemVal && _rdInfo.isFine)
+                    if (dequeued && _rdInfo.isFine)
                     {
                         sortImage.info.ExFine = "Fine\\";
                         SaveToDiskU16(sortImage.info, sortImage.pData);
@@ -351,22 +351,22 @@ namespace BelteVik.Imager
                 System.Buffer.BlockCopy(data, 0, _imagelist[curIndex], 0, _rdInfo.srcImgWidth * _rdInfo.srcImgHeight * 2);
                 lock (_lockSortImage)
                 {
-                    SortImageInfo tmp = new SortImageInfo();
-                    tmp.info = (ImageInfo)inf.info.Clone();
+                    SortImageInfo queued = new SortImageInfo();
+                    queued.info = (ImageInfo)inf.info.Clone();
                     // The queued item shares this copy with _imagelist. The saver thread and the
                     // stitcher read the same array.
-                    tmp.pData = _imagelist[curIndex];
-                    _SortImagesQueue.Enqueue(tmp);
+                    queued.pData = _imagelist[curIndex];
+                    _SortImagesQueue.Enqueue(queued);
                 }
                 if(isDownSample)
                 {
                     if (_downimagelist == null) _downimagelist = new ushort[_rdInfo.thumbrowCnt * _rdInfo.thumbcolCnt][];
                     _downimagelist[curIndex] = new ushort[_DownImage.downWidth * _DownImage.downHeight];
-                    ushort[] dAddopsData = null;
+                    ushort[] downData = null;
                     // The downsample is made from the caller's buffer, so it must run before
                     // AddImage returns.
-                    DownSampleImage(data, _rdInfo.srcImgWidth, _rdInfo.srcImgHeight, _DownImage.downWidth, _DownImage.downHeight, out dAddopsData, _DownImage.downRate);//获取下采样图像数据
-                    System.Buffer.BlockCopy(dAddopsData, 0, _downimagelist[curIndex], 0, _DownImage.downWidth* _DownImage.downHeight * 2);
+                    DownSampleImage(data, _rdInfo.srcImgWidth, _rdInfo.srcImgHeight, _DownImage.downWidth, _DownImage.downHeight, out downData, _DownImage.downRate);//获取下采样图像数据
+                    System.Buffer.BlockCopy(downData, 0, _downimagelist[curIndex], 0, _DownImage.downWidth* _DownImage.downHeight * 2);
                 }
 
             }

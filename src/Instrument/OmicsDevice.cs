@@ -69,7 +69,7 @@ namespace BelteVik.Instrument
 
         #endregion Field
 
-        #region Camera Pins
+        #region IO Pins
 
         /// <summary>
         /// The pin properties read the device config on every access. Connect reads them once while
@@ -211,7 +211,7 @@ namespace BelteVik.Instrument
             }
         }
 
-        #endregion Camera Pins
+        #endregion IO Pins
 
         public OmicsDevice(string devName, int devId, bool IsSimulated)
         {
@@ -651,32 +651,32 @@ namespace BelteVik.Instrument
             {
                 return false;
             }
-            float firstMode = 0;
-            float lastMode = 0;
+            float firstY = 0;
+            float lastY = 0;
             List<float> map = new List<float>();
-            int intrpolatCnt = 100;
+            int sampleCount = 100;
             double absLenY = Math.Abs(v.endYPos - v.startYPos);
             // Samples start one step past startYPos and end at endYPos. For example, start 10, end
             // 12 and yunit 1 give 10.02, 10.04 ... 12.00. With yunit -1 and end 8 they run 9.98
             // down to 8.00.
-            for (var i = 1; i <= intrpolatCnt; ++i)
+            for (var i = 1; i <= sampleCount; ++i)
             {
-                double factor = (i * 1.0 / intrpolatCnt);
+                double factor = (i * 1.0 / sampleCount);
                 var s = v.startYPos + yunit * absLenY * factor;
                 var val = InterpolatUtils.GetZ(v.XPos, s);
-                // Points without a Z are dropped, and firstMode and lastMode are the first and last
+                // Points without a Z are dropped, and firstY and lastY are the first and last
                 // points with one, so the map spans only the Y its values belong to.
                 if (val != null)
                 {
                     if (map.Count == 0)
-                        firstMode = (float)s;
-                    lastMode = (float)s;
+                        firstY = (float)s;
+                    lastY = (float)s;
                     map.Add((float)val.Value);
                 }
             }
             if (map.Count == 0)
                 return false;
-            acs.Get<VACSControllerXYZ>().SetMap(firstMode, lastMode, map[0], map.Last(), map.ToArray(), map.Count());
+            acs.Get<VACSControllerXYZ>().SetMap(firstY, lastY, map[0], map.Last(), map.ToArray(), map.Count());
             acs.Get<VACSControllerXYZ>().EnableMapAF(true);
             return true;
         }
@@ -738,10 +738,10 @@ namespace BelteVik.Instrument
                     }
                     AIOMgr.Get.AddDevice("SMC", SMC304.Get<IAIO>());
                     // Pin, M and b come from the string read from the LIQUID section.
-                    var para = this._S6AnalogVacuumInf;
-                    AIOMgr.Get.AddDevPin("SMC", "S6VacuumAnalogInput", para.Pin, para.M, para.b);
-                    var para2 = this._S13AnalogVacuumInf;
-                    AIOMgr.Get.AddDevPin("SMC", "S13VacuumAnalogInput", para2.Pin, para2.M, para2.b);
+                    var s6Vacuum = this._S6AnalogVacuumInf;
+                    AIOMgr.Get.AddDevPin("SMC", "S6VacuumAnalogInput", s6Vacuum.Pin, s6Vacuum.M, s6Vacuum.b);
+                    var s13Vacuum = this._S13AnalogVacuumInf;
+                    AIOMgr.Get.AddDevPin("SMC", "S13VacuumAnalogInput", s13Vacuum.Pin, s13Vacuum.M, s13Vacuum.b);
                     // 初始化默认状态
                     DIOMgr.Get.SetPinOutput("SyringSourceValve", false);
                     DIOMgr.Get.SetPinOutput("TrayDrainPump", true);
@@ -1025,11 +1025,10 @@ namespace BelteVik.Instrument
                 }
                 if (mres.Count > 0)
                 {
-                    var mr = mres.ToArray();
                     // WaitHandle.WaitAll on several handles is not supported on an STA thread, so
                     // this must not be called from one. It blocks until every reset that was
                     // started has signalled.
-                    WaitHandle.WaitAll(mr);
+                    WaitHandle.WaitAll(mres.ToArray());
                 }
             }
             catch (Exception ex)
@@ -1147,10 +1146,10 @@ namespace BelteVik.Instrument
                 Trace.WriteLine("开始扫描");
                 bool isSuccess = true;
                 breakScan = false;
-                int num = runInfo.sliceNumber;
+                int sliceNumber = runInfo.sliceNumber;
 
-                LogicAxis[] axisTest1 = new LogicAxis[] { LogicAxis.Y };
-                LogicAxis[] axisTest2 = new LogicAxis[] { LogicAxis.Z };
+                LogicAxis[] yAxis = new LogicAxis[] { LogicAxis.Y };
+                LogicAxis[] zAxis = new LogicAxis[] { LogicAxis.Z };
                 try
                 {
                     // _ReadyInfo is set by ReadyTask and must be present before a scan starts. The
@@ -1165,8 +1164,8 @@ namespace BelteVik.Instrument
                     // X and Y speeds are read from the config again on every scan.
                     ACS.Get<IAxisMotionProfile>().SetVelocity(new LogicAxis[] { LogicAxis.X, LogicAxis.Y }, new double[] { StageSpeedX, StageSpeedY });
                     //*********************************扫描过程*****************************
-                    ACS.Get<IAxisMotion>().MoveAxisTo(axisTest2, new double[] { safeZPosition }, 0.0);
-                    ACS.Get<IAxisMotion>().WaitForMotionEnd(axisTest2);
+                    ACS.Get<IAxisMotion>().MoveAxisTo(zAxis, new double[] { safeZPosition }, 0.0);
+                    ACS.Get<IAxisMotion>().WaitForMotionEnd(zAxis);
 
                     // imgServer is assigned only by the ImgServer getter, which Connect reaches
                     // through ConnectAndSetCfg.
@@ -1220,7 +1219,7 @@ namespace BelteVik.Instrument
                         ImagerTaskOneScanInfo img = new ImagerTaskOneScanInfo()
                         {
                             ImagerScanBlockList = v.imgPosList,
-                            sliceIndex = (index % num),
+                            sliceIndex = (index % sliceNumber),
                             index = index++,
                             ScanType = runInfo.scanType,
                             ChipNum = runInfo.ChipNum,
@@ -1236,8 +1235,8 @@ namespace BelteVik.Instrument
                         // ended, so trigger pulses cover the whole sweep.
                         ACS.Get<IAxisMotionEngineer>().ConfigurePEG(LogicAxis.Y, v.startPeg, v.endPeg, _ReadyInfo.PegInterval_mm * interval, _ReadyInfo.PulseWidth_ms);
                         ACS.Get<IAxisMotionEngineer>().EnablePEG(LogicAxis.Y);
-                        ACS.Get<IAxisMotion>().MoveAxisTo(axisTest1, new double[] { v.endYPos }, 0);
-                        ACS.Get<IAxisMotion>().WaitForMotionEnd(axisTest1);
+                        ACS.Get<IAxisMotion>().MoveAxisTo(yAxis, new double[] { v.endYPos }, 0);
+                        ACS.Get<IAxisMotion>().WaitForMotionEnd(yAxis);
                         ACS.Get<IAxisMotionEngineer>().DisablePEG(LogicAxis.Y);
                         imgServer.CompleteOneScan();
                         SwitchState(runInfo.CameraType, false);
@@ -1260,7 +1259,7 @@ namespace BelteVik.Instrument
                             // rows and 3 slices give about 3.33 per row. Progress is held at 99.9
                             // until the finally block sets 100. A zero product gives infinity in
                             // float arithmetic and lands on 99.9 straight away.
-                            float oneSliceProgress = 100.0f / (oneRowCnt * num);
+                            float oneSliceProgress = 100.0f / (oneRowCnt * sliceNumber);
 
                             if (OmicsProgressHelper.Get.CurProgress + oneSliceProgress >= 100)
                                 OmicsProgressHelper.Get.CurProgress = 99.9f;
@@ -1297,8 +1296,8 @@ namespace BelteVik.Instrument
                     // Only 3D slice scans lift Z back to the safe height at the end.
                     if (runInfo.scanType == ScanTypeEnum.ST_SLICE3D)
                     {
-                        this.ACS.Get<IAxisMotion>().MoveAxisTo(axisTest2, new double[] { this._ReadyInfo.SafeZPosition_mm }, 0.0);
-                        this.ACS.Get<IAxisMotion>().WaitForMotionEnd(axisTest2);
+                        this.ACS.Get<IAxisMotion>().MoveAxisTo(zAxis, new double[] { this._ReadyInfo.SafeZPosition_mm }, 0.0);
+                        this.ACS.Get<IAxisMotion>().WaitForMotionEnd(zAxis);
                     }
 
                     Trace.WriteLine("结束扫描");

@@ -410,11 +410,11 @@ namespace BelteVik.Instrument
             {
                 if (_OmicsDev.Keys.Contains(devId)) DisConnect(devId);
 
-                var tmp = OmicsDevHelper.Get.EnumDevice();
+                var deviceCfgs = OmicsDevHelper.Get.EnumDevice();
                 if (_OmicsDev.Keys.Contains(devId)) _OmicsDev.Remove(devId);
-                if (tmp.Keys.Contains(devId))
+                if (deviceCfgs.Keys.Contains(devId))
                 {
-                    CreateDevice(tmp[devId]);
+                    CreateDevice(deviceCfgs[devId]);
                     // CreateDevice has just added devId, so this lookup succeeds.
                     _OmicsDev[devId].InitializeDevice();
                 }

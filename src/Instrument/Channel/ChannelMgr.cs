@@ -67,13 +67,13 @@ namespace BelteVik.Instrument.Channel
         /// </summary>
         void InitChannel()
         {
-            DevBrightFieldImager dbfimager = new DevBrightFieldImager();
+            DevBrightFieldImager devBrightFieldImager = new DevBrightFieldImager();
             DevFITCImager devFITCImager = new DevFITCImager();
             DevTRICImager devTRICImager = new DevTRICImager();
             DevCy5Imager devCy5Imager = new DevCy5Imager();
             DevPreviewImager devPreviewImager = new DevPreviewImager();
 
-            channelOperatorsDic.Add(ChannelType.ChannelType_BrightField, dbfimager);
+            channelOperatorsDic.Add(ChannelType.ChannelType_BrightField, devBrightFieldImager);
             channelOperatorsDic.Add(ChannelType.ChannelType_FITC, devFITCImager);
             // The AF488 channel type is served by the TRIC operator.
             channelOperatorsDic.Add(ChannelType.ChannelType_AF488, devTRICImager);

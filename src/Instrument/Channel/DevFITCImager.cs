@@ -1,11 +1,11 @@
 namespace BelteVik.Instrument.Channel
 {
-    // <summary>
+    /// <summary>
     /// Create the FITC imager channel
     /// </summary>
     public class DevFITCImager : ChannelOperatorBase
     {
-        // <summary>
+        /// <summary>
         /// Create the FITC imager channel
         /// </summary>
         public DevFITCImager()

@@ -15,7 +15,7 @@ namespace BelteVik.Instrument.Helper
         public float M;
         public float b;
 
-        List<string> Invalid = new List<string>() { "M", "B", "PIN" };
+        List<string> ValidKeys = new List<string>() { "M", "B", "PIN" };
 
         public void PraseStr(string val) {
             var arr = val.Split(',');
@@ -24,14 +24,14 @@ namespace BelteVik.Instrument.Helper
                 var items = str.Split(':');
                 if(items.Length == 2)
                 {
-                    var _type = items[0].Trim();
+                    var key = items[0].Trim();
                     // Keys are trimmed and must be exactly M, B or PIN in that case. Other keys,
                     // and pairs without exactly one colon, are skipped. Bad numbers throw.
-                    if (Invalid.Contains(_type))
+                    if (ValidKeys.Contains(key))
                     {
-                        if ("M" == _type.ToUpper()) { M = (float)Convert.ToDouble(items[1]); }
-                        else if ("B" == _type.ToUpper()) { b = (float)Convert.ToDouble(items[1]); }
-                        else if ("PIN" == _type.ToUpper()) { Pin = Convert.ToInt32(items[1]); }
+                        if ("M" == key.ToUpper()) { M = (float)Convert.ToDouble(items[1]); }
+                        else if ("B" == key.ToUpper()) { b = (float)Convert.ToDouble(items[1]); }
+                        else if ("PIN" == key.ToUpper()) { Pin = Convert.ToInt32(items[1]); }
                     }
                 }
             }

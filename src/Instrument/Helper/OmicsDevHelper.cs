@@ -52,24 +52,24 @@ namespace BelteVik.Instrument.Helper
         {
             try
             {
-                string sysCfg = string.Empty;
+                string devCfgPath = string.Empty;
                 string devCfg = string.Empty;
                 string camCfg = string.Empty;
                 string chanCfg = string.Empty;
 
-                IniMgr.Get.GetStringFromConfig(DevHelper.Get.SysCfgName, "SYSTEM", "DEVCFGPATH", out sysCfg);
+                IniMgr.Get.GetStringFromConfig(DevHelper.Get.SysCfgName, "SYSTEM", "DEVCFGPATH", out devCfgPath);
                 IniMgr.Get.GetStringFromConfig(DevHelper.Get.SysCfgName, "SYSTEM", "DEVCFGNAME", out devCfg);
                 IniMgr.Get.GetStringFromConfig(DevHelper.Get.SysCfgName, "SYSTEM", "DEVCAMERACFGNAME", out camCfg);
                 IniMgr.Get.GetStringFromConfig(DevHelper.Get.SysCfgName, "SYSTEM", "DEVCHANNELCFGNAME", out chanCfg);
 
-                DevHelper.Get.DevCfgPath = sysCfg;
+                DevHelper.Get.DevCfgPath = devCfgPath;
                 DevHelper.Get.DevCfgName = devCfg;
                 DevHelper.Get.CameraCfgName = camCfg;
                 DevHelper.Get.DevChannelCfgName = chanCfg;
 
-                Config devConfig = new Config(devCfg, sysCfg, true);
-                Config camConfig = new Config(camCfg, sysCfg, true);
-                Config chanConfig = new Config(chanCfg, sysCfg, true);
+                Config devConfig = new Config(devCfg, devCfgPath, true);
+                Config camConfig = new Config(camCfg, devCfgPath, true);
+                Config chanConfig = new Config(chanCfg, devCfgPath, true);
                 IniMgr.Get.CreateConfig(devConfig);
                 IniMgr.Get.CreateConfig(camConfig);
                 IniMgr.Get.CreateConfig(chanConfig);
@@ -86,7 +86,7 @@ namespace BelteVik.Instrument.Helper
         /// </summary>
         public Dictionary<int, OmicsDevCfg> EnumDevice()
         {
-            Dictionary<int, OmicsDevCfg> _Infos = new Dictionary<int, OmicsDevCfg>();
+            Dictionary<int, OmicsDevCfg> infos = new Dictionary<int, OmicsDevCfg>();
 
             int iDevCnt = 0;
             IniMgr.Get.GetIntFromConfig(_Cfg.cfgName, "DEVINFO", "DevCnt", out iDevCnt);
@@ -105,9 +105,9 @@ namespace BelteVik.Instrument.Helper
                 // Any non-zero value counts as simulated, so 2 gives true.
                 omicsDevCfg.IsSimulated = Convert.ToBoolean(simulate);
                 // Two sections with the same Id make Add throw.
-                _Infos.Add(id, omicsDevCfg);
+                infos.Add(id, omicsDevCfg);
             }
-            return _Infos;
+            return infos;
         }
     }
 }

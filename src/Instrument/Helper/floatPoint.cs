@@ -1,16 +1,16 @@
 namespace BelteVik.Instrument.Helper
 {
-    // <summary>
+    /// <summary>
     /// Float Point
     /// </summary>
     public class floatPoint
     {
-        // <summary>
+        /// <summary>
         /// x position
         /// </summary>
         public float x;
 
-        // <summary>
+        /// <summary>
         /// y position
         /// </summary>
         public float y;

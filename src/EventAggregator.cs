@@ -26,8 +26,8 @@ namespace BelteVik
 
     public class EventAggregator
     {
-        //message catch
-        private List<MsgRecord> MsgsCatch = new List<MsgRecord>();
+        //message cache
+        private List<MsgRecord> MsgsCache = new List<MsgRecord>();
 
         private EventAggregator() { }
 
@@ -46,7 +46,7 @@ namespace BelteVik
             System.Reflection.MethodBase mb = frame.GetMethod();
             string caller = mb.ReflectedType.FullName;
 
-            var msg = MsgsCatch.FirstOrDefault(p => p.Caller.Equals(caller));
+            var msg = MsgsCache.FirstOrDefault(p => p.Caller.Equals(caller));
             if (null == msg) return;
             var key = typeof(T);
             if (msg.Handles.ContainsKey(key)) msg.Handles.Remove(typeof(T));
@@ -57,10 +57,10 @@ namespace BelteVik
             // Handlers are copied before any are called. A handler that subscribes during Raise
             // therefore does not receive the current message.
             var actions = new List<Action<T>>();
-            foreach (var item in MsgsCatch)
+            foreach (var item in MsgsCache)
             {
-                var func = from p in item.Handles where p.Key.Equals(typeof(T)) select (p.Value as Action<T>);
-                actions.AddRange(func);
+                var handlers = from p in item.Handles where p.Key.Equals(typeof(T)) select (p.Value as Action<T>);
+                actions.AddRange(handlers);
             }
             // Runs on the caller's thread in subscription order. An exception from one handler
             // stops the remaining ones. The list itself is not locked.
@@ -73,11 +73,11 @@ namespace BelteVik
             System.Reflection.MethodBase mb = frame.GetMethod();
             string caller = mb.ReflectedType.FullName;
 
-            var msg = MsgsCatch.FirstOrDefault(p => p.Caller.Equals(caller));
+            var msg = MsgsCache.FirstOrDefault(p => p.Caller.Equals(caller));
             if(null == msg)
             {
                 msg = new MsgRecord() { Caller = caller };
-                MsgsCatch.Add(msg); 
+                MsgsCache.Add(msg); 
             }
             var key = typeof(T);
             // A repeat subscription for the same type from the same class replaces the handler

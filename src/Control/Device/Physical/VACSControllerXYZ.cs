@@ -63,7 +63,7 @@ namespace BelteVik.Control.Device.Physical
             return value;
         }
 
-        private Axis A(LogicAxis axis)
+        private Axis ControllerAxis(LogicAxis axis)
         {
             Axis a;
             if (!_Axes.TryGetValue(axis, out a))
@@ -146,7 +146,7 @@ namespace BelteVik.Control.Device.Physical
         {
             foreach (LogicAxis a in axis)
             {
-                Axis acsAxis = A(a);
+                Axis acsAxis = ControllerAxis(a);
                 HomeParam hp = _HomeParams[a];
                 Ctl.WriteVariable((int)acsAxis, "HomeAxis", hp.bufNum);
                 Ctl.WriteVariable(hp.vel, "HomeVel", hp.bufNum);
@@ -166,16 +166,16 @@ namespace BelteVik.Control.Device.Physical
             for (int i = 0; i < axis.Length; i++)
             {
                 if (speed > 0)
-                    Ctl.ExtToPoint(MotionFlags.ACSC_AMF_VELOCITY, A(axis[i]), posAbsolute_mm[i], speed, 0);
+                    Ctl.ExtToPoint(MotionFlags.ACSC_AMF_VELOCITY, ControllerAxis(axis[i]), posAbsolute_mm[i], speed, 0);
                 else
-                    Ctl.ToPoint(MotionFlags.ACSC_NONE, A(axis[i]), posAbsolute_mm[i]);
+                    Ctl.ToPoint(MotionFlags.ACSC_NONE, ControllerAxis(axis[i]), posAbsolute_mm[i]);
             }
         }
 
         public void MoveAxisRelative(LogicAxis[] axis, double[] distance_mm)
         {
             for (int i = 0; i < axis.Length; i++)
-                Ctl.ToPoint(MotionFlags.ACSC_AMF_RELATIVE, A(axis[i]), distance_mm[i]);
+                Ctl.ToPoint(MotionFlags.ACSC_AMF_RELATIVE, ControllerAxis(axis[i]), distance_mm[i]);
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace BelteVik.Control.Device.Physical
                     if (!IsAxisHomed(new[] { a })[0])
                         throw new Exception(string.Format("{0}: homing of axis {1} did not finish", DeviceName, a));
                 }
-                Ctl.WaitMotionEnd(A(a), Math.Max(0, timeout_ms - (int)sw.ElapsedMilliseconds));
+                Ctl.WaitMotionEnd(ControllerAxis(a), Math.Max(0, timeout_ms - (int)sw.ElapsedMilliseconds));
             }
         }
 
@@ -207,16 +207,16 @@ namespace BelteVik.Control.Device.Physical
             WaitForMotionEnd(axis, _MotionTimeout_ms);
         }
 
-        public double[] GetAxisFeedbackPosition(params LogicAxis[] axis) => axis.Select(a => Ctl.GetFPosition(A(a))).ToArray();
+        public double[] GetAxisFeedbackPosition(params LogicAxis[] axis) => axis.Select(a => Ctl.GetFPosition(ControllerAxis(a))).ToArray();
 
         public void EnableAxis(LogicAxis[] axis)
         {
             foreach (LogicAxis a in axis)
-                Ctl.Enable(A(a));
+                Ctl.Enable(ControllerAxis(a));
         }
 
         public bool[] IsAxisEnabled(LogicAxis[] axis) =>
-            axis.Select(a => (Ctl.GetMotorState(A(a)) & MotorStates.ACSC_MST_ENABLE) != 0).ToArray();
+            axis.Select(a => (Ctl.GetMotorState(ControllerAxis(a)) & MotorStates.ACSC_MST_ENABLE) != 0).ToArray();
 
         public bool[] IsAxisHomed(LogicAxis[] axis) =>
             axis.Select(a => Convert.ToInt32(Ctl.ReadVariable("HomeDone", _HomeParams[a].bufNum)) == 1).ToArray();
@@ -224,13 +224,13 @@ namespace BelteVik.Control.Device.Physical
         public void DisableAxis(LogicAxis[] axis)
         {
             foreach (LogicAxis a in axis)
-                Ctl.Disable(A(a));
+                Ctl.Disable(ControllerAxis(a));
         }
 
         public void Halt(params LogicAxis[] axis)
         {
             foreach (LogicAxis a in axis)
-                Ctl.Halt(A(a));
+                Ctl.Halt(ControllerAxis(a));
         }
 
         /// <summary>Starts X, Y and Z towards the load position; IsAtLoadPosition tells when they are there.</summary>
@@ -243,7 +243,7 @@ namespace BelteVik.Control.Device.Physical
         {
             LogicAxis[] xyz = { LogicAxis.X, LogicAxis.Y, LogicAxis.Z };
             double[] pos = GetAxisFeedbackPosition(xyz);
-            return xyz.All(a => (Ctl.GetMotorState(A(a)) & MotorStates.ACSC_MST_MOVE) == 0)
+            return xyz.All(a => (Ctl.GetMotorState(ControllerAxis(a)) & MotorStates.ACSC_MST_MOVE) == 0)
                 && Math.Abs(pos[0] - _LoadPosition["X"]) <= _LoadTolerance_mm
                 && Math.Abs(pos[1] - _LoadPosition["Y"]) <= _LoadTolerance_mm
                 && Math.Abs(pos[2] - _LoadPosition["Z"]) <= _LoadTolerance_mm;
@@ -269,7 +269,7 @@ namespace BelteVik.Control.Device.Physical
         /// </summary>
         public void ConfigurePEG(LogicAxis axis, double startPoint, double endPoint, double interval, double pulseWidth_ms)
         {
-            Ctl.PegInc(MotionFlags.ACSC_NONE, A(axis), pulseWidth_ms, startPoint, interval, endPoint);
+            Ctl.PegInc(MotionFlags.ACSC_NONE, ControllerAxis(axis), pulseWidth_ms, startPoint, interval, endPoint);
             lock (_PegConfigured)
                 _PegConfigured.Add(axis);
         }
@@ -279,15 +279,15 @@ namespace BelteVik.Control.Device.Physical
             lock (_PegConfigured)
                 if (!_PegConfigured.Contains(axis))
                     throw new InvalidOperationException(string.Format("{0}: ConfigurePEG must set the PEG of axis {1} before it is enabled", DeviceName, axis));
-            Ctl.StartPegNT(A(axis));
+            Ctl.StartPegNT(ControllerAxis(axis));
         }
 
         public void DisablePEG(LogicAxis axis)
         {
-            Ctl.StopPegNT(A(axis));
+            Ctl.StopPegNT(ControllerAxis(axis));
         }
 
-        public string[] GetMotorStateStrings(LogicAxis[] axis) => axis.Select(a => Ctl.GetMotorState(A(a)).ToString()).ToArray();
+        public string[] GetMotorStateStrings(LogicAxis[] axis) => axis.Select(a => Ctl.GetMotorState(ControllerAxis(a)).ToString()).ToArray();
 
         #endregion
 
@@ -296,7 +296,7 @@ namespace BelteVik.Control.Device.Physical
         public void SetVelocity(LogicAxis[] axis, double[] vel_mmPerSec)
         {
             for (int i = 0; i < axis.Length; i++)
-                Ctl.SetVelocity(A(axis[i]), vel_mmPerSec[i]);
+                Ctl.SetVelocity(ControllerAxis(axis[i]), vel_mmPerSec[i]);
         }
 
         /// <summary>Sets the acceleration and the deceleration.</summary>
@@ -304,22 +304,22 @@ namespace BelteVik.Control.Device.Physical
         {
             for (int i = 0; i < axis.Length; i++)
             {
-                Ctl.SetAcceleration(A(axis[i]), accel_mmPerSecSquared[i]);
-                Ctl.SetDeceleration(A(axis[i]), accel_mmPerSecSquared[i]);
+                Ctl.SetAcceleration(ControllerAxis(axis[i]), accel_mmPerSecSquared[i]);
+                Ctl.SetDeceleration(ControllerAxis(axis[i]), accel_mmPerSecSquared[i]);
             }
         }
 
         public void SetJerk(LogicAxis[] axis, double[] jerk_mmPerCubicSec)
         {
             for (int i = 0; i < axis.Length; i++)
-                Ctl.SetJerk(A(axis[i]), jerk_mmPerCubicSec[i]);
+                Ctl.SetJerk(ControllerAxis(axis[i]), jerk_mmPerCubicSec[i]);
         }
 
-        public double[] GetVelocity(LogicAxis[] axis) => axis.Select(a => Ctl.GetVelocity(A(a))).ToArray();
+        public double[] GetVelocity(LogicAxis[] axis) => axis.Select(a => Ctl.GetVelocity(ControllerAxis(a))).ToArray();
 
-        public double[] GetAcceleration(LogicAxis[] axis) => axis.Select(a => Ctl.GetAcceleration(A(a))).ToArray();
+        public double[] GetAcceleration(LogicAxis[] axis) => axis.Select(a => Ctl.GetAcceleration(ControllerAxis(a))).ToArray();
 
-        public double[] GetJerk(LogicAxis[] axis) => axis.Select(a => Ctl.GetJerk(A(a))).ToArray();
+        public double[] GetJerk(LogicAxis[] axis) => axis.Select(a => Ctl.GetJerk(ControllerAxis(a))).ToArray();
 
         #endregion
 

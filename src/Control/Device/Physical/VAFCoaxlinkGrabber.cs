@@ -421,8 +421,7 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                long exposure = grabber.getIntegerRemoteModule("ExposureTime");
-                return exposure;
+                return grabber.getIntegerRemoteModule("ExposureTime");
             }
             catch (Exception)
             {
@@ -434,8 +433,7 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                double gain = grabber.getFloatRemoteModule("Gain");
-                return (float)gain;
+                return (float)grabber.getFloatRemoteModule("Gain");
             }
             catch (Exception)
             {
@@ -496,7 +494,7 @@ namespace BelteVik.Control.Device.Physical
             // starts only flush and requeue the existing ones.
             if (!buffersAllocated)
             {
-                grabber.reallocBuffers((UInt64)BUFFER_COUNT);
+                grabber.reallocBuffers(BUFFER_COUNT);
                 buffersAllocated = true;
             }
             else
@@ -613,8 +611,8 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                grabber.getInfoDeviceModule(gc.DEVICE_INFO_CMD.DEVICE_INFO_VERSION, out string devName);
-                return devName;
+                grabber.getInfoDeviceModule(gc.DEVICE_INFO_CMD.DEVICE_INFO_VERSION, out string version);
+                return version;
             }
             catch (Exception)
             {

@@ -627,8 +627,7 @@ namespace BelteVik.Control.Device.Physical
             {
                 // Returns the raw register value, in µs where set through the scaled paths. A
                 // return of 0 can also mean the read failed.
-                long exposure = grabber.getIntegerRemoteModule("ExposureTime");
-                return exposure;
+                return grabber.getIntegerRemoteModule("ExposureTime");
             }
             catch (Exception)
             {
@@ -640,8 +639,7 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                double value = grabber.getFloatRemoteModule("Gain");
-                return (float)value;
+                return (float)grabber.getFloatRemoteModule("Gain");
             }
             catch (Exception)
             {
@@ -914,11 +912,9 @@ namespace BelteVik.Control.Device.Physical
         #region Device Information
         public string GetFrameGrabberSN()
         {
-            string sn;
             try
             {
-                sn = grabber.getStringInterfaceModule("SerialNumber");
-                return sn;
+                return grabber.getStringInterfaceModule("SerialNumber");
             }
             catch (Exception)
             {

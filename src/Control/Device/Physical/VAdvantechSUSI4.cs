@@ -204,7 +204,7 @@ namespace BelteVik.Control.Device.Physical
 
     public void SetPinOutput(int pinIndex, bool isOn)
     {
-      uint pinStateVal = (uint)(isOn ? 0x01 : 0x00);
+      uint pinStateVal = isOn ? SusiGPIO.SUSI_GPIO_HIGH : SusiGPIO.SUSI_GPIO_LOW;
 
             uint susiStatusCode = 
                     SusiGPIO.SusiGPIOSetLevel( 
@@ -309,7 +309,7 @@ namespace BelteVik.Control.Device.Physical
             // The output is driven to its SafeState level right after the direction is set, so it
             // starts in a known state. This step and the direction change run only when the
             // direction read succeeded; their status codes are not checked.
-            susiStatusCode = SusiGPIO.SusiGPIOSetLevel((uint)devPin.Pin, SusiGPIO.SUSI_ID_GPIO(255), (uint)( devPin.SafeState ? 0x01 : 0x00));
+            susiStatusCode = SusiGPIO.SusiGPIOSetLevel((uint)devPin.Pin, SusiGPIO.SUSI_ID_GPIO(255), devPin.SafeState ? SusiGPIO.SUSI_GPIO_HIGH : SusiGPIO.SUSI_GPIO_LOW);
           }
         }
     } // InitializeGPIO

@@ -436,13 +436,13 @@ namespace BelteVik.Control.Device.Physical
 
         public bool IsBusy()
         {
-            int num;
+            int statusCode;
             int nAddress = GetAddress();
             string cmd = Str.SafeFmt("{0}{1}{2}{3}", HEAD, nAddress, "Q", CR);
             string str = serialConn.WriteAndReadLine(cmd, COMMAND_TIMEOUT_MS, COMMAND_RETRIES);
 
             bool CommandBuffersBusy;
-            CheckData(ref str, out num, out CommandBuffersBusy);
+            CheckData(ref str, out statusCode, out CommandBuffersBusy);
             // True means bit 32 was clear, so the pump is still executing.
             return CommandBuffersBusy;
         }
@@ -464,9 +464,8 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                int StcStatus = 0;
-                string FirmwareValue = GetData("&", out StcStatus);
-                return FirmwareValue;
+                int statusCode = 0;
+                return GetData("&", out statusCode);
             }
             catch (Exception ex)
             {
@@ -653,9 +652,7 @@ namespace BelteVik.Control.Device.Physical
 
         public string GetValvePosStr(out int statusCode)
         {
-            string retStr = GetData("?6", out statusCode);
-
-            return retStr;
+            return GetData("?6", out statusCode);
         }
 
         public VCavroXLP6KPump.ValvePositionEnum GetValvePos()
@@ -683,7 +680,7 @@ namespace BelteVik.Control.Device.Physical
         // delayTime < 0表示不等待
         public void WaitUntilPumpReady(int delayTime)
         {
-            bool flag = false;
+            bool swStarted = false;
             // A negative delay skips the ready check entirely; zero still polls once and throws if
             // the pump is busy.
             if (delayTime < 0)
@@ -692,13 +689,13 @@ namespace BelteVik.Control.Device.Physical
             // The timeout is checked only while the pump reports busy. Each poll sleeps
             // PollingTimeout_ms, so the real wait can overshoot the deadline by up to one polling
             // interval.
-            DateTime dateTime = DateTime.UtcNow.AddMilliseconds((double)delayTime);
+            DateTime deadline = DateTime.UtcNow.AddMilliseconds(delayTime);
             while (this.IsBusy())
             {
-                if (!flag)
+                if (!swStarted)
                     this.swStats.Start();
-                flag = true;
-                if (DateTime.Compare(DateTime.UtcNow, dateTime) > 0)
+                swStarted = true;
+                if (DateTime.Compare(DateTime.UtcNow, deadline) > 0)
                 {
                     this.swStats.Stop();
                     throw new Exception("pump wait for ready error: over time");
@@ -896,14 +893,12 @@ namespace BelteVik.Control.Device.Physical
 
         private int GetAddress()
         {
-            int num = this.Address;
-            return num;
+            return this.Address;
         }
 
         private int GetPumpVolume()
         {
-            int num = this.PumpVolume;
-            return num;
+            return this.PumpVolume;
         }
 
         /// <summary>
@@ -911,8 +906,7 @@ namespace BelteVik.Control.Device.Physical
         /// </summary>
         private string GetPortName()
         {
-            string port = this.PortName;
-            return port;
+            return this.PortName;
         }
 
         #endregion

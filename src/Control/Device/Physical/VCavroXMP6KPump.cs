@@ -220,16 +220,14 @@ namespace BelteVik.Control.Device.Physical
         public void Abort()
         {
             int statusCode;
-            string command = "H";
-            SendCommand(command, out statusCode, true);
+            SendCommand("H", out statusCode, true);
         }
         public string GetFirmwareVersion()
         {
             try
             {
                 int statusCode;
-                string stringValue = GetData("&", out statusCode, true);
-                return stringValue;
+                return GetData("&", out statusCode, true);
             }
             catch (Exception)
             {
@@ -245,13 +243,13 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                int pool = 10000;
-                IniMgr.Get.GetIntFromConfig(DEV_CONIFG_NAME, "SP", "PollingTimeout_ms", out pool);
-                PollingTimeoutCache = pool;
+                int pollingTimeout = 10000;
+                IniMgr.Get.GetIntFromConfig(DEV_CONIFG_NAME, "SP", "PollingTimeout_ms", out pollingTimeout);
+                PollingTimeoutCache = pollingTimeout;
 
-                int add = 10000;
-                IniMgr.Get.GetIntFromConfig(DEV_CONIFG_NAME, "SP", "AdditionalTimeout_ms", out add);
-                AdditionalTimeoutCache = add;
+                int additionalTimeout = 10000;
+                IniMgr.Get.GetIntFromConfig(DEV_CONIFG_NAME, "SP", "AdditionalTimeout_ms", out additionalTimeout);
+                AdditionalTimeoutCache = additionalTimeout;
 
                 int max_speed = 1;
                 IniMgr.Get.GetIntFromConfig(DEV_CONIFG_NAME, "SP", "MaxSpeed", out max_speed);
@@ -323,8 +321,7 @@ namespace BelteVik.Control.Device.Physical
         private bool IsBusyFromStatusCode(int statusCode)
         {
             int mask = 0x20; //ready status bit
-            bool isBusy = ((statusCode & mask) == 0);
-            return isBusy;
+            return ((statusCode & mask) == 0);
         }
 
         /// <summary>
@@ -520,8 +517,7 @@ namespace BelteVik.Control.Device.Physical
             WaitUntilPumpReady(60000);
 
             int statusCode;
-            string command = "Y";
-            SendCommand(command, out statusCode, true);
+            SendCommand("Y", out statusCode, true);
 
             WaitUntilPumpReady(60000);
         }
@@ -572,8 +568,7 @@ namespace BelteVik.Control.Device.Physical
         /// <returns></returns>
         private int GetAddress()
         {
-            int retAddress = Address;
-            return retAddress;
+            return Address;
         }
 
         /// <summary>
@@ -676,8 +671,7 @@ namespace BelteVik.Control.Device.Physical
                 if (isThrow)
                     throw new Exception(failReason);
             }
-            string strValue = GetDataFromReply(readValue);
-            return strValue;
+            return GetDataFromReply(readValue);
         }
 
         /// <summary>
@@ -750,7 +744,7 @@ namespace BelteVik.Control.Device.Physical
                 this.WaitUntilPumpReady(60000);
 
                 int curPos = GetPlungerPos();
-                double newVolume = (double)curPos / (double)volumeFactor; // volume to move
+                double newVolume = (double)curPos / volumeFactor; // volume to move
                 float moveTime = (float)(Math.Abs(newVolume) / rate);
 
 
@@ -780,8 +774,7 @@ namespace BelteVik.Control.Device.Physical
         /// <returns></returns>
         private int GetPumpVolume()
         {
-            int retValue = PumpVolume;
-            return retValue;
+            return PumpVolume;
         }
 
         public void SetPlungerPos(int newPos)

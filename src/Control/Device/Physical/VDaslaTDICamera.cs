@@ -346,8 +346,7 @@ namespace BelteVik.Control.Device.Physical
             _Xfer.Init(true);
 
             // Frame-rate statistics are cleared so they cover only this recording.
-            SapXferFrameRateInfo info = _Xfer.FrameRateStatistics;
-            info.Reset();
+            _Xfer.FrameRateStatistics.Reset();
 
             if (_Xfer.Grab())
                 _bRecordOn = true;

@@ -138,11 +138,11 @@ namespace BelteVik.Control.Device.Physical
                 // The copy length is FovW*FovH bytes, one byte per pixel for the mono target
                 // format, e.g. 2592*32 = 82944 bytes. It assumes the delivered frame, sized by the
                 // ROI set in SetCameraSetting, holds at least that many bytes.
-                byte[] rbt = new byte[_imgW * _imgH];
-                Marshal.Copy(pBuffer, rbt, 0, _imgW * _imgH);
+                byte[] frameData = new byte[_imgW * _imgH];
+                Marshal.Copy(pBuffer, frameData, 0, _imgW * _imgH);
 
                 AFImagerResult af = new AFImagerResult();
-                af.pDat = rbt;
+                af.pDat = frameData;
                 af.imageInfo = new AFImageInfo();
                 // Each frame gets index 0, so buffered frames cannot be told apart by index.
                 af.imageInfo.index = 0;

@@ -168,18 +168,18 @@ namespace WELDEZO.Control.Device.Physical
             {
                 if (!Connected || _EDDevice == null || !HasAI)
                     return;
-                float[] InputAnaPinValues = GetAnaPinInputs();
+                float[] readValues = GetAnaPinInputs();
                 for (int iPin = 0; iPin < _InputAnaPinValues.Length; iPin++)
                 {
                     // Comparing against the null cache is always true, so every pin is checked and
                     // reported on the first poll.
-                    if (InputAnaPinValues[iPin] != _InputAnaPinValues[iPin])
+                    if (readValues[iPin] != _InputAnaPinValues[iPin])
                     {
                         // Each changed pin costs an extra device round trip, because the range
                         // check asks the device for that pin's type code.
-                        if (IsRawValueInRange(iPin, InputAnaPinValues[iPin]))
+                        if (IsRawValueInRange(iPin, readValues[iPin]))
                         {
-                            _InputAnaPinValues[iPin] = InputAnaPinValues[iPin];
+                            _InputAnaPinValues[iPin] = readValues[iPin];
                         }
                         else
                         {
@@ -624,9 +624,9 @@ namespace WELDEZO.Control.Device.Physical
                 string response;
                 int delay_MaxRetry = 5;
                 int delay_Ms = 100;
-                int dealyCount;
+                int tryCount;
                 cmd = "~010"; // Read Watchdog digital pin states
-                dealyCount = 0;
+                tryCount = 0;
                 do
                 {
                     response = _EDDevice.SendCommand(cmd);
@@ -640,24 +640,24 @@ namespace WELDEZO.Control.Device.Physical
                         return true;
                     }
                     ThreadUtils.Delay(delay_Ms);
-                    dealyCount++;
-                } while (dealyCount < delay_MaxRetry);
+                    tryCount++;
+                } while (tryCount < delay_MaxRetry);
                 // Reached only when all 5 attempts failed; a break leaves the counter below the
                 // limit.
-                if (dealyCount == delay_MaxRetry)
+                if (tryCount == delay_MaxRetry)
                 {
                     return false;
                 }
                 cmd = "~011"; // Read Watchdog Enable states
-                dealyCount = 0;
+                tryCount = 0;
                 do
                 {
                     response = _EDDevice.SendCommand(cmd);
                     if (response == @"!01")
                         return true;
                     ThreadUtils.Delay(delay_Ms);
-                    dealyCount++;
-                } while (dealyCount < delay_MaxRetry);
+                    tryCount++;
+                } while (tryCount < delay_MaxRetry);
                 return false;
             }
             catch (Exception)

@@ -184,9 +184,9 @@ namespace BelteVik.Control.Device.Physical
                 return false;
             }
 
-            byte d = 0;
+            byte latency = 0;
 
-            ftdiStatus = theFtdiDevice.GetLatency(ref d);
+            ftdiStatus = theFtdiDevice.GetLatency(ref latency);
 
             if (ftdiStatus != FTDI.FT_STATUS.FT_OK)
             {
@@ -492,9 +492,9 @@ namespace BelteVik.Control.Device.Physical
             // Frames start with 0x55 0xAA. On a mismatch the bad leading byte or bytes are dropped
             // and the rest are kept. The search for the start then slides forward without losing
             // any bytes already read.
-            if (rxBuffer[0] != 0x55 || rxBuffer[1] != 0xAA)
+            if (rxBuffer[0] != FirmwareMessage.HEADER_1 || rxBuffer[1] != FirmwareMessage.HEADER_2)
             {
-                if (rxBuffer[0] != 0x55)
+                if (rxBuffer[0] != FirmwareMessage.HEADER_1)
                 {
                     _Logger.Log()(LogSeverityEnum.Error, "Message corrupted. Discarding byte: 0x{0:X2}", rxBuffer[0]);
                     // The first byte is dropped and bytes 1..3 are kept, so the next call reads
@@ -706,7 +706,7 @@ namespace BelteVik.Control.Device.Physical
 
         #endregion
 
-        #region Focus Callbacks
+        #region Board Callbacks
 
         public event CryoutDelegate CryoutRecieved;
 
@@ -918,8 +918,6 @@ namespace BelteVik.Control.Device.Physical
         /// <param name="dataSize">size of the data file</param>
         private void bootLoadInit(ulong address, ulong dataSize)
         {
-            const byte _blCMD = 1;
-
             byte[] initData;
 
             using (MemoryStream ms = new MemoryStream())
@@ -934,7 +932,7 @@ namespace BelteVik.Control.Device.Physical
             }
 
             FirmwareMessage fwBootLoadInitMsg = new FirmwareMessage(FirmwareMessage.FrameTypes.SINGLE_ACK, BoardID,
-                _blCMD, initData);
+                BOOT_LOAD_INIT, initData);
 
             SendMsg(fwBootLoadInitMsg, sentMessageAcked, null);
         }
@@ -946,8 +944,6 @@ namespace BelteVik.Control.Device.Physical
         /// <param name="dataChunk">collection of data points</param>
         private bool bootLoadDataLoop(uint index, byte[] dataChunk)
         {
-            const byte _blCMD = 2;
-
             byte[] initData;
 
             using (MemoryStream ms = new MemoryStream())
@@ -967,10 +963,10 @@ namespace BelteVik.Control.Device.Physical
             ManualResetEvent waitResult = new ManualResetEvent(false);
             FirmwareMessage resultMsg = null;
 
-            FirmwareMessage fwBootLoadInitMsg = new FirmwareMessage(FirmwareMessage.FrameTypes.SINGLE_ACK, BoardID,
-                _blCMD, initData);
+            FirmwareMessage fwBootLoadDataMsg = new FirmwareMessage(FirmwareMessage.FrameTypes.SINGLE_ACK, BoardID,
+                BOOT_LOAD_DATALOOP, initData);
 
-            SendMsg(fwBootLoadInitMsg, sentMessageAcked, resultCallback: (msg) =>
+            SendMsg(fwBootLoadDataMsg, sentMessageAcked, resultCallback: (msg) =>
             {
                 resultMsg = msg;
                 waitResult.Set();
@@ -1021,8 +1017,6 @@ namespace BelteVik.Control.Device.Physical
         /// <param name="jumpAddr">Address to jump, typically the boot loaded firmware address</param>
         private void bootLoadJump(ulong jumpAddr)
         {
-            const byte _blCMD = 3;
-
             byte[] initData;
 
             using (MemoryStream ms = new MemoryStream())
@@ -1034,10 +1028,10 @@ namespace BelteVik.Control.Device.Physical
                 }
             }
 
-            FirmwareMessage fwBootLoadInitMsg = new FirmwareMessage(FirmwareMessage.FrameTypes.SINGLE_ACK, BoardID,
-                _blCMD, initData);
+            FirmwareMessage fwBootLoadJumpMsg = new FirmwareMessage(FirmwareMessage.FrameTypes.SINGLE_ACK, BoardID,
+                BOOT_LOAD_JUMP, initData);
 
-            SendMsg(fwBootLoadInitMsg, sentMessageAcked, null);
+            SendMsg(fwBootLoadJumpMsg, sentMessageAcked, null);
         }
 
 

@@ -27,8 +27,8 @@ namespace BelteVik.Control.Device
             /// </summary>
             INCORRECT_OPERATION_CODE, INCORRECT_PARAMETER, DUPLICATE_COMMAND, CRC_FAILED = 255 };
 
-        public byte FrameHeader1 { get; }       = 0x55;
-        public byte FrameHeader2 { get; }       = 0xAA;
+        public byte FrameHeader1 { get; }       = HEADER_1;
+        public byte FrameHeader2 { get; }       = HEADER_2;
 
         //TotalLength: this value should exclude FrameHeader1, 2 and CRC bytes
         public UInt16 FrameLength { get; set; } //in number of sent or received bytes
@@ -125,22 +125,22 @@ namespace BelteVik.Control.Device
         public byte[] ToByteArry()
         {
             using (MemoryStream ms = new MemoryStream())
-            using (BinaryWriter br = new BinaryWriter(ms))
+            using (BinaryWriter writer = new BinaryWriter(ms))
             {
-                br.Write(FrameHeader1);
-                br.Write(FrameHeader2);
+                writer.Write(FrameHeader1);
+                writer.Write(FrameHeader2);
                 // BinaryWriter writes the ushort fields, including FrameID and CRCValue, low byte
                 // first.
-                br.Write(FrameLength);
-                br.Write((byte) FrameType);
-                br.Write(FrameID);
-                br.Write(ObjectUnit);
-                br.Write(OperationCode);
+                writer.Write(FrameLength);
+                writer.Write((byte) FrameType);
+                writer.Write(FrameID);
+                writer.Write(ObjectUnit);
+                writer.Write(OperationCode);
                 // The error byte is present only when ErrorCode has a value, which the builder
                 // constructor never sets.
-                if (ErrorCode.HasValue) br.Write((byte) ErrorCode.Value);
-                if (OptionalParameters != null) br.Write(OptionalParameters);
-                br.Write(CRCValue);
+                if (ErrorCode.HasValue) writer.Write((byte) ErrorCode.Value);
+                if (OptionalParameters != null) writer.Write(OptionalParameters);
+                writer.Write(CRCValue);
                 return ms.ToArray();
             }
         }

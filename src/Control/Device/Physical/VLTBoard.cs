@@ -564,8 +564,7 @@ namespace BelteVik.Control.Device.Physical
                 foreach (double timeInMs in exposureTimes)
                 {
                     // Narrowing to float loses precision beyond about 7 significant digits.
-                    float f = (float)timeInMs;
-                    writer.Write(f);
+                    writer.Write((float)timeInMs);
                 }
                 content = stream.ToArray();
             }
@@ -1014,10 +1013,10 @@ namespace BelteVik.Control.Device.Physical
                             break;
                     }
                     lastRetrievedCameraExposureTimes = new List<double>();
-                    lastRetrievedCameraExposureTimes.Add((double)reader.ReadSingle());
-                    lastRetrievedCameraExposureTimes.Add((double)reader.ReadSingle());
-                    lastRetrievedCameraExposureTimes.Add((double)reader.ReadSingle());
-                    lastRetrievedCameraExposureTimes.Add((double)reader.ReadSingle());
+                    lastRetrievedCameraExposureTimes.Add(reader.ReadSingle());
+                    lastRetrievedCameraExposureTimes.Add(reader.ReadSingle());
+                    lastRetrievedCameraExposureTimes.Add(reader.ReadSingle());
+                    lastRetrievedCameraExposureTimes.Add(reader.ReadSingle());
                 }
                 _Logger.Log()(LogSeverityEnum.Trace, "Call getCamera4ColorParametersRecieved (Message ID: {0}) : Polarity: {1}; Exposure: {2}", msg.FrameID, lastRetrievedCameraPolarity, this.list2Str(lastRetrievedCameraExposureTimes));
             }
@@ -1056,10 +1055,10 @@ namespace BelteVik.Control.Device.Physical
                     }
 
                     lastRetrievedLaserExposureTimes = new List<double>();
-                    lastRetrievedLaserExposureTimes.Add((double)reader.ReadSingle());
-                    lastRetrievedLaserExposureTimes.Add((double)reader.ReadSingle());
-                    lastRetrievedLaserExposureTimes.Add((double)reader.ReadSingle());
-                    lastRetrievedLaserExposureTimes.Add((double)reader.ReadSingle());
+                    lastRetrievedLaserExposureTimes.Add(reader.ReadSingle());
+                    lastRetrievedLaserExposureTimes.Add(reader.ReadSingle());
+                    lastRetrievedLaserExposureTimes.Add(reader.ReadSingle());
+                    lastRetrievedLaserExposureTimes.Add(reader.ReadSingle());
 
                     //extrcat the PWMs
                     //pwm are optional i.e. in older boards it is not send and hence would show default values
@@ -1154,7 +1153,7 @@ namespace BelteVik.Control.Device.Physical
                 using (MemoryStream stream = new MemoryStream(msg.OptionalParameters))
                 using (BinaryReader reader = new BinaryReader(stream))
                 {
-                    lastRetrievedDelayTrigger = (double)reader.ReadSingle();
+                    lastRetrievedDelayTrigger = reader.ReadSingle();
                 }
                 _Logger.Log()(LogSeverityEnum.Trace, "Call getDelayTrigger (Message ID: {0}) : Delay: {1}", msg.FrameID, lastRetrievedDelayTrigger);
             }

@@ -83,8 +83,8 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                short t = LTSMC.smc_read_inbit(_ConnectNo, (ushort)pin);
-                if (t != 0) return false;
+                short level = LTSMC.smc_read_inbit(_ConnectNo, (ushort)pin);
+                if (level != 0) return false;
                 return true;
             }
             catch (Exception e)
@@ -98,8 +98,8 @@ namespace BelteVik.Control.Device.Physical
             try
             {
                 // The card takes 1 for on and 0 for off.
-                ushort t = (ushort)(isOn == true ? 1 : 0);
-                short r = LTSMC.smc_write_outbit(_ConnectNo, (ushort)pinIndex, t);
+                ushort onOff = (ushort)(isOn == true ? 1 : 0);
+                short result = LTSMC.smc_write_outbit(_ConnectNo, (ushort)pinIndex, onOff);
             }
             catch (Exception e)
             {

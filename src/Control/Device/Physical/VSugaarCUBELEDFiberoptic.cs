@@ -317,7 +317,7 @@ namespace BelteVik.Control.Device.Physical
         /// <summary>
         /// Returns true when tensity is within 10..100 inclusive and false outside that range.
         /// </summary>
-        private bool IsInvalidTensity(int tensity)
+        private bool IsValidTensity(int tensity)
         {
             if (tensity > 100 || tensity < 10)
             {
@@ -334,7 +334,7 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                if (!IsInvalidTensity(tensity)) return false;
+                if (!IsValidTensity(tensity)) return false;
                 string cmd = string.Format("{0}\r", tensity);
                 int maxRetries = 3;
                 bool done = false;

@@ -228,13 +228,13 @@ namespace BelteVik.Control.Device.Physical
             {
                 // pos是位置
                 //  加判断
-                string Rexp = string.Empty;
+                string errMsg = string.Empty;
                 // MaxPositions is 0 until Connect has read it from config, so before connecting
                 // every positive pos is rejected here.
                 if (pos > MaxPositions)
                 {
-                    Rexp = $"Current Pos {pos} Greater than Max={MaxPositions}";
-                    throw new Exception(Rexp);
+                    errMsg = $"Current Pos {pos} Greater than Max={MaxPositions}";
+                    throw new Exception(errMsg);
                 }
 
                 string retstr = null;
@@ -261,8 +261,8 @@ namespace BelteVik.Control.Device.Physical
 
                 if (retstr == null)
                 {
-                    Rexp = $"Set Position to {pos} return empty value";
-                    throw new Exception(Rexp);
+                    errMsg = $"Set Position to {pos} return empty value";
+                    throw new Exception(errMsg);
                 }
 
                 // A non-null reply only means the command was answered. The move counts as done
@@ -344,11 +344,11 @@ namespace BelteVik.Control.Device.Physical
             string portName = null;
             // The port is built the same way as in Connect but without homing and without loading
             // MaxPositions.
-            int boardRate = BaudRate;
+            int baudRate = BaudRate;
             {
                 portName = PortName;
             }
-            SerialPort serialPort = new SerialPort(portName, boardRate, Parity.None, 8, StopBits.One);
+            SerialPort serialPort = new SerialPort(portName, baudRate, Parity.None, 8, StopBits.One);
             serialPort.NewLine = ENDCHAR.ToString();
             serialPort.ReadTimeout = ReadTimeout_ms;
 

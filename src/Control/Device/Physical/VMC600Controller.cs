@@ -156,7 +156,7 @@ namespace BelteVik.Control.Device.Physical
         {
             try
             {
-                SerialPort sp = new SerialPort(_PortName, _BaudRate, Parity.None, 8, StopBits.One);
+                SerialPort sp = new SerialPort(_PortName, _BaudRate, Parity.None, _DataBit, StopBits.One);
 
                 System.Diagnostics.Trace.WriteLine("MC600: " + _PortName);
 
@@ -1242,13 +1242,13 @@ namespace BelteVik.Control.Device.Physical
                 foreach (var axs in axis)
                 {
 
-                    // odd or norm
+                    // current position
                     double[] tempose;
                     GetPosition(new LogicAxisNew[] { axs }, out tempose);
-                    double odd = tempose[0];
+                    double curPos = tempose[0];
                     // An axis already reading 0 (within 1e-6) is not homed again, and no GoHome is
                     // sent for it.
-                    if (Math.Abs(odd) < 0.000001)
+                    if (Math.Abs(curPos) < 0.000001)
                     {
                         continue;
                     }
@@ -1374,16 +1374,16 @@ namespace BelteVik.Control.Device.Physical
                 foreach (var axs in axis)
                 {
 
-                    // odd or norm
+                    // current position
                     double[] tempose;
                     GetPosition(new LogicAxisNew[] { axs }, out tempose);
                     if (tempose != null)
                     {
-                        double odd = tempose[0];
+                        double curPos = tempose[0];
                         int curDir = mvDir == MCMoveDirection.MCMoveDirection_Postive ? 1 : -1;
                         // Same skip rule as MoveToEx. On an absolute move, an axis within 1e-6 of
                         // the signed target (Dis multiplied by +1 or -1) is not commanded.
-                        if (mvType == MCMoveType.MCMoveType_Abs && Math.Abs(odd - Dis * curDir) < 0.000001)
+                        if (mvType == MCMoveType.MCMoveType_Abs && Math.Abs(curPos - Dis * curDir) < 0.000001)
                         {
                             continue;
                         }
@@ -1433,22 +1433,22 @@ namespace BelteVik.Control.Device.Physical
                 }
                 // The dictionary is keyed by axis letter, so passing the same axis twice makes Add
                 // throw.
-                Dictionary<string, string> _srCmdDic = new Dictionary<string, string>();
+                Dictionary<string, string> cmdDic = new Dictionary<string, string>();
                 List<string> finishList = new List<string>();
 
                 int i = 0;
                 foreach (var axs in axis)
                 {
 
-                    // odd or norm
+                    // current position
                     double[] tempose;
                     GetPosition(new LogicAxisNew[] { axs }, out tempose);
-                    double odd = tempose[0];
+                    double curPos = tempose[0];
                     int curDir = mvDir == MCMoveDirection.MCMoveDirection_Postive ? 1 : -1;
                     // The target is compared as a signed value: Dis combined with direction. For
                     // example, Dis 5 with Negative gives -5, and an axis at -5 is skipped. This
                     // comparison holds only for absolute moves, so only they are skipped.
-                    if (mvType == MCMoveType.MCMoveType_Abs && Math.Abs(odd - Dis * curDir) < 0.000001)
+                    if (mvType == MCMoveType.MCMoveType_Abs && Math.Abs(curPos - Dis * curDir) < 0.000001)
                     {
                         continue;
                     }
@@ -1461,12 +1461,12 @@ namespace BelteVik.Control.Device.Physical
 
                     System.Diagnostics.Trace.WriteLine("MC600 " + cmd);
 
-                    _srCmdDic.Add(_AxisStringMap[axs], cmd);
+                    cmdDic.Add(_AxisStringMap[axs], cmd);
                     i++;
                 }
                 // When every axis is already at its target, no command is sent and no reader is
                 // started.
-                if (_srCmdDic.Count == 0)
+                if (cmdDic.Count == 0)
                 {
                     return;
                 }
@@ -1476,7 +1476,7 @@ namespace BelteVik.Control.Device.Physical
                 // completion line is not lost. It polls in 499 ms slices, keeping the input that
                 // arrives between its polls, and ends on the first failing frame, when every sent
                 // axis has reported, or once the timeout has elapsed.
-                var sendTask = Task.Run(() =>
+                var readTask = Task.Run(() =>
                 {
                     while (true)
                     {
@@ -1502,7 +1502,7 @@ namespace BelteVik.Control.Device.Physical
                             // The count is compared with the number of commands sent, not with
                             // which axes answered.
                             finishList.Add(rep.repMsg);
-                            if (finishList.Count == _srCmdDic.Count)
+                            if (finishList.Count == cmdDic.Count)
                                 return;
                         }
                         if ((DateTime.UtcNow - stTime).TotalMilliseconds > timeout)
@@ -1514,7 +1514,7 @@ namespace BelteVik.Control.Device.Physical
 
                 });
 
-                foreach (var item in _srCmdDic)
+                foreach (var item in cmdDic)
                 {
                     serialConn.WriteLineOnly(item.Value, 499);
                 }
@@ -1522,14 +1522,14 @@ namespace BelteVik.Control.Device.Physical
                 // The task checks the deadline itself, so the extra 700 ms gives the last 499 ms
                 // read time to return before the wait is treated as hung. For example, a timeout
                 // of 10000 waits up to 10700 ms.
-                if (!sendTask.Wait(timeout + 700))
+                if (!readTask.Wait(timeout + 700))
                 {
                     throw new Exception("Wait MoveTo timeout!");
                 }
 
                 // If the reader stopped early on a failure or on the deadline, fewer completions
                 // than commands were collected, and this is reported as the same exception.
-                if (_srCmdDic.Count != finishList.Count)
+                if (cmdDic.Count != finishList.Count)
                 {
                     isExcept = true;
                 }

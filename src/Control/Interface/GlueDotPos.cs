@@ -5,10 +5,10 @@ namespace BelteVik.Control.Interface
         /// <summary>
         /// Takes the start and end in that order.
         /// </summary>
-        public GlueDotPos(double a, double b)
+        public GlueDotPos(double start, double end)
         {
-            start = a;
-            end = b;
+            this.start = start;
+            this.end = end;
         }
         public double start;
         public double end;

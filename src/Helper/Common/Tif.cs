@@ -304,9 +304,9 @@ namespace BelteVik.Helper.Common
 
       // The first strip starts right after the 8-byte file header (2 + 2 + 4). ImageFileDataWrite
       // seeks to the same 8, so the two values must stay equal.
-      Int64 offset = 8;
+      Int64 offset = ImageFileHeader.IMAGE_FILE_HEADER_LEN_BYTES;
       Int64 totalBytesLeft = (Int64)Width * (Int64)Height * BYTES_PER_PIXEL;
-      Int64 maxBytesPerStrip = (Int64)((Int64)Width * (Int64)RowsPerStrip * BYTES_PER_PIXEL);
+      Int64 maxBytesPerStrip = (Int64)Width * (Int64)RowsPerStrip * BYTES_PER_PIXEL;
       for (uint stripNum = 0; stripNum < NumStrips; ++stripNum)
       {
         stripOffsets[stripNum] = (uint)offset;
@@ -320,13 +320,13 @@ namespace BelteVik.Helper.Common
       // Entries are sorted by TagNum (IFDEntry.CompareTo) before they are written
       IFDEntryAddLong(TagNum.ImageWidth, (uint)Width);
       IFDEntryAddLong(TagNum.ImageLength, (uint)Height);
-      IFDEntryAddLong(TagNum.RowsPerStrip, (uint)RowsPerStrip);
+      IFDEntryAddLong(TagNum.RowsPerStrip, RowsPerStrip);
       IFDEntryAddShort(TagNum.BitsPerSample, (ushort)BIT_DEPTH);
       IFDEntryAddShort(TagNum.Compression, TAG_VALUE_COMPRESSION_NONE);
       IFDEntryAddShort(TagNum.PhotometricInterp, TAG_VALUE_PHOTOMETRIC_INTERP_BLACK_IS_ZERO);
       IFDEntryAddShort(TagNum.ResolutionUnit, TAG_VALUE_RESOLUTION_UNIT_INCHES);
-      IFDEntryAdd(TagNum.StripOffsets, Tif.TagType.LONG_u32, stripOffsets, (int)stripOffsets.Length);
-      IFDEntryAdd(TagNum.StripByteCounts, Tif.TagType.LONG_u32, stripByteCounts, (int)stripByteCounts.Length);
+      IFDEntryAdd(TagNum.StripOffsets, Tif.TagType.LONG_u32, stripOffsets, stripOffsets.Length);
+      IFDEntryAdd(TagNum.StripByteCounts, Tif.TagType.LONG_u32, stripByteCounts, stripByteCounts.Length);
       IFDEntryAdd(TagNum.XResolution, Tif.TagType.RATIONAL, TAG_VALUE_X_RESOLUTION_72DPI, 1);
       IFDEntryAdd(TagNum.YResolution, Tif.TagType.RATIONAL, TAG_VALUE_Y_RESOLUTION_72DPI, 1);
       IFDEntryAddLong(TagNum.NewSubfileType, TAG_VALUE_NEW_SUBFILE_TYPE_NORMAL);
@@ -345,16 +345,16 @@ namespace BelteVik.Helper.Common
       IFDEntryAddAscii(TagNum.FlowcellType, FlowcellType);
       IFDEntryAddAscii(TagNum.OpticalSystem, OpticalSystem);
       IFDEntryAddAscii(TagNum.SequencerID, SequencerID);
-      IFDEntryAddLong(TagNum.Lane, (int)Lane);
-      IFDEntryAddLong(TagNum.ImagingCycle, (int)ImagingCycle);
-      IFDEntryAddLong(TagNum.Row, (int)Row);
-      IFDEntryAddLong(TagNum.Column, (int)Column);
-      IFDEntryAddLong(TagNum.PatternID, (int)PatternID);
-      IFDEntryAddLong(TagNum.CameraBitsPerPixel, (int)CameraBitsPerPixel);
-      IFDEntryAddLong(TagNum.CameraExposureTime_ms, (int)CameraExposureTime_ms);
-      IFDEntryAddLong(TagNum.CameraGain, (int)CameraGain);
-      IFDEntryAddLong(TagNum.IsAlwaysSaveField, (int)IsAlwaysSaveField);
-      IFDEntryAddLong(TagNum.IsDiagnosticImage, (int)IsDiagnosticImage);
+      IFDEntryAddLong(TagNum.Lane, Lane);
+      IFDEntryAddLong(TagNum.ImagingCycle, ImagingCycle);
+      IFDEntryAddLong(TagNum.Row, Row);
+      IFDEntryAddLong(TagNum.Column, Column);
+      IFDEntryAddLong(TagNum.PatternID, PatternID);
+      IFDEntryAddLong(TagNum.CameraBitsPerPixel, CameraBitsPerPixel);
+      IFDEntryAddLong(TagNum.CameraExposureTime_ms, CameraExposureTime_ms);
+      IFDEntryAddLong(TagNum.CameraGain, CameraGain);
+      IFDEntryAddLong(TagNum.IsAlwaysSaveField, IsAlwaysSaveField);
+      IFDEntryAddLong(TagNum.IsDiagnosticImage, IsDiagnosticImage);
       IFDEntryAddDouble(TagNum.Field_offsetX_pix, Field_offsetX_pix);
       IFDEntryAddDouble(TagNum.Field_offsetY_pix, Field_offsetY_pix);
       IFDEntryAddDouble(TagNum.Centration_Scale, Centration_Scale);
@@ -453,7 +453,7 @@ namespace BelteVik.Helper.Common
 
       // Pixel data always starts at offset 8, directly after the header. The IFD is appended later
       // at the end of the stream.
-      TiffBinWriter.Seek(8, SeekOrigin.Begin);
+      TiffBinWriter.Seek(ImageFileHeader.IMAGE_FILE_HEADER_LEN_BYTES, SeekOrigin.Begin);
 
       int offset = 0;
 
@@ -544,12 +544,12 @@ namespace BelteVik.Helper.Common
 
     protected void IFDEntryAddLong(TagNum tagNum, UInt32 value)
     {
-      _imageFileDirectory.Entries.AddRange(IFDEntriesCreate(tagNum, Tif.TagType.LONG_u32, 1, (UInt32)value));
+      _imageFileDirectory.Entries.AddRange(IFDEntriesCreate(tagNum, Tif.TagType.LONG_u32, 1, value));
     }
 
     protected void IFDEntryAddShort(TagNum tagNum, UInt16 value)
     {
-      _imageFileDirectory.Entries.AddRange(IFDEntriesCreate(tagNum, Tif.TagType.SHORT_u16, 1, (UInt16)value));
+      _imageFileDirectory.Entries.AddRange(IFDEntriesCreate(tagNum, Tif.TagType.SHORT_u16, 1, value));
     }
 
     protected void IFDEntryAdd(TagNum tagNum, TagType tagType, object values, int count)
@@ -565,7 +565,7 @@ namespace BelteVik.Helper.Common
 
       // PrivateTagStart (64000) itself gets no companion tag. The test is strictly greater than
       // 64000.
-      if ((UInt16)tagNum > 64000)
+      if (tagNum > TagNum.PrivateTagStart)
       {
         // Each private tag above 64000 also gets a companion ASCII tag numbered 200 higher,
         // holding "Name=value" text. For example, Lane = 5 gives tag 64203 with "Lane=5". Tag
@@ -842,7 +842,7 @@ namespace BelteVik.Helper.Common
 
         else
         {
-          _tifReader.BaseStream.Seek((Int64)_offset, SeekOrigin.Begin);
+          _tifReader.BaseStream.Seek(_offset, SeekOrigin.Begin);
           for (uint i = 0; i < numValues; ++i)
           {
             values[i] = (Type == TagType.SHORT_u16) ? _tifReader.ReadUInt16() : _tifReader.ReadUInt32();
@@ -857,7 +857,7 @@ namespace BelteVik.Helper.Common
         MsTest.Assert.IsTrue(_tifReader != null, "IFDEntry.ValueAsDouble called before IFDEntry.Read");
         MsTest.Assert.IsTrue(Type == TagType.DOUBLE, "IFDEntry.ValueAsDouble called for type: " + Type.ToString() );
 
-        _tifReader.BaseStream.Seek((Int64)_offset, SeekOrigin.Begin);
+        _tifReader.BaseStream.Seek(_offset, SeekOrigin.Begin);
         double value = _tifReader.ReadDouble();
         return value;
       }
@@ -870,7 +870,7 @@ namespace BelteVik.Helper.Common
         // value field, low byte first.
         if (_count > 4)
         {
-          _tifReader.BaseStream.Seek((Int64)_offset, SeekOrigin.Begin);
+          _tifReader.BaseStream.Seek(_offset, SeekOrigin.Begin);
           var stAsChars = _tifReader.ReadChars((int)ValueSizeBytes);
           string rtn = new string(stAsChars);
           return rtn;
@@ -1090,8 +1090,8 @@ namespace BelteVik.Helper.Common
             break;
          
           case TagType.LONG_u32 :
-            UInt32[] lonwValues = (UInt32[])_values;
-            for (int i = 0; i < lonwValues.Length; ++i) { tifWriter.Write(lonwValues[i]); }
+            UInt32[] longValues = (UInt32[])_values;
+            for (int i = 0; i < longValues.Length; ++i) { tifWriter.Write(longValues[i]); }
              break;
 
           case TagType.RATIONAL :

@@ -192,14 +192,14 @@ namespace BelteVik.Helper.Common
 
                 _tif.Setup(image, width, height, stream);
 
-                uint[] data, lengths;
-                _tif.CreateTagData(out data, out lengths);
+                uint[] stripOffsets, stripByteCounts;
+                _tif.CreateTagData(out stripOffsets, out stripByteCounts);
                 // The order is pixel data, then the directory, then the header last. In TIFF the
                 // header carries the offset of the first image file directory.
-                _tif.ImageFileDataWrite(data, lengths);
+                _tif.ImageFileDataWrite(stripOffsets, stripByteCounts);
                 _tif.ImageFileDirectoryWrite(true);
-                // 0x4949 is the TIFF little-endian ("II") byte-order mark.
-                _tif.ImageFileHeaderWrite(0x4949);
+                // The TIFF little-endian ("II") byte-order mark.
+                _tif.ImageFileHeaderWrite(Tif.ImageFileHeader.BYTE_ORDER_LITTLE_ENDIAN);
                 return true;
             }
             catch
@@ -244,11 +244,11 @@ namespace BelteVik.Helper.Common
                     _tif = new Tif();
                 _tif.Setup(image, width, height, stream);
 
-                uint[] data, lengths;
-                _tif.CreateTagData(out data, out lengths);
-                _tif.ImageFileDataWrite(data, lengths);
+                uint[] stripOffsets, stripByteCounts;
+                _tif.CreateTagData(out stripOffsets, out stripByteCounts);
+                _tif.ImageFileDataWrite(stripOffsets, stripByteCounts);
                 _tif.ImageFileDirectoryWrite(true);
-                _tif.ImageFileHeaderWrite(0x4949);
+                _tif.ImageFileHeaderWrite(Tif.ImageFileHeader.BYTE_ORDER_LITTLE_ENDIAN);
             }
             catch
             {

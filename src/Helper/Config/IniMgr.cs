@@ -110,12 +110,12 @@ namespace BelteVik.Helper.Config
 		/// Reads come only from _AllSections, which PreLoad fills. Writes go to both the cache and
 		/// the file, and only for keys already in the cache.
 		/// </summary>
-		private class _MmeoryIniMgr : IInnerIniMgrBase
+		private class _MemoryIniMgr : IInnerIniMgrBase
 		{
 			Dictionary<string, Dictionary<string, string>> _AllSections = new Dictionary<string, Dictionary<string, string>>();
 			Config _cfg = null;
 			bool _enabled = false;
-			public _MmeoryIniMgr(Config cfg)
+			public _MemoryIniMgr(Config cfg)
 			{
 				_cfg = cfg;
 			}
@@ -475,7 +475,7 @@ namespace BelteVik.Helper.Config
 			IniMgr.IInnerIniMgrBase obj = null;
 			if (cfg.loadMemory)
 			{
-				obj = new _MmeoryIniMgr(cfg);
+				obj = new _MemoryIniMgr(cfg);
 			}
 			else
 			{

@@ -25,11 +25,11 @@ namespace BelteVik.Helper.Common.Utils
         /// Overwrites ModelData/model_data.csv on every call. The anchor rows and the model rows
         /// are separated by a blank line.
         /// </summary>
-        private static void SaveModelData(ACSPoint[] abchorPoints, ACSPoint[] fovPoints)
+        private static void SaveModelData(ACSPoint[] anchorPoints, ACSPoint[] fovPoints)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.AppendLine("AnchorX,AnchorY,AnchorZ");
-            foreach (var item in abchorPoints)
+            foreach (var item in anchorPoints)
             {
                 sb.AppendLine(string.Format("{0},{1},{2}", item.X, item.Y, item.Z));
             }
@@ -150,7 +150,7 @@ namespace BelteVik.Helper.Common.Utils
                         dynamic my = np.array(pointClouds.Select(p => p.Y).ToList());
                         dynamic mz = np.array(pointClouds.Select(p => p.Z).ToList());
                         pyUtils.showPointClouds(mx, my, mz);
-                        SaveModelData(abchorPoints: anchorArr, fovPoints: pointClouds);
+                        SaveModelData(anchorPoints: anchorArr, fovPoints: pointClouds);
                     }
                     Calculated = true;
                 }

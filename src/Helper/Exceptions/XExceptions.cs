@@ -194,7 +194,7 @@ namespace BelteVik.Helper.Exceptions
         /// <summary>
         /// InstruError Error code
         /// </summary>
-        public override int ErrorNo { get; protected set; } = 11000000;
+        public override int ErrorNo { get; protected set; } = (int)XExceptionCodeEnum.WELDEZO_WORKFLOW;
         #endregion
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace BelteVik.Helper.Exceptions
         /// <summary>
         /// InstruError Error code
         /// </summary>
-        public override int ErrorNo { get; protected set; } = 11010000;
+        public override int ErrorNo { get; protected set; } = (int)XExceptionCodeEnum.BWK_SCRIPT;
         #endregion
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace BelteVik.Helper.Script
                 // position in the message.
                 string es = engine.GetService<ExceptionOperations>().FormatException(e);
                 _Logger.Log($"Compile failed: {es}", e);
-                throw new ScriptRunException($"Fail to compile script {es}", 11011003);
+                throw new ScriptRunException($"Fail to compile script {es}", (int)XExceptionCodeEnum.SCRIPT_COMPILE_FAIL);
             }
         }
 
@@ -131,7 +131,7 @@ namespace BelteVik.Helper.Script
 
                 string es = engine.GetService<ExceptionOperations>().FormatException(e);
                 _Logger.Log($"Compile failed: {es}", e);
-                throw new ScriptRunException($"Fail to compile script {es}", 11011003);
+                throw new ScriptRunException($"Fail to compile script {es}", (int)XExceptionCodeEnum.SCRIPT_COMPILE_FAIL);
             }
         }
 
@@ -180,13 +180,13 @@ namespace BelteVik.Helper.Script
             }
         }
 
-        private void SafeExecute(Action test, out Exception exception)
+        private void SafeExecute(Action action, out Exception exception)
         {
             exception = null;
 
             try
             {
-                test();
+                action();
             }
             catch (Exception e)
             {

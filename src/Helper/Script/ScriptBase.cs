@@ -248,7 +248,7 @@ namespace BelteVik.Helper.Script
             }
             else
             {
-                throw new ScriptRunException(string.Format("Attempted to Run script from wrong state ({0}). Logic error.", State), 11011000);
+                throw new ScriptRunException(string.Format("Attempted to Run script from wrong state ({0}). Logic error.", State), (int)XExceptionCodeEnum.SCIRPT_LOGIC_FAIL);
             }
         }
 
@@ -354,7 +354,7 @@ namespace BelteVik.Helper.Script
             {
                 // Idle, Stopping and any other state land here and throw.
                 _Logger.Log()(LogSeverityEnum.Error, "Attempted to Resume script from wrong state ({0}).  Logic error (maybe).", State);
-                throw new ScriptRunException(string.Format("Attempted to Resume from wrong state ({0}). Logic error.", State), 11011000);
+                throw new ScriptRunException(string.Format("Attempted to Resume from wrong state ({0}). Logic error.", State), (int)XExceptionCodeEnum.SCIRPT_LOGIC_FAIL);
             }
         }
         #endregion Sript Run control
@@ -821,7 +821,7 @@ namespace BelteVik.Helper.Script
         /// <summary>
         /// One above the 11011000 that ScriptBase uses for run and resume state errors.
         /// </summary>
-        public override int ErrorNo { get; protected set; } = 11011001;
+        public override int ErrorNo { get; protected set; } = (int)XExceptionCodeEnum.SCRIPT_STOPPED_BYUSER;
 
         #endregion Public Properties
     }

@@ -355,15 +355,15 @@ namespace BelteVik.Helper.Common
         public static string GetSavePath(BelteVik.Helper.Common.Utils.ImageInfo info, string ext = "tif")
         {
             string filename = BuildFileName(info, ext);
-            string dict = GetScanSavePath(info.Year, info.Month, info.Day, info.Id, info.CycleNum);
-            return System.IO.Path.Combine(dict, info.ChipNum, FOVImagesFoder, filename);
+            string dir = GetScanSavePath(info.Year, info.Month, info.Day, info.Id, info.CycleNum);
+            return System.IO.Path.Combine(dir, info.ChipNum, FOVImagesFoder, filename);
         }
 
         public static string GetSavePath(string root, BelteVik.Helper.Common.Utils.ImageInfo info, string ext = "tif")
         {
             string filename = BuildFileName(info, ext);
-            string dict = GetSavePath(info.Year, info.Month, info.Day, info.Id, info.CycleNum.ToString());
-            return System.IO.Path.Combine(root, dict, info.ChipNum, FOVImagesFoder, filename);
+            string dir = GetSavePath(info.Year, info.Month, info.Day, info.Id, info.CycleNum.ToString());
+            return System.IO.Path.Combine(root, dir, info.ChipNum, FOVImagesFoder, filename);
         }
 
         private static string GetSavePath(int year, int month, int day, string taskID, string cycleNum)

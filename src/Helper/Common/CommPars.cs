@@ -100,9 +100,8 @@ namespace BelteVik.Helper.Common
                         }
 
                         FileVersionInfo appInfo = FileVersionInfo.GetVersionInfo(a.Location);
-                        string pdName = appInfo.ProductName;
 
-                        _ProductName = pdName;
+                        _ProductName = appInfo.ProductName;
                     }
 
                     return _ProductName;
@@ -287,20 +286,15 @@ namespace BelteVik.Helper.Common
         /// </summary>
         public static string BuildFileName(BelteVik.Helper.Common.Utils.ImageInfo info, string ext = "tif")
         {
-            string _timestamp;
-            _timestamp = DateTime.UtcNow.ToLocalTime().ToString(@"yyyyMMddHHmmss");
-            return Str.SafeFmt("{0}_{1}.{2}", BuildFileNameWithoutTime(info), _timestamp, ext);
+            string timestamp = DateTime.UtcNow.ToLocalTime().ToString(@"yyyyMMddHHmmss");
+            return Str.SafeFmt("{0}_{1}.{2}", BuildFileNameWithoutTime(info), timestamp, ext);
         }
 
 
         public static string BuildFileNameWithoutTime(BelteVik.Helper.Common.Utils.ImageInfo info)
         {
-            string _filename;
-
             // D4 pads to at least four digits. 12345 stays five digits.
-            _filename = Str.SafeFmt("{0}_{1}_{2}", info.ChipNum, info.rrowIndex.ToString("D4"), info.rcolIndex.ToString("D4"));
-
-            return _filename;
+            return Str.SafeFmt("{0}_{1}_{2}", info.ChipNum, info.rrowIndex.ToString("D4"), info.rcolIndex.ToString("D4"));
         }
 
         #endregion

@@ -100,9 +100,8 @@ namespace BelteVik.Helper.Common
                         }
 
                         FileVersionInfo appInfo = FileVersionInfo.GetVersionInfo(a.Location);
-                        string pdName = appInfo.ProductName;
 
-                        _ProductName = pdName;
+                        _ProductName = appInfo.ProductName;
                     }
 
                     return _ProductName;
@@ -287,20 +286,15 @@ namespace BelteVik.Helper.Common
         /// </summary>
         public static string BuildFileName(BelteVik.Helper.Common.Utils.ImageInfo info, string ext = "tif")
         {
-            string _timestamp;
-            _timestamp = DateTime.UtcNow.ToLocalTime().ToString(@"yyyyMMddHHmmss");
-            return Str.SafeFmt("{0}_{1}.{2}", BuildFileNameWithoutTime(info), _timestamp, ext);
+            string timestamp = DateTime.UtcNow.ToLocalTime().ToString(@"yyyyMMddHHmmss");
+            return Str.SafeFmt("{0}_{1}.{2}", BuildFileNameWithoutTime(info), timestamp, ext);
         }
 
 
         public static string BuildFileNameWithoutTime(BelteVik.Helper.Common.Utils.ImageInfo info)
         {
-            string _filename;
-
             // D4 pads to at least four digits. 12345 stays five digits.
-            _filename = Str.SafeFmt("{0}_{1}_{2}", info.ChipNum, info.rrowIndex.ToString("D4"), info.rcolIndex.ToString("D4"));
-
-            return _filename;
+            return Str.SafeFmt("{0}_{1}_{2}", info.ChipNum, info.rrowIndex.ToString("D4"), info.rcolIndex.ToString("D4"));
         }
 
         #endregion
@@ -355,15 +349,15 @@ namespace BelteVik.Helper.Common
         public static string GetSavePath(BelteVik.Helper.Common.Utils.ImageInfo info, string ext = "tif")
         {
             string filename = BuildFileName(info, ext);
-            string dict = GetScanSavePath(info.Year, info.Month, info.Day, info.Id, info.CycleNum);
-            return System.IO.Path.Combine(dict, info.ChipNum, FOVImagesFoder, filename);
+            string dir = GetScanSavePath(info.Year, info.Month, info.Day, info.Id, info.CycleNum);
+            return System.IO.Path.Combine(dir, info.ChipNum, FOVImagesFoder, filename);
         }
 
         public static string GetSavePath(string root, BelteVik.Helper.Common.Utils.ImageInfo info, string ext = "tif")
         {
             string filename = BuildFileName(info, ext);
-            string dict = GetSavePath(info.Year, info.Month, info.Day, info.Id, info.CycleNum.ToString());
-            return System.IO.Path.Combine(root, dict, info.ChipNum, FOVImagesFoder, filename);
+            string dir = GetSavePath(info.Year, info.Month, info.Day, info.Id, info.CycleNum.ToString());
+            return System.IO.Path.Combine(root, dir, info.ChipNum, FOVImagesFoder, filename);
         }
 
         private static string GetSavePath(int year, int month, int day, string taskID, string cycleNum)

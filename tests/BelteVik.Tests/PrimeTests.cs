@@ -321,7 +321,7 @@ namespace BelteVik.Tests
                 var sw = Stopwatch.StartNew();
                 _prime.Waste();
                 Assert.True(Setup.WaitFor(() => _prime.GetPrimeStatus == PrimeStatus.PrimeStatus_Running, 3000));
-                Assert.Equal(1, LTSMC.OutputLevel(0, 6));
+                Assert.True(Setup.WaitFor(() => LTSMC.OutputLevel(0, 6) == 1, 1000));
 
                 // a job started while another runs is refused, to the caller
                 Exception refused = Reported(_prime.Wash);

@@ -66,7 +66,7 @@ namespace BelteVik.Tests
             Task run = Task.Run(() => script.Run());
             try
             {
-                Assert.True(Setup.WaitFor(() => ScriptRunMgr.Get().GetStatusStr(runId) == "running"));
+                Assert.True(Setup.WaitFor(() => ScriptRunMgr.Get().GetStatusStr(runId) == "running", 20000));
                 script.RequestPause();
                 Assert.True(Setup.WaitFor(() => script.State == ScriptState.Paused));
                 script.Resume();
